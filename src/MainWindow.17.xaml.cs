@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace RetroFluxer;
+
+public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
+{
+}
