@@ -86,7 +86,7 @@ public sealed class CbmFs : DiskFs
     private bool DataTrack(int t)
         => t != _dirT && !(_drive == 1571 && t == 53) && MapOff(t) >= 0;
 
-    public override (long Free, long Capacity) Space
+    public override (long Free, long Total) Space
     {
         get
         {

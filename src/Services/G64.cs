@@ -1,4 +1,3 @@
-using RetroFluxer.Grid;
 
 namespace RetroFluxer.Services;
 

@@ -138,7 +138,7 @@ public static class ImageConverter
             o.Info?.Save(dest);
             var miss = o.Missing == 0 ? "" : o.Missing == 1 ? Loc.Tr("1 Sektor fehlt") : Loc.TrF($"{o.Missing} Sektoren fehlen");
             var note = string.Join(" · ", new[] { miss, o.Note }.Where(s => s.Length > 0));
-            return new(o.Missing > 0 || o.Warn ? ConvState.Warn : ConvState.Done, note, o.System, dest);
+            return new(o.Missing > 0 || o.Warn ? ConvState.Warn : ConvState.Ok, note, o.System, dest);
         }
         catch (OperationCanceledException) { return new(ConvState.Cancelled, Loc.Tr("abgebrochen"), ""); }
         catch (ConvException e) { return new(ConvState.Failed, e.Message, ""); }
@@ -592,9 +592,4 @@ public static class ImageConverter
     }
 }
 
-public enum ConvState { Done, Warn, Failed, Skipped, Cancelled }
-
-public sealed record ConvResult(ConvState State, string Note, string System, string? Path = null);
-
-/// <summary>Umwandlung fehlgeschlagen mit Nutzererklärung (Meldung ist direkt anzeigbar).</summary>
-public sealed class ConvException(string message) : Exception(message);
+public enum ConvState { Ok, Warn, Failed, Skipped, Cancelled }

@@ -1,6 +1,5 @@
 using System.Linq;
 using RetroFluxer;
-using RetroFluxer.Flux;
 
 namespace RetroFluxer.Services;
 

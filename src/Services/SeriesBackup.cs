@@ -5,8 +5,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using RetroFluxer.Hardware;
-using RetroFluxer.Images;
 
 namespace RetroFluxer.Services;
 

@@ -3,7 +3,7 @@ using System.IO;
 using System.Text.RegularExpressions;
 using System.Windows.Media;
 using RetroFluxer.Controls;
-using FluxImages;
+using static RetroFluxer.Services.FluxImages;
 
 namespace RetroFluxer.Services;
 

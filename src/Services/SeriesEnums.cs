@@ -1,0 +1,13 @@
+namespace RetroFluxer.Services;
+
+/// <summary>Verdict on one disk of a series backup; the default means not read.</summary>
+public enum SeriesVerdict { None, Good, Protected, Faulty, Failed, Empty }
+
+/// <summary>State of one image in a series write; the default means not written yet.</summary>
+public enum SeriesWriteState { Open, Writing, Good, Failed, Skipped }
+
+/// <summary>When a series backup keeps the flux of a disk as SCP.</summary>
+public enum SeriesScp { Never, Issues, Needed, Always }
+
+/// <summary>What an item of a label design draws.</summary>
+public enum LabelItemKind { None, Text, Box, Image }
