@@ -15,7 +15,7 @@ public sealed class TrackReport
     /// <summary>Largest deviation of the bit cell from the track's own, in percent.</summary>
     public double DensityDev;
     /// <summary>Stretches written at another density, in percent of a revolution.</summary>
-    public List<(double Start, double End, double Pct)> Zones = new();
+    public List<(double Start, double End, double Dev)> Zones = new();
     /// <summary>Bit cells that differ between revolutions.</summary>
     public int Unstable;
     /// <summary>Weak stretches and the bytes in them.</summary>
@@ -26,8 +26,10 @@ public sealed class TrackReport
     /// <summary>A formatted track that is not standard.</summary>
     public bool Anomalous => !Unformatted && !Standard;
 
-    /// <summary>How the track map shows the track.</summary>
-    public TrackState State => Unformatted ? TrackState.Empty : Standard ? TrackState.Good : TrackState.Special;
+    /// <summary>How the track map shows the track, as the analysis headline counts it: standard,
+    /// own format, conspicuous or unformatted.</summary>
+    public TrackState State => Unformatted ? TrackState.Skipped : Standard ? TrackState.Good
+        : Format == "eigenes Format" ? TrackState.Custom : TrackState.Protected;
 
     public string Detail => Notes.Count > 0 ? string.Join("; ", Notes) : Format;
 }
