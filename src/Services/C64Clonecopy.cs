@@ -38,4 +38,6 @@ public sealed class C64ReadResult
     public byte[] G64 = Array.Empty<byte>();
     /// <summary>Versatz je Datentrack.</summary>
     public Dictionary<int, int> IndexOffsets = new();
+    /// <summary>Read with an artificial index, so the index offsets mean nothing.</summary>
+    public bool NoIndex;
 }

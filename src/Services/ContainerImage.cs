@@ -448,7 +448,7 @@ public static class ContainerImage {
         _ => throw new NotSupportedException(ext),
     };
 
-    static string Creator => "RetroFluxer " + MainWindow.AppVersion;
+    static string Creator => "RetroFluxer " + typeof(ContainerImage).Assembly.GetName().Version?.ToString(3);
 
     // Diskettenformat der reinen Abbilder, soweit es sich aus Erweiterung und Kopf ergibt.
     public static string? FormatOf(string path)

@@ -134,7 +134,7 @@ public static class DiskXray
 		return pr.Level == 2 ? pr.Headline : null;
 	}
 
-	static FluxTrack FromImage(ImageTrack t)
+	internal static FluxTrack FromImage(ImageTrack t)
 	{
 		long n = (long)Math.Round((t.RevSeconds > 0 ? t.RevSeconds : 0.2) * Freq);
 		return new() { Flux = t.RepeatedTicks(4, Freq), Index = [0, n, n, n], SampleFreq = Freq };
@@ -361,7 +361,7 @@ public static class DiskXray
 		MakeReport(t, ft, st, bits, !plain);
 		FindWeak(t, st, cut, flux, idx, cell);
 		// fast nur schwache Zonen und keine Sektoren: unformatiert
-		if (t.SectorsTotal == 0 && t.Weak.Sum(w => w.B - w.A) > 0.85)
+		if (t.SectorsTotal == 0 && t.Weak.Sum(w => w.End - w.Start) > 0.85)
 		{
 			t.Unformatted = true;
 			t.GcrFlux = null;
@@ -409,7 +409,7 @@ public static class DiskXray
 		// vollständig: keine schwachen Zonen und Fehlersegmente mehr; sonst nur die in geretteten Sektoren entfernen
 		if (found.Complete) { t.Weak.Clear();
 			for (int i = t.Segments.Count - 1; i >= 0; i--) if (t.Segments[i] is not null && t.Segments[i].Kind == XrayKind.Error) t.Segments.RemoveAt(i); }
-		else t.Weak.RemoveAll(w => t.Segments.Any(s => s.Rescued && s.Contains((w.A + w.B) / 2)));
+		else t.Weak.RemoveAll(w => t.Segments.Any(s => s.Rescued && s.Contains((w.Start + w.End) / 2)));
 		Paint(t);
 	}
 
@@ -860,8 +860,8 @@ public static class DiskXray
 		// benachbarte Zonen zusammenfassen
 		t.Weak.Sort();
 		for (int i = t.Weak.Count - 1; i > 0; i--)
-			if (t.Weak[i].A - t.Weak[i - 1].B < 500.0 / 1_000_000)
-			{ t.Weak[i - 1] = (t.Weak[i - 1].A, Math.Max(t.Weak[i].B, t.Weak[i - 1].B)); t.Weak.RemoveAt(i); }
+			if (t.Weak[i].Start - t.Weak[i - 1].End < 500.0 / 1_000_000)
+			{ t.Weak[i - 1] = (t.Weak[i - 1].Start, Math.Max(t.Weak[i].End, t.Weak[i - 1].End)); t.Weak.RemoveAt(i); }
 	}
 
 	/// <summary>Mittlere Intervalllänge je Abschnitt der ersten Umdrehung als Füllstufe 0..255.</summary>

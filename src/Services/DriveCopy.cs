@@ -32,6 +32,12 @@ public static class DriveCopy
         public string Drive { get; }
         public string DeviceMessage { get; }
         public string Hint { get; }
+
+        public DeviceError(bool isSource, string drive, string message, string hint)
+            : base((isSource ? "Quelle " : "Ziel ") + drive + ": " + message)
+        {
+            IsSource = isSource; Drive = drive; DeviceMessage = message; Hint = hint;
+        }
     }
 
     /// <summary>

@@ -9,7 +9,7 @@ internal sealed class FatLayout
     /// _fat is the byte offset of the first FAT and _data the first data sector; both are set only
     /// by Read.
     /// </summary>
-    readonly byte[] _d; int _fat, _data;
+    readonly byte[] _d; int _fat, _data, _copies, _fatBytes;
     public int RootOffset, RootEntries, Clusters, ClusterSize, Heads, Spt, Total;
     FatLayout(byte[] d) => _d = d;
     /// <summary>
@@ -52,22 +52,44 @@ internal sealed class FatLayout
         // The cluster count is capped by the image size and by how many 12-bit entries one FAT
         // holds, minus the two reserved entries; a 2-sector FAT allows 1024*2/3-2 = 680.
         int cl = Math.Min(Math.Max(0, (tot - data) / sp), spf * 512 * 2 / 3 - 2);
-        return new FatLayout(d) { _fat = res * 512, _data = data, RootOffset = root * 512, RootEntries = re,
+        return new FatLayout(d) { _fat = res * 512, _copies = nf, _fatBytes = spf * 512, _data = data, RootOffset = root * 512, RootEntries = re,
             ClusterSize = sp * 512, Clusters = cl, Heads = heads, Spt = spt, Total = tot };
     }
     /// <summary>
     /// Cluster numbering starts at 2, so cluster 2 lies at the first data sector.
     /// </summary>
     public int Offset(int cl) => _data * 512 + (cl - 2) * ClusterSize;
-    public int Next(int cl)
+    /// <summary>The next cluster of a chain, read from the FAT copy <paramref name="copy"/> (a disk
+    /// with one FAT has only copy 0).</summary>
+    public int Next(int cl, int copy = 0)
     {
         // FAT12 entries are 1.5 bytes wide: cluster 5 starts at byte 7, and as an odd cluster it
         // uses the upper 12 bits of the word there.
-        int a = _fat + cl * 3 / 2;
+        int a = _fat + Math.Min(copy, _copies - 1) * _fatBytes + cl * 3 / 2;
         // Reads past the end of the image count as end of chain.
         if (a + 1 >= _d.Length) return 0xFFF;
         int v = _d[a] | _d[a + 1] << 8;
         return (cl & 1) != 0 ? v >> 4 : v & 0xFFF;
+    }
+
+    /// <summary>Sets the FAT entry of a cluster in every FAT copy.</summary>
+    public void Set(int cl, int value)
+    {
+        for (int k = 0; k < _copies; k++)
+        {
+            int a = _fat + k * _fatBytes + cl * 3 / 2;
+            if (a + 1 >= _d.Length) return;
+            if ((cl & 1) != 0)
+            {
+                _d[a] = (byte)(_d[a] & 0x0F | value << 4 & 0xF0);
+                _d[a + 1] = (byte)(value >> 4);
+            }
+            else
+            {
+                _d[a] = (byte)value;
+                _d[a + 1] = (byte)(_d[a + 1] & 0xF0 | value >> 8 & 0x0F);
+            }
+        }
     }
 
     /// <summary>Dateinamen: Umlaute liegen auf PC (Code-Page 437) und Atari an denselben Stellen (0x81/0x84/0x8E/0x94/0x99/0x9A),

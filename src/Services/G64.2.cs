@@ -19,7 +19,7 @@ public sealed class G64
     /// <summary>track → sektor → 256 Byte (nur tatsächlich gelesene).</summary>
     public Dictionary<int, Dictionary<int, byte[]>> Sectors { get; } = new();
     /// <summary>Rohdaten je G64-Index: (data, speed).</summary>
-    public Dictionary<int, (byte[] data, int speed)> RawTracks { get; } = new();
+    public Dictionary<int, (byte[] Data, int Speed)> RawTracks { get; } = new();
     /// <summary>G64-Indizes ohne Syncs, die dennoch Daten statt eines Füllmusters tragen.</summary>
     public HashSet<int> SynclessTracks { get; } = [];
 
@@ -270,9 +270,9 @@ public sealed class G64
         {
             if (idx % 2 == 1) continue;
             int num = idx / 2 + 1;
-            if (num > maxTrack || e.data.Length == 0) continue;
-            int bits = e.data.Length * 8;
-            int Bit(int p) => (e.data[(p % bits) >> 3] >> (7 - ((p % bits) & 7))) & 1;
+            if (num > maxTrack || e.Data.Length == 0) continue;
+            int bits = e.Data.Length * 8;
+            int Bit(int p) => (e.Data[(p % bits) >> 3] >> (7 - ((p % bits) & 7))) & 1;
             int ones = 0;
             for (int i = 0; i < bits; i++)
             {

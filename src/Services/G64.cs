@@ -1,4 +1,4 @@
-
+using System.IO;
 namespace RetroFluxer.Services;
 
 /// <summary>GCR-Encoder: D64-/D71-Bytes → GCR-Spuren mit Lückenbytes

@@ -432,7 +432,7 @@ public static class ImageConverter
                 : revs[0];
             // Tracks beyond the plan take the first revolution and are kept only if analysis finds
             // Apple GCR.
-            if (c >= plan.Count && DiskXray.Analyze(ft, c).Encoding != "Apple-GCR") return;
+            if (c >= plan.Count && DiskXray.Analyze(ft, c, 0).Encoding != "Apple-GCR") return;
             var master = best.ToArray();
             // Revolutions are compared by reference, so only the chosen array is left out. Weak
             // bits are marked on a copy.

@@ -70,8 +70,8 @@ public static class ImageInspector
         var a = AtxImage.Parse(data);
         var c = RetroDirs.Atari(AtxImage.SectorImage(a));
         int spt = a.SectorsPerTrack;
-        int standard = a.Tracks.Values.Count(t => !AtxImage.Describe(t, spt).special);
-        c.Facts.RemoveAll(f => f.label == "Abbild");
+        int standard = a.Tracks.Values.Count(t => !AtxImage.Describe(t, spt).clean);
+        c.Facts.RemoveAll(f => f.Key == "Abbild");
         c.Facts.Insert(0, ("Abbild", $"ATX · {a.Tracks.Count} Spuren · {(a.Density == 1 ? "Enhanced Density" : "Single Density")}"));
         if (standard > 0)
         {
@@ -91,7 +91,7 @@ public static class ImageInspector
         // Only tracks decoded with all 16 sectors count as standard format.
         int full = levels.Count(l => l.Value == 16);
         int odd = tracks.Count - full;
-        c.Facts.RemoveAll(f => f.label == "Abbild");
+        c.Facts.RemoveAll(f => f.Key == "Abbild");
         // Byte 3 of a WOZ header is the ASCII version digit. Subtracting '0' turns it into the
         // number.
         c.Facts.Insert(0, ("Abbild", $"WOZ {data[3] - '0'} · {tracks.Count} Spuren" + (info.Synchronized ? " · Spuren zueinander ausgerichtet" : "")));
@@ -334,7 +334,7 @@ public static class ImageInspector
             // A syncless track is only marked as a check track when the parser listed it as
             // syncless. Other tracks without syncs fall through to the tests below.
             if (t.Syncs == 0 && g.SynclessTracks.Contains(t.Index)) { state = TrackState.Protected;
-                string? fill = g.RawTracks.TryGetValue(t.Index, out var rw) ? G64.FillPattern(rw.data) : null;
+                string? fill = g.RawTracks.TryGetValue(t.Index, out var rw) ? G64.FillPattern(rw.Data) : null;
                 note = "ohne Syncs" + (fill != null ? " · Füllmuster " + fill : "") + " · " + t.Bytes + " Byte · " + SpeedZone(t.Speed) + " (Prüfspur)"; }
             else if (t.Syncs == 0 && t.RawSyncs >= 2) { state = TrackState.Protected;
                 note = $"eigenes Format ({t.RawSyncs} Syncs, Daten nicht GCR – z. B. RapidLok) · {t.Bytes} Byte · " + SpeedZone(t.Speed); }
@@ -455,7 +455,7 @@ public static class ImageInspector
         var unpacked = UnpackMsa(d, spt, sides, start, end);
         if (unpacked == null) return new DiskContent { Kind = "none", Title = "MSA-Abbild beschädigt", Note = "Das gepackte Abbild ließ sich nicht entpacken.", Facts = { ("Abbild", info) } };
         var c = Fat(unpacked);
-        c.Facts.RemoveAll(f => f.label == "Abbild");
+        c.Facts.RemoveAll(f => f.Key == "Abbild");
         c.Facts.Insert(0, ("Abbild", info));
         return c;
     }

@@ -356,6 +356,47 @@ public static class LabelSheet
     }
 
     /// <summary>
+    /// One sleeve: the flap on top, below it the front and, folded behind it, the back
+    /// panel (drawn upside down, so it reads upright once turned over), with a glue flap
+    /// on either side of the back. One label fills both panels, the directory running on
+    /// over the back or standing there alone (DirBack); two labels take a panel each.
+    /// </summary>
+    private static void Sleeve(DrawingContext dc, List<DiskLabel> labels, LabelSetup s)
+    {
+        if (labels.Count == 0)
+            return;
+        var cut = new Pen(new SolidColorBrush(Color.FromRgb(153, 153, 153)), 0.15);
+        double top = Flap, back = Flap + Front;
+        // Outline of the cut-out: flap, front, and the back with its side flaps.
+        var outline = new StreamGeometry();
+        using (var g = outline.Open())
+        {
+            g.BeginFigure(new Point(Flap, 0), false, true);
+            g.PolyLineTo(new[] { new Point(Flap + Side, 0), new Point(Flap + Side, back), new Point(SleeveWidth, back + 3),
+                new Point(SleeveWidth, back + Front - 3), new Point(Flap + Side, back + Front), new Point(Flap, back + Front),
+                new Point(0, back + Front - 3), new Point(0, back + 3), new Point(Flap, back) }, true, false);
+        }
+        dc.DrawGeometry(null, cut, outline);
+        FoldLine(dc, top, SleeveWidth);
+        FoldLine(dc, back, SleeveWidth);
+
+        int done = 0, rest = 0;
+        var first = labels[0];
+        bool own = labels.Count == 1;
+        dc.PushTransform(new TranslateTransform(Flap, top));
+        Panel(dc, first, Front, s, s.Contents && !(own && s.DirBack), ref done, own ? Front : 0);
+        dc.Pop();
+        dc.PushTransform(new TranslateTransform(Flap, back));
+        dc.PushTransform(new RotateTransform(180, Side / 2, Front / 2));
+        if (own)
+            Panel(dc, first, Front, s, s.Contents, ref done, 0);
+        else
+            Panel(dc, labels[1], Front, s, s.Contents, ref rest, 0);
+        dc.Pop();
+        dc.Pop();
+    }
+
+    /// <summary>
     /// Labels per sleeve page: two when both sides are printed, otherwise one.
     /// </summary>
     public static int PerSleeve(LabelSetup s) => s.TwoSides ? 2 : 1;

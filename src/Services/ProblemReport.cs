@@ -129,7 +129,7 @@ public static class ProblemReport
                     // Key t*2+h, e.g. track 5 head 1 → 11. Tracks without revolutions are left
                     // out.
                     if (revs.Count > 0) capture[t * 2 + h] = revs;
-                    info.Add($"T{t}.{h}: {revs.Sum(r => r.shifts.Length)} Flusswechsel in {revs.Count} Umdrehungen, {60.0 / tr.RevolutionSeconds:0.0} U/min");
+                    info.Add($"T{t}.{h}: {revs.Sum(r => r.dat.Length)} Flusswechsel in {revs.Count} Umdrehungen, {60.0 / tr.RevolutionSeconds:0.0} U/min");
                 }
                 catch (GreaseweazleException e)
                 {

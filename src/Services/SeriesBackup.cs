@@ -270,17 +270,17 @@ public sealed class SeriesBackup
 		r.Total = tracks.Values.Sum(t => t.Expected);
 		var bad = tracks.Values.Where(t => !t.Complete).ToList();
 		// Kopierschutz aus der Fluxanalyse
-		string? flux = DiskXray.MfmProtection(disk);
+		string? protection = DiskXray.MfmProtection(disk);
 		// formatierte Spuren ohne Sektoren und fast ohne schwache Bereiche:
 		// eigenes Format statt Lesefehler
 		var alien = bad.Where(t => t.Found == 0 && disk.Tracks.FirstOrDefault(
 				x => x.Cyl == f.Physical(t.Cyl) && x.Head == t.Head) is { } lt
 			&& !lt.Unformatted && lt.SectorsTotal == 0
 			&& lt.Weak.Sum(w => w.Item2 - w.Item1) < .05).ToList();
-		if (flux != null)
+		if (protection != null)
 		{
 			r.Verdict = SeriesVerdict.Protected;
-			r.Detail = Loc.TrText(flux);
+			r.Detail = Loc.TrText(protection);
 		}
 		else if (alien.Count > 0 && alien.Count == bad.Count)
 		{
@@ -544,7 +544,7 @@ public sealed class SeriesBackup
 		}
 	}
 
-	static string FormatName(SectorFormat f) => f.Id switch
+	internal static string FormatName(SectorFormat f) => f.Id switch
 	{
 		"amiga.amigados" => "Amiga DD",
 		"amiga.amigados_hd" => "Amiga HD",

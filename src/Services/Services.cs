@@ -11,7 +11,7 @@ namespace RetroFluxer.Services;
 /// <summary>
 /// Greaseweazle driver over the USB serial link.
 /// </summary>
-public sealed class Greaseweazle : IFluxDevice, IDisposable, IDiskSensor
+public sealed class Greaseweazle : IFluxDevice, IDisposable, IDiskSensor, IFakeIndexDevice
 {
     private SerialPort _sp;
     public string Model { get; private set; } = "";
@@ -198,6 +198,23 @@ public sealed class Greaseweazle : IFluxDevice, IDisposable, IDiskSensor
         catch (GreaseweazleException) { return null; }
     }
 
+    public bool HasIndexSignal() => HasIndex();
+
+    /// <summary>Index timed from the disk for a drive without index signal; null while the drive's
+    /// own index is used.</summary>
+    private FakeIndex? _fake;
+
+    /// <summary>Measures the revolution from a time-bounded read of the current track; from then on
+    /// ReadTrack places index marks at that period. Null when no revolution is found.</summary>
+    public double? StartFakeIndex()
+    {
+        // 0.6 s holds more than two revolutions even of a slow drive.
+        var probe = ReadRaw(0, (uint)(0.6 * SampleFreq));
+        if (FakeIndex.Measure(probe) is not { } rev) return null;
+        _fake = new FakeIndex(rev);
+        return rev;
+    }
+
     private bool HasIndex()
     {
         try { var t = ReadIndexed(1); return t.Index.Count > 1; }
@@ -325,7 +342,8 @@ public sealed class Greaseweazle : IFluxDevice, IDisposable, IDiskSensor
         FluxTrack t;
         // With hard sectors every sector hole is an index pulse, so enough holes for all
         // revolutions plus one are read before the real revolution is picked out.
-        if (HardSectored) { EnsureHardSectors(); t = DriveParams.HardSectors(ReadIndexed((_hsCount + 1) * (revs + 1))).Item1; }
+        if (_fake != null) t = _fake.Apply(ReadRaw(0, (uint)(_fake.ReadSeconds(revs) * SampleFreq)), revs, (_posCyl, _posHead));
+        else if (HardSectored) { EnsureHardSectors(); t = DriveParams.HardSectors(ReadIndexed((_hsCount + 1) * (revs + 1))).Item1; }
         else t = ReadIndexed(revs);
         if (ReverseRead) t = C64Disk.Reverse(t);
         if (t.Index.Count > 1) LastRevSeconds = t.RevolutionSeconds;

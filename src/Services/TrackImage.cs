@@ -47,7 +47,7 @@ public static class TrackImage
     /// EDSK, so callers should check Supported first. Cylinders above maxCyl are dropped by every
     /// format.
     /// </summary>
-    public static List<ImageTrack> Load(string path, string capsDir, int maxCyl = 81)
+    public static List<ImageTrack> Load(string path, string capsDir = null, int maxCyl = 81)
     {
         return Path.GetExtension(path).ToLowerInvariant() switch
         {

@@ -390,14 +390,14 @@ public static class TrackImageWriter
             const double freq = 72e6;
             var ticks = t.RepeatedTicks(2, freq);
             long rev = (long)Math.Round(t.RevSeconds * freq);
-            var ft = new FluxTrack { Flux = ticks }; ft.Index = new List<long> { 0, rev, rev }; ft.SampleFreq = freq;
+            var ft = new FluxTrack { Flux = ticks, Index = new List<long> { 0, rev, rev }, SampleFreq = freq };
             int cc = t.Cyl * 2;
             var orig = C64Flux.Analyze(ft, cc, -1);
-            var srcSectors = G64.AnalyzeTrack(cc, orig.Data, orig.Zone).sectors;
+            var srcSectors = G64.AnalyzeTrack(cc, orig.Data, orig.Zone).headers;
             if (srcSectors.Count == 0) return false;         /* nichts decodierbar */
             // The readback is decoded with the zone found in the original.
             var an = C64Flux.Analyze(back, cc, orig.Zone);
-            var rsec = G64.AnalyzeTrack(cc, an.Data, orig.Zone).sectors;
+            var rsec = G64.AnalyzeTrack(cc, an.Data, orig.Zone).headers;
             return srcSectors.All(kv => rsec.TryGetValue(kv.Key, out var v) && v.AsSpan().SequenceEqual(kv.Value));
         }
         catch { return false; }
@@ -414,8 +414,7 @@ public static class TrackImageWriter
             var format = MfmDisk.Get(t.Bits.Length > 150_000 ? "amiga.amigados_hd" : "amiga.amigados");
             var ticks = t.ContinuousTicks(freq);
             long rev = (long)Math.Round(t.RevSeconds * freq);
-            var ft = new FluxTrack { Flux = ticks };
-            ft.Index = new List<long> { 0, rev, rev }; ft.SampleFreq = freq;
+            var ft = new FluxTrack { Flux = ticks, Index = new List<long> { 0, rev, rev }, SampleFreq = freq };
             return MfmDisk.DecodeTrack(ft, format, t.Cyl, t.Head);
         }
         catch { return new Dictionary<int, byte[]>(); }
