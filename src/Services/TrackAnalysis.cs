@@ -545,7 +545,7 @@ public static class TrackAnalysis
             string fs = s.Format.Split(" · ")[0], fc = c.Format.Split(" · ")[0];
             if (fs != fc) rows.Add(Row(TrackState.Bad, $"Format: {fs} → {fc}"));
             else if (missing.Count > 0) rows.Add(Row(TrackState.Bad, "fehlt in der Kopie: " + string.Join(", ", missing.Select(KindText)), true));
-            else if (extra.Contains("nur ")) rows.Add(Row(TrackState.Bad, "Sektoren in der Kopie fehlerhaft"));
+            else if (extra.Contains("nur ") || extra.Contains("Sektor")) rows.Add(Row(TrackState.Bad, "Sektoren in der Kopie fehlerhaft"));
             else if (extra.Count > 0) rows.Add(Row(TrackState.Retried, "in der Kopie zusätzlich: " + string.Join(", ", extra.Select(KindText))));
             else if (Math.Abs(c.LengthPct - s.LengthPct) > 2.5) rows.Add(Row(TrackState.Retried, $"Länge {s.LengthPct:+0.0} % → {c.LengthPct:+0.0} %"));
             else rows.Add(Row(TrackState.Good, "gleich"));
