@@ -18,7 +18,7 @@ namespace RetroFluxer.Services;
 /// </summary>
 public sealed class ImageCollection
 {
-    const int Version = 1;
+    const int Version = 2;
     const long MaxImage = 4 * 1024 * 1024;
 
     public static string DefaultPath => PathIn(AppContext.BaseDirectory);
@@ -87,6 +87,10 @@ public sealed class ImageCollection
                     img.Files[i] = new CollectedFile(name, folder = f == folder ? folder : f,
                         r.ReadInt64());
                 }
+                // the checksums for the lists of known images; none for an image not read
+                var sums = r.ReadInt32();
+                if (sums >= 0) img.Sums = [.. Enumerable.Range(0, sums).Select(_ =>
+                    new ImageSum(r.ReadInt64(), r.ReadUInt32(), r.ReadString(), r.ReadString()))];
                 list.Add(img);
             }
             c.Images = list;
@@ -130,6 +134,8 @@ public sealed class ImageCollection
                 w.Write(i.Blank);
                 w.Write(i.Files.Length);
                 foreach (var f in i.Files) { w.Write(f.Name); w.Write(f.Folder); w.Write(f.Size); }
+                w.Write(i.Sums?.Count ?? -1);
+                foreach (var s in i.Sums ?? []) { w.Write(s.Size); w.Write(s.Crc); w.Write(s.Sha1); w.Write(s.Variant); }
             }
         }
         // The move replaces any existing collection in one step, so a reader sees either the old
@@ -380,6 +386,7 @@ public sealed class ImageCollection
         // leaves them out
         else if (Ext(name) == ".d64" && d.Length == 175531) track = d[..174848];
         one.Hash = Short(SHA256.HashData(track));
+        one.Sums = KnownImages.Sums(name, d);
         var content = ImageInspector.Inspect(name, d, false);
         if (content is null or { Kind: "" or "none" }) return one;
         one.System = content.Kind;
