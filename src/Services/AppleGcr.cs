@@ -111,7 +111,7 @@ public sealed class Apple2Gcr : TrackCodec
     }
 
     /// <returns>Plaintext + checksum validity.</returns>
-    public static (byte[] Data, bool CsumOk) DecodeSector(byte[] b)
+    public static (byte[] Data, bool Ok) DecodeSector(byte[] b)
     {
         if (b.Length < 343) return (Array.Empty<byte>(), false);
         var raw = AppleGcr.Decode(b.Take(343).ToArray());
