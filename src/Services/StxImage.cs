@@ -160,7 +160,7 @@ public static class StxImage
         Count(x => (x.Status & StCrc) != 0, " mit CRC-Fehler");
         Count(x => (x.Status & StRnf) != 0, " ohne Daten");
         Count(x => (x.Status & StDeleted) != 0, " gelöscht markiert");
-        Count(x => (x.Status & StFuzzy) != 0, " mit Fuzzy Bits");
+        Count(x => (x.Status & StFuzzy) != 0, " mit Weak Bits");
         Count(x => (x.Status & StTiming) != 0 || x.ReadTime != 0, " mit abweichender Bitrate");
         Count(x => x.Size != 512, " nicht 512 Byte groß");
         Count(x => x.Track != t.Cyl || x.Side != t.Head, " mit fremder Spur im ID-Feld");
