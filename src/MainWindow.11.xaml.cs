@@ -13,7 +13,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using RetroFluxer.Controls;
 using RetroFluxer.Services;
-using RetroFluxer.Services.FluxImages;
+using static RetroFluxer.Services.FluxImages;
 namespace RetroFluxer;
 
 public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost

@@ -9,8 +9,6 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using RetroFluxer.Controls;
 using RetroFluxer.Services;
-using RetroFluxer.Services.Hardware;
-using static RetroFluxer.Services.Hardware.CoPro;
 
 namespace RetroFluxer
 {

@@ -12,8 +12,6 @@ namespace RetroFluxer;
 
 public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
 {
-    private readonly partial record struct TrackRange;
-
     /// <summary>
     /// One file-list row; as a record, two rows with equal fields compare equal.
     /// </summary>

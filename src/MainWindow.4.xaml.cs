@@ -235,7 +235,7 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
         // Kopie prüfen
         CopyVerifyCheck.IsChecked = _s.CopyVerify;
 
-        if (_s.LoadNote != null) Log($"{_s.LoadNote} → {AppSettings.FilePath}", ok: true);
+        if (_s.LoadNote != null) Log($"{_s.LoadNote} → {AppSettings.FilePath}", meta: true);
         if (_s.SaveError != null) ShowSaveError();
 
         FillFormatList("");

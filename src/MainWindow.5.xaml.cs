@@ -468,7 +468,7 @@ public partial class MainWindow : ISeriesWriteHost, IDriveHost
         catch (Exception ex)
         {
             // Fehler nur protokollieren
-            Log(Loc.Tr("Spurkarte des Abbilds: ") + ex.Message, toast: false);
+            Log(Loc.Tr("Spurkarte des Abbilds: ") + ex.Message);
         }
         // After the await the state may have changed. The result is dropped if a newer run
         // started, an operation began, the view changed or the file name differs.

@@ -38,9 +38,9 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
         else
         {
             var err = DiskDefs.SetUserFile(path.Length > 0 ? path : null);
-            if (err != null) Log(Loc.TrF($"Diskdefs-Datei {Path.GetFileName(path)}: {err}"), toFile: true, error: true);
+            if (err != null) Log(Loc.TrF($"Diskdefs-Datei {Path.GetFileName(path)}: {err}"), meta: true, err: true);
             else if (path.Length > 0)
-                Log(Loc.TrF($"Diskdefs-Datei {Path.GetFileName(path)}: {DiskDefs.UserFormats.Count} Format(e) geladen"), toFile: true);
+                Log(Loc.TrF($"Diskdefs-Datei {Path.GetFileName(path)}: {DiskDefs.UserFormats.Count} Format(e) geladen"), meta: true);
         }
         // The previous value is restored rather than false, so an outer caller that already set it
         // keeps it.
@@ -85,7 +85,7 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
         var db = Path.GetRelativePath(Path.GetDirectoryName(_da.Exe)!, _da.Db);
         var args = new List<string> { "-c", db, "-f", fmt, scp, ipf };
         MapSubtitle.Text = Loc.Tr("Amiga · Spurformate laut disk-analyse");
-        Log(Loc.Tr("> disk-analyse ") + string.Join(" ", args.Select(ToolRunner.Quote)), toFile: true);
+        Log(Loc.Tr("> disk-analyse ") + string.Join(" ", args.Select(ToolRunner.Quote)), meta: true);
         try
         {
             // Deleting first means FileOk reflects only this run's output.
@@ -136,7 +136,7 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
                 }
             }
         }
-        catch (Exception ex) { Log("disk-analyse: " + ex.Message, toFile: true, error: true); an.Code = -1; }
+        catch (Exception ex) { Log("disk-analyse: " + ex.Message, meta: true, err: true); an.Code = -1; }
         // An empty file does not count as produced.
         an.FileOk = File.Exists(ipf) && new FileInfo(ipf).Length > 0;
         // Game is set only when a named database entry was used.
@@ -211,7 +211,7 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
         {
             var cands = DiskAnalyseCandidates(best.Special);
             if (cands.Count > 0)
-                Log(Loc.TrF($"Datenbank: {best.UnknownTracks} Spur(en) unbekannt – probiere passende Einträge: {string.Join(", ", cands)}"), toFile: true);
+                Log(Loc.TrF($"Datenbank: {best.UnknownTracks} Spur(en) unbekannt – probiere passende Einträge: {string.Join(", ", cands)}"), meta: true);
             // Trials write to a separate file, so the best IPF so far is only replaced by a better
             // result.
             var trial = ipf + ".try.ipf";
@@ -225,7 +225,7 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
                 {
                     File.Copy(trial, ipf, true);
                     best = an;
-                    Log(Loc.TrF($"Datenbank: „{game}“ passt besser – {an.UnknownTracks} Spur(en) unbekannt."), toFile: true);
+                    Log(Loc.TrF($"Datenbank: „{game}“ passt besser – {an.UnknownTracks} Spur(en) unbekannt."), meta: true);
                     // With no unknown tracks left, no later entry can do better.
                     if (best.UnknownTracks == 0) break;
                 }
@@ -286,7 +286,7 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
                 : (chk == 0 ? Loc.Tr("IPF lesbar") : Loc.Tr("IPF nicht lesbar"));
             result = Loc.TrF($"IPF erzeugt: {Path.GetFileName(ipf)} · ") + string.Join(", ", found.Select(f => $"{f.Key} {f.Value}")) + Loc.Tr(" Spuren · Gegenprobe CAPSImg: ") + check;
             if (unknown > 0) result += Loc.TrF($" · {unknown} Spur(en) ohne erkanntes Format (im IPF leer)");
-            Log("Gegenprobe: " + (m.Success ? m.Value : Loc.Tr("keine AmigaDOS-Sektoren")) + (chk != 0 ? " · " + detail : ""), toFile: true);
+            Log("Gegenprobe: " + (m.Success ? m.Value : Loc.Tr("keine AmigaDOS-Sektoren")) + (chk != 0 ? " · " + detail : ""), meta: true);
             if (chk == 0 && File.Exists(adf))   // Inhalt anzeigen, wenn CAPSImg die IPF lesen konnte
             {
                 SetDisk(adf, Path.GetFileName(ipf) + " (Inhalt)", null);
@@ -303,7 +303,7 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
         SetBusy(false);
         StatusLine.Text = result;
         MapSummary.Text = result;
-        Log(result, toFile: true);
+        Log(result, meta: true);
         // The warning is only needed when the SCP was deleted, because it is then the only copy of
         // the unknown tracks' data.
         if (ok && unknown > 0 && !keep)

@@ -11,7 +11,6 @@ using System.Windows.Markup;
 using System.Windows.Media;
 using TextBox = System.Windows.Controls.TextBox;
 using ComboBox = System.Windows.Controls.ComboBox;
-using MessageBox = RetroFluxer.Services.ThemedDialog;
 using UserControl = System.Windows.Controls.UserControl;
 using RetroFluxer.Services;
 

@@ -12,8 +12,6 @@ namespace RetroFluxer;
 // Kopieren mit zwei Laufwerken: Quelle lesen, Ziel einlegen, schreiben.
 public partial class MainWindow
 {
-    private string _copyTargetTag = "";
-
     // liest eine Spur vom Laufwerk; 0,162–0,172 s pro Umdrehung (360 U/min) ergibt den Typ "525_80"
     internal static ProbedDrive? ProbeCopyDrive(IFluxDevice device, string port, string drive)
     {

@@ -4,9 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
-using RetroFluxer.Bridge;
-using RetroFluxer.Commodore;
-using RetroFluxer.Containers;
 using RetroFluxer.Controls;
 using RetroFluxer.Services;
 using Microsoft.Win32;
@@ -53,7 +50,7 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
         // The original button text is put back in the finally block, even when the run throws.
         var stopText = StopBtn.Content;
         StopBtn.Content = Loc.Tr("Serie beenden");
-        Log("> RetroFluxer: " + title + " · Laufwerk " + drive, timestamp: true);
+        Log("> RetroFluxer: " + title + " · Laufwerk " + drive, meta: true);
         /// Altanzeige weg.
         SetDisk(null, null, null);
         try
@@ -116,7 +113,7 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
         SetDriveLed(error != null ? DriveLed.Error : DriveLed.Off);
         var summary = (error != null ? Loc.TrF($"Serie unterbrochen: {error}") + " ·" : Loc.Tr("Serie beendet.")) + " " + Good() + ".";
         StatusLine.Text = summary;
-        Log(summary, timestamp: true, error: error != null);
+        Log(summary, meta: true, err: error != null);
         ShowDirMessage(title + " · " + summary + (lines.Count > 0 ? "\n\n" + string.Join("\n", lines) : ""), center: false, wide: true);
         RefreshDeviceAsync();
 
@@ -386,7 +383,7 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
         w.Activate();
     }
 
-    ToolEnv IDriveHost.DriveInfo() => new(FluxPort, CurrentDrive, DriveType, DensityMode,
+    (string Port, string Drive, string Type, string Density, string Info) IDriveHost.DriveInfo() => (FluxPort, CurrentDrive, DriveType, DensityMode,
         FluxPort == "" ? Loc.Tr("Kein Greaseweazle gefunden.") : Loc.TrF($"Laufwerk {CurrentDrive} · {DriveTypeText(DriveType)} · {FluxPort}"));
 
     bool IDriveHost.ToolCancelled => _cancelRequested;
@@ -437,7 +434,7 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
         // The bar stays indeterminate until EndTool.
         Prog.IsIndeterminate = true;
         StatusLine.Text = title + " …";
-        Log("> RetroFluxer: " + title + " · Laufwerk " + (drive ?? CurrentDrive), timestamp: true);
+        Log("> RetroFluxer: " + title + " · Laufwerk " + (drive ?? CurrentDrive), meta: true);
         SetDriveLed(DriveLed.Active);
         return true;
     }
@@ -448,7 +445,7 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
         SetBusy(false);
         SetDriveLed(ok ? DriveLed.Off : DriveLed.Error);
         StatusLine.Text = status;
-        Log(status, timestamp: true, error: !ok);
+        Log(status, meta: true, err: !ok);
     }
 
     void IDriveHost.NewDisk(string title) => _xrayWin?.BeginJob(title);
