@@ -46,37 +46,8 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
         return string.Join(":", parts);
     }
 
-    /// <summary>Löscht die Disk mit dem eigenen Treiber, wahlweise Spur für Spur.</summary>
-    private async Task<bool> RunNativeEraseAsync(bool forFormat)
-    {
-        string spec = NativeEraseTspec(EraseHeads), port = FluxPort;
-        // A track step of 0 from the field counts as unset here, so the format's own step (or 1)
-        // is used.
-        MfmWriter.Options o = new(0, false, NativeTrackStep != 0 ? NativeTrackStep : (RetroFluxer.Services.DiskDefs.Get(EffectiveFormat)?.Step ?? 1), false, 0, 0, DensityMode, false);
-        // Warm-up applies only in expert mode and is clamped to 0–100.
-        int warm = Expert ? Math.Max(0, Math.Min(100, EraseWarmupVal)) : 0;
-        // The high-frequency mask is only passed for a whole-disk erase; the per-track path does
-        // not get it.
-        ulong hz = (!PerTrackErase && HfreqOn) ? 2000000UL : 0UL;
-        // Counted on the worker through onMissing and reported in finally, so a partial count is
-        // logged even after an exception.
-        int failed = 0;
-        NativeProgressOn();
-        try
-        {
-            if (PerTrackErase)
-                return await ErasePerTrackAsync(port, spec, o, warm);
-            await Task.Run(() =>
-            {
-                using var gw = new Greaseweazle(port);
-                MfmDisk.Erase(gw, spec, 1, SurfaceCount(), o, hfreqMask: hz, onMissing: n => failed += n);
-            });
-            return true;
-        }
-        catch (GwException ex) { Failed(ErrorWithHint(ex)); Log(ex.Message, true, true); return false; }
-        catch (Exception ex) { Failed(ErrorWithHint(ex)); return false; }
-        finally { NativeProgressOff(); if (failed > 0) Log($"Löschen: {failed} Spur(en)/Seite(n) nicht beschrieben.", true, true); }
-    }
+    /// <summary>Löscht die Disk mit dem eigenen Treiber (NativeEraseAsync).</summary>
+    private Task<bool> RunNativeEraseAsync(bool forFormat) => NativeEraseAsync(forFormat);
 
     private bool Unsupported(string what)
     {
@@ -462,117 +433,9 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
                + " → " + IoPath.GetFileName(ReadTarget());
     }
 
-    private async Task<bool> RunNativeReadAsync(MfmFormat f, string target, ISet<(int, int)>? only = null, DiskDef? def = null)
-    {
-        string port = FluxPort, vfoName = VfoImage(port);
-        StartMap(only);
-        NativeProgressOn();
-        try
-        {
-            var ms = await Task.Run(() =>
-            {
-                VfoMap? vfo = null;
-                byte[]? anchor = null;
-                // A held buffer longer than 16 bytes is reused as the anchor instead of reading
-                // the track again. Either way, anchor ends up holding the last buffer returned.
-                byte[]? Af(Greaseweazle gw, int track, int head, byte[]? held)
-                {
-                    if (held is { Length: > 16 }) { anchor = held; Log(Loc.TrF($"VFO keep (held over): cyl {track} head {head} → {held.Length} B")); return held; }
-                    anchor = gw.AcquireTrack(track, head);
-                    Log(Loc.TrF($"VFO anchor: cyl {track} head {head} → {anchor.Length} B"));
-                    return anchor;
-                }
-                // Each call tries the next sampler variant for the given retry kind. Returning
-                // false means this kind has nothing left to try.
-                bool RetryVfo(MfmDisk.SamplerRetry step)
-                {
-                    switch (step)
-                    {
-                        // Vfol widens an existing sampler. With no sampler yet, only a 35_DD drive
-                        // gets a new free-running one; any other drive stops here.
-                        case MfmDisk.SamplerRetry.Vfol:
-                            if (vfo is not null)
-                            {
-                                vfo.WideWindow = true;
-                                Log(Loc.Tr("VFOL ein"));
-                                return true;
-                            }
-                            if (DriveType == "35_DD")
-                            {
-                                vfo = new VfoMap(vfoName, false, false) { Mode = MfmDisk.VfoMode.Free };
-                                Log(Loc.Tr("an der Deckelmarke verankerter Sampler ohne Klemme"));
-                                return true;
-                            }
-                            return false;
-                        case MfmDisk.SamplerRetry.Time:
-                            if (vfo is not null) { vfo.SamplewiseRetry = true; Log(Loc.Tr("Sampler: Samplewise")); return true; }
-                            return false;
-                        case MfmDisk.SamplerRetry.Hole:
-                            if (vfo is null)
-                            {
-                                vfo = new VfoMap(vfoName, DriveType == "35_DD");
-                                Log(Loc.Tr("Sampler: 600 kHz"));
-                            }
-                            else vfo.HoleBased = !vfo.HoleBased;
-                            return true;
-                        // Style first creates a sampler, then cycles Smart → Normal → Edges →
-                        // Smart on each further call.
-                        case MfmDisk.SamplerRetry.Style:
-                            if (vfo is null) { vfo = new VfoMap(vfoName, false); Log(Loc.Tr("Sampler: FCU")); return true; }
-                            vfo.SmartStyle = vfo.SmartStyle is VfoMap.Piecewise.Smart ? VfoMap.Piecewise.Normal
-                                : vfo.SmartStyle is VfoMap.Piecewise.Normal ? VfoMap.Piecewise.Edges : VfoMap.Piecewise.Smart;
-                            return true;
-                        default:
-                            if (vfo is null)
-                            {
-                                vfo = new VfoMap(vfoName, DriveType == "35_DD") { Mode = MfmDisk.VfoMode.Follow };
-                                Log(Loc.Tr("an der Deckelmarke verankerter Sampler"));
-                                return true;
-                            }
-                            // A free-running sampler (set up by Vfol) is never switched. Otherwise
-                            // each call alternates between Follow and Smart.
-                            if (vfo.Mode == MfmDisk.VfoMode.Free) return false;
-                            vfo.Mode = vfo.Mode == MfmDisk.VfoMode.Follow ? MfmDisk.VfoMode.Smart : MfmDisk.VfoMode.Follow;
-                            Log(vfo.Mode == MfmDisk.VfoMode.Follow ? Loc.Tr("Folge-PLL (VFO) statt Tiefpass")
-                                                                  : Loc.Tr("an der Deckelmarke verankerter Sampler"));
-                            return true;
-                    }
-                }
-                VfoMap.Flux? VfoFile() { string p; return vfo is not null && File.Exists(p = vfo.Save()) ? VfoMap.FromFile(p, -1) : null; }
-                // The accept byte is read only when the setting is on and the booster probe
-                // returns nonzero.
-                byte[]? Acc(Greaseweazle gw) => _s.CMarkAccept && GwBooster.Probe(port) != 0 ? gw.AcceptByte() : null;
-                // Sends 2 MHz for mac.720_400 or when DefaultNativeXaxNext holds; otherwise 0.
-                ulong freq = f.Id == "mac.720_400" || DefaultNativeXaxNext() ? 2000000UL : 0UL;
-                LesDiag($"run {f.Id}: hfreq={freq}");
-                var result = MfmDisk.ReadImage(port, f, NativeOptions(f), target, only, def, Af, acc: Acc, hfreqList: Greaseweazle.Quirk(OlivettiPair.EffectiveIdentity(Ident), SpindlePermille)?.HfreqList, marker: _s.CMarkHiFreq, samplerRetry: RetryVfo, vfoFile: VfoFile);
-                try { System.IO.File.Delete(vfoName); } catch { /* gelegentlich nicht freigegeben */ }
-                return result;
-            });
-            FinishMap(port);
-            var tracks = ms.Tracks;
-            int worn = AnchorDirty(port);
-            // Worn anchors are marked on the result, which is built from the flux first if none
-            // exists yet.
-            if (worn > 0) { _result ??= HealthMapBuilder.FromFlux(port); _result?.MarkWorn(worn); }
-            if (def != null && RetroFluxer.Services.DefDisk.Translates(def.Name))
-                _map = RetroFluxer.Services.MapProbe.View(HealthMaps.DiskAligned(_map, def, d88: DefExt == ".d88"));
-            // At most 20 sectors are listed, most failures first; " …" marks that there are more.
-            if (ms.Missing.Count > 0) Log(Loc.TrF($"{ms.Missing.Count} Sektor(en) nicht lesbar: ") + string.Join(", ", ms.Missing.OrderByDescending(m => m.Failures).Take(20).Select(m => Loc.TrF($"Spur {m.Cyl} S{m.Head} Sektor {m.Sector} ({m.Failures}× fehlerhafte Prüfsumme)"))) + (ms.Missing.Count > 20 ? Loc.Tr(" …") : "") + ".", true, true);
-            string data = def == null ? Loc.Tr("IBM-Sektoren") : DefFormatNote(def, NameFormat);
-            string reason = DriveVerdict(port, vfo: true);
-            Prog.Value = Prog.Maximum = 1; ProgressText.Text = Loc.TrF($"{tracks.Count} Spuren eingelesen — gescheitert: {ms.Missing.Count} Sektor(en) (Prüfsume, Flux-Wertebereich)");
-            await PostReadHealthAsync();
-            StatusLine.Text = Loc.Tr("Disk eingelesen.");
-            StampVerdict(reason);
-            Log(Loc.TrF($"Disk eingelesen: {Profiles.TextOf(f.Id)}, {tracks.Count} Spuren, {data}.") + (ms.Missing.Count > 0 ? " " + Loc.TrF($"{ms.Missing.Count} Sektor(en) scheiterten (Prüfsumme).") : "") + (reason.Length > 0 ? " " + reason : ""));
-            // Success needs at least one track, even if sectors are missing.
-            return tracks.Count > 0;
-        }
-        catch (GwException ex) { Failed(ErrorWithHint(ex)); Log(ex.Message, true, true); return false; }
-        catch (Exception ex) { Failed(ErrorWithHint(ex)); return false; }
-        finally { StopMap(); NativeProgressOff(); }
-    }
+    /// <summary>Liest die Disk mit dem eigenen MFM- oder Diskdef-Leser nach target (NativeReadAsync).</summary>
+    private Task<bool> RunNativeReadAsync(MfmFormat f, string target, ISet<(int, int)>? only = null, DiskDef? def = null)
+        => NativeReadAsync(f, only, def, target);
 
     // ---------------------------------------------------------------- native track write
 
