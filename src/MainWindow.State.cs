@@ -86,16 +86,6 @@ public partial class MainWindow
     private static TimeSpan XmasOffset =>
         int.TryParse(Environment.GetEnvironmentVariable("RETROFLUXER_XMAS_DAYS"), out var d) ? TimeSpan.FromDays(d) : TimeSpan.Zero;
 
-    /// <summary>Ergebnis der laufenden Diskette einer Serie: gut oder nicht, mit Text, und ob
-    /// die Serie angehalten wurde.</summary>
-    private sealed class SeriesWriteJob
-    {
-        public bool Ok;
-        public bool Stop;
-        public string Text = "";
-        public void Set(bool ok, string text) { Ok = ok; Text = text; }
-    }
-
     // ---------------------------------------------------------------- Gerät und Laufwerk
 
     /// <summary>Der Anschluss des Flux-Geräts: der einer laufenden Zweitlaufwerks-Kopie, sonst

@@ -1,0 +1,117 @@
+using System.Windows.Threading;
+using RetroFluxer.Services;
+
+namespace RetroFluxer;
+
+// Die Arbeiter der eigenen Lese-, Schreib- und Löschpfade: die Aufrufe aus 19 und 20 laufen
+// über die Arbeitsklassen (kj/kk/kl, gw, ma, lk, hw, MfmReadJob), die ihre Schritte tragen.
+public partial class MainWindow
+{
+    /// <summary>Der laufende Schreibauftrag, den Fortschritt und Phasen auf die Karte bringen.</summary>
+    private ki? _nativeWrite;
+    /// <summary>Der Löschplan des laufenden Schreibauftrags (null: ohne Löschen vorab).</summary>
+    private List<ScpDisk.TrackSel>? _nativeErasePlan;
+    /// <summary>Der laufende Leseauftrag.</summary>
+    private MfmReadJob? _readJob;
+
+    /// <summary>Schreibt mit dem passenden Schreiber (MFM, Diskdef, Spurabbild, Container).</summary>
+    private List<MfmWriteResult> RunNativeWrite(string port, string drive, byte[] img, MfmFormat? f, DiskDef? def,
+        List<ContainerTrack>? ctracks, List<ImageTrack>? imageTracks, MfmWriter.Options o, DefDisk.Options? defOpt, bool hardSec,
+        Action<MfmWriteResult, int, int, double, string> progress, Action<int, int, MfmWriter.Phase> phase)
+    {
+        var job = _nativeWrite = new ki
+        {
+            ddb = this, mapCyls = Map.FormatCylinders, f = f, def = def, ctracks = ctracks, imageTracks = imageTracks,
+            o = o with { HardSectors = o.HardSectors || hardSec }, defOpt = defOpt, erasePlan = _nativeErasePlan,
+            port = port, drive = drive, img = img,
+        };
+        return new kj { ddn = job, progress = progress, phase = phase }.ddo();
+    }
+
+    private void OnNativeWriteProgress(MfmWriteResult r, int c, int h, double pct, string line)
+    {
+        if (_nativeWrite is { } job)
+            Dispatcher.BeginInvoke(new kk { res = r, c = c, h = h, pct = pct, line = line, ddp = job }.ddq);
+    }
+
+    private void OnNativeWritePhase(int c, int h, MfmWriter.Phase ph)
+    {
+        if (_nativeWrite is { } job)
+            Dispatcher.BeginInvoke(new kl { c = c, h = h, ph = ph, ddr = job }.dds);
+    }
+
+    /// <summary>Löscht vor dem Schreiben die ganze Diskette nach Plan.</summary>
+    private void EraseWholeDisk(string port, string drive, List<ScpDisk.TrackSel> plan, bool wholeHf, bool hardSec, int eraseStep)
+    {
+        _nativeErasePlan = plan;
+        EraseBeforeWrite(port, drive, hardSec, plan, wholeHf, eraseStep, Map.FormatCylinders);
+    }
+
+    private void RunNativeErase(string port, string drive, List<ScpDisk.TrackSel> plan, bool[] passes, int revs, int cycles, int total, bool hardSec)
+        => new gw { bzp = this, port = port, drive = drive, plan = plan, passes = passes, revs = revs, cycles = cycles, total = total, hardSec = hardSec }.Run();
+
+    private (byte[], List<MfmTrackResult>) RunNativeRead(string port, string drive, MfmFormat? f, DiskDef? def, MfmDisk.Options o,
+        DefDisk.Options? defOpt, ISet<(int, int)>? only, int fCyls, List<(int, int, IbmLayout, Dictionary<int, byte[]>)> scanned,
+        Dictionary<(int, int), (byte[], double, bool)>? masters, Dictionary<(int, int), byte[]>? raws,
+        Action<MfmTrackResult, int, int, double, string> prog)
+    {
+        var job = _readJob = new MfmReadJob
+        {
+            owner = this, fCyls = fCyls, f = f, port = port, drive = drive, o = o, only = only, def = def, defOpt = defOpt,
+            scanned = scanned, masters = masters, raws = raws,
+        };
+        return new MfmReadCall { job = job, prog = prog }.Run();
+    }
+
+    private void ReportNativeRead(MfmTrackResult r, int c, int h, double pct, string note) => _readJob?.OnProgress(r, c, h, pct, note);
+
+    /// <summary>Schreibt ein Sektor-, Container- oder Spurabbild mit dem eigenen Schreiber.</summary>
+    private Task<bool> RunNativeWriteAsync(MfmFormat? f, string file, List<ImageTrack>? imageTracks = null, DiskDef? def = null, List<ContainerTrack>? ctracks = null)
+    {
+        _nativeErasePlan = null;
+        return NativeWriteImageAsync(f, def, ctracks, imageTracks, file);
+    }
+
+    /// <summary>Legt aus einer Diskette (source null) oder einem Flux-Abbild eine STX-Datei an.</summary>
+    private Task<bool> RunStxAsync(string path, string? source) => ReadStxAsync(source, path);
+
+    private void ReadStxTracks(string? source, string path, List<(int Cyl, int Head)> todo, int heads, MfmDisk.Options o, string port, string drive)
+        => new ma { heads = heads, dja = this, source = source, port = port, o = o, drive = drive, todo = todo, path = path }.djg();
+
+    /// <summary>Schreibt Seite 1 und/oder Seite 2 (Flippy-Mod) einer C64-Diskette.</summary>
+    private async Task<(bool Ok, List<string> Failed, string? Error)> RunC64SidesAsync(G64? side1, G64? side2,
+        IDictionary<int, int>? index1, CopyProtection p1, CopyProtection p2, bool verify, bool eraseFirst, bool hfreq)
+    {
+        string port = FluxPort, drive = CurrentDrive, density = DensityMode;
+        bool forty = DriveType == "525_40", both = side1 != null && side2 != null;
+        int flOff = FlippyOffset;
+        var failed = new List<string>();
+        try
+        {
+            bool ok = await Task.Run(() => C64WriteSides(port, drive, forty, side1, index1, p1, side2, p2, flOff,
+                verify, both, density, eraseFirst, hfreq, failed));
+            await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.Background);
+            return (ok, failed, null);
+        }
+        catch (Exception ex) { return (false, failed, Loc.TrText(ex.Message)); }
+    }
+
+    private sealed partial class gw
+    {
+        public MainWindow bzp = null!;
+        public string port = "", drive = "";
+        public bool hardSec;
+        public int cycles, revs, n, total;
+        public bool[] passes = Array.Empty<bool>();
+        public List<ScpDisk.TrackSel> plan = new();
+    }
+
+    private sealed partial class hw
+    {
+        /// <summary>Fortschritt der Rückseite: mit beiden Seiten als Kopf 1 in der zweiten Hälfte.</summary>
+        private void ccu(C64Progress pr) => owner.Dispatcher.BeginInvoke(new Action(() =>
+            owner.OnFluxProgress(pr with { Head = both ? 1 : 0, Percent = both ? 50 + pr.Percent / 2 : pr.Percent })));
+
+        private bool ccv() => owner._cancelRequested;
+    }
+}
