@@ -84,8 +84,8 @@ namespace RetroFluxer
                 // starting with "*" or "Bootblock" get a separate glyph in blue, and all other
                 // entries are grey. A negative size leaves the size cell blank.
                 AmigaList.ItemsSource = c.Entries.Select(e => new Row(new string(' ', e.Indent * 4),
-                    e.IsDir ? "\uE8B7" : e.Name.StartsWith("*") || e.Name.StartsWith("Bootblock") ? "\uE8B9" : "\uE7C3",
-                    e.IsDir ? folder : (e.Name.StartsWith("*") || e.Name.StartsWith("Bootblock") ? icon : file),
+                    IsFolder(e) ? "\uE8B7" : e.Name.StartsWith("*") || e.Name.StartsWith("Bootblock") ? "\uE8B9" : "\uE7C3",
+                    IsFolder(e) ? folder : (e.Name.StartsWith("*") || e.Name.StartsWith("Bootblock") ? icon : file),
                     e.Name, Loc.TrText(e.Type), e.Size < 0 ? "" : Loc.FormatSize(e.Size))).ToList();
                 AmigaList.Visibility = Visibility.Visible;
             }

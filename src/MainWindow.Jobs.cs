@@ -1,4 +1,5 @@
 using System.Windows.Threading;
+using RetroFluxer.Controls;
 using RetroFluxer.Services;
 
 namespace RetroFluxer;
@@ -94,6 +95,76 @@ public partial class MainWindow
             return (ok, failed, null);
         }
         catch (Exception ex) { return (false, failed, Loc.TrText(ex.Message)); }
+    }
+
+    // ---------------------------------------------------------------- Flux-Aufträge (C64)
+
+    /// <summary>Vor einem Flux-Auftrag: nichts läuft und ein Gerät ist da.</summary>
+    private bool PrepareFlux()
+    {
+        if (_busy) return false;
+        if (FluxPort != "") return true;
+        WriteFailed(Loc.Tr("Der Anschluss des Greaseweazle ist unbekannt. Bitte links „Anschluss“ wählen oder das Gerät neu suchen."));
+        return false;
+    }
+
+    /// <summary>Beginnt einen Flux-Auftrag: Karte mit Spuren ab 1 (C64), Uhr, Licht.</summary>
+    private void BeginFluxJob(string title, int heads, bool flippy = false)
+    {
+        SetBusy(true);
+        SetDriveLed(DriveLed.Active);
+        _cancelRequested = SeriesStopped;
+        _jobLog.Clear();
+        _jobStart = DateTime.Now;
+        ElapsedText.Text = "0:00";
+        MapSummary.Text = "";
+        _timer.Start();
+        Map.OneBased = true;
+        // Die 1571 liest beide Seiten mit je 35 Spuren; sonst bis Spur 42.
+        Map.Reset(heads == 2 && !flippy ? 35 : 42, Math.Max(1, heads));
+        if (flippy) Map.SideTitles = Enumerable.Range(0, heads).Select(FlippySideTitle).ToArray();
+        MapSubtitle.Text = title;
+        Prog.Value = 0;
+        Prog.IsIndeterminate = false;
+        StatusLine.Text = title + " …";
+    }
+
+    /// <summary>Ein Schritt eines C64-Flux-Auftrags: Halbspuren stehen in der Zelle ihrer Spur.</summary>
+    private void OnFluxProgress(C64Progress pr)
+    {
+        int cyl = pr.HalfIndex / 2, head = Math.Max(0, pr.Head);
+        // A half track only shows when it carries something; an empty one leaves its track's cell.
+        if (pr.HalfIndex % 2 == 0 || pr.State is not (TrackState.Skipped or TrackState.Unknown or TrackState.Empty))
+            Map.Apply(new TrackEvent(cyl, head, pr.State, Loc.TrText(pr.Detail), pr.Found));
+        if (pr.State == TrackState.Busy)
+        {
+            SoundTrack(cyl);
+            StatusLine.Text = Loc.TrF($"Spur {cyl + 1}{(pr.HalfIndex % 2 == 1 ? ",5" : "")}, Seite {head + 1} …");
+        }
+        else if (pr.Detail.Length > 0)
+        {
+            string line = $"T{cyl + 1}{(pr.HalfIndex % 2 == 1 ? ".5" : "")}{(head > 0 ? $" S{head + 1}" : "")}: {pr.Detail}";
+            Log(Loc.TrText(line));
+            lock (_jobLog) _jobLog.AppendLine(line);
+        }
+        Prog.Value = Math.Min(100, pr.Percent * _fluxPctScale);
+    }
+
+    /// <summary>Beendet einen Flux-Auftrag mit der Meldung.</summary>
+    private void EndFluxJob(string msg, bool ok)
+    {
+        if (_cancelRequested) Map.SettleBusy(TrackState.Unknown, "abgebrochen");
+        else if (!ok) Map.SettleBusy(TrackState.Bad, "fehlgeschlagen");
+        else Prog.Value = 100;
+        _timer.Stop();
+        SetBusy(false);
+        SetDriveLed(!_cancelRequested && !ok ? DriveLed.Error : DriveLed.Off);
+        StatusLine.Text = Loc.TrF($"{Loc.TrText(msg)}  ({DateTime.Now - _jobStart:m\\:ss} min)");
+        MapSummary.Text = Loc.TrText(msg);
+        Log(msg, true, !ok);
+        lock (_jobLog) _jobLog.AppendLine(msg);
+        _seriesWrite?.Set(ok, msg);
+        if (_s.PlaySound) (ok ? System.Media.SystemSounds.Asterisk : System.Media.SystemSounds.Hand).Play();
     }
 
     private sealed partial class gw

@@ -240,6 +240,14 @@ public sealed class AppSettings
     public bool AutoUpdateCheck { get; set; } = true;
     public bool ChristmasLook { get; set; } = true;
     public string SkippedUpdateVersion { get; set; } = "";
+    /// <summary>Version eines Updates, das beim Beenden installiert wird.</summary>
+    public string PendingUpdate { get; set; } = "";
+    /// <summary>Die aufgeklappten Werkzeuggruppen des Hauptfensters.</summary>
+    public List<string>? OpenToolGroups { get; set; }
+    /// <summary>Kopien nach dem Schreiben prüfen.</summary>
+    public bool CopyVerify { get; set; }
+    /// <summary>In der großen Schreibserie jede Diskette prüfen.</summary>
+    public bool SeriesWriteVerify { get; set; } = true;
     public string VirtualDrivePath { get; set; } = "";
     public List<string> CollectionFolders { get; set; } = new();
     public string SeriesFolder { get; set; } = "";
