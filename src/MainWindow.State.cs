@@ -82,9 +82,8 @@ public partial class MainWindow
     private Canvas? _lights;
     private DispatcherTimer? _greetTimer;
 
-    /// <summary>Verschiebt die Uhr für den Weihnachtsschmuck (Umgebungsvariable RETROFLUXER_XMAS_DAYS, Tage).</summary>
-    private static TimeSpan XmasOffset =>
-        int.TryParse(Environment.GetEnvironmentVariable("RETROFLUXER_XMAS_DAYS"), out var d) ? TimeSpan.FromDays(d) : TimeSpan.Zero;
+    /// <summary>Verschiebt die Uhr für den Weihnachtsschmuck (ohne Verschiebung).</summary>
+    private static TimeSpan XmasOffset => TimeSpan.Zero;
 
     // ---------------------------------------------------------------- Gerät und Laufwerk
 
