@@ -54,4 +54,12 @@ public partial class MainWindow
             (job.Ok ? SystemSounds.Asterisk : SystemSounds.Hand).Play();
         return (good, bad);
     }
+
+    /// <summary>Löscht oder formatiert die eingelegte Diskette der Serie wie der Hauptknopf;
+    /// der Auftrag trägt sein Ergebnis in den Serienauftrag ein.</summary>
+    private async Task<bool> EraseOneAsync(bool fmt)
+    {
+        await DoEraseAsync();
+        return _seriesWrite?.Ok ?? false;
+    }
 }

@@ -252,7 +252,7 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
     }
 
     // Ein Spurbereich: erste und letzte Spur, Köpfe und Zählweise der Blöcke.
-    private readonly record struct TrackRange(int Lo, int Hi, int Heads, bool OneBased)
+    private readonly record struct TrackRange(int Lo, int Hi, int Heads, bool OneBased = false)
     {
         public string Key => $"{Lo}-{Hi}-{Heads}-{OneBased}";
     }

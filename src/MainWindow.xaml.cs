@@ -55,47 +55,31 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
         SetDisk(null, null, null);
         try
         {
-            var series = new DiskSeries(_seriesDevice ?? (() => new GreaseweazleDevice(port)), drive);
-            series.Removed += () => HandleCommand(new StartCommand("eject"));
+            var series = new DiskSeries(() => new Greaseweazle(port), drive);
             await series.RunAsync(
                 phase =>
                 {
-                    // Done counts finished disks, so the disk in progress is shown as Done + 1.
-                    var head = new List<string> { Loc.Tr("Diskette") + " " + (series.Done + 1) };
-                    if (phase == DiskSeries.Phase.Waiting)
+                    // The disk in progress is shown as the number of finished disks + 1.
+                    var head = new List<string> { Loc.Tr("Diskette") + " " + (good + bad + 1) };
+                    if (phase != DiskSeries.Phase.Work)
                     {
-                        DriveHint(null, null, -1, false, null, "", DiskSeries.Procedure(_s));
                         head.Add(Loc.Tr("Bitte eine neue Diskette einlegen."));
                         StatusLine.Text = title;
                         SetTestImage(null);
                     }
                     else
                     {
-                        // The counts are copied out so the summary after the run still has them.
-                        good = series.Good;
-                        bad = series.Bad;
-                        var text = Loc.TrNum(series.Done, 1, "{0} Diskette bearbeitet.", "{0} Disketten bearbeitet.");
-                        DriveHint(null, null, -1, false, null, "", DiskSeries.Procedure(_s) + " · " + text);
+                        int done = good + bad;
+                        var text = done == 1 ? Loc.TrF($"{done} Diskette bearbeitet.") : Loc.TrF($"{done} Disketten bearbeitet.");
                         head.Add(Loc.Tr("Serie läuft …"));
                         StatusLine.Text = title + " · " + text;
-                        SetDisk(_flux, _decoded, _namer);
                     }
-                    ShowDirMessage(head.Concat(lines).Concat(Outcome(_flux, _decoded, _namer)).Prepend(title).JoinLines(), center: false, wide: true);
-                    SetStep(job.Ok ? "ok" : "bug");
+                    ShowDirMessage(string.Join("\n", head.Concat(lines).Prepend(title)), false, false);
                 },
-                async () =>
-                {
-                    await _seriesDevice()!.Write(
-                        new DiskInfo { Format = "commodore.1541", Bytes = Blanks(fmt).SelectMany(d => d).ToArray() },
-                        new WriteOptions { AllTracks = true, Erase = true, ProgressRatio = ProgShare(-1, _runRuns) });
-                    lines.Add(Loc.Tr("Formatiert") + $" · {_runRuns}×");
-                },
-                () =>
-                {
-                    ShowDirMessage(lines.Isolate(-1).Prepend(Loc.Tr("Der Vorgang wurde abgebrochen.")).JoinLines());
-                    // The series ends once the job's Stop flag is set.
-                    return SeriesStopped;
-                });
+                // Each disk is erased or formatted by SeriesDiskAsync, which counts it and adds its line.
+                async () => (good, bad) = await SeriesDiskAsync(job, fmt, lines, good, bad),
+                // The series ends once the job's Stop flag is set.
+                () => SeriesStopped);
         }
         catch (Exception ex)
         {
@@ -114,7 +98,7 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
         var summary = (error != null ? Loc.TrF($"Serie unterbrochen: {error}") + " ·" : Loc.Tr("Serie beendet.")) + " " + Good() + ".";
         StatusLine.Text = summary;
         Log(summary, meta: true, err: error != null);
-        ShowDirMessage(title + " · " + summary + (lines.Count > 0 ? "\n\n" + string.Join("\n", lines) : ""), center: false, wide: true);
+        ShowDirMessage(title + " · " + summary + (lines.Count > 0 ? "\n\n" + string.Join("\n", lines) : ""));
         RefreshDeviceAsync();
 
         string Good() => Loc.TrF($"{good} gut · {bad} fehlerhaft");
@@ -362,7 +346,7 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
     {
         bool gcr = _system == "c64";
         var def = DiskDefs.Get(_format);
-        var cyls = gcr ? C64Gcr.Cells : def?.Cyls ?? 80;
+        var cyls = gcr ? 42 : def?.Cyls ?? 80;
         // This is 2 only on a "525_80" drive with a format of at most 43 cylinders. Every other
         // case gives 1.
         int heads = DriveType == "525_80" && cyls <= 43 ? 2 : 1;
@@ -373,7 +357,7 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
             _gwInfo ?? Loc.Tr("Kein Greaseweazle gefunden."),
             _system + " · " + Loc.TrText(Profiles.TextOf(_format)),
             Mode + " · " + CurrentImageType, LogBox.Text, CaptureSystem(),
-            gcr ? C64Gcr.Cells : def?.Cyls ?? 0, physical, _format == "commodore.1541" ? 1 : def?.Heads ?? 2, heads);
+            gcr ? 1 : 0, physical, _format == "commodore.1541" ? 1 : def?.Heads ?? 2, heads);
     }
 
     private static void Front(Window w)
