@@ -94,7 +94,7 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
         if (hd && t.DriveType == "525_40")
             return (Loc.TrF($"Dieses Format braucht ein HD-Laufwerk – {tgt} ist ein 40-Spur-Laufwerk (nur DD)."), true);
 
-        string fromDrive = CopySource.DriveType;
+        string fromDrive = CopySource.Type;
         // Only "35" counts as the wide form; both 5.25-inch types count as the same form, so only
         // a 3.5/5.25 mix warns.
         bool fromWide = fromDrive == "35"; // 3,5 Zoll
@@ -105,8 +105,7 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
             if (IsAmigaDd(fmt))
                 return (Loc.Tr("Amiga DD von 3,5 auf 5,25 Zoll (oder umgekehrt): gleiches Format, nur andere " +
                     "Diskette – am Amiga liest sie ein Laufwerk derselben Bauart (z. B. A1020)."), false);
-            return (Loc.TrF($"Quelle und Ziel haben verschiedene Bauform ({DriveTypeText(fromDrive)} → {DriveTypeText(t.DriveType)}). " +
-                "Die Kopie liest nur ein Laufwerk derselben Bauart wie das Ziel."), false);
+            return (Loc.TrF($"Quelle und Ziel haben verschiedene Bauform ({DriveTypeText(fromDrive)} → {DriveTypeText(t.DriveType)}). Die Kopie liest nur ein Laufwerk derselben Bauart wie das Ziel."), false);
         }
 
         if (cyls <= 42 && fromDrive == "525_40" && t.DriveType == "525_80")
@@ -132,7 +131,7 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
             var savedDrive = _copyDriveOverride;
             _copyDriveOverride = _selectedCopyTarget;
             _usingCopyTarget = true;
-            if (!quiet) Log(Loc.TrF($"> Ziellaufwerk {ct.Value.DriveNumber} · {DriveTypeText(ct.Value.DriveType)}") +
+            if (!quiet) Log(Loc.TrF($"> Ziellaufwerk {ct.Value.Drive} · {DriveTypeText(ct.Value.Type)}") +
                         (ct.Value.Port != "" ? $" · {ct.Value.Port}" : ""), true, false);
             // The previous override is restored even if the work throws.
             try { return await work(); } finally { _usingCopyTarget = false; _copyDriveOverride = savedDrive; }
@@ -146,8 +145,8 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
         if (ct.Value.Port != "")
             _portOverride = ct.Value.Port;
         // Applied after the port override, so the drive switch happens on the target's port.
-        SetDrive(ct.Value.DriveNumber, ct.Value.DriveType);
-        if (!quiet) Log(Loc.TrF($"> Ziellaufwerk {ct.Value.DriveNumber} · {DriveTypeText(ct.Value.DriveType)}") +
+        SetDrive(ct.Value.Drive, ct.Value.Type);
+        if (!quiet) Log(Loc.TrF($"> Ziellaufwerk {ct.Value.Drive} · {DriveTypeText(ct.Value.Type)}") +
                         (ct.Value.Port != "" ? $" · {ct.Value.Port}" : ""), true, false);
         try { return await work(); }
         finally
@@ -244,7 +243,7 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
         // This matches the "lesen, löschen, schreiben" text in the start line.
         wo = wo with { Erase = true, EraseHighFreq = true };
         var dst = new DriveCopy.Unit(dstVirtual ? "VIRTUAL" : (t.Port != "" ? t.Port : port),
-                                    dstVirtual ? "A" : t.DriveNumber, drive,
+                                    dstVirtual ? "A" : t.Drive, drive,
                                     dstVirtual ? vpath : null, TargetLabel);
         // A raw copy always sizes the map for at least 80 cylinders. For example, a highest
         // planned cylinder of 39 gives 80, and 81 gives 82.
@@ -269,7 +268,7 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
         Prog.Value = 0;
         Prog.IsIndeterminate = false;
         MapSubtitle.Text = Loc.TrF($"{kind} · {sl} → {tl} · ") + (two ? Loc.Tr("gleichzeitig") : Loc.Tr("Spur für Spur"));
-        string start = Loc.TrF($"— {kind} direkt: {sl} ({DriveTypeText(DriveType)}) → {tl} ({DriveTypeText(t.DriveType)}) · ") +
+        string start = Loc.TrF($"— {kind} direkt: {sl} ({DriveTypeText(DriveType)}) → {tl} ({DriveTypeText(t.Type)}) · ") +
             (raw ? Loc.TrF($"Flux, {plan!.Count} Spuren") : Loc.TrText(Services.Profiles.TextOf(fmt))) +
             Loc.Tr(" · je Spur: lesen, löschen, schreiben") + (wo.Verify ? Loc.Tr(", prüfen") : "");
         Log(start);
@@ -287,25 +286,20 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
             {
                 // This runs on the worker thread: the counters are stored here, and the controls
                 // are only touched through the dispatcher.
-                void On(int doneTracks, int badTracks, int cmd, int maxCmd, int cyl, int head, int sourceBad)
+                void On(DriveCopy.Progress p)
                 {
-                    done = doneTracks;
-                    bad = badTracks;
-                    srcBad = sourceBad;
+                    if (p.Step == DriveCopy.Step.Done) { done++; if (!p.Ok) bad++; }
                     Dispatcher.BeginInvoke(new Action(() =>
                     {
-                        Prog.Value = doneTracks;
-                        Map.Set(cyl, head, badTracks > 0 ? TrackState.Bad : TrackState.Good);
+                        Prog.Value = p.Pct;
+                        Map.Apply(new TrackEvent(p.Cyl, p.Head, p.Step != DriveCopy.Step.Done ? TrackState.Busy
+                            : p.Empty ? TrackState.Empty : p.Ok ? TrackState.Good : TrackState.Bad, Loc.TrText(p.Detail ?? "")));
+                        if (p.Line != null) { Log(Loc.TrText(p.Line)); lock (_jobLog) _jobLog.AppendLine(p.Line); }
                     }));
                 }
-                // The pass's return value replaces the last reported done count.
-                done = raw
-                    ? DriveCopy.RawPass(src, dst, cyls, wo, On, refreshDst: OnUsbRefresh(dst),
-                        plan: plan, energy: ro, rev: rev, hard: hard,
-                        cancelled: () => _cancelRequested)
-                    : DriveCopy.Pass(src, dst, cyls, wo, f!, On, refreshDst: OnUsbRefresh(dst),
-                        energy: ro, rev: rev, hard: hard,
-                        cancelled: () => _cancelRequested);
+                void Line(string line) => Dispatcher.BeginInvoke(() => Log(Loc.TrText(line)));
+                if (raw) DriveCopy.Raw(src, dst, plan!, ReadScpRevs, wo, rev, hard, On, Line, () => _cancelRequested);
+                else srcBad = DriveCopy.Mfm(src, dst, f!, ro!, wo, On, Line, () => _cancelRequested).Reads.Count(r => !r.Complete);
             });
         }
         catch (DriveCopy.DeviceError de)
@@ -418,10 +412,10 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
             Loc.TrF($"{kind} von {sl} nach {tl}\n\n") +
             (CopySourceVirtual
                 ? Loc.TrF($"Quelle: virtuelles Testlaufwerk ({System.IO.Path.GetFileName(_s.VirtualDrivePath)}).\n")
-                : Loc.TrF($"Quelldiskette in {sl} ({DriveTypeText(CopySource.DriveType)}) – sie wird nur gelesen (Schreibschutz aktivieren).\n")) +
+                : Loc.TrF($"Quelldiskette in {sl} ({DriveTypeText(CopySource.Type)}) – sie wird nur gelesen (Schreibschutz aktivieren).\n")) +
             (CopyTargetVirtual
                 ? Loc.TrF($"Ziel: virtuelles Testlaufwerk ({System.IO.Path.GetFileName(_s.VirtualDrivePath)}) – sein Inhalt wird ersetzt.")
-                : Loc.TrF($"Zieldiskette in {tl} ({DriveTypeText(t.DriveType)}) – ihr gesamter Inhalt wird gelöscht und überschrieben.")) +
+                : Loc.TrF($"Zieldiskette in {tl} ({DriveTypeText(t.Type)}) – ihr gesamter Inhalt wird gelöscht und überschrieben.")) +
             (TwoDevices ? Loc.Tr("\n\nZwei Geräte: Lesen und Schreiben laufen gleichzeitig.") : "") +
             (problem == null ? "" : "\n\n" + problem.Value.Reason),
             kind, MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK;

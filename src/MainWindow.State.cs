@@ -87,9 +87,10 @@ public partial class MainWindow
 
     // ---------------------------------------------------------------- Gerät und Laufwerk
 
-    /// <summary>Der Anschluss des Flux-Geräts: der einer laufenden Zweitlaufwerks-Kopie, sonst
-    /// der gefundene; leer ohne Gerät.</summary>
-    private string FluxPort => _copyDriveOverride?.Port ?? _detectedPort;
+    /// <summary>Der Anschluss des Flux-Geräts: der einer laufenden Zweitlaufwerks-Kopie, der des
+    /// Kopierziels während eines Auftrags darauf, sonst der gefundene; leer ohne Gerät.</summary>
+    private string FluxPort => _copyDriveOverride?.Port ?? _portOverride ?? _detectedPort;
+    private string? _portOverride;
 
     /// <summary>Das Format, mit dem gelesen, geschrieben oder formatiert wird: beim Kopieren das
     /// des Kopierauftrags, beim Formatieren das des Dateisystems, sonst das gewählte.</summary>
