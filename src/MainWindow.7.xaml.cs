@@ -187,8 +187,9 @@ namespace RetroFluxer
                 // Parsing happens inside the try, so a bad G64 ends the already started job with
                 // an error message.
                 var gs = g64s.Select(x => G64.Parse(x)).ToArray();
-                var (ok, fa) = await Task.Run(() => C64Disk.WriteAndVerify(gs, port, drive, forty,
-                    hfreq, density, eraseFirst, verify: verify, _ => { }, () => _cancelRequested));
+                var (ok, fa) = await Task.Run(() => gs.Length == 2
+                    ? C64Disk.WriteBothSides(port, drive, forty, gs[0], gs[1], CopyProtections.None, verify, _ => { }, () => _cancelRequested, density, eraseFirst, hfreq)
+                    : C64Disk.Write(port, drive, forty, gs[0], null, CopyProtections.None, verify, _ => { }, () => _cancelRequested, density, eraseFirst, hfreq));
                 // turnover: el último SetFlux vuelve con la caída del motor; el
                 // corte del stream llega en su Dispose. Dejarlo salir
                 // ya antes del marcador de fin.

@@ -67,10 +67,10 @@ public partial class MainWindow
     private void ReportNativeRead(MfmTrackResult r, int c, int h, double pct, string note) => _readJob?.OnProgress(r, c, h, pct, note);
 
     /// <summary>Schreibt ein Sektor-, Container- oder Spurabbild mit dem eigenen Schreiber.</summary>
-    private Task<bool> RunNativeWriteAsync(MfmFormat? f, string file, List<ImageTrack>? imageTracks = null, DiskDef? def = null, List<ContainerTrack>? ctracks = null)
+    private Task<bool> RunNativeWriteAsync(MfmFormat? f, string file, List<ImageTrack>? trackMap = null, DiskDef? defFormat = null, List<ContainerTrack>? ctracks = null)
     {
         _nativeErasePlan = null;
-        return NativeWriteImageAsync(f, def, ctracks, imageTracks, file);
+        return NativeWriteImageAsync(f, defFormat, ctracks, trackMap, file);
     }
 
     /// <summary>Legt aus einer Diskette (source null) oder einem Flux-Abbild eine STX-Datei an.</summary>
