@@ -300,7 +300,7 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
         {
             var fx = ImageInspector.Inspect(img);
             if (fx == null) return Loc.Tr("Die Diskette ist nicht lesbar.");
-            if ((fx.Kind == "atari8" || fx.Kind == "apple2") && fx.Facts.Any(f => f.Name == "Dateisystem")) return null;
+            if ((fx.Kind == "atari8" || fx.Kind == "apple2") && fx.Facts.Any(f => f.Key == "Dateisystem")) return null;
             return fmt.StartsWith("atari.")
                 ? Loc.Tr("Keine Atari-DOS-Diskette: Auf Sektor 360 liegt kein Inhaltsverzeichnis (VTOC). Bei Spielen mit eigenem ")
                   + Loc.Tr("Lader ist das normal – zum Sichern RAW Kopie bzw. SCP nutzen.")

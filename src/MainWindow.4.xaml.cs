@@ -33,7 +33,7 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
     private string _format = "amiga.amigados";
     private readonly DriveSound _sound = new();
     private int _soundCyl = -1;
-    private (string, string) _da = ("", "");
+    private (string Exe, string Db) _da = ("", "");
     private string _detectedPort = "";
     private double _fluxPctScale = 1;
     private string _lastWriteFolder = "";

@@ -463,7 +463,7 @@ public partial class MainWindow : ISeriesWriteHost, IDriveHost
         {
             // Analysis runs off the UI thread. An exception lands in the catch and leaves map
             // null.
-            map = await Task.Run(() => ImageTrackMap.Build(file, sys));
+            map = await Task.Run(() => ImageTrackMap.Build(file, sys, null));
         }
         catch (Exception ex)
         {
@@ -505,7 +505,7 @@ public partial class MainWindow : ISeriesWriteHost, IDriveHost
     // Tag = Formatname, Text = derselbe mit "(Diskdefs-Datei)".
     private static IEnumerable<(string Tag, string Label)> UserFormatEntries() =>
         DiskDefs.UserFormats
-            .Where(n => !Profiles.All.Any(p => p.Tag.Equals(n, StringComparison.OrdinalIgnoreCase)))
+            .Where(n => !Profiles.All.Any(p => p.Format.Equals(n, StringComparison.OrdinalIgnoreCase)))
             .OrderBy(n => n)
             .Select(n => (n, n + " (Diskdefs-Datei)"));
 }

@@ -83,10 +83,21 @@ public partial class MainWindow
         bool failed = false;
         try
         {
+            // Each track the boot disk reads or writes is shown on the map; a written track is
+            // shown with the status line and the track sound.
+            void OnTrack(int cyl, int head, bool done) => Dispatcher.BeginInvoke(() =>
+            {
+                Map.Apply(new TrackEvent(cyl, head, done ? TrackState.Good : TrackState.Busy));
+                if (!writing || done) return;
+                StatusLine.Text = Loc.TrF($"Schreibe Zylinder {cyl}, Seite {head} …");
+                SoundTrack(cyl);
+            });
             BootDisk disk = await Task.Run(() =>
             {
                 using var dev = BootDevice is not null ? BootDevice() : new Greaseweazle(port);
-                return BootDisk.Read(dev, drive, density, amiga);
+                dev.SelectDrive(drive);
+                if (density is "low" or "high") dev.SetPin(2, density == "high");
+                return BootDisk.Read(dev, amiga, () => _cancelRequested, OnTrack);
             });
 
             // Clearing a disk that has a file system but no start code returns before any write.
@@ -168,22 +179,14 @@ public partial class MainWindow
             List<(int, int)> changed = await Task.Run(() =>
             {
                 using var dev = BootDevice is not null ? BootDevice() : new Greaseweazle(port);
-                return disk.Apply(dev, what, custom, ev =>
+                dev.SelectDrive(drive);
+                if (density is "low" or "high") dev.SetPin(2, density == "high");
+                // The first write is only recorded in the log; from then on each track shows its
+                // status and sound.
+                return disk.Write(dev, what, custom, () => _cancelRequested, () =>
                 {
-                    Dispatcher.BeginInvoke(() =>
-                    {
-                        Map.Apply(ev);
-                        // The first progress event only records its message in the log and skips
-                        // the status and sound updates. Every later event also goes through
-                        // Map.Apply above.
-                        if (!writing)
-                        { writing = true; Log(ev.Message); return; }
-                        // Track is zero-based, so with Total 160 the status shows at tracks 0, 5,
-                        // …, 155 and on 159, the last one.
-                        if (ev.Track % 5 == 0 || ev.Track + 1 == ev.Total)
-                            StatusLine.Text = Loc.TrF($"Prüfe Spur {ev.Track + 1}/{ev.Total} …");
-                        SoundTrack(ev.Track);
-                    });
+                    writing = true;
+                    Dispatcher.BeginInvoke(() => Log(title + " …"));
                 });
             });
             // An empty list means the disk already held exactly this content and no track was

@@ -78,7 +78,7 @@ public partial class MainWindow
     // ---------------------------------------------------------------- Weihnachten
 
     private SnowLayer? _snow;
-    private FrameworkElement? _xmasLayer;
+    private Grid? _xmasLayer;
     private Canvas? _lights;
     private DispatcherTimer? _greetTimer;
 
@@ -247,6 +247,49 @@ public partial class MainWindow
     private static string FlippySideTitle(int side) => Loc.TrF($"Seite {side + 1}");
     private static string FlippySide1(string s) => Loc.Tr("Seite 1: ") + s;
     private static string FlippySide2(string s) => Loc.Tr("Seite 2: ") + s;
+
+    // ---------------------------------------------------------------- Bildtypen und Systemkacheln
+
+    /// <summary>Die Kachel eines Systems.</summary>
+    private RadioButton TileFor(string sys) => sys switch
+    {
+        "c64" => SysC64, "atari" => SysAtari, "apple2" => SysApple2, "other" => SysOther, _ => SysAmiga,
+    };
+
+    /// <summary>Die Bildtypen eines Formats ohne Profil (Formate der Diskdefs-Datei): ein Sektorabbild,
+    /// bei IBM-Formaten auch ein Containerabbild, und die Flux-Abbilder.</summary>
+    private static string[] DefaultTypesFor(string format) =>
+        DefDisk.AllIbm(format) ? new[] { ".img", ".imd", ".scp", ".hfe" } : new[] { ".img", ".scp", ".hfe" };
+
+    /// <summary>Der Text eines Bildtyps in der Auswahl: die Endung.</summary>
+    private static string TypeText(string ext) => ext;
+
+    // ---------------------------------------------------------------- C64 mit dem eigenen Treiber
+
+    /// <summary>Lesen ohne Indexsignal (künstlicher Index) geht beim eigenen 1541-Leser.</summary>
+    private bool NoIndexPossible => UseFluxRead;
+
+    /// <summary>Eine 1571-Diskette als D71 mit dem eigenen Leser (beide Seiten).</summary>
+    private bool UseNativeD71Read => Mode == "read" && _s.NativeMfm && _system == "c64" && _format == "commodore.1571" && CurrentImageType == ".d71";
+
+    /// <summary>Ein D71 mit dem eigenen Schreiber auf beide Seiten.</summary>
+    private bool NativeD71Write => Mode == "write" && _s.NativeMfm && _system == "c64" && EffectiveFormat == "commodore.1571"
+        && WriteFileBox.Text.Trim().EndsWith(".d71", StringComparison.OrdinalIgnoreCase) && File.Exists(WriteFileBox.Text.Trim());
+
+    /// <summary>Vorschau des eigenen 1541-Lesers bzw. -Schreibers mit dem gewählten Verfahren.</summary>
+    private string FluxPreview(CopyProtection p, bool write) =>
+        Loc.TrF($"{BruteFluxReader.Title} · {Loc.TrText(p.Name)}") + "\n"
+        + Loc.TrF($"Spur {p.StartTrack}–{p.EndTrack}") + (write ? Loc.TrF($" · {p.WriteRetries} Schreibversuche") : Loc.TrF($" · {p.Revs} Umdrehungen"))
+        + (p.HalfTracks ? Loc.Tr(" · Halbspuren") : "")
+        + (write ? " ← " + Path.GetFileName(WriteFileBox.Text.Trim()) : " → " + Path.GetFileName(ReadTarget()));
+
+    // ---------------------------------------------------------------- Kopierlisten
+
+    /// <summary>Die Kennung von „dasselbe Laufwerk (Diskette wechseln)“ in der Zielliste.</summary>
+    private const string SameDriveTag = "";
+
+    /// <summary>Die Kennung eines Laufwerks in den Kopierlisten: „Port|Laufwerk|Typ“ (siehe ParseDrive).</summary>
+    private static string TwoComponent(string port, string drive, string type) => $"{port}|{drive}|{type}";
 
     private bool FlippyFormatAvailable => FlippyMod && FsTag == "d64";
     private bool FlippyWriteAvailable => FlippyMod && _format == "commodore.1541" && Mode == "write";

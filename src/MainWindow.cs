@@ -117,8 +117,15 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
             };
         }
 
+        /// <summary>Aus: die Flocken stehen still (Fenster minimiert).</summary>
+        public bool Enabled { get; set; } = true;
+
+        /// <summary>Neue Größe der Schicht: die Zahl der Flocken folgt der Fläche.</summary>
+        public void Resize(double width, double height) => Fill();
+
         private void OnFrame(object? sender, EventArgs e)
         {
+            if (!Enabled) { return; }
             var now = ((RenderingEventArgs)e).RenderingTime;
             // Runs at most once per 32 ms, about 30 times a second. Motion is counted per tick,
             // not per elapsed time, so a longer gap between frames slows the snow down.
