@@ -24,7 +24,14 @@ public partial class MainWindow
         }
         switch (Mode)
         {
+            // A C64 GCR disk is only read or written when the drive gives an index signal.
+            case "read" when C64Gcr && !(NoIndexPossible && NoIndexCheck.IsChecked == true) && !await EnsureIndexAsync(): break;
+            case "read" when FlippyRead: await DoFlippyReadAsync(); break;
+            case "read" when ReadSide2Only: await DoSide2ReadAsync(); break;
+            case "read" when UseFluxRead: await DoFluxReadAsync(EffRead(ReadProt), true); break;
+            case "read" when UseNativeD71Read: await ReadC64ImageAsync(ReadTarget(), true); break;
             case "read": await DoReadAsync(); break;
+            case "write" when C64Gcr && !await EnsureIndexAsync(): break;
             case "write": await WriteSelectedAsync(); break;
             default:
                 bool fmt = FormatRadio.IsChecked == true;
@@ -34,8 +41,12 @@ public partial class MainWindow
         }
     }
 
-    /// <summary>Schreibt das gewählte Abbild (auch für die große Serie).</summary>
-    private Task WriteSelectedAsync() => DoWriteAsync();
+    /// <summary>Schreibt das gewählte Abbild (auch für die große Serie): C64-GCR mit dem eigenen
+    /// 1541-Schreiber, ein D71 auf beide Seiten, alles andere über DoWriteAsync.</summary>
+    private Task WriteSelectedAsync() =>
+        UseFluxWrite ? DoFluxWriteAsync()
+        : NativeD71Write ? WriteC64ImageAsync(WriteFileBox.Text.Trim(), true)
+        : DoWriteAsync();
 
     private void BrowseImage_Click(object sender, RoutedEventArgs e) => BrowseImage(WriteFileBox);
 
