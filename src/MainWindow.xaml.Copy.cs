@@ -181,7 +181,7 @@ public partial class MainWindow
         }
     }
 
-    internal string WizSourceLabel
+    internal string WizDrive
         => !MultiDevice
             ? CurrentDrive
             : CopySource.Drive + " (" + DevPrefix(CopySource.Port).TrimEnd(' ', '·') + ")";
@@ -190,7 +190,7 @@ public partial class MainWindow
     {
         get
         {
-            if (CopyTargetFull is not { } t) return WizSourceLabel;
+            if (CopyTargetFull is not { } t) return WizDrive;
             if (!MultiDevice) return t.Drive;
             return t.Drive + " ("
                    + DevPrefix(MultiplePhysicalDevices ? _selectedCopyTarget.Value.Port : t.Port).TrimEnd(' ', '·')
