@@ -197,6 +197,22 @@ public partial class MainWindow
 
     private OnlineArchivesWindow.BrowseState? _archiveBrowse;
 
+    private int _sceneClicks;
+    private DateTime _sceneClickStart;
+
+    /// <summary>Fünfmal schnell auf die Amiga-Kachel: schaltet den Szene-Modus frei (die
+    /// Online-Archive beim Schreiben und den Download-Ordner in den Einstellungen).</summary>
+    private void AmigaSceneClick(object sender, RoutedEventArgs e)
+    {
+        if (_s.SceneModeUnlocked || _system != "amiga") return;
+        if (DateTime.Now - _sceneClickStart > TimeSpan.FromSeconds(3)) { _sceneClickStart = DateTime.Now; _sceneClicks = 0; }
+        if (++_sceneClicks < 5) return;
+        _s.SceneModeUnlocked = true;
+        if (!_s.Save()) ShowSaveError();
+        StatusLine.Text = Loc.Tr("Szene-Modus freigeschaltet.");
+        UpdateAll();
+    }
+
     /// <summary>Der Kopier-Assistent für das gewählte System.</summary>
     private void CopyWizard_Click(object sender, RoutedEventArgs e)
     {

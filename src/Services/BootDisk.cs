@@ -299,7 +299,7 @@ public sealed class BootDisk
     }
 
     // Standard‑Bootblock neuerer Workbench‑Versionen
-    private static readonly byte[] Workbench2 =
+    internal static readonly byte[] Workbench2 =
         new byte[12].Concat(Convert.FromHexString("43FA003E70254EAEFDD84A80670C224008E9000600224EAEFE6243FA00184EAEFFA04A80670A20402068001670004E7570FF4E75646F732E6C69627261727900657870616E73696F6E2E6C696272617279"))
                     .Concat(new byte[931]).ToArray();
 }
