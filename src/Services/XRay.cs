@@ -18,7 +18,7 @@ public sealed record XraySegment(XrayKind Kind, double Start, double End)
     public bool NoData { get; init; }
     public int Bits { get; init; }
     public bool Rescued { get; init; }
-    public bool IsData => Kind == XrayKind.Good || Kind == XrayKind.Demanded || Kind == XrayKind.Error && Size > 0;
+    public bool IsData => Kind is XrayKind.Good or XrayKind.DataEven or XrayKind.DataOdd or XrayKind.Demanded || Kind == XrayKind.Error && Size > 0;
     /// <summary>
     /// The second test matches an angle shifted by one full turn, so segments that run past the
     /// index (End &gt; 1) still match.
