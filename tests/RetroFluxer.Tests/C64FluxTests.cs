@@ -45,7 +45,7 @@ public class C64FluxTests
         return new FluxTrack { Flux = flux, Index = index, SampleFreq = Freq };
     }
 
-    static byte[] Track(int track) => Disk.RawTracks[(track - 1) * 2].data;
+    static byte[] Track(int track) => Disk.RawTracks[(track - 1) * 2].Data;
 
     /// <summary>Three bytes of a sector's data block without flux, as a dropout reads.</summary>
     static byte[] Damaged(byte[] gcr, int sector)
@@ -120,7 +120,7 @@ public class C64FluxTests
         // A sector with other content but a good checksum.
         var other = (byte[])D64.Clone();
         other[3 * 256 + 17] ^= 0xFF;
-        var changed = G64.Parse(D64Gcr.ToG64(other))!.RawTracks[0].data;
+        var changed = G64.Parse(D64Gcr.ToG64(other))!.RawTracks[0].Data;
         Assert.Equal((false, "20/21 Sektoren"), C64Flux.Verify(gcr, 0, 3, Read(3, 0.2, 0, changed, changed)));
 
         // A track of its own format: pieces of GCR behind syncs, three of them changed on the way.
