@@ -172,7 +172,7 @@ public partial class ConvertWindow : Window
         // known.Add returns false for a path already present. This drops duplicates from earlier
         // adds and also within this batch.
         var known = _all.Select(x => x.File).ToHashSet();
-        _all.AddRange(found.Where(x => known.Add(x.File)));
+        _all.AddRange(found.Where(x => known.Add(x.Path)));
         Fill();
     }
 

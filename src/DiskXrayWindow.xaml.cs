@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -503,7 +504,7 @@ public sealed partial class DiskXrayWindow : Window
     if (weak != (0, 0))
       rows.Add((Loc.Tr("Auffällig"), Loc.Tr("instabile Stelle (Weak Bits oder ohne Flusswechsel)"), TipWarn));
     if (zone != (0, 0, 0))
-      rows.Add((Loc.Tr("Auffällig"), Loc.TrF($"Bitzellen {zone.Dev:+0.0;-0.0} % gegenüber dem Rest der Spur"), TipWarn));
+      rows.Add((Loc.Tr("Auffällig"), Loc.TrF($"Bitzellen {zone.Pct:+0.0;-0.0} % gegenüber dem Rest der Spur"), TipWarn));
     rows.Add((Loc.Tr("Kodierung"), EncodingText(t.Encoding) + (flux ? " · " + Loc.TrF($"{t.Kbps:0} kBit/s") : "") + " · " + Loc.TrF($"Bitzelle {t.CellUs:0.00} µs"), null));
     if (t.SectorsTotal > 0)
       rows.Add((Loc.Tr("Spur"), Loc.TrF($"{t.SectorsOk} von {t.SectorsTotal} Sektoren in Ordnung"), t.SectorsOk == t.SectorsTotal ? TipGood : TipBad));
@@ -687,7 +688,7 @@ public sealed partial class DiskXrayWindow : Window
         using var dev = OpenDevice != null ? OpenDevice() : new Greaseweazle(di.Port);
         try
         {
-          dev.SelectDrive(di.Unit);
+          dev.SelectDrive(di.Drive);
           bool? skip = di.Density is "low" or "high" ? di.Density == "high" : line ? false : default(bool?);
           if (skip.HasValue)
             dev.SetPin(2, skip.Value);

@@ -190,7 +190,7 @@ public partial class DriveCheckWindow : Window
         var d = _host.DriveInfo();
         // Different drive than the previous measurements — a comparison
         // would be meaningless, so those start again.
-        if (_runs.Count > 0 && _runs[0].Drive != d.drive) _runs.Clear();
+        if (_runs.Count > 0 && _runs[0].Drive != d.Drive) _runs.Clear();
         // The host may refuse, for example while another tool is busy; then nothing changes on
         // screen.
         if (!_host.BeginTool(Loc.Tr("Laufwerks-Check"))) return;
@@ -214,9 +214,9 @@ public partial class DriveCheckWindow : Window
             r = await Task.Run(() =>
             {
                 // Opened on the worker: a USB transfer while the dialog waits.
-                using IFluxDevice dev = _open != null ? _open() : new Greaseweazle(d.port);
-                return DriveCheck.Run(dev, d.drive, d.tpi == "525_40", d.tpi != "35",
-                                      d.type, progress, stop);
+                using IFluxDevice dev = _open != null ? _open() : new Greaseweazle(d.Port);
+                return DriveCheck.Run(dev, d.Drive, d.Type == "525_40", d.Type != "35",
+                                      d.Density, progress, stop);
             });
         }
         catch (System.Exception ex) { error = Loc.TrText(ex.Message); }

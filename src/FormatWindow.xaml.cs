@@ -263,7 +263,7 @@ public partial class FormatWindow : Window
         ShowResult(r);
         UpdateList();
         List.ScrollIntoView(List.Items[^1]);
-        if (_s.PlaySound) (r.Verdict == FormatVerdict.Recognized ? System.Media.SystemSounds.Asterisk : System.Media.SystemSounds.Exclamation).Play();
+        if (_s.PlaySound) (r.Verdict is FormatVerdict.Known or FormatVerdict.Likely ? System.Media.SystemSounds.Asterisk : System.Media.SystemSounds.Exclamation).Play();
         _host.ToolLog(string.Join(" · ", new[] { Loc.TrF($"Diskette {r.Number}: {r.Short}"), Info(r), r.Note, Loc.TrF($"{r.Duration.TotalSeconds:0.0} s") }.Where(x => x.Length > 0)));
     }
 

@@ -207,7 +207,7 @@ public partial class OnlineArchivesWindow : Window
             if (!Directory.Exists(_downloadRoot))
                 throw new DirectoryNotFoundException(Loc.Tr("Der eingestellte Downloadordner ist nicht verfügbar."));
             var target = Path.Combine(_downloadRoot, "Amiga");
-            var file = await _archives.DownloadAsync(entry, target, token, saveOnly: true);
+            var file = await _archives.DownloadAsync(entry, target, token, keepInDestination: true);
             if (!_closed) StatusText.Text = Loc.TrF($"Gespeichert unter: {file}");
         });
     }

@@ -47,7 +47,7 @@ namespace RetroFluxer
             FeatList.ItemsSource = r.Features.Count > 0
                 ? r.Features.Select(f => Loc.TrText(f)).ToList() : new List<string> { Loc.Tr("keine") };
             TrackList.ItemsSource = r.Tracks
-                .Select(t => new { Id = Loc.TrText(t.Id), Text = Loc.TrText(t.Text) }).ToList();
+                .Select(t => new { Id = Loc.TrText(t.Drive), Text = Loc.TrText(t.Track) }).ToList();
 
             TracksHead.Visibility = TrackList.Visibility =
                 r.Tracks.Count > 0 ? Visibility.Visible : Visibility.Collapsed;

@@ -122,7 +122,7 @@ public partial class SeriesWindow : Window
         if (!_host.BeginTool(Loc.Tr("Serien-Sicherung"))) return;
         var o = new SeriesOptions
         {
-            Port = d.Port, Drive = d.Drive, FortyTrack = d.Kind == "525_40", Drive525 = d.Kind != "35", Density = d.Density,
+            Port = d.Port, Drive = d.Drive, FortyTrack = d.Type == "525_40", Drive525 = d.Type != "35", Density = d.Density,
             Folder = dir, Prefix = PrefixBox.Text, Start = Number, Retries = Math.Max(3, _s.Retries),
             Scp = ScpAlways.IsChecked == true ? SeriesScp.Always : ScpNever.IsChecked == true ? SeriesScp.Never : SeriesScp.Needed
         };

@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -139,6 +140,23 @@ public partial class SeriesWriteWindow
     {
         e.Handled = true;
         if (e.Data.GetData(DataFormats.FileDrop) is string[] paths) _ = AddAsync(paths);
+    }
+
+    /// <summary>Nimmt die Abbilder der Dateien und Ordner hinten an die Liste; was schon drin steht, kommt nicht doppelt.</summary>
+    public async Task AddAsync(string[] paths)
+    {
+        _loading = true;
+        ShowButtons();
+        try
+        {
+            var have = _images.Select(i => i.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            // Searching folders and reading each format touches the disk, so it runs off the UI thread.
+            var found = await Task.Run(() => SeriesWrite.Find(paths).Where(have.Add).Select(f => new SeriesWriteItem(f)).ToList());
+            foreach (var item in found) _images.Add(item);
+        }
+        finally { _loading = false; }
+        Idle();
+        ShowButtons();
     }
 
     // ─── Reihenfolge ────────────────────────────────────────────────────────

@@ -326,9 +326,9 @@ public partial class ViewerWindow : Window
             int pct = f.Blocks > 0 ? Math.Clamp(f.Found * 100 / f.Blocks, 1, 99) : 0;
             (string text, string hint, string colour) = f.State switch
             {
-                DeletedState.Complete => (Loc.Tr("vollständig"),
+                DeletedState.Perfect => (Loc.Tr("vollständig"),
                     Loc.Tr("Der Platz der Datei wurde nicht neu vergeben."), "#22A559"),
-                DeletedState.Doubtful => (Loc.Tr("unsicher – Inhalt nach dem Retten prüfen"),
+                DeletedState.Doubt => (Loc.Tr("unsicher – Inhalt nach dem Retten prüfen"),
                     Loc.Tr("Alle Teile sind lesbar, aber vielleicht gehören nicht alle zu dieser Datei."), "#E0A100"),
                 DeletedState.Partial => (Loc.TrF($"teilweise überschrieben – {pct} % erhalten"),
                     Loc.Tr("Fehlende Teile werden mit Nullen gefüllt; bei C64-Dateien endet die Datei an der Lücke."), "#E0701B"),

@@ -238,6 +238,7 @@ public sealed class AppSettings
     public string Language { get; set; } = Loc.DefaultLanguage;
     public bool ShowSplash { get; set; } = true;
     public bool AutoUpdateCheck { get; set; } = true;
+    public bool InstallUpdates { get; set; } = true;
     public bool ChristmasLook { get; set; } = true;
     public string SkippedUpdateVersion { get; set; } = "";
     public string VirtualDrivePath { get; set; } = "";
@@ -245,6 +246,10 @@ public sealed class AppSettings
     public string SeriesFolder { get; set; } = "";
     public string SeriesPrefix { get; set; } = "";
     public string SeriesScp { get; set; } = "needed";
+    public string ConvertTarget { get; set; } = "";
+    public string ConvertFolder { get; set; } = "";
+    public bool ConvertIncomplete { get; set; }
+    public bool ConvertToFolder { get; set; }
     public bool WindowMaximized { get; set; } = true;
     public Dictionary<string, SystemSettings> Systems { get; set; } = new();
 }

@@ -12,6 +12,7 @@ public sealed class DriveCheckResult
     public string Drive = "";
     /// <summary>The encoding found on the disk, "" when none was recognised.</summary>
     public string Disk = "";
+    public DateTime Time = DateTime.Now;
     /// <summary>Per track, the lowest good sector and where it starts in the revolution: a
     /// fingerprint of the disk.</summary>
     public Dictionary<(int Cyl, int Head), (int Sector, double Start)> Print = new();
