@@ -9,8 +9,6 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using RetroFluxer.Controls;
 using RetroFluxer.Services;
-using RetroFluxer.Services.Hardware;
-using static RetroFluxer.Services.Hardware.CoPro;
 
 namespace RetroFluxer
 {
@@ -72,6 +70,7 @@ namespace RetroFluxer
             // Abgleich mit dem KnownImages-Katalog.
             if (path != null && titleOverride == null && snapshot == null && KnownImages.Any)
                 CheckAgainstCatalog();
+            void CheckAgainstCatalog() => _ = new lk { dhg = this, path = path!, c = c }.dhi();
 
             if (c.Note != null) { ContentNote.Text = Loc.TrText(c.Note); ContentNote.Visibility = Visibility.Visible; }
             if (path != null) ShowDbMatch(path, c);
