@@ -504,7 +504,7 @@ public sealed partial class DiskXrayWindow : Window
     if (weak != (0, 0))
       rows.Add((Loc.Tr("Auffällig"), Loc.Tr("instabile Stelle (Weak Bits oder ohne Flusswechsel)"), TipWarn));
     if (zone != (0, 0, 0))
-      rows.Add((Loc.Tr("Auffällig"), Loc.TrF($"Bitzellen {zone.Pct:+0.0;-0.0} % gegenüber dem Rest der Spur"), TipWarn));
+      rows.Add((Loc.Tr("Auffällig"), Loc.TrF($"Bitzellen {zone.Dev:+0.0;-0.0} % gegenüber dem Rest der Spur"), TipWarn));
     rows.Add((Loc.Tr("Kodierung"), EncodingText(t.Encoding) + (flux ? " · " + Loc.TrF($"{t.Kbps:0} kBit/s") : "") + " · " + Loc.TrF($"Bitzelle {t.CellUs:0.00} µs"), null));
     if (t.SectorsTotal > 0)
       rows.Add((Loc.Tr("Spur"), Loc.TrF($"{t.SectorsOk} von {t.SectorsTotal} Sektoren in Ordnung"), t.SectorsOk == t.SectorsTotal ? TipGood : TipBad));
