@@ -275,6 +275,7 @@ public partial class SeriesWindow : Window
     private void UpdateSum()
     {
         ReportBtn.IsEnabled = _done.Count > 0;
+        LabelBtn.IsEnabled = Labels != null && _done.Any(r => r.Files.Count > 0);
         SumText.Text = _done.Count == 0 ? Loc.Tr("Noch keine Diskette gesichert")
             : (_done.Count == 1 ? Loc.Tr("1 Diskette") : Loc.TrF($"{_done.Count} Disketten")) + ": "
               + string.Join(" · ", _done.GroupBy(r => r.Verdict).OrderBy(g => g.Key).Select(g => $"{g.Count()} {g.First().VerdictText}"));
@@ -301,6 +302,12 @@ public partial class SeriesWindow : Window
         var d = FolderBox.Text.Trim();
         if (Directory.Exists(d)) Process.Start(new ProcessStartInfo(d) { UseShellExecute = true });
     }
+
+    /// <summary>Bekommt die Pfade der gesicherten Abbilder; ohne sie bleibt „Auszeichnen“ aus.</summary>
+    public Action<string[]>? Labels;
+
+    private void Labels_Click(object sender, RoutedEventArgs e) =>
+        Labels?.Invoke(_done.Where(r => r.Files.Count > 0 && File.Exists(r.Files[0])).Select(r => r.Files[0]).ToArray());
 
     private void List_DoubleClick(object sender, MouseButtonEventArgs e)
     {
