@@ -1,8 +1,4 @@
 using System.IO;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Media;
 
 namespace RetroFluxer.Services;
 
