@@ -160,11 +160,11 @@ public sealed class AppSettings
             || !root.TryGetProperty("LastSystem", out var lastSystem)
             || lastSystem.ValueKind != JsonValueKind.String
             || lastSystem.GetString() is not ("amiga" or "c64" or "atari" or "apple2" or "other");
-        // Null is allowed only for the nullable WindowBounds and LastUpdateCheck and the two status
-        // properties. A null
+        // Null is allowed only for the nullable WindowBounds, LastUpdateCheck and OpenToolGroups and
+        // the two status properties. A null
         // anywhere else would leave a non-nullable property null.
         if (invalid || root.EnumerateObject().Any(p => p.Value.ValueKind == JsonValueKind.Null
-                && p.Name is not ("WindowBounds" or "LastUpdateCheck" or "LoadNote" or "SaveError")))
+                && p.Name is not ("WindowBounds" or "LastUpdateCheck" or "OpenToolGroups" or "LoadNote" or "SaveError")))
             throw new InvalidDataException("Die Datei enthält keine gültige RetroFluxer-Konfiguration.");
 
         var settings = root.Deserialize<AppSettings>();
