@@ -301,7 +301,12 @@ public sealed class ImageCollection
             var single = IsFlux(f.Name) ? Plain(f.Name, f.Length)
                 : Inspect(f.FullName, File.ReadAllBytes(f.FullName));
             if (IsFlux(f.Name) && hashFlux)
-                using (var rs = f.OpenRead()) single.Hash = Short(SHA256.HashData(rs));
+            {
+                // read once for the checksum and for the lists of known images
+                var bytes = File.ReadAllBytes(f.FullName);
+                single.Hash = Short(SHA256.HashData(bytes));
+                single.Sums = KnownImages.Sums(f.Name, bytes);
+            }
             single.Path = f.FullName;
             list.Add(single);
         }
