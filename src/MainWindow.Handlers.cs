@@ -217,7 +217,7 @@ public partial class MainWindow
     private void CopyWizard_Click(object sender, RoutedEventArgs e)
     {
         if (_busy) return;
-        new CopyWizardWindow(this, WizKind) { Owner = this }.ShowDialog();
+        new CopyWizardWindow(this, WizKind) { Owner = this }.Show();
     }
 
     /// <summary>Schließt für ein Update: die Version merken, das Installieren läuft nach dem Beenden.</summary>
