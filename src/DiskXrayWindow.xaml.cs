@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -687,7 +688,7 @@ public sealed partial class DiskXrayWindow : Window
         using var dev = OpenDevice != null ? OpenDevice() : new Greaseweazle(di.Port);
         try
         {
-          dev.SelectDrive(di.Unit);
+          dev.SelectDrive(di.Drive);
           bool? skip = di.Density is "low" or "high" ? di.Density == "high" : line ? false : default(bool?);
           if (skip.HasValue)
             dev.SetPin(2, skip.Value);

@@ -33,7 +33,7 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
     private string _format = "amiga.amigados";
     private readonly DriveSound _sound = new();
     private int _soundCyl = -1;
-    private (string, string) _da = ("", "");
+    private (string Exe, string Db) _da = ("", "");
     private string _detectedPort = "";
     private double _fluxPctScale = 1;
     private string _lastWriteFolder = "";
@@ -235,7 +235,7 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
         // Kopie prüfen
         CopyVerifyCheck.IsChecked = _s.CopyVerify;
 
-        if (_s.LoadNote != null) Log($"{_s.LoadNote} → {AppSettings.FilePath}", ok: true);
+        if (_s.LoadNote != null) Log($"{_s.LoadNote} → {AppSettings.FilePath}", meta: true);
         if (_s.SaveError != null) ShowSaveError();
 
         FillFormatList("");

@@ -12,8 +12,6 @@ namespace RetroFluxer;
 // Kopieren mit zwei Laufwerken: Quelle lesen, Ziel einlegen, schreiben.
 public partial class MainWindow
 {
-    private string _copyTargetTag = "";
-
     // liest eine Spur vom Laufwerk; 0,162–0,172 s pro Umdrehung (360 U/min) ergibt den Typ "525_80"
     internal static ProbedDrive? ProbeCopyDrive(IFluxDevice device, string port, string drive)
     {
@@ -183,7 +181,7 @@ public partial class MainWindow
         }
     }
 
-    internal string WizSourceLabel
+    internal string WizDrive
         => !MultiDevice
             ? CurrentDrive
             : CopySource.Drive + " (" + DevPrefix(CopySource.Port).TrimEnd(' ', '·') + ")";
@@ -192,7 +190,7 @@ public partial class MainWindow
     {
         get
         {
-            if (CopyTargetFull is not { } t) return WizSourceLabel;
+            if (CopyTargetFull is not { } t) return WizDrive;
             if (!MultiDevice) return t.Drive;
             return t.Drive + " ("
                    + DevPrefix(MultiplePhysicalDevices ? _selectedCopyTarget.Value.Port : t.Port).TrimEnd(' ', '·')

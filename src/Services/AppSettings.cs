@@ -160,11 +160,11 @@ public sealed class AppSettings
             || !root.TryGetProperty("LastSystem", out var lastSystem)
             || lastSystem.ValueKind != JsonValueKind.String
             || lastSystem.GetString() is not ("amiga" or "c64" or "atari" or "apple2" or "other");
-        // Null is allowed only for the nullable WindowBounds and LastUpdateCheck and the two status
-        // properties. A null
+        // Null is allowed only for the nullable WindowBounds, LastUpdateCheck and OpenToolGroups and
+        // the two status properties. A null
         // anywhere else would leave a non-nullable property null.
         if (invalid || root.EnumerateObject().Any(p => p.Value.ValueKind == JsonValueKind.Null
-                && p.Name is not ("WindowBounds" or "LastUpdateCheck" or "LoadNote" or "SaveError")))
+                && p.Name is not ("WindowBounds" or "LastUpdateCheck" or "OpenToolGroups" or "LoadNote" or "SaveError")))
             throw new InvalidDataException("Die Datei enthält keine gültige RetroFluxer-Konfiguration.");
 
         var settings = root.Deserialize<AppSettings>();
@@ -239,13 +239,26 @@ public sealed class AppSettings
     public string Language { get; set; } = Loc.DefaultLanguage;
     public bool ShowSplash { get; set; } = true;
     public bool AutoUpdateCheck { get; set; } = true;
+    public bool InstallUpdates { get; set; } = true;
     public bool ChristmasLook { get; set; } = true;
     public string SkippedUpdateVersion { get; set; } = "";
+    /// <summary>Version eines Updates, das beim Beenden installiert wird.</summary>
+    public string PendingUpdate { get; set; } = "";
+    /// <summary>Die aufgeklappten Werkzeuggruppen des Hauptfensters.</summary>
+    public List<string>? OpenToolGroups { get; set; }
+    /// <summary>Kopien nach dem Schreiben prüfen.</summary>
+    public bool CopyVerify { get; set; }
+    /// <summary>In der großen Schreibserie jede Diskette prüfen.</summary>
+    public bool SeriesWriteVerify { get; set; } = true;
     public string VirtualDrivePath { get; set; } = "";
     public List<string> CollectionFolders { get; set; } = new();
     public string SeriesFolder { get; set; } = "";
     public string SeriesPrefix { get; set; } = "";
     public string SeriesScp { get; set; } = "needed";
+    public string ConvertTarget { get; set; } = "";
+    public string ConvertFolder { get; set; } = "";
+    public bool ConvertIncomplete { get; set; }
+    public bool ConvertToFolder { get; set; }
     public bool WindowMaximized { get; set; } = true;
     public Dictionary<string, SystemSettings> Systems { get; set; } = new();
 }
