@@ -252,6 +252,7 @@ public sealed class AppSettings
     public bool SeriesWriteVerify { get; set; } = true;
     public string VirtualDrivePath { get; set; } = "";
     public List<string> CollectionFolders { get; set; } = new();
+    public LabelSetup Labels { get; set; } = new();
     public string SeriesFolder { get; set; } = "";
     public string SeriesPrefix { get; set; } = "";
     public string SeriesScp { get; set; } = "needed";
