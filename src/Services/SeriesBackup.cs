@@ -73,7 +73,8 @@ public sealed class SeriesBackup
 	/// <summary>Liest eine Diskette; null, wenn abgebrochen wurde.</summary>
 	public SeriesResult? ReadDisk(int number, Func<bool> cancel)
 	{
-		var r = new SeriesResult { Number = number };
+		// A read without findings keeps Good; the checks below set any other verdict.
+		var r = new SeriesResult { Number = number, Verdict = SeriesVerdict.Good };
 		var sw = Stopwatch.StartNew();
 		try
 		{
