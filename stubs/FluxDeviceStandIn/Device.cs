@@ -6,8 +6,8 @@ namespace RetroFluxer.Stubs;
 
 /// <summary>
 /// The device's side of the link. Each command is acknowledged with its command byte and a status
-/// (the index of Greaseweazle.AckText). One drive is attached, as unit 0 (drive A); its disk is the
-/// program's virtual drive on a flux image, or none.
+/// (the index of Greaseweazle.AckText). Drive A (unit 0) is attached, drive B (unit 1) when it is
+/// given a disk at the start; each disk is the program's virtual drive on a flux image, or none.
 /// </summary>
 public sealed partial class Device(PseudoTerminal pty)
 {
@@ -19,20 +19,29 @@ public sealed partial class Device(PseudoTerminal pty)
     private const int DiskChange = 34;
 
     private readonly object _lock = new();
-    private IFluxDevice? _disk;
-    private int _bus, _unit = -1, _cyl, _head;
-    private bool _motor;
+    /// <summary>The disks of drive A and drive B.</summary>
+    private readonly IFluxDevice?[] _disks = new IFluxDevice?[2];
+    private bool _driveB;
+    private int _bus, _unit = -1, _head;
+    /// <summary>Each drive's head has its own cylinder; the side line is common to both.</summary>
+    private readonly int[] _cyl = new int[2];
+    private readonly bool[] _motor = new bool[2];
     /// <summary>Set when the disk is taken out (and at power-on); cleared by a step with a disk in.
     /// The /DiskChange line reads low while it is set.</summary>
     private bool _changed = true;
 
-    private bool Spinning => _unit == 0 && _motor && _disk != null;
+    private bool Attached(int unit) => unit == 0 || unit == 1 && _driveB;
 
-    /// <summary>Opens the flux image (a new one when the file doesn't exist) as the disk in the
-    /// drive; Disk.cs, which needs VirtualFluxDevice.</summary>
-    partial void OpenImage(string path);
+    /// <summary>The disk in the selected drive.</summary>
+    private IFluxDevice? Disk => Attached(_unit) ? _disks[_unit] : null;
 
-    /// <summary>Saves what was written to the disk into its flux image.</summary>
+    private bool Spinning => Attached(_unit) && _motor[_unit] && Disk != null;
+
+    /// <summary>Opens the flux image (a new one when the file doesn't exist) as the disk in drive
+    /// A (unit 0) or B (unit 1); Disk.cs, which needs VirtualFluxDevice.</summary>
+    partial void OpenImage(string path, int unit);
+
+    /// <summary>Saves what was written to the disks into their flux images.</summary>
     partial void SaveImage();
 
     public void Insert(string path)
@@ -40,19 +49,40 @@ public sealed partial class Device(PseudoTerminal pty)
         lock (_lock)
         {
             Eject();
-            OpenImage(path);
-            _disk?.SeekTo(_cyl, _head);
+            OpenImage(path, 0);
+            _disks[0]?.SeekTo(_cyl[0], _head);
         }
     }
 
-    /// <summary>Takes the disk out; the virtual drive saves its image when disposed.</summary>
+    /// <summary>Attaches drive B with this disk, which stays in it until the stand-in stops.</summary>
+    public void AttachB(string path)
+    {
+        lock (_lock)
+        {
+            _driveB = true;
+            OpenImage(path, 1);
+        }
+    }
+
+    /// <summary>Takes the disk out of drive A; the virtual drive saves its image when disposed.</summary>
     public void Eject()
     {
         lock (_lock)
         {
-            _disk?.Dispose();
-            _disk = null;
+            _disks[0]?.Dispose();
+            _disks[0] = null;
             _changed = true;
+        }
+    }
+
+    /// <summary>Takes the disks out of both drives, saving them.</summary>
+    public void Stop()
+    {
+        lock (_lock)
+        {
+            Eject();
+            _disks[1]?.Dispose();
+            _disks[1] = null;
         }
     }
 
@@ -101,33 +131,33 @@ public sealed partial class Device(PseudoTerminal pty)
                 break;
             case Motor:
                 s = UnitStatus(p[0]);
-                if (s == Okay && p[0] == 0) _motor = p[1] != 0;
+                if (s == Okay && Attached(p[0])) _motor[p[0]] = p[1] != 0;
                 Ack(cmd, s);
                 break;
             case Seek:
                 // No drive answers on the other units, so their track 0 is never found.
-                if (_unit != 0) { Ack(cmd, _unit < 0 ? NoUnit : NoTrack0); break; }
-                _cyl = (sbyte)p[0];
-                // A step with a disk in the drive clears the disk-change line.
-                if (_disk != null) _changed = false;
-                _disk?.SeekTo(_cyl, _head);
+                if (!Attached(_unit)) { Ack(cmd, _unit < 0 ? NoUnit : NoTrack0); break; }
+                _cyl[_unit] = (sbyte)p[0];
+                // A step with a disk in drive A clears its disk-change line.
+                if (_unit == 0 && _disks[0] != null) _changed = false;
+                Disk?.SeekTo(_cyl[_unit], _head);
                 Ack(cmd, Okay);
                 break;
             case Head:
                 if (_unit < 0) { Ack(cmd, NoUnit); break; }
                 _head = p[0];
-                if (_unit == 0) _disk?.SeekTo(_cyl, _head);
+                if (Attached(_unit)) Disk?.SeekTo(_cyl[_unit], _head);
                 Ack(cmd, Okay);
                 break;
             case SetPinLevel:
                 Ack(cmd, Okay);
                 break;
             case GetPin: // the acknowledge, then the pin level
-                if (p[0] == DiskChange) Ack(cmd, Okay, [(byte)(_changed ? 0 : 1)]);
+                if (p[0] == DiskChange) Ack(cmd, Okay, [(byte)(_unit == 0 && _changed ? 0 : 1)]);
                 else Ack(cmd, BadPin);
                 break;
             case Reset:
-                _bus = 0; _unit = -1; _motor = false;
+                _bus = 0; _unit = -1; _motor[0] = _motor[1] = false;
                 Ack(cmd, Okay);
                 break;
             case ReadFlux:
@@ -147,13 +177,13 @@ public sealed partial class Device(PseudoTerminal pty)
                 if (p[0] != 0 && !Spinning) { Ack(cmd, NoIndex); break; }
                 Ack(cmd, Okay);
                 var (flux, astable) = ReadWriteStream();
-                if (Spinning) _disk!.WriteTrack(flux, p[1] != 0, astable);
+                if (Spinning) Disk!.WriteTrack(flux, p[1] != 0, astable);
                 pty.Write([0]); // no underflow
                 break;
             case EraseFlux:
                 if (_unit < 0) { Ack(cmd, NoUnit); break; }
                 Ack(cmd, Okay);
-                if (Spinning) _disk!.EraseTrack(BitConverter.ToUInt32(p, 0) / (double)SampleFreq);
+                if (Spinning) Disk!.EraseTrack(BitConverter.ToUInt32(p, 0) / (double)SampleFreq);
                 pty.Write([0]);
                 break;
             default:
@@ -171,8 +201,8 @@ public sealed partial class Device(PseudoTerminal pty)
         {
             // The virtual drive gives whole revolutions from the index on: indexes-1 of them, or as
             // many as cover the ticks.
-            var t = _disk!.ReadTrack(Math.Max(1, indexes - 1));
-            if (indexes == 0 && ticks > t.Index[1]) t = _disk.ReadTrack((int)(ticks / t.Index[1]) + 1);
+            var t = Disk!.ReadTrack(Math.Max(1, indexes - 1));
+            if (indexes == 0 && ticks > t.Index[1]) t = Disk.ReadTrack((int)(ticks / t.Index[1]) + 1);
             var idx = new List<long>();
             long a = 0;
             foreach (var d in t.Index) idx.Add(a += d);

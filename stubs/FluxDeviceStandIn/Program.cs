@@ -3,9 +3,10 @@
 namespace RetroFluxer.Stubs;
 
 /// <summary>
-/// FluxDeviceStandIn [image.scp]: prints the port on its first line, then answers until its
-/// standard input ends, and takes the disk out (saving it). Lines "insert FILE" and "eject" change
-/// the disk; each change is confirmed by a line. Without an image the drive has no disk.
+/// FluxDeviceStandIn [image.scp [imageB.scp]]: prints the port on its first line, then answers until
+/// its standard input ends, and takes the disks out (saving them). Lines "insert FILE" and "eject"
+/// change the disk in drive A; each change is confirmed by a line. Without an image drive A has no
+/// disk; a second image attaches drive B with that disk.
 /// </summary>
 public static class Program
 {
@@ -14,6 +15,7 @@ public static class Program
         var pty = new PseudoTerminal();
         var device = new Device(pty);
         if (args.Length > 0) device.Insert(args[0]);
+        if (args.Length > 1) device.AttachB(args[1]);
         Console.WriteLine(pty.SlavePath);
         new Thread(device.Run) { IsBackground = true }.Start();
         for (string? line; (line = Console.ReadLine()) != null;)
@@ -25,6 +27,6 @@ public static class Program
             }
             catch (Exception e) { Console.WriteLine(e.Message); }
         }
-        device.Eject();
+        device.Stop();
     }
 }

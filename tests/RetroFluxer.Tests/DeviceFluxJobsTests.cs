@@ -14,9 +14,9 @@ public class DeviceFluxJobsTests
     static void Write(string port, MfmFormat f, byte[] img, HashSet<(int, int)> only, int step = 1) =>
         MfmWriter.Write(port, "A", f, img, new MfmWriter.Options(Step: step, Only: only), (_, _, _, _, _) => { }, () => false);
 
-    static void AssertTracks(string port, MfmFormat f, byte[] img, HashSet<(int, int)> only, int step = 1)
+    static void AssertTracks(string port, MfmFormat f, byte[] img, HashSet<(int, int)> only, int step = 1, string drive = "A")
     {
-        var (back, reads) = MfmDisk.Read(port, "A", f, ReadOptions(step), (_, _, _, _, _) => { }, () => false, only);
+        var (back, reads) = MfmDisk.Read(port, drive, f, ReadOptions(step), (_, _, _, _, _) => { }, () => false, only);
         Assert.All(reads, r => Assert.True(r.Complete));
         foreach (var (c, h) in only) Assert.Equal(Track(f, img, c, h), Track(f, back, c, h));
     }
@@ -24,11 +24,14 @@ public class DeviceFluxJobsTests
     // The copy card (DirectCopyAsync): each track read, erased, written and verified.
     static MfmWriter.Options CopyOptions(HashSet<(int, int)>? only) => new(Erase: true, EraseHighFreq: true, Only: only);
 
-    [Fact]
-    public void MfmCopyFromOneDeviceToAnother()
+    [Theory]
+    [InlineData(true)]   // drives A and B of one device: reading and writing take turns
+    [InlineData(false)]  // two devices: the next track is read while one is written
+    public void MfmCopyToAnotherDrive(bool oneDevice)
     {
-        using var source = new DeviceStandIn();
-        using var target = new DeviceStandIn();
+        using var source = new DeviceStandIn(driveB: oneDevice);
+        using var other = oneDevice ? null : new DeviceStandIn();
+        var (port, drive) = oneDevice ? (source.Port, "B") : (other!.Port, "A");
         var f = MfmDisk.Get("atarist.720")!;
         var img = Pattern(f.ImageBytes);
         var only = new HashSet<(int, int)> { (0, 0), (0, 1), (1, 0), (1, 1) };
@@ -36,14 +39,16 @@ public class DeviceFluxJobsTests
         var log = new List<string>();
         var done = new List<DriveCopy.Progress>();
 
-        var (reads, writes) = DriveCopy.Mfm(new(source.Port, "A", "auto"), new(target.Port, "A", "auto"), f, ReadOptions(),
+        var (reads, writes) = DriveCopy.Mfm(new(source.Port, "A", "auto"), new(port, drive, "auto"), f, ReadOptions(),
             CopyOptions(only), p => { if (p.Step == DriveCopy.Step.Done) lock (done) done.Add(p); }, log.Add, () => false);
 
-        Assert.Contains("zwei Geräte", log[0]);
+        Assert.Equal(!oneDevice, log[0].Contains("zwei Geräte"));
         Assert.All(reads, r => Assert.True(r.Complete));
         Assert.All(writes, w => Assert.True(w.Ok));
         Assert.Equal(4, done.Count(p => p.Ok));
-        AssertTracks(target.Port, f, img, only);
+        AssertTracks(port, f, img, only, drive: drive);
+        // The source disk is left as it was.
+        AssertTracks(source.Port, f, img, only);
     }
 
     [Fact]

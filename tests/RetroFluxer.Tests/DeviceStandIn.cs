@@ -4,7 +4,8 @@ namespace RetroFluxer.Tests;
 
 /// <summary>
 /// Starts the flux device stand-in (stubs/FluxDeviceStandIn, built beside the tests) on a fresh
-/// flux image in a temp folder, or with an empty drive, and stops it on Dispose.
+/// flux image in a temp folder, or with an empty drive, and stops it on Dispose. With driveB (and a
+/// disk in drive A), a second drive (B) with a fresh disk of its own is attached.
 /// </summary>
 public sealed class DeviceStandIn : IDisposable
 {
@@ -17,7 +18,10 @@ public sealed class DeviceStandIn : IDisposable
     /// <summary>The flux image that backs the disk; it is written when the drive is deselected.</summary>
     public string Image => Path.Combine(_dir, "disk.scp");
 
-    public DeviceStandIn(bool disk = true)
+    /// <summary>The flux image of the disk in drive B.</summary>
+    public string ImageB => Path.Combine(_dir, "diskB.scp");
+
+    public DeviceStandIn(bool disk = true, bool driveB = false)
     {
         // …/tests/RetroFluxer.Tests/bin/<configuration>/<framework>/ → the stand-in's output of the same build
         var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
@@ -28,6 +32,7 @@ public sealed class DeviceStandIn : IDisposable
             { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
         psi.ArgumentList.Add(dll);
         if (disk) psi.ArgumentList.Add(Image);
+        if (driveB) psi.ArgumentList.Add(ImageB);
         _proc = Process.Start(psi)!;
         Port = _proc.StandardOutput.ReadLine() ?? throw new InvalidOperationException($"stand-in did not start ({dll})");
     }
