@@ -116,6 +116,11 @@ public class ImageJobsTests : IDisposable
         Assert.Equal(1, DeletedFiles.Save([f], target));
         var saved = Directory.GetFiles(target, "*", SearchOption.AllDirectories).Single();
         Assert.Equal(Payload, File.ReadAllBytes(saved)[..Payload.Length]);
+
+        // An MSA that is none has nothing to find.
+        var notMsa = Path.Combine(_dir, "broken.msa");
+        File.WriteAllBytes(notMsa, new byte[100]);
+        Assert.Empty(DeletedFiles.Find(notMsa));
     }
 
     [Fact]
