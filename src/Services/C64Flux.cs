@@ -11,17 +11,6 @@ public static class C64Flux
     /// <summary>A 1541 turns at 300 rpm; the cell lengths of the zones refer to this revolution.</summary>
     const double NominalRev = 0.2;
 
-    /// <summary>5-bit GCR code → nibble, -1 = invalid.</summary>
-    static readonly int[] GcrToNibble = BuildTable();
-    static int[] BuildTable()
-    {
-        var t = Enumerable.Repeat(-1, 32).ToArray();
-        int[] codes = { 0x0A, 0x0B, 0x12, 0x13, 0x0E, 0x0F, 0x16, 0x17,
-                        0x09, 0x19, 0x1A, 0x1B, 0x0D, 0x1D, 0x1E, 0x15 };
-        for (int n = 0; n < 16; n++) t[codes[n]] = n;
-        return t;
-    }
-
     /// <summary>Bit cell of a speed zone: the 1541 divides 16 MHz by 16 - zone and takes four
     /// steps per bit, so zone 3 gives 3.25 µs and zone 0 gives 4 µs.</summary>
     public static double CellSeconds(int zone) => (16 - zone) * 4 / 16e6;
@@ -439,8 +428,8 @@ public static class C64Flux
             int hi = 0, lo = 0;
             for (int k = 0; k < 5; k++) hi = hi << 1 | b[(at + i * 10 + k) % b.Length];
             for (int k = 5; k < 10; k++) lo = lo << 1 | b[(at + i * 10 + k) % b.Length];
-            if (GcrToNibble[hi] < 0 || GcrToNibble[lo] < 0) return null;
-            o[i] = (byte)(GcrToNibble[hi] << 4 | GcrToNibble[lo]);
+            if (G64.GcrToNibble[hi] < 0 || G64.GcrToNibble[lo] < 0) return null;
+            o[i] = (byte)(G64.GcrToNibble[hi] << 4 | G64.GcrToNibble[lo]);
         }
         return o;
     }

@@ -23,7 +23,7 @@ public sealed class G64
     /// <summary>G64-Indizes ohne Syncs, die dennoch Daten statt eines Füllmusters tragen.</summary>
     public HashSet<int> SynclessTracks { get; } = [];
 
-    static readonly int[] GcrToNibble = BuildTable();
+    internal static readonly int[] GcrToNibble = BuildTable();
     static int[] BuildTable()
     {
         var t = Enumerable.Repeat(-1, 32).ToArray();
