@@ -3,6 +3,11 @@ using Xunit;
 
 namespace RetroFluxer.Tests;
 
+/// <summary>SetUserFile reloads the formats that every other test reads, so these tests run alone.</summary>
+[CollectionDefinition(nameof(DiskDefsTests), DisableParallelization = true)]
+public class DiskDefsCollection { }
+
+[Collection(nameof(DiskDefsTests))]
 public class DiskDefsTests
 {
     /// <summary>Formats the program reads with MfmDisk or its own Commodore code, not by definition.</summary>
