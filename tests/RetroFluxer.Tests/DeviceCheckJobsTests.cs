@@ -8,9 +8,11 @@ namespace RetroFluxer.Tests;
 /// drive check, format check, surface test, rescue of weak tracks, protection check and the
 /// series with disks changed in the drive.
 /// </summary>
-public class DeviceCheckJobsTests
+public class DeviceCheckJobsTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("checkjobs").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
 
     static readonly MfmFormat Amiga = MfmDisk.Get("amiga.amigados")!;
 

@@ -7,9 +7,11 @@ namespace RetroFluxer.Tests;
 /// The device jobs that move flux: the drive-to-drive copy of the copy card, reading to HFE, SCP
 /// and ATX and writing those back, and the problem report's capture.
 /// </summary>
-public class DeviceFluxJobsTests
+public class DeviceFluxJobsTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("fluxjobs").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
 
     static void Write(string port, MfmFormat f, byte[] img, HashSet<(int, int)> only, int step = 1) =>
         MfmWriter.Write(port, "A", f, img, new MfmWriter.Options(Step: step, Only: only), (_, _, _, _, _) => { }, () => false);

@@ -18,7 +18,8 @@ public class BootDiskResourceTests
         // The image goes onto the program's virtual drive through its own MFM writer: the boot
         // track and the root block's track, which BootDisk reads.
         var path = Path.Combine(Path.GetTempPath(), $"rf-boot-{Guid.NewGuid():N}.scp");
-        using var dev = new VirtualFluxDevice(path);
+        // Not disposed, so the drive's image is not saved.
+        var dev = new VirtualFluxDevice(path);
         var f = MfmDisk.Get("amiga.amigados")!;
         foreach (var cyl in new[] { 0, 40 })
             MfmWriter.WriteTrack(dev, f, adf, new MfmWriter.Options(Verify: false), cyl, 0, 0.2, _ => { });

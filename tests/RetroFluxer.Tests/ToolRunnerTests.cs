@@ -19,6 +19,7 @@ public class ToolRunnerTests
         var lines = new List<(string, bool)>();
 
         int code = await new ToolRunner().RunAsync(exe, ["-c", "formats"], (l, err) => { lock (lines) lines.Add((l, err)); });
+        Directory.Delete(dir, true);
 
         Assert.Equal(3, code);
         Assert.Contains(("T0.0-79.1: AmigaDOS", false), lines);
