@@ -4,8 +4,7 @@ using Xunit;
 
 namespace RetroFluxer.Tests;
 
-/// <summary>The program's own Amiga boot block as BootDisk reads it back from a drive. Kept out of
-/// the build (see the test project) until BootDisk, MfmWriter and VirtualFluxDevice build.</summary>
+/// <summary>The program's own Amiga boot block as BootDisk reads it back from a drive.</summary>
 public class BootDiskResourceTests
 {
     [Fact]
