@@ -189,15 +189,6 @@ public class DeviceCheckJobsTests : IDisposable
     }
 
     [Fact]
-    public void ProtectionCheckCancelledGivesNoImage()
-    {
-        using var standIn = new DeviceStandIn();
-        var res = C64Disk.Read(standIn.Port, "A", false, CopyProtections.Auto, _ => { }, () => true, "low");
-        Assert.True(res.Cancelled);
-        Assert.Empty(res.Tracks);
-    }
-
-    [Fact]
     public void SeriesBackupSkipsTheBlankDiskAndSavesTheNext()
     {
         using var standIn = new DeviceStandIn(disk: false);

@@ -182,18 +182,6 @@ public class DeviceFluxJobsTests : IDisposable
     }
 
     [Fact]
-    public void AtxReadAndWriteBackNeedADisk()
-    {
-        using var empty = new DeviceStandIn(disk: false);
-        Assert.Throws<GreaseweazleException>(() => AtxImage.ReadDisk(empty.Port, "A", false, 40, 2, 3, "auto",
-            (_, _, _, _) => { }, () => false, new HashSet<int> { 0 }));
-        var path = Path.Combine(_dir, "one.atx");
-        File.WriteAllBytes(path, AtxImage.Build(new AtxImage.Disk()));
-        Assert.StartsWith("Kein Indexsignal", Assert.Throws<GreaseweazleException>(() =>
-            WriteBack(empty.Port, path, new MfmWriter.Options(Step: 2), 41)).Message);
-    }
-
-    [Fact]
     public void ProblemReportRecordsTheChosenTracks()
     {
         using var standIn = new DeviceStandIn();

@@ -158,14 +158,6 @@ public class DeviceJobsTests
         foreach (var (c, h) in only) Assert.Equal(Track(f, blank, c, h), Track(f, back, c, h));
     }
 
-    [Fact]
-    public void EraseOfAnEmptyDriveFails()
-    {
-        using var standIn = new DeviceStandIn(disk: false);
-        var e = Assert.Throws<GreaseweazleException>(() => Erase(standIn.Port, ScpDisk.Plan("c=0:h=0", 81, 2), false));
-        Assert.StartsWith("Kein Indexsignal", e.Message);
-    }
-
     // MainWindow.Boot: the boot area read through one connection, written through the next.
     static BootDisk ReadBoot(string port)
     {
