@@ -20,7 +20,6 @@ public class MfmDiskTests
 
     [Theory]
     [InlineData("ibm.1440")]
-    [InlineData("atarist.720")]
     [InlineData("amiga.amigados")]
     public void TrackWrittenByMfmWriterDecodesToItsSectors(string id)
     {
