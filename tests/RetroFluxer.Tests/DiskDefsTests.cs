@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using RetroFluxer.Services;
 using Xunit;
 
@@ -5,7 +6,13 @@ namespace RetroFluxer.Tests;
 
 /// <summary>SetUserFile reloads the formats that every other test reads, so these tests run alone.</summary>
 [CollectionDefinition(nameof(DiskDefsTests), DisableParallelization = true)]
-public class DiskDefsCollection { }
+public class DiskDefsCollection
+{
+    /// <summary>DiskDefs loads its formats on first use without a lock, so they are loaded once
+    /// here, before the tests that run in parallel read them.</summary>
+    [ModuleInitializer]
+    internal static void LoadFormats() => _ = DiskDefs.All;
+}
 
 [Collection(nameof(DiskDefsTests))]
 public class DiskDefsTests
