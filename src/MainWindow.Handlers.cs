@@ -15,7 +15,6 @@ public partial class MainWindow
     private async void Action_Click(object sender, RoutedEventArgs e)
     {
         if (_busy) return;
-        if (VirusTabActive) { ScanDisk_Click(sender, e); return; }
         var x = TspecError;
         if (x != null)
         {
