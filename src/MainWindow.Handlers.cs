@@ -28,7 +28,6 @@ public partial class MainWindow
             case "read" when FlippyRead: await DoFlippyReadAsync(); break;
             case "read" when ReadSide2Only: await DoSide2ReadAsync(); break;
             case "read" when UseFluxRead: await DoFluxReadAsync(EffRead(ReadProt), true); break;
-            case "read" when UseNativeD71Read: await ReadC64ImageAsync(ReadTarget(), true); break;
             case "read": await DoReadAsync(); break;
             case "write" when C64Gcr && !await EnsureIndexAsync(): break;
             case "write": await WriteSelectedAsync(); break;
@@ -41,11 +40,8 @@ public partial class MainWindow
     }
 
     /// <summary>Schreibt das gewählte Abbild (auch für die große Serie): C64-GCR mit dem eigenen
-    /// 1541-Schreiber, ein D71 auf beide Seiten, alles andere über DoWriteAsync.</summary>
-    private Task WriteSelectedAsync() =>
-        UseFluxWrite ? DoFluxWriteAsync()
-        : NativeD71Write ? WriteC64ImageAsync(WriteFileBox.Text.Trim(), true)
-        : DoWriteAsync();
+    /// 1541-Schreiber, alles andere (auch ein D71 auf beide Seiten) über DoWriteAsync.</summary>
+    private Task WriteSelectedAsync() => UseFluxWrite ? DoFluxWriteAsync() : DoWriteAsync();
 
     private void BrowseImage_Click(object sender, RoutedEventArgs e) => BrowseImage(WriteFileBox);
 
