@@ -93,6 +93,7 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
             CleanArchiveImages();
         };
         // Dateien per Drag & Drop aufs Fenster ziehen
+        AllowDrop = true;
         Drop += Window_Drop;
         DragOver += (_, e) => { e.Effects = e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.None; e.Handled = true; };
     }
