@@ -239,7 +239,7 @@ public sealed class AppSettings
     public string Language { get; set; } = Loc.DefaultLanguage;
     public bool ShowSplash { get; set; } = true;
     public bool AutoUpdateCheck { get; set; } = true;
-    public bool InstallUpdates { get; set; } = true;
+    public bool InstallUpdates { get; set; }
     public bool ChristmasLook { get; set; } = true;
     public string SkippedUpdateVersion { get; set; } = "";
     /// <summary>Version eines Updates, das beim Beenden installiert wird.</summary>
