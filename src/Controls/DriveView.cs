@@ -20,7 +20,7 @@ public sealed class DriveView : FrameworkElement
     private DriveLed _led;
     private string _machine = "amiga";
 
-    /// <summary>The light; Active blinks green, Error lights red.</summary>
+    /// <summary>The light; Active lights green, Error red.</summary>
     public DriveLed Led { get => _led; set { _led = value; InvalidateVisual(); } }
 
     /// <summary>amiga, atari, atari8, c64, c64_1571, c64_1581, apple2 or other.</summary>
