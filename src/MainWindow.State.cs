@@ -98,7 +98,7 @@ public partial class MainWindow
 
     private static string DriveTypeText(string type) => new ToolDrive("", "", type).TypeText;
 
-    /// <summary>Zylinder, die das Löschen überstreicht: die des Formats, mindestens 80 (84 mit Expert-Angabe).</summary>
+    /// <summary>Zylinder, die das Löschen überstreicht: die des Formats, mindestens 80.</summary>
     private int EraseCyls => Math.Max(80, DiskDefs.Get(EffectiveFormat)?.Cyls ?? 80);
 
     /// <summary>Die Kopfversätze aus dem Expert-Modus als Spurangabe „h0off=…:h1off=…“.</summary>
