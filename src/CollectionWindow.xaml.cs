@@ -214,7 +214,9 @@ public partial class CollectionWindow : Window
         try
         {
             var roots = _s.CollectionFolders.ToList();
-            var result = await Task.Run(() => _coll.Scan(roots, Progress, () => _stop));
+            // With no lists loaded, the scan is told to skip computing checksums.
+            var sums = _lists.Count > 0; // Ohne Liste entstehen auch keine Prüfsummen
+            var result = await Task.Run(() => _coll.Scan(roots, Progress, () => _stop, sums));
             _dupes = await Task.Run(() => ImageCollection.Duplicates(_coll.Images));
 
             var lines = new List<string>();

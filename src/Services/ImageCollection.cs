@@ -159,8 +159,9 @@ public sealed class ImageCollection
     /// Only what has changed is read again.</summary>
     /// <param name="progress">Gets the number of files done, the number of files still to read and the current folder or file.</param>
     /// <param name="cancel">May stop the scan; then it is kept what is already found.</param>
+    /// <param name="sums">Takes the checksums for the lists of known images too.</param>
     public ScanResult Scan(IReadOnlyCollection<string> roots,
-        Action<int, int, string> progress, Func<bool> cancel)
+        Action<int, int, string> progress, Func<bool> cancel, bool sums)
     {
         // 1. finding the files again is quick, the reading of the archives is
         // not, so only the aim of the work is collected here
@@ -241,7 +242,7 @@ public sealed class ImageCollection
             try
             {
                 // a flux image with a neighbour of the same size gets its checksum
-                foreach (var r in Read(f, sizes.Contains(f.Length), cancel)) bag.Add(r);
+                foreach (var r in Read(f, sizes.Contains(f.Length), sums, cancel)) bag.Add(r);
                 // Marked as done only after Read has returned; a cancelled or failing file is not
                 // marked, so its stored entries can survive in step 4.
                 done[f.FullName] = true;
@@ -293,19 +294,19 @@ public sealed class ImageCollection
     /// <summary>Reads what one file contains: the image itself, or every
     /// image inside an archive.</summary>
     /// <param name="hashFlux">A flux image gets its checksum only if it is needed for the duplicate search.</param>
-    static IEnumerable<CollectedImage> Read(FileInfo f, bool hashFlux, Func<bool> cancel)
+    static IEnumerable<CollectedImage> Read(FileInfo f, bool hashFlux, bool sums, Func<bool> cancel)
     {
         var list = new List<CollectedImage>();
         if (!WriteImageArchive.Supports(f.Name))
         {
             var single = IsFlux(f.Name) ? Plain(f.Name, f.Length)
-                : Inspect(f.FullName, File.ReadAllBytes(f.FullName));
+                : Inspect(f.FullName, File.ReadAllBytes(f.FullName), sums);
             if (IsFlux(f.Name) && hashFlux)
             {
                 // read once for the checksum and for the lists of known images
                 var bytes = File.ReadAllBytes(f.FullName);
                 single.Hash = Short(SHA256.HashData(bytes));
-                single.Sums = KnownImages.Sums(f.Name, bytes);
+                if (sums) single.Sums = KnownImages.Sums(f.Name, bytes);
             }
             single.Path = f.FullName;
             list.Add(single);
@@ -354,7 +355,7 @@ public sealed class ImageCollection
                         m.Write(buf, 0, n);
                         if (m.Length > MaxImage) throw new InvalidDataException();   // too large for a floppy
                     }
-                    one = Inspect(key, m.ToArray());
+                    one = Inspect(key, m.ToArray(), sums);
                 }
                 one.Path = f.FullName;
                 one.Inner = key;
@@ -376,7 +377,7 @@ public sealed class ImageCollection
     static CollectedImage Plain(string name, long size) =>
         new() { Size = size, System = SystemOf(Ext(name)) };
 
-    static CollectedImage Inspect(string name, byte[] d)
+    static CollectedImage Inspect(string name, byte[] d, bool sums)
     {
         var one = Plain(name, d.Length);
         // an MSA is packed: the checksum is taken of its unpacked tracks
@@ -391,7 +392,7 @@ public sealed class ImageCollection
         // leaves them out
         else if (Ext(name) == ".d64" && d.Length == 175531) track = d[..174848];
         one.Hash = Short(SHA256.HashData(track));
-        one.Sums = KnownImages.Sums(name, d);
+        if (sums) one.Sums = KnownImages.Sums(name, d);
         var content = ImageInspector.Inspect(name, d, false);
         if (content is null or { Kind: "" or "none" }) return one;
         one.System = content.Kind;

@@ -135,7 +135,7 @@ public class ImageJobsTests : IDisposable
         File.WriteAllText(Path.Combine(root, "notes.txt"), "no image");
 
         var coll = new ImageCollection();
-        var r = coll.Scan([root], (_, _, _) => { }, () => false);
+        var r = coll.Scan([root], (_, _, _) => { }, () => false, sums: true);
         Assert.Equal(3, r.New);
         var index = Path.Combine(_dir, "index.dat");
         coll.Save(index);

@@ -59,7 +59,8 @@ public class WindowJobsTests : IDisposable
             s.Write(BlankImage.D64("SIDE ONE", "01"));
         var c = new ImageCollection();
 
-        var r = c.Scan([Path.Combine(_dir, "coll")], (_, _, _) => { }, () => false);
+        // No lists of known images are loaded, so the window asks for no checksums.
+        var r = c.Scan([Path.Combine(_dir, "coll")], (_, _, _) => { }, () => false, sums: false);
 
         Assert.Equal(2, r.New);
         Assert.Empty(r.Unreadable);
@@ -67,6 +68,7 @@ public class WindowJobsTests : IDisposable
         var d64 = Assert.Single(c.Images, i => i.Inner == "games/side1.d64");
         Assert.Equal(("amiga", "WORK"), (adf.System, adf.DiskName));
         Assert.Equal(("c64", "SIDE ONE"), (d64.System, d64.DiskName));
+        Assert.Null(adf.Sums);
     }
 
     // DiskXrayWindow: Load of an opened or dropped image; every track of the disk in its place.
