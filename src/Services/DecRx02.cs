@@ -22,18 +22,9 @@ public sealed class DecRx02 : TrackCodec
         Sector = new byte[td.Int("secs", 26)][];
     }
 
-    public override void SetImage(ReadOnlySpan<byte> img)
-    {
-        for (int i = 0; i < Sectors; i++)
-        {
-            var d = new byte[256];
-            int off = i * 256;
-            if (off < img.Length) img.Slice(off, Math.Min(256, img.Length - off)).CopyTo(d);
-            Sector[i] = d;
-        }
-    }
+    public override void SetImage(ReadOnlySpan<byte> img) => SetSectors(img, 256);
 
-    public override byte[] GetImage() => Sector.SelectMany(s => s ?? BadSector.Take(256).ToArray()).ToArray();
+    public override byte[] GetImage() => GetSectors(256);
 
     private static ushort Crc(int mark, IEnumerable<byte> b)
     {

@@ -28,18 +28,9 @@ public sealed class MacGcr : TrackCodec
         Sector = new byte[td.Int("secs", 12)][];
     }
 
-    public override void SetImage(ReadOnlySpan<byte> img)
-    {
-        for (int i = 0; i < Sectors; i++)
-        {
-            var d = new byte[512];
-            int off = i * 512;
-            if (off < img.Length) img.Slice(off, Math.Min(512, img.Length - off)).CopyTo(d);
-            Sector[i] = d;
-        }
-    }
+    public override void SetImage(ReadOnlySpan<byte> img) => SetSectors(img, 512);
 
-    public override byte[] GetImage() => Sector.SelectMany(s => s ?? BadSector.Take(512).ToArray()).ToArray();
+    public override byte[] GetImage() => GetSectors(512);
 
     // ---- sector codec ----
 

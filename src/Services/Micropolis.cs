@@ -24,18 +24,9 @@ public sealed class Micropolis : TrackCodec
         Sector = new byte[td.Int("secs", 16)][];
     }
 
-    public override void SetImage(ReadOnlySpan<byte> img)
-    {
-        for (int i = 0; i < Sectors; i++)
-        {
-            var d = new byte[256];
-            int off = i * 256;
-            if (off < img.Length) img.Slice(off, Math.Min(256, img.Length - off)).CopyTo(d);
-            Sector[i] = d;
-        }
-    }
+    public override void SetImage(ReadOnlySpan<byte> img) => SetSectors(img, 256);
 
-    public override byte[] GetImage() => Sector.SelectMany(s => s ?? BadSector.Take(256).ToArray()).ToArray();
+    public override byte[] GetImage() => GetSectors(256);
 
     /// <summary>
     /// Sum with end-around carry over track, sector, user area and data: a carry out of bit 7 is

@@ -29,18 +29,9 @@ public sealed class NorthStar : TrackCodec
         Sector = new byte[td.Int("secs", 10)][];
     }
 
-    public override void SetImage(ReadOnlySpan<byte> img)
-    {
-        for (int i = 0; i < Sectors; i++)
-        {
-            var d = new byte[Bps];
-            int off = i * Bps;
-            if (off < img.Length) img.Slice(off, Math.Min(Bps, img.Length - off)).CopyTo(d);
-            Sector[i] = d;
-        }
-    }
+    public override void SetImage(ReadOnlySpan<byte> img) => SetSectors(img, Bps);
 
-    public override byte[] GetImage() => Sector.SelectMany(s => s ?? BadSector.Take(Bps).ToArray()).ToArray();
+    public override byte[] GetImage() => GetSectors(Bps);
 
     /// <summary>Each data byte is XORed into the check byte, which is then rotated left by one.</summary>
     internal static byte Check(IEnumerable<byte> b)

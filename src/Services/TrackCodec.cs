@@ -33,6 +33,22 @@ public abstract class TrackCodec
 
     public abstract void SetImage(ReadOnlySpan<byte> img);
     public abstract byte[] GetImage();
+
+    /// <summary>Splits a sector image into sectors of <paramref name="size"/> bytes in image order;
+    /// a short image leaves the rest zero-filled.</summary>
+    protected void SetSectors(ReadOnlySpan<byte> img, int size)
+    {
+        for (int i = 0; i < Sectors; i++)
+        {
+            var d = new byte[size];
+            int off = i * size;
+            if (off < img.Length) img.Slice(off, Math.Min(size, img.Length - off)).CopyTo(d);
+            Sector[i] = d;
+        }
+    }
+
+    /// <summary>The sectors in image order, a missing one filled with <see cref="BadSector"/>.</summary>
+    protected byte[] GetSectors(int size) => Sector.SelectMany(s => s ?? BadSector.Take(size).ToArray()).ToArray();
     /// <summary>The track's raw bit clocks, one byte per cell in {0,1}.</summary>
     public abstract byte[] MasterBits();
     public abstract void DecodeBits(byte[] bits);
