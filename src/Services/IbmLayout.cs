@@ -289,7 +289,7 @@ public sealed class IbmLayout
 
     // ---------------- Decode ----------------
     // b: セル列（1 要素 1 ビット）。戻り値 sector# -> data
-    private static int DataByte(byte[] b, int p)
+    internal static int DataByte(byte[] b, int p)
     { int n = 0; for (int i = 0; i < 8; i++) n = (n << 1) | (p + i * 2 + 1 < b.Length ? b[p + i * 2 + 1] : 0); return n; }
     private static int Word(byte[] b, int p)
     { int n = 0; for (int i = 0; i < 16; i++) n = (n << 1) | (p + i < b.Length ? b[p + i] : 0); return n; }

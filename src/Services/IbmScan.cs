@@ -87,9 +87,6 @@ public sealed class IbmScan(TrackDef def)
         return MfmDisk.Pll(flux, t.RevolutionSeconds * t.SampleFreq / cells, period, phase);
     }
 
-    private static int DataByte(byte[] b, int p)
-    { int n = 0; for (int i = 0; i < 8; i++) n = (n << 1) | (p + i * 2 + 1 < b.Length ? b[p + i * 2 + 1] : 0); return n; }
-
     /// <summary>
     /// ID and data marks as in <see cref="IbmLayout.Decode"/>; an ID field seen again (same C, H,
     /// R, N) is the same sector, and a data field fills it only while it has no good data yet.
@@ -108,7 +105,7 @@ public sealed class IbmScan(TrackDef def)
             if (!r.Fm)
             {
                 if ((d & 0xffffffffffff) != 0x448944894489) continue;
-                p = bi + 1; dat = DataByte(b, p); p += 16;
+                p = bi + 1; dat = IbmLayout.DataByte(b, p); p += 16;
             }
             else
             {
@@ -122,7 +119,7 @@ public sealed class IbmScan(TrackDef def)
             {
                 if (p + 96 > b.Length) break;
                 var s = new int[6];
-                for (int i = 0; i < 6; i++) { s[i] = DataByte(b, p + i * 16); if (i < 4) crc = MfmDisk.Crc16(crc, s[i]); }
+                for (int i = 0; i < 6; i++) { s[i] = IbmLayout.DataByte(b, p + i * 16); if (i < 4) crc = MfmDisk.Crc16(crc, s[i]); }
                 cur = null;
                 if (crc != (s[4] << 8 | s[5])) continue;
                 cur = r.Sectors.FirstOrDefault(x => x.C == s[0] && x.H == s[1] && x.R == s[2] && x.N == s[3]);
@@ -136,8 +133,8 @@ public sealed class IbmScan(TrackDef def)
                 int size = cur.Size;
                 if (p + (size + 2) * 16 > b.Length) break;
                 var buf = new byte[size];
-                for (int i = 0; i < size; i++) { buf[i] = (byte)DataByte(b, p + i * 16); crc = MfmDisk.Crc16(crc, buf[i]); }
-                if (crc == (DataByte(b, p + size * 16) << 8 | DataByte(b, p + size * 16 + 16)) && cur.Data is null)
+                for (int i = 0; i < size; i++) { buf[i] = (byte)IbmLayout.DataByte(b, p + i * 16); crc = MfmDisk.Crc16(crc, buf[i]); }
+                if (crc == (IbmLayout.DataByte(b, p + size * 16) << 8 | IbmLayout.DataByte(b, p + size * 16 + 16)) && cur.Data is null)
                 { cur.Data = buf; cur.Mark = dat; }
                 cur = null; bi = p + (size + 2) * 16 - 1; d = 0;
             }

@@ -226,11 +226,11 @@ public static class StxReader
             int start = i - 47, p = i + 1;
             if (start >= cells) break;
             sync = true;
-            if (p + 7 * 16 > bits.Length || Byte(bits, p) != 0xFE) continue;
+            if (p + 7 * 16 > bits.Length || IbmLayout.DataByte(bits, p) != 0xFE) continue;
             // Mark, C, H, R, N and the CRC: 7 bytes of 16 cells.
             var h = new int[7];
             ushort crc = 0xCDB4;
-            for (int k = 0; k < 7; k++) { h[k] = Byte(bits, p + k * 16); if (k < 5) crc = MfmDisk.Crc16(crc, h[k]); }
+            for (int k = 0; k < 7; k++) { h[k] = IbmLayout.DataByte(bits, p + k * 16); if (k < 5) crc = MfmDisk.Crc16(crc, h[k]); }
             int idEnd = p + 7 * 16;
             i = idEnd - 1; w = 0;
             // The FDC passes over an ID field with a bad CRC.
@@ -246,12 +246,12 @@ public static class StxReader
                 if ((v & 0xFFFFFFFFFFFF) != 0x448944894489) continue;
                 int q = j + 1, size = 128 << (h[4] & 3);
                 // Any other mark (the next ID field) means this sector has no data field.
-                if (q + (size + 3) * 16 > bits.Length || Byte(bits, q) is not (>= 0xF8 and <= 0xFB)) break;
-                int mark = Byte(bits, q);
+                if (q + (size + 3) * 16 > bits.Length || IbmLayout.DataByte(bits, q) is not (>= 0xF8 and <= 0xFB)) break;
+                int mark = IbmLayout.DataByte(bits, q);
                 ushort c2 = MfmDisk.Crc16(0xCDB4, mark);
                 data = new byte[size];
-                for (int k = 0; k < size; k++) c2 = MfmDisk.Crc16(c2, data[k] = (byte)Byte(bits, q + 16 + k * 16));
-                ok = c2 == (Byte(bits, q + 16 + size * 16) << 8 | Byte(bits, q + 32 + size * 16));
+                for (int k = 0; k < size; k++) c2 = MfmDisk.Crc16(c2, data[k] = (byte)IbmLayout.DataByte(bits, q + 16 + k * 16));
+                ok = c2 == (IbmLayout.DataByte(bits, q + 16 + size * 16) << 8 | IbmLayout.DataByte(bits, q + 32 + size * 16));
                 deleted = mark == 0xF8;
                 if (time != null) us = (time[q + 16 + size * 16] - time[q + 16]) * usPerTick;
                 i = q + (size + 3) * 16 - 1;
@@ -277,17 +277,9 @@ public static class StxReader
                 p = s;
                 if (firstSync < 0) firstSync = img.Count;
             }
-            img.Add((byte)Byte(bits, p));
+            img.Add((byte)IbmLayout.DataByte(bits, p));
         }
         return (img.ToArray(), Math.Max(0, firstSync));
-    }
-
-    /// <summary>8 data bits from 16 cells, each in the second cell of its pair.</summary>
-    private static int Byte(byte[] b, int p)
-    {
-        int v = 0;
-        for (int i = 0; i < 8; i++) v = v << 1 | b[p + 2 * i + 1];
-        return v;
     }
 
     private static int Word(byte[] b, int p)
