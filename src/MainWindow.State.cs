@@ -93,8 +93,10 @@ public partial class MainWindow
     private string? _portOverride;
 
     /// <summary>Das Format, mit dem gelesen, geschrieben oder formatiert wird: beim Kopieren das
-    /// des Kopierauftrags, beim Formatieren das des Dateisystems, sonst das gewählte.</summary>
-    private string EffectiveFormat => _copyFormat ?? (Mode == "erase" && FormatRadio.IsChecked == true ? FsFormat : _format);
+    /// des Kopierauftrags, beim Formatieren das des Dateisystems, beim Schreiben das des Formatfelds,
+    /// sonst das gewählte.</summary>
+    private string EffectiveFormat => _copyFormat ?? (Mode == "erase" && FormatRadio.IsChecked == true ? FsFormat
+        : Mode == "write" ? (WriteFormatBox.SelectedItem as ComboBoxItem)?.Tag as string ?? _format : _format);
 
     private static string DriveTypeText(string type) => new ToolDrive("", "", type).TypeText;
 

@@ -15,7 +15,9 @@ public sealed record MfmFormat(
     int Gap3 = 84,              // gap between sectors
     bool Iam = true,            // index address mark present
     int CSkew = 0,              // sector-ID skew per cylinder
-    int HSkew = 0)              // sector-ID skew per head
+    int HSkew = 0,              // sector-ID skew per head
+    int Gap4a = 80,             // 4E bytes before the first mark
+    int Sync = 12)              // 00 bytes before each ID mark
 {
     /// <summary>
     /// Example: 18 sectors of 512 bytes give 9216 bytes per track.

@@ -207,9 +207,9 @@ public static class MfmWriter
     private static byte[] EncodeIbm(MfmFormat f, byte[] img, int off, int cyl, int hdr, int head)
     {
         var c = new Cells();
-        // Gap4a: 4E ×80, 00 ×12, dann optional IAM
-        c.Bytes(0x4E, 80);
-        c.Bytes(0x00, 12);
+        // Gap4a: 4E ×Gap4a, 00 ×Sync, then the IAM if the format has one
+        c.Bytes(0x4E, f.Gap4a);
+        c.Bytes(0x00, f.Sync);
         if (f.Iam)
         {
             // 3 × C2-Sync (0x5224), IAM 0xFC, Gap1
@@ -230,8 +230,8 @@ public static class MfmWriter
             // With n = 9 and start 2, slot 0 holds sector index 7 and slot 2 holds index 0.
             int i = (((j - start) % n) + n) % n;
             int sec = f.FirstSector + i;
-            // ab dem zweiten Sektor 12 × 00 vor dem Sync
-            if (j > 0) c.Bytes(0x00, 12);
+            // from the second sector on, Sync × 00 before the A1 sync
+            if (j > 0) c.Bytes(0x00, f.Sync);
             // 0x4489 is A1 with a missing clock bit, which Byte cannot produce, so the cells are
             // copied raw.
             c.Raw(0x4489); c.Raw(0x4489); c.Raw(0x4489);

@@ -23,7 +23,7 @@ public class DeviceJobsTests
 
     [Theory]
     [InlineData("ibm.1440")]
-    [InlineData("atarist.720")]
+    [InlineData("atarist.880")]
     [InlineData("amiga.amigados")]
     public void MfmDiskWrittenReadsBack(string id)
     {
