@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Shapes;
 using RetroFluxer.Controls;
+using RetroFluxer.Services;
 
 namespace RetroFluxer;
 
@@ -78,7 +79,11 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
 
     internal Border CopyCard = new(), ToolsCard = new(), SystemAccent = new(), DbPanel = new(), C64Screen = new();
 
-    internal Expander ToolsDisk = new(), ToolsDrive = new(), ToolsImages = new(), ToolsCollection = new(),
+    /// <summary>
+    /// The tool groups carry their field name as Name, which OpenToolGroups stores.
+    /// </summary>
+    internal Expander ToolsDisk = new() { Name = nameof(ToolsDisk) }, ToolsDrive = new() { Name = nameof(ToolsDrive) },
+        ToolsImages = new() { Name = nameof(ToolsImages) }, ToolsCollection = new() { Name = nameof(ToolsCollection) },
         LogExpander = new();
 
     internal ToggleButton ThemeToggle = new(), ModeToggle = new();
@@ -94,7 +99,8 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
     internal ScrollViewer OptionsScroll = new();
     internal ListBox FormatList = new();
     /// <summary>
-    /// Added here as the first item of BootBox.
+    /// Added here as the second item of BootBox, after "none", which UpdateAll selects in its place
+    /// on the Atari.
     /// </summary>
     internal ComboBoxItem BootStdItem = new();
     internal DriveView DriveImg = new();
@@ -108,15 +114,45 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
     /// Controls made by these helpers are kept in no field, so their handler is the only link back
     /// to code.
     /// </summary>
-    private static MenuItem MenuEntry(RoutedEventHandler click) { var m = new MenuItem(); m.Click += click; return m; }
+    private MenuItem MenuEntry(string de, RoutedEventHandler click) { var m = Text(new MenuItem(), de); m.Click += click; return m; }
 
-    private static Button ClickButton(RoutedEventHandler click) { var b = new Button(); b.Click += click; return b; }
+    private Button ClickButton(string de, RoutedEventHandler click) { var b = Text(new Button(), de); b.Click += click; return b; }
 
     /// <summary>
     /// All six drive radios share one parent, so checking one unchecks the others. That is why only
-    /// Checked is handled.
+    /// Checked is handled. The drive's name is its text and its Tag (ConfiguredDrive).
     /// </summary>
-    private static RadioButton DriveRadio(RoutedEventHandler check) { var r = new RadioButton(); r.Checked += check; return r; }
+    private static RadioButton DriveRadio(string drive, RoutedEventHandler check) { var r = new RadioButton { Content = drive, Tag = drive }; r.Checked += check; return r; }
+
+    /// <summary>
+    /// Each control with a fixed text and that text in German. ApplyTexts sets them through
+    /// Loc.Tr when the layout is built and again on every language switch.
+    /// </summary>
+    private readonly List<(FrameworkElement Control, string De)> _texts = new();
+
+    private T Text<T>(T control, string de) where T : FrameworkElement { _texts.Add((control, de)); return control; }
+
+    private void ApplyTexts()
+    {
+        foreach (var (c, de) in _texts)
+            switch (c)
+            {
+                case HeaderedItemsControl m: m.Header = Loc.Tr(de); break;
+                case HeaderedContentControl h: h.Header = Loc.Tr(de); break;
+                case ContentControl b: b.Content = Loc.Tr(de); break;
+                case TextBlock t: t.Text = Loc.Tr(de); break;
+            }
+    }
+
+    /// <summary>
+    /// One item per value the code reads from the box's Tag; the first, the readers' default, is
+    /// selected.
+    /// </summary>
+    private void Choices(ComboBox box, params (string Tag, string De)[] items)
+    {
+        foreach (var (tag, de) in items) box.Items.Add(Text(new ComboBoxItem { Tag = tag }, de));
+        box.SelectedIndex = 0;
+    }
 
     /// <summary>
     /// Adds children in argument order, which is also their layout order, and returns the same
@@ -150,29 +186,43 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
         // ---- menu -------------------------------------------------------------
         VirtualDriveMenu.Click += VirtualDrive_Click;
         var menu = new Menu();
-        foreach (var item in new[]
+        // Between File and Help the entries are grouped like the tool groups of the sidebar.
+        foreach (var (header, entries) in new (string, MenuItem[])[]
         {
-            MenuEntry(OpenImage_Click), MenuEntry(OpenViewer_Click), MenuEntry(Settings_Click), VirtualDriveMenu,
-            MenuEntry(Exit_Click), MenuEntry(Format_Click), MenuEntry(CheckProtection_Click),
-            MenuEntry(AnalyzeTracks_Click), MenuEntry(DiskXray_Click), MenuEntry(Series_Click),
-            MenuEntry(SeriesWrite_Click), MenuEntry(DiskTest_Click), MenuEntry(DriveCheck_Click),
-            MenuEntry(Rpm_Click), MenuEntry(Clean_Click), MenuEntry(Seek0_Click), MenuEntry(Reset_Click),
-            MenuEntry(OpenImage_Click), MenuEntry(Convert_Click), MenuEntry(AnalyzeScp_Click),
-            MenuEntry(FluxToStx_Click), MenuEntry(Collection_Click), MenuEntry(ProtectionDb_Click),
-            MenuEntry(Labels_Click), MenuEntry(Manual_Click), MenuEntry(CheckUpdates_Click),
-            MenuEntry(Report_Click), MenuEntry(Website_Click), MenuEntry(Donate_Click), MenuEntry(About_Click)
+            ("_Datei", new[] { MenuEntry("Abbild ansehen", OpenImage_Click), MenuEntry("Viewer öffnen", OpenViewer_Click),
+                MenuEntry("Einstellungen", Settings_Click), VirtualDriveMenu, MenuEntry("Beenden", Exit_Click) }),
+            ("D_iskette", new[] { MenuEntry("Diskettenformat erkennen", Format_Click),
+                MenuEntry("Auf Kopierschutz prüfen", CheckProtection_Click), MenuEntry("Spuren analysieren", AnalyzeTracks_Click),
+                MenuEntry("Disketten-Röntgen", DiskXray_Click), MenuEntry("Serien-Sicherung", Series_Click),
+                MenuEntry("Serien-Schreiben", SeriesWrite_Click), MenuEntry("Diskettenzustand prüfen", DiskTest_Click) }),
+            ("_Laufwerk", new[] { MenuEntry("Laufwerks-Check", DriveCheck_Click), MenuEntry("Drehzahl messen", Rpm_Click),
+                MenuEntry("Laufwerk reinigen", Clean_Click), MenuEntry("Kopf auf Spur 0", Seek0_Click),
+                MenuEntry("Gerät zurücksetzen", Reset_Click) }),
+            ("_Abbilder", new[] { MenuEntry("Abbild ansehen", OpenImage_Click), MenuEntry("Umwandeln", Convert_Click),
+                MenuEntry("SCP-Datei analysieren", AnalyzeScp_Click), MenuEntry("Flux-Abbild in STX umwandeln", FluxToStx_Click) }),
+            ("_Sammlung", new[] { MenuEntry("Sammlung", Collection_Click), MenuEntry("Kopierschutz-Datenbank", ProtectionDb_Click),
+                MenuEntry("Etiketten drucken", Labels_Click) }),
+            ("_Hilfe", new[] { MenuEntry("Handbuch", Manual_Click), MenuEntry("Nach Updates suchen", CheckUpdates_Click),
+                MenuEntry("Problembericht", Report_Click), MenuEntry("Webseite", Website_Click), MenuEntry("Spenden", Donate_Click),
+                MenuEntry("Über RetroFluxer", About_Click) })
         })
-            menu.Items.Add(item);
+        {
+            var group = Text(new MenuItem(), header);
+            foreach (var item in entries) group.Items.Add(item);
+            menu.Items.Add(group);
+        }
 
         // ---- sidebar: device, drive, copy, tools -------------------------------
-        var settingsBtn = ClickButton(Settings_Click);
+        var settingsBtn = ClickButton("Einstellungen", Settings_Click);
         RefreshBtn.Click += Refresh_Click;
         PortBox.SelectionChanged += PortBox_SelectionChanged;
         Fill(DriveButtons,
-            DriveRadio(Drive_Checked), DriveRadio(Drive_Checked), DriveRadio(Drive_Checked),
-            DriveRadio(Drive_Checked), DriveRadio(Drive_Checked), DriveRadio(Drive_Checked));
+            DriveRadio("A", Drive_Checked), DriveRadio("B", Drive_Checked), DriveRadio("0", Drive_Checked),
+            DriveRadio("1", Drive_Checked), DriveRadio("2", Drive_Checked), DriveRadio("3", Drive_Checked));
         DriveTypeBox.SelectionChanged += DriveTypeBox_SelectionChanged;
+        Choices(DriveTypeBox, ("35", "3,5 Zoll"), ("525_40", "5,25 Zoll 40 Spuren"), ("525_80", "5,25 Zoll 80 Spuren"));
         DensityBox.SelectionChanged += DensityBox_SelectionChanged;
+        Choices(DensityBox, ("auto", "Dichte: automatisch"), ("low", "Dichte: niedrig (DD)"), ("high", "Dichte: hoch (HD)"));
         FlippyDriveCheck.Checked += Opt_Changed;
         FlippyDriveCheck.Unchecked += Opt_Changed;
         FlippyOffsetBox.TextChanged += Opt_Changed;
@@ -193,16 +243,20 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
             CopyVerifyCheck, CopyNormalBtn, CopyRawBtn, CopyWizardBtn);
 
         ToolsDisk.Content = Fill(new StackPanel(),
-            ClickButton(Format_Click), ClickButton(CheckProtection_Click), ClickButton(AnalyzeTracks_Click),
-            ClickButton(DiskXray_Click), ClickButton(Series_Click), ClickButton(SeriesWrite_Click),
-            ClickButton(DiskTest_Click));
+            ClickButton("Diskettenformat erkennen", Format_Click), ClickButton("Auf Kopierschutz prüfen", CheckProtection_Click),
+            ClickButton("Spuren analysieren", AnalyzeTracks_Click), ClickButton("Disketten-Röntgen", DiskXray_Click),
+            ClickButton("Serien-Sicherung", Series_Click), ClickButton("Serien-Schreiben", SeriesWrite_Click),
+            ClickButton("Diskettenzustand prüfen", DiskTest_Click));
         ToolsDrive.Content = Fill(new StackPanel(),
-            ClickButton(DriveCheck_Click), ClickButton(Rpm_Click), ClickButton(Clean_Click),
-            ClickButton(Seek0_Click), ClickButton(Reset_Click));
+            ClickButton("Laufwerks-Check", DriveCheck_Click), ClickButton("Drehzahl messen", Rpm_Click),
+            ClickButton("Laufwerk reinigen", Clean_Click), ClickButton("Kopf auf Spur 0", Seek0_Click),
+            ClickButton("Gerät zurücksetzen", Reset_Click));
         ToolsImages.Content = Fill(new StackPanel(),
-            ClickButton(OpenImage_Click), ClickButton(Convert_Click), ClickButton(AnalyzeScp_Click));
+            ClickButton("Abbild ansehen", OpenImage_Click), ClickButton("Umwandeln", Convert_Click),
+            ClickButton("SCP-Datei analysieren", AnalyzeScp_Click));
         ToolsCollection.Content = Fill(new StackPanel(),
-            ClickButton(Collection_Click), ClickButton(ProtectionDb_Click), ClickButton(Labels_Click));
+            ClickButton("Sammlung", Collection_Click), ClickButton("Kopierschutz-Datenbank", ProtectionDb_Click),
+            ClickButton("Etiketten drucken", Labels_Click));
         ToolsCard.Child = Fill(new StackPanel(), ToolsDisk, ToolsDrive, ToolsImages, ToolsCollection);
 
         DockTop(Fill(Sidebar, XmasHat, XmasGreeting, settingsBtn, VersionText, RefreshBtn, StatusDot, StatusText,
@@ -228,11 +282,12 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
         TabVirus.Checked += Tab_Checked;
         StopBtn.Click += Stop_Click;
         ActionBtn.Click += Action_Click;
-        var copyCmdBtn = ClickButton(CopyCmd_Click);
+        var copyCmdBtn = ClickButton("Befehl kopieren", CopyCmd_Click);
 
         // ---- virus page ---------------------------------------------------------
         VirusRepair.Click += RepairBoot_Click;
-        Fill(VirusPanel, ClickButton(ScanDisk_Click), ClickButton(ScanImage_Click), VirusReport, VirusRepair);
+        Fill(VirusPanel, ClickButton("Diskette prüfen", ScanDisk_Click), ClickButton("ADF prüfen …", ScanImage_Click),
+            VirusReport, VirusRepair);
 
         // ---- read page ----------------------------------------------------------
         FormatSearch.TextChanged += FormatSearch_TextChanged;
@@ -244,7 +299,7 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
         KeepScpCheck.Checked += Opt_Changed;
         KeepScpCheck.Unchecked += Opt_Changed;
         IpfFormatBox.SelectionChanged += Opt_Changed;
-        var browseFolderBtn = ClickButton(BrowseFolder_Click);
+        var browseFolderBtn = ClickButton("Ordner wählen …", BrowseFolder_Click);
         FolderBox.TextChanged += Opt_Changed;
         FileNameBox.TextChanged += Opt_Changed;
         SeriesCheck.Checked += Opt_Changed;
@@ -255,12 +310,17 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
         NoIndexCheck.Checked += Opt_Changed;
         NoIndexCheck.Unchecked += Opt_Changed;
         ReadSideBox.SelectionChanged += Opt_Changed;
+        // Flippy sides are counted from 1 (FlippySideTitle), heads from 0 (RangeText).
+        var flippySides = new[] { ("1", "Seite 1"), ("2", "Seite 2"), ("both", "Beide Seiten") };
+        var heads = new[] { ("all", "Beide Seiten"), ("0", "Seite 0"), ("1", "Seite 1") };
+        Choices(ReadSideBox, flippySides);
         RetriesBox.TextChanged += Opt_Changed;
         SeekRetriesBox.TextChanged += Opt_Changed;
         RevsBox.TextChanged += Opt_Changed;
         ReadFromBox.TextChanged += Opt_Changed;
         ReadToBox.TextChanged += Opt_Changed;
         ReadHeadsBox.SelectionChanged += Opt_Changed;
+        Choices(ReadHeadsBox, heads);
         AdjustSpeedBox.TextChanged += Opt_Changed;
         PllPeriodBox.TextChanged += Opt_Changed;
         PllPhaseBox.TextChanged += Opt_Changed;
@@ -272,6 +332,7 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
         FluxRevsBox.TextChanged += Opt_Changed;
         FluxReadRetriesBox.TextChanged += Opt_Changed;
         FluxHalfBox.SelectionChanged += Opt_Changed;
+        Choices(FluxHalfBox, ("", "Halbspuren: wie Verfahren"), ("on", "Halbspuren: ja"), ("off", "Halbspuren: nein"));
         Fill(ReadPanel, ProfileList,
             Fill(OtherFormatPanel, FormatSearch, FormatList),
             Fill(ProtectionPanel, ProtectionBox, ProtectionHint),
@@ -290,12 +351,13 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
 
         // ---- write page ---------------------------------------------------------
         EjectBtn.Click += EjectImage_Click;
-        var browseImageBtn = ClickButton(BrowseImage_Click);
+        var browseImageBtn = ClickButton("Abbild wählen …", BrowseImage_Click);
         WriteFileBox.TextChanged += WriteFile_Changed;
         WriteOnlineArchivesBtn.Click += OnlineArchivesClick;
         WriteFormatBox.SelectionChanged += Opt_Changed;
         WriteSideBox.SelectionChanged += Opt_Changed;
-        var browseImage2Btn = ClickButton(BrowseImage2_Click);
+        Choices(WriteSideBox, flippySides);
+        var browseImage2Btn = ClickButton("Abbild für Seite 2 wählen …", BrowseImage2_Click);
         WriteFile2Box.TextChanged += WriteFile2_Changed;
         WriteProtectionBox.SelectionChanged += Protection_Changed;
         FluxVerifyCheck.Checked += Opt_Changed;
@@ -320,6 +382,7 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
         WriteFromBox.TextChanged += Opt_Changed;
         WriteToBox.TextChanged += Opt_Changed;
         WriteHeadsBox.SelectionChanged += Opt_Changed;
+        Choices(WriteHeadsBox, heads);
         Fill(WritePanel, EjectBtn, browseImageBtn, WriteFileBox, WriteOnlineArchivesBtn, WriteFormatBox,
             WriteFormatHint,
             Fill(WriteSide2Panel, WriteSideBox, Fill(WriteFile2Panel, browseImage2Btn, WriteFile2Box), WriteSideHint),
@@ -341,12 +404,16 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
         VolIdBox.TextChanged += Opt_Changed;
         VolNameBox.TextChanged += Opt_Changed;
         BootBox.SelectionChanged += Opt_Changed;
-        BootBox.Items.Add(BootStdItem);
-        var browseBootBtn = ClickButton(BrowseBoot_Click);
+        Choices(BootBox, ("none", "Nicht startfähig"));
+        BootStdItem.Tag = "std";
+        BootBox.Items.Add(Text(BootStdItem, "Standard-Bootblock"));
+        Choices(BootBox, ("rf", "Mit RetroFluxer-Logo"), ("file", "Aus Datei …"));
+        var browseBootBtn = ClickButton("Datei wählen …", BrowseBoot_Click);
         BootFileBox.TextChanged += Opt_Changed;
         BootWriteBtn.Click += BootWrite_Click;
         BootClearBtn.Click += BootClear_Click;
         FormatSideBox.SelectionChanged += Opt_Changed;
+        Choices(FormatSideBox, flippySides);
         BothSidesCheck.Checked += Opt_Changed;
         BothSidesCheck.Unchecked += Opt_Changed;
         HfreqCheck.Checked += Opt_Changed;
@@ -356,6 +423,7 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
         EraseFromBox.TextChanged += Opt_Changed;
         EraseToBox.TextChanged += Opt_Changed;
         EraseHeadsBox.SelectionChanged += Opt_Changed;
+        Choices(EraseHeadsBox, heads);
         Fill(ErasePanel, FormatRadio, EraseOnlyRadio, EraseSeriesCheck,
             Fill(FormatOptions, FormatVerifyCheck, FsBox, VolNameLabel,
                 Fill(VolNamePanel, Fill(IdPanel, VolIdBox), VolNameBox),
@@ -369,9 +437,11 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
 
         // ---- disk expert --------------------------------------------------------
         StepBox.SelectionChanged += Opt_Changed;
+        Choices(StepBox, ("auto", "Schrittweite: automatisch"), ("0", "Schrittweite 0"), ("1", "Schrittweite 1"),
+            ("2", "Schrittweite 2 (Doppelschritt)"));
         Head0OffBox.TextChanged += Opt_Changed;
         Head1OffBox.TextChanged += Opt_Changed;
-        var browseDiskdefsBtn = ClickButton(BrowseDiskdefs_Click);
+        var browseDiskdefsBtn = ClickButton("Datei wählen …", BrowseDiskdefs_Click);
         DiskdefsBox.TextChanged += Opt_Changed;
         HardSectorsCheck.Checked += Opt_Changed;
         HardSectorsCheck.Unchecked += Opt_Changed;
@@ -407,7 +477,7 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
 
         // ---- log and status -----------------------------------------------------
         LogExpander.Content = DockTop(Fill(new DockPanel(),
-            ClickButton(CopyLog_Click), ClickButton(ClearLog_Click), LogBox));
+            ClickButton("Kopieren", CopyLog_Click), ClickButton("Leeren", ClearLog_Click), LogBox));
         var status = Fill(new DockPanel(), ElapsedText, Prog, StatusLine);
 
         var root = Fill(new DockPanel(), menu, status, LogExpander, Sidebar, actions, content);
@@ -417,5 +487,38 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
         DockPanel.SetDock(Sidebar, Dock.Left);
         DockPanel.SetDock(actions, Dock.Left);
         Content = root;
+
+        // ---- texts of the named controls that no other code gives one ----------
+        foreach (var (control, de) in new (FrameworkElement, string)[]
+        {
+            (VirtualDriveMenu, "Virtuelles Testlaufwerk"), (RefreshBtn, "Neu suchen"), (FlippyDriveCheck, "Laufwerk mit Flippy-Mod"),
+            (DriveSoundCheck, "Laufwerksgeräusche"), (CopyVerifyCheck, "Kopie prüfen"), (CopyWizardBtn, "Kopier-Assistent"),
+            (ToolsDisk, "Diskette"), (ToolsDrive, "Laufwerk"), (ToolsImages, "Abbilder"), (ToolsCollection, "Sammlung"),
+            (ThemeToggle, "Dunkel"), (ModeToggle, "Expert-Modus"), (SysOther, "Anderes"), (TabRead, "Lesen"),
+            (TabWrite, "Schreiben"), (TabErase, "Löschen/Formatieren"), (TabVirus, "Viren"), (StopBtn, "Stopp"),
+            (VirusRepair, "Bootblock reparieren"), (RawCheck, "Alle Spuren roh lesen"),
+            (KeepScpCheck, "Flux-Abbild (SCP) zusätzlich behalten"), (SeriesCheck, "Diskettenserie"),
+            (FlippyCheck, "Wendediskette: beide Seiten lesen"), (NoIndexCheck, "Ohne Indexsignal lesen"),
+            (RetriesLabel, "Wiederholungen"), (SeekRetriesLabel, "Positionier-Wiederholungen"), (ReadHeadsLabel, "Seiten"),
+            (AdjustSpeedLabel, "Drehzahl ausgleichen auf (U/min)"), (PllLabel, "PLL: Periode %, Phase %, Tiefpass µs"),
+            (HswapCheck, "Seitentausch (hswap)"), (EjectBtn, "Auswerfen"), (WriteOnlineArchivesBtn, "Online-Archiv"),
+            (FluxVerifyCheck, "Jede Spur prüfen"), (FluxEraseFirstCheck, "Vorher ganze Diskette löschen"),
+            (FluxHfreqCheck, "Hochfrequenz-Löschung"), (VerifyCheck, "Jede Spur prüfen"),
+            (EraseFirstCheck, "Vorher ganze Diskette löschen"), (WriteHfreqCheck, "Hochfrequenz-Löschung"),
+            (PreEraseCheck, "Jede Spur vorher löschen"), (EraseEmptyCheck, "Leere Spuren löschen"), (WriteHeadsLabel, "Seiten"),
+            (FormatRadio, "Formatieren"), (EraseOnlyRadio, "Nur löschen"), (EraseSeriesCheck, "Serie"),
+            (FormatVerifyCheck, "Jede Spur prüfen"), (VolNameLabel, "Diskettenname"), (EraseCaption, "Diskette löschen"),
+            (BothSidesCheck, "Beide Seiten"), (HfreqCheck, "Hochfrequenz + Gleichfeld"), (EraseHeadsLabel, "Seiten"),
+            (EraseWarn, "Der bisherige Inhalt der Diskette geht verloren."), (DiskdefsLabel, "Diskdefs-Datei"),
+            (HardSectorsCheck, "Hartsektoriert"), (ReverseCheck, "Spurdaten umkehren"), (Tg43Check, "TG43 auf Pin 2"),
+            (BasicHint, "Basic-Modus: nur die üblichen Optionen – für alle weiteren Parameter gelten die Vorgaben."),
+            (OpenFolderBtn, "Ordner öffnen"), (DirBtn, "Verzeichnis"), (DbOpenBtn, "Datenbank öffnen …"),
+            (ContentEmpty, "Noch kein Inhalt – eine Diskette lesen oder ein Abbild öffnen."), (LogExpander, "Protokoll")
+        })
+            Text(control, de);
+        // System names stay the same in every language.
+        SysAmiga.Content = "Amiga"; SysC64.Content = "Commodore 64"; SysAtari.Content = "Atari"; SysApple2.Content = "Apple II";
+        ApplyTexts();
+        Loc.Changed += () => Dispatcher.Invoke(ApplyTexts);
     }
 }
