@@ -1071,6 +1071,9 @@ namespace RetroFluxer
             int mark = _m.WizLogMark;
             _log[SCopy] = "";
             _copy = await _m.WizCopyAsync(RawChoice.IsChecked == true, _a);
+            // The C64 protection question answered with RAW: the wizard goes on with the RAW copy;
+            // the files of the dropped normal copy are still deleted on close.
+            if (_copy.SwitchToRaw) { _oldFiles.AddRange(_copy.Files); RawChoice.IsChecked = true; _copy = await _m.WizCopyAsync(true, _a); }
             Capture(SCopy, mark);
             // Nothing is checked for null here: WizCopyAsync must return a copy; a failed write
             // shows up as Copies == 0.

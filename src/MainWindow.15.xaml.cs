@@ -43,6 +43,7 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
     {
         if (_busy) return;
         SetBusy(true);
+        _cancelRequested = false;
         Prog.IsIndeterminate = true;
         StatusLine.Text = title + " …";
         Log("> RetroFluxer: " + title + " · Laufwerk " + CurrentDrive, true, false);
@@ -123,7 +124,8 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
         {
             // Cancellation is checked only between passes; a pass that has started runs to the
             // end.
-            for (int pass = 0; pass < 3 && !_cancelRequested; pass++)
+            int pass = 0;
+            for (; pass < 3 && !_cancelRequested; pass++)
             {
                 // With 80 cylinders the head goes up 0, 2 … 78 and down 79, 77 … 1, with a 60 ms
                 // pause at each step.
@@ -132,7 +134,7 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
             }
             // The head always ends on track 0.
             dev.SeekTo(0, 0);
-            return Loc.Tr("fertig (3 Durchgänge)");
+            return Loc.TrF($"fertig ({pass} von 3 Durchgängen)");
         });
     }
 

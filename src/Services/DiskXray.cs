@@ -553,7 +553,7 @@ public static class DiskXray
 					Sector = ok ? s.Byte(h + 16 * 3) : -1, HCyl = ok ? s.Byte(h + 16) : -1, NoData = true };
 				// The size code is limited to 0..7, so the data size ranges from 128 to 16384
 				// bytes; it stays in effect for the data blocks that follow.
-				if (ok) { size = 128 << (s.Byte(h + 16 * 5) & 7); s.Valid++; }
+				if (ok) { size = 128 << (s.Byte(h + 16 * 4) & 7); s.Valid++; }
 				after = h + 16 * 7;
 				s.Found.Add(new() { Kind = XrayKind.Sync, P0 = p0, P1 = h, Ok = true });
 				s.Found.Add(hdr);
@@ -600,7 +600,7 @@ public static class DiskXray
 				hdr = new() { Kind = XrayKind.Header, P0 = h, P1 = h + 16 * 7, Ok = ok,
 					Sector = ok ? s.Byte(h + 16 * 3) : -1, HCyl = ok ? s.Byte(h + 16) : -1, NoData = true };
 				// FM only supports size codes 0..3, which gives 128..1024 bytes.
-				if (ok) { size = 128 << (s.Byte(h + 16 * 5) & 3); s.Valid++; }
+				if (ok) { size = 128 << (s.Byte(h + 16 * 4) & 3); s.Valid++; }
 				after = h + 16 * 7;
 				s.Found.Add(hdr);
 			}

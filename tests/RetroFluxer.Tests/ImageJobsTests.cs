@@ -102,6 +102,15 @@ public class ImageJobsTests : IDisposable
     }
 
     [Fact]
+    public void XrayOfAnStImageFindsAllItsSectors()
+    {
+        var path = Path.Combine(_dir, "disk.st");
+        File.WriteAllBytes(path, BlankImage.AtariSt("ST", true));
+        var d = DiskXray.Load(path, _ => { });
+        Assert.Equal((1440, 1440), (d.SectorsTotal, d.SectorsOk));
+    }
+
+    [Fact]
     public void FindsAndRestoresADeletedFile()
     {
         var path = WithFile("disk.d64", BlankImage.D64("TEST", "01"));
