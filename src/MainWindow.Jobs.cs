@@ -4,8 +4,8 @@ using RetroFluxer.Services;
 
 namespace RetroFluxer;
 
-// Die Arbeiter der eigenen Lese-, Schreib- und Löschpfade: die Aufrufe aus 19 und 20 laufen
-// über die Arbeitsklassen (kj/kk/kl, gw, ma, lk, hw, MfmReadJob), die ihre Schritte tragen.
+// The workers of the program's own read, write and erase paths: the calls from 19 and 20 go
+// through the work classes (kj/kk/kl, gw, ma, lk, hw, MfmReadJob), which carry their steps.
 public partial class MainWindow
 {
     /// <summary>Der laufende Schreibauftrag, den Fortschritt und Phasen auf die Karte bringen.</summary>
@@ -97,7 +97,7 @@ public partial class MainWindow
         catch (Exception ex) { return (false, failed, Loc.TrText(ex.Message)); }
     }
 
-    // ---------------------------------------------------------------- Flux-Aufträge (C64)
+    // ---------------------------------------------------------------- Flux jobs (C64)
 
     /// <summary>Vor einem Flux-Auftrag: nichts läuft und ein Gerät ist da.</summary>
     private bool PrepareFlux()
@@ -120,7 +120,7 @@ public partial class MainWindow
         MapSummary.Text = "";
         _timer.Start();
         Map.OneBased = true;
-        // Die 1571 liest beide Seiten mit je 35 Spuren; sonst bis Spur 42.
+        // The 1571 reads both sides with 35 tracks each; otherwise up to track 42.
         Map.Reset(heads == 2 && !flippy ? 35 : 42, Math.Max(1, heads));
         if (flippy) Map.SideTitles = Enumerable.Range(0, heads).Select(FlippySideTitle).ToArray();
         MapSubtitle.Text = title;

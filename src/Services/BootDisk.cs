@@ -89,12 +89,7 @@ public sealed class BootDisk
         {
             // Ein Dateisystem hat die Diskette nur mit DOS‑Typ im Bootblock und gültigem Root‑Block.
             d.HasFileSystem = d._img.AsSpan(0, 3).SequenceEqual("DOS"u8) && d._img[3] <= 7 && d.ReadRoot(dev, cancel);
-            // A wrong checksum means no valid boot block. The comparison starts at byte 12, which
-            // skips the DOS type, checksum and root pointer, because these vary between disks.
-            d.Current = BinaryPrimitives.ReadUInt32BigEndian(d._img.AsSpan(4)) != BlankImage.AmigaBootSum(d._img) ? Kind.None
-                      : Same(d.Boot, BlankImage.AmigaBoot(null), 12) || Same(d.Boot, Workbench2, 12) ? Kind.Standard
-                      : Same(d.Boot, BlankImage.RetroFluxerBoot(true), 12) ? Kind.RetroFluxer
-                      : Kind.Custom;
+            d.Current = AmigaKind(d.Boot);
         }
         else
         {
@@ -105,6 +100,16 @@ public sealed class BootDisk
         }
         return d;
     }
+
+    /// <summary>Which boot block an Amiga boot area (1,024 bytes) holds; the virus scan of an ADF
+    /// classifies with it too.</summary>
+    internal static Kind AmigaKind(byte[] boot) =>
+        // A wrong checksum means no valid boot block. The comparison starts at byte 12, which
+        // skips the DOS type, checksum and root pointer, because these vary between disks.
+        BinaryPrimitives.ReadUInt32BigEndian(boot.AsSpan(4)) != BlankImage.AmigaBootSum(boot) ? Kind.None
+            : Same(boot, BlankImage.AmigaBoot(null), 12) || Same(boot, Workbench2, 12) ? Kind.Standard
+            : Same(boot, BlankImage.RetroFluxerBoot(true), 12) ? Kind.RetroFluxer
+            : Kind.Custom;
 
     private static bool Same(byte[] a, byte[] b, int from) => a.AsSpan(from).SequenceEqual(b.AsSpan(from));
 
@@ -299,7 +304,7 @@ public sealed class BootDisk
     }
 
     // Standard‑Bootblock neuerer Workbench‑Versionen
-    internal static readonly byte[] Workbench2 =
+    private static readonly byte[] Workbench2 =
         new byte[12].Concat(Convert.FromHexString("43FA003E70254EAEFDD84A80670C224008E9000600224EAEFE6243FA00184EAEFFA04A80670A20402068001670004E7570FF4E75646F732E6C69627261727900657870616E73696F6E2E6C696272617279"))
                     .Concat(new byte[931]).ToArray();
 }

@@ -29,12 +29,12 @@ public static class TrackAnalysis
         if (d.Length < 16 + 168 * 4 || d[0] != 'S' || d[1] != 'C' || d[2] != 'P')
             throw new InvalidDataException("Keine SCP-Datei.");
         int revs = d[5];
-        // Byte 11 ist die Auflösung in Vielfachen von 25 ns, 0 = 40 MHz.
+        // Byte 11 is the resolution in multiples of 25 ns; 0 means 40 MHz.
         double freq = 40e6 / (d[11] + 1);
         var list = new List<(int, FluxTrack)>();
         for (int key = 0; key < 168; key++)
         {
-            // Ein Eintrag 0 in der Tabelle heißt: Spur nicht im Abbild.
+            // An entry of 0 in the table means the track is not in the image.
             long off = BitConverter.ToUInt32(d, 16 + key * 4);
             if (off == 0) continue;
             if (off + 4 + revs * 12 > d.Length || d[off] != 'T' || d[off + 1] != 'R' || d[off + 2] != 'K')
@@ -43,14 +43,15 @@ public static class TrackAnalysis
             var index = new List<long> { 0 };
             for (int r = 0; r < revs; r++)
             {
-                // Je Umdrehung: Umlaufzeit, Anzahl der Werte und ihr Abstand vom TRK-Kopf.
+                // Per revolution: its duration, the number of values and their offset from the TRK
+                // header.
                 long e = off + 4 + r * 12;
                 uint len = BitConverter.ToUInt32(d, (int)e), n = BitConverter.ToUInt32(d, (int)e + 4);
                 long p = off + BitConverter.ToUInt32(d, (int)e + 8);
                 if (p + n * 2L > d.Length)
                     throw new InvalidDataException($"SCP: Spur {key / 2}.{key % 2} ist beschädigt.");
                 index.Add(len);
-                // Werte stehen big-endian; eine 0 trägt 65536 Ticks zum nächsten Wert bei.
+                // Values are big-endian; a 0 adds 65536 ticks to the next value.
                 int carry = 0;
                 for (long i = 0; i < n; i++, p += 2)
                 {
@@ -70,8 +71,8 @@ public static class TrackAnalysis
     {
         var tracks = FluxImages.Read(path);
         bool c64 = system == "c64";
-        // C64: nur die Seite 0; liegen die Zylinder nur bis 44, hat die Aufnahme ganze Spuren statt
-        // Halbspurschritten.
+        // C64: side 0 only. If the cylinders go no further than 44, the capture holds whole tracks
+        // rather than half-track steps.
         if (c64) tracks = tracks.Where(x => x.PhysIdx % 2 == 0).ToList();
         int step = c64 && tracks.Count > 0 && tracks.Max(x => x.PhysIdx / 2) < 45 ? 2 : 1;
         var res = new TrackReport?[tracks.Count];
@@ -110,7 +111,7 @@ public static class TrackAnalysis
                 TrackReport? rep;
                 if (c64)
                 {
-                    // Halbspuren haben keinen Platz in der Karte: sie melden nur ihren Bericht.
+                    // Half tracks have no cell on the map; they only report.
                     if (a % 2 == 0) progress(null, a / 2, 0, i * 100.0 / plan.Count);
                     gw.SeekTo(C64Disk.Cylinder(a, forty), 0);
                     rep = C64(new List<FluxTrack> { gw.ReadTrack(revs) }, a);
@@ -155,13 +156,13 @@ public static class TrackAnalysis
         int track = h / 2 + 1;
         var rep = new TrackReport { Cyl = h / 2, Name = half ? $"Halbspur {1 + h / 2.0:0.0}" : $"Spur {track}", Revs = r.Revs, Rpm = r.Rpm };
         if (!r.HasData) { rep.Unformatted = true; rep.Format = "unformatiert"; return rep; }
-        // Gleiche Fehler in jeder Umdrehung gehören zur Diskette (nur bis Spur 35).
+        // The same errors in every revolution belong to the disk (up to track 35 only).
         if (h < 70) r.FixedDefect = C64Flux.IsFixedDefect(reads, r);
         var i = r.Info;
         int std = G64.StandardSpeed(Math.Min(track, 40));
         rep.Format = r.NoSync ? (r.Note.Length > 0 ? r.Note : "ohne Syncs")
             : (i.SectorsOk > 0 ? "CBM-DOS" : "eigenes Format") + (r.Note.Length > 0 ? " · " + r.Note : "");
-        // Länge einer Umdrehung gegenüber der Standardlänge der gelesenen Zone.
+        // The length of a revolution against the standard length of the zone that was read.
         rep.LengthPct = (r.Data.Length * 8 * C64Flux.CellSeconds(r.Zone) / 0.2 - 1) * 100;
         rep.WeakBytes = r.WeakBytes;
         if (r.Zone != std) rep.Notes.Add($"Dichte: Zone {r.Zone} statt {std}");
@@ -184,7 +185,7 @@ public static class TrackAnalysis
         public byte[]? Data;
     }
 
-    private const double ZoneDev = 3;   // Prozent Abweichung der Bitzelle, ab der ein Abschnitt als Dichtezone gilt
+    private const double ZoneDev = 3;   // bit-cell deviation in percent from which a stretch is a density zone
 
     /// <summary>
     /// Wertet eine MFM-Spur aus, für den Amiga („amiga“, AmigaDOS) oder sonst den Atari ST
@@ -197,15 +198,18 @@ public static class TrackAnalysis
         var rep = new TrackReport { Cyl = cyl, Head = head, Name = $"{cyl}.{head}", Rpm = 60 / t.RevolutionSeconds,
             Unformatted = true, Format = "unformatiert" };
         if (t.Index.Count < 2) return rep;
-        // Umdrehungen wie beim Einlesen: die Flusswechsel zwischen zwei Indexmarken; was vor der
-        // ersten liegt, zählt nicht. Hinter jeder Umdrehung hängt ein Stück der nächsten (bei der
-        // letzten der Anfang der ersten), damit ein Sektor über den Index ganz lesbar ist.
+        // Revolutions as a read takes them: the flux transitions between two index marks; what
+        // lies before the first one does not count. Each revolution is followed by a piece of the
+        // next (the last one by the start of the first), so a sector across the index reads whole.
         var pulses = MfmDisk.Filtered(t, 0);
         var parts = new List<List<int>>();
+        // For each part, how far its first interval reaches back over the index before it.
+        var over = new List<long>();
         long acc = 0, at = 0;
         int pi = 0;
         foreach (long step in t.Index)
         {
+            over.Add(at - acc);
             at += step;
             var rp = new List<int>();
             while (pi < pulses.Count && acc + pulses[pi] <= at) { acc += pulses[pi]; rp.Add(pulses[pi++]); }
@@ -213,14 +217,19 @@ public static class TrackAnalysis
         }
         parts.Add(pulses.Skip(pi).ToList());
         var revs = new List<(List<int> Flux, List<int> Next)>();
+        // An interval across an index is split there, as FluxImages.CueAtIndex does, so each
+        // revolution starts at its index; a silent stretch before the index would otherwise shift
+        // every revolution after the first. The piece that follows a revolution keeps the whole
+        // interval, so the flux across the index stays as it was read.
         for (int r = 1; r < t.Index.Count; r++)
             if (parts[r].Count >= 1000)
-                revs.Add((parts[r], parts[r + 1].Count >= parts[r].Count / 5 ? parts[r + 1] : parts[1]));
+                revs.Add(([(int)(parts[r][0] - over[r]), .. parts[r].Skip(1)],
+                    parts[r + 1].Count >= parts[r].Count / 5 ? parts[r + 1] : parts[1]));
         if (revs.Count == 0) return rep;
         rep.Revs = revs.Count;
 
-        // Zelle aus der Umlaufzeit und der Zellenzahl des Standardformats; sind die kürzesten
-        // üblichen Abstände nur eine DD-Zelle lang statt zwei, ist die Diskette HD.
+        // The cell comes from the revolution time and the cell count of the standard format. If the
+        // shortest common intervals are one DD cell long instead of two, the disk is HD.
         bool hd = false;
         MfmFormat Std(bool ami) => MfmDisk.Get(ami ? (hd ? "amiga.amigados_hd" : "amiga.amigados") : (hd ? "ibm.1440" : "atarist.720"))!;
         double StdCells(MfmFormat f) => 60 / f.Rpm / (f.CellUs * 1e-6);
@@ -232,7 +241,7 @@ public static class TrackAnalysis
             cell = t.RevolutionSeconds * t.SampleFreq / StdCells(Std(amiga));
         }
 
-        // Zellen je Umdrehung (jeder Abstand auf ganze Zellen gerundet) und der Bitstrom der PLL
+        // Cells per revolution (each interval rounded to whole cells) and the PLL's bit stream.
         var bits = new List<byte[]>();
         var lens = new List<int>();
         foreach (var (flux, next) in revs)
@@ -247,7 +256,7 @@ public static class TrackAnalysis
             lens.Add(n);
         }
 
-        // Sektoren: zuerst im Format des Systems, sonst im anderen
+        // Sectors are looked for in the system's format first, otherwise in the other one.
         var hits = new List<Hit>();
         bool ami = amiga;
         void Scan() { for (int r = 0; r < bits.Count; r++) { if (ami) ScanAmiga(bits[r], lens[r], r, hits); else ScanIbm(bits[r], lens[r], r, hits); } }
@@ -255,8 +264,8 @@ public static class TrackAnalysis
         if (!hits.Any(x => x.HdrOk)) { hits.Clear(); ami = !ami; Scan(); }
         var good = hits.Where(x => x.HdrOk).ToList();
 
-        // Erste Umdrehung: wie gut die Abstände zu 2, 3 oder 4 Zellen passen (MFM oder Rauschen),
-        // und die mittlere Zelle je Hundertstel der Umdrehung
+        // First revolution: how well the intervals fit 2, 3 or 4 cells (MFM or noise), and the mean
+        // cell per hundredth of the revolution.
         var r0 = revs[0].Flux;
         long len0 = r0.Sum(x => (long)x);
         double c0 = (double)len0 / lens[0];
@@ -288,22 +297,22 @@ public static class TrackAnalysis
             var ids = good.Select(x => x.Id).Distinct().OrderBy(x => x).ToList();
             int first = ami ? 0 : f.FirstSector, expected = Math.Max(f.Secs, ids.Count);
             rep.Format = ami ? (hd ? "AmigaDOS HD" : "AmigaDOS") : $"IBM-MFM, {ids.Count} Sektoren";
-            // Köpfe, die eine andere Spur oder Seite nennen (Amiga: Spur = Zylinder × 2 + Kopf)
+            // Headers that name another track or side (Amiga: track = cylinder × 2 + head).
             int want = ami ? cyl * 2 + head : cyl;
             var foreign = good.Where(x => x.Cyl != want).GroupBy(x => x.Cyl).OrderByDescending(g => g.Count()).FirstOrDefault();
             if (foreign != null)
                 rep.Notes.Add(ami ? $"Sektorköpfe melden Spur {foreign.Key / 2}.{foreign.Key % 2}" : $"Sektorköpfe melden Spur {foreign.Key}");
             int side = MfmDisk.HeaderHead(f, head);
             if (!ami && good.FirstOrDefault(x => x.Side != side) is { } s) rep.Notes.Add($"Sektorköpfe melden Seite {s.Side}");
-            // Sektornummern außerhalb des üblichen Bereichs, andere Größen, doppelte Sektoren
+            // Sector numbers outside the usual range, other sizes, duplicate sectors.
             var odd = ids.Where(x => x < first || x >= first + Math.Max(f.Secs, 11)).ToList();
             if (odd.Count > 0) rep.Notes.Add("Sektornummern " + string.Join(", ", odd));
             foreach (var g in good.Where(x => x.Size != f.Bps).GroupBy(x => x.Id))
                 rep.Notes.Add($"Sektor {g.Key}: {g.First().Size} Byte");
             foreach (var id in good.GroupBy(x => (x.Rev, x.Id)).Where(g => g.Count() > 1).Select(g => g.Key.Id).Distinct())
                 rep.Notes.Add($"Sektor {id} doppelt");
-            // Ein Sektor ist gut, wenn er in einer Umdrehung fehlerfrei war. Liest er sich in jeder
-            // Umdrehung gleich falsch, ist er so geschrieben.
+            // A sector is good if it was free of errors in one revolution. If it reads equally
+            // wrong in every revolution, it was written that way.
             int ok = 0, meant = 0;
             foreach (var id in ids)
             {
@@ -317,9 +326,9 @@ public static class TrackAnalysis
         }
         if (rep.LengthPct > 3) rep.Notes.Add($"lange Spur ({rep.LengthPct:+0.0} %)");
 
-        // Dichtezonen: Abschnitte, deren Zelle um mehr als ZoneDev Prozent von der der Spur
-        // abweicht. Ein Abschnitt zählt nur, wenn fast alle seine Abstände glatte Vielfache seiner
-        // Zelle sind (kein Rauschen), und eine Zone braucht zwei Abschnitte.
+        // Density zones: stretches whose cell differs from the track's by more than ZoneDev
+        // percent. A stretch counts only if nearly all its intervals are whole multiples of its
+        // cell (no noise), and a zone needs two stretches.
         var wc = new double[100];
         var wFit = new int[100];
         pos = 0;
@@ -351,7 +360,7 @@ public static class TrackAnalysis
                 rep.Notes.Add("Dichte abweichend: " + string.Join(", ", rep.Zones.Select(z => $"{z.Start:0}–{z.End:0} % ({z.Dev:+0.0;-0.0} %)")));
         }
 
-        // Weak Bits: auf Spuren mit Sektoren nur in deren Datenblöcken gesucht
+        // Weak bits: on tracks with sectors they are looked for only in the data blocks.
         FindWeak(rep, bits, lens, good.Count == 0 ? null : hits.Where(x => x.Rev == 0 && x.Data != null).Select(x => (x.DataPos, x.DataEnd)).ToList());
 
         rep.Standard = good.Count > 0 && ami == amiga && rep.Notes.Count == 0;
@@ -365,7 +374,7 @@ public static class TrackAnalysis
         return v;
     }
 
-    // Datenbit eines MFM-Bytes: jede zweite Zelle hinter der Taktzelle
+    // An MFM byte from its data cells: every second cell, each one after its clock cell.
     private static int Byte(byte[] b, int p)
     {
         int v = 0;
@@ -392,13 +401,13 @@ public static class TrackAnalysis
                 var x = new byte[7];
                 ushort crc = 0xCDB4;
                 for (int k = 0; k < 7; k++) crc = MfmDisk.Crc16(crc, x[k] = (byte)Byte(b, h + 16 * k));
-                // Der WD1772 des ST wertet nur die unteren zwei Bits der Größe aus.
+                // The ST's WD1772 takes only the lower two bits of the size.
                 hdr = new Hit { Rev = rev, Pos = h, HdrOk = crc == 0, Cyl = x[1], Side = x[2], Id = x[3], Size = 128 << (x[4] & 3) };
                 hits.Add(hdr);
                 i = h + 16 * 7 - 1;
                 w = 0;
             }
-            // Die Datenmarke folgt höchstens 70 Bytes hinter dem Kopf.
+            // The data mark follows at most 70 bytes after the header.
             else if (mark is 0xFB or 0xF8 && hdr != null && h - hdr.Pos < 77 * 16)
             {
                 int end = h + 16 * (hdr.Size + 3);
@@ -428,7 +437,7 @@ public static class TrackAnalysis
             if (w != 0x44894489) continue;
             int h = i + 1;
             if (i - 31 >= n || h + 448 + 8192 > b.Length) break;
-            // Ein drittes Syncwort: der Sektor beginnt erst dahinter.
+            // A third sync word: the sector starts only after it.
             if (Word(b, h, 16) == 0x4489) continue;
             uint info = (Word(b, h, 32) & M) << 1 | Word(b, h + 32, 32) & M, hs = 0, ds = 0;
             for (int k = 0; k < 10; k++) hs ^= Word(b, h + 32 * k, 32);
@@ -444,8 +453,8 @@ public static class TrackAnalysis
             hits.Add(new Hit { Rev = rev, Pos = h, HdrOk = ok, Id = (int)(info >> 8 & 0xFF), Cyl = (int)(info >> 16 & 0xFF), Data = d,
                 DataOk = ok && (ds & M) == ((Word(b, h + 384, 32) & M) << 1 | Word(b, h + 416, 32) & M),
                 DataPos = h + 448, DataEnd = h + 448 + 8192 });
-            // Hinter einem guten Kopf erst am Ende der Daten weitersuchen, damit Muster in den
-            // Daten nicht als Sync gelten.
+            // After a good header the search goes on only at the end of the data, so patterns in
+            // the data do not count as a sync.
             if (ok) { i = h + 448 + 8000; w = 0; }
         }
     }
@@ -482,14 +491,14 @@ public static class TrackAnalysis
             if (same * 2 < bits.Count - 1) weak.Add(o);
         }
         if (weak.Count == 0 || regions == null && weak.Count < 3) return;
-        // Unstable zählt die Zellen der instabilen Abschnitte.
+        // Unstable counts the cells of the unstable stretches.
         rep.Unstable = weak.Count * 256;
         rep.WeakBytes = weak.Count * 16;
         rep.Windows = weak.Count(o => !weak.Contains(o - 256));
         rep.Notes.Add($"Weak Bits: {rep.WeakBytes} Byte in {rep.Windows} Bereich(en)");
     }
 
-    // ---------- Zusammenfassung und Vergleich ----------
+    // ---------- Summary and comparison ----------
 
     private static string Names(IEnumerable<string> names)
     {
@@ -541,7 +550,7 @@ public static class TrackAnalysis
             var ck = KindsOf(c);
             var missing = sk.Where(k => k != "nur " && !ck.Contains(k)).ToList();
             var extra = ck.Where(k => !sk.Contains(k)).ToList();
-            // C64: was hinter „ · “ steht, ist eine Bemerkung zur Lesung, kein Format
+            // C64: what follows " · " is a remark on the read, not a format.
             string fs = s.Format.Split(" · ")[0], fc = c.Format.Split(" · ")[0];
             if (fs != fc) rows.Add(Row(TrackState.Bad, $"Format: {fs} → {fc}"));
             else if (missing.Count > 0) rows.Add(Row(TrackState.Bad, "fehlt in der Kopie: " + string.Join(", ", missing.Select(KindText)), true));

@@ -174,18 +174,29 @@ public class DeviceJobsTests
     }
 
     [Fact]
-    public void AmigaBootBlockWrittenAndCleared()
+    public void AmigaBootBlockRepairedWrittenAndCleared()
     {
         using var standIn = new DeviceStandIn();
         var f = MfmDisk.Get("amiga.amigados")!;
         var adf = BlankImage.Adf("Boot", false, false, false);
+        // Start code of its own, as a boot-block virus brings it.
+        BlankImage.InstallAmigaBoot(adf, Pattern(1024));
         // The boot track and the root block's track.
-        MfmWriter.Write(standIn.Port, "A", f, adf, new MfmWriter.Options(Only: new HashSet<(int, int)> { (0, 0), (40, 0) }),
-            (_, _, _, _, _) => { }, () => false);
+        var only = new HashSet<(int, int)> { (0, 0), (40, 0) };
+        MfmWriter.Write(standIn.Port, "A", f, adf, new MfmWriter.Options(Only: only), (_, _, _, _, _) => { }, () => false);
 
+        // MainWindow.Virus: the scan classifies the boot block, the repair writes the standard one.
         var disk = ReadBoot(standIn.Port);
         Assert.True(disk.HasFileSystem);
-        Assert.Equal(BootDisk.Kind.None, disk.Current);
+        Assert.Equal(BootDisk.Kind.Custom, disk.Current);
+        Assert.Equal([(0, 0)], WriteBoot(standIn.Port, disk, "std"));
+        var (back, _) = MfmDisk.Read(standIn.Port, "A", f, ReadOptions(), (_, _, _, _, _) => { }, () => false, only);
+        BlankImage.InstallAmigaBoot(adf, null);
+        foreach (var (c, h) in only) Assert.Equal(Track(f, adf, c, h), Track(f, back, c, h));
+
+        // MainWindow.Boot: the boot-block buttons.
+        disk = ReadBoot(standIn.Port);
+        Assert.Equal(BootDisk.Kind.Standard, disk.Current);
         Assert.Equal([(0, 0)], WriteBoot(standIn.Port, disk, "rf"));
 
         disk = ReadBoot(standIn.Port);

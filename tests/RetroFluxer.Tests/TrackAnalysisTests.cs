@@ -50,6 +50,10 @@ public class TrackAnalysisTests
     // (data cells are the odd ones on both formats).
     static void Damage(byte[] c) { int i = 4001; while (c[i] == 0) i += 2; c[i] = 0; }
 
+    // No flux over the last 600 cells: a track whose writing stops before the index (the surface
+    // test writes 98.5 % of a revolution).
+    static void StopsBeforeIndex(byte[] c) => Array.Clear(c, c.Length - 600, 600);
+
     // Other cells over 512 cells of the first sector's data, a different pattern for each period.
     static Action<byte[]> Fuzz(int period) => c => { for (int i = 4000; i < 4512; i++) c[i] = (byte)(i % period == 0 ? 1 : 0); };
 
@@ -96,7 +100,8 @@ public class TrackAnalysisTests
     public void WrittenTrackIsStandardAndOneWithADamagedSectorIsNot(string system, string id)
     {
         var (f, img) = Image(id);
-        var r = TrackAnalysis.Mfm(Flux(Rev(f, img, 3, 1), Rev(f, img, 3, 1), Rev(f, img, 3, 1)), 3, 1, system);
+        var good = Rev(f, img, 3, 1, StopsBeforeIndex);
+        var r = TrackAnalysis.Mfm(Flux(good, good, good), 3, 1, system);
         Assert.True(r.Standard, r.Detail);
         Assert.Equal(TrackState.Good, r.State);
         Assert.InRange(r.LengthPct, -1, 1);
