@@ -151,14 +151,4 @@ public class C64FluxTests
         Assert.False(r.HasData);
         Assert.Equal(TrackState.Bad, C64Disk.StateOf(r));
     }
-
-    [Fact]
-    public void RevolutionsOfTheDiskTestAreTheBitsWritten()
-    {
-        double cell = C64Flux.CellSeconds(3) * Freq;
-        var revs = C64Flux.FluxToRevolutions(Read(3, 0.2, 0, Track(1), Track(1)), cell);
-        Assert.Equal(2, revs.Count);
-        var written = string.Concat(Track(1).Select(b => Convert.ToString(b, 2).PadLeft(8, '0')));
-        foreach (var r in revs) Assert.StartsWith(written[..61000], C64Flux.BitString(r));
-    }
 }

@@ -186,6 +186,8 @@ public class DeviceCheckJobsTests : IDisposable
         Assert.Equal(1, report.Level);
         Assert.Contains("Daten auf Zusatzspur(en) 36", report.Features);
         Assert.Contains(report.Tracks, t => t.Item1 == "Spur 36");
+        // The copy wizard advises the raw copy for it.
+        Assert.True(CopyAdvisor.Advise("c64", report).Raw);
     }
 
     [Fact]

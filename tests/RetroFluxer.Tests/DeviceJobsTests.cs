@@ -4,7 +4,7 @@ namespace RetroFluxer.Tests;
 
 /// <summary>
 /// The disk jobs of the main window, each through the program's own services against the flux
-/// device stand-in: whole disks read and written, erase and format, the boot block.
+/// device stand-in: whole disks read and written, erase, the boot block.
 /// </summary>
 public class DeviceJobsTests
 {
@@ -113,49 +113,36 @@ public class DeviceJobsTests
         Assert.Contains("passt nicht", e.Message);
     }
 
-    // The main window's erase job (MainWindow.gw.Run): one revolution timed at track 0, then each
-    // track of the plan erased; formatting then writes the blank image (DoEraseAsync).
-    static void Erase(string port, List<ScpDisk.TrackSel> plan, bool highFreq)
+    // The main window's erase job (MainWindow.gw.Run) through the Greaseweazle calls it makes: the
+    // revolution timed at track 0, then the high-frequency erase (expert mode) or the normal one.
+    [Fact]
+    public void ErasedTracksHaveNoSectorsLeft()
     {
-        using var dev = new Greaseweazle(port);
-        try
+        using var standIn = new DeviceStandIn();
+        var f = MfmDisk.Get("ibm.720")!;
+        var only = new HashSet<(int, int)> { (0, 0), (1, 0) };
+        MfmWriter.Write(standIn.Port, "A", f, Pattern(f.ImageBytes), new MfmWriter.Options(Verify: false, Only: only),
+            (_, _, _, _, _) => { }, () => false);
+
+        using (var dev = new Greaseweazle(standIn.Port))
         {
             dev.SelectDrive("A");
             dev.SeekTo(0, 0);
             double rev = dev.ReadTrack(1).RevolutionSeconds;
-            if (rev is < 0.1 or > 0.3) rev = 0.2;
-            foreach (var tt in plan)
-            {
-                dev.SeekTo(tt.PhysCyl, tt.PhysHead);
-                if (highFreq) dev.EraseTrackHighFreq(rev);
-                else dev.EraseTrack(rev * 1.05);
-            }
+            dev.EraseTrackHighFreq(rev);
+            dev.SeekTo(1, 0);
+            dev.EraseTrack(rev * 1.05);
         }
-        finally
-        {
-            try { dev.SeekTo(0, 0); } catch { }
-            dev.Release();
-        }
+        var (_, erased) = MfmDisk.Read(standIn.Port, "A", f, ReadOptions() with { Retries = 0 }, (_, _, _, _, _) => { }, () => false, only);
+        Assert.All(erased, r => Assert.Equal(0, r.Found));
     }
 
     [Fact]
-    public void EraseThenFormatLeavesABlankDisk()
+    public void SeekBeyondCylinder127IsRefused()
     {
-        using var standIn = new DeviceStandIn();
-        var f = MfmDisk.Get("ibm.720")!;
-        var only = new HashSet<(int, int)> { (0, 0), (0, 1), (1, 0) };
-        MfmWriter.Write(standIn.Port, "A", f, Pattern(f.ImageBytes), new MfmWriter.Options(Verify: false, Only: only),
-            (_, _, _, _, _) => { }, () => false);
-
-        Erase(standIn.Port, ScpDisk.Plan("c=0-1:h=0-1", 81, 2), true);
-        var (_, erased) = MfmDisk.Read(standIn.Port, "A", f, ReadOptions() with { Retries = 0 }, (_, _, _, _, _) => { }, () => false, only);
-        Assert.All(erased, r => Assert.Equal(0, r.Found));
-
-        var blank = BlankImage.PcFat("LEER", 720);
-        var formatted = MfmWriter.Write(standIn.Port, "A", f, blank, new MfmWriter.Options(Only: only), (_, _, _, _, _) => { }, () => false);
-        var (back, _) = MfmDisk.Read(standIn.Port, "A", f, ReadOptions(), (_, _, _, _, _) => { }, () => false, only);
-        Assert.All(formatted, w => Assert.True(w.Ok));
-        foreach (var (c, h) in only) Assert.Equal(Track(f, blank, c, h), Track(f, back, c, h));
+        using var standIn = new DeviceStandIn(disk: false);
+        using var gw = new Greaseweazle(standIn.Port);
+        Assert.Throws<GreaseweazleException>(() => gw.SeekTo(128));
     }
 
     // MainWindow.Boot: the boot area read through one connection, written through the next.

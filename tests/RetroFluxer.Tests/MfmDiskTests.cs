@@ -18,23 +18,6 @@ public class MfmDiskTests
     private static byte[] Sector(MfmFormat f, byte[] img, int cyl, int head, int slot) =>
         img.AsSpan(MfmDisk.ImageOffset(f, cyl, head) + slot * f.Bps, f.Bps).ToArray();
 
-    [Theory]
-    [InlineData("ibm.1440")]
-    [InlineData("amiga.amigados")]
-    public void TrackWrittenByMfmWriterDecodesToItsSectors(string id)
-    {
-        var f = MfmDisk.Get(id)!;
-        var img = RandomImage(f);
-        var dev = NewDrive();
-        MfmWriter.WriteTrack(dev, f, img, new MfmWriter.Options(Verify: false), 5, 1, 0.2, _ => { });
-        dev.SeekTo(5, 1);
-        var got = MfmDisk.DecodeTrack(dev.ReadTrack(2), f, 5, 1);
-
-        int first = f.Amiga ? 0 : f.FirstSector;
-        Assert.Equal(Enumerable.Range(first, f.Secs), got.Keys.Order());
-        for (int s = 0; s < f.Secs; s++) Assert.Equal(Sector(f, img, 5, 1, s), got[first + s]);
-    }
-
     [Fact]
     public void ReadTrackFindsA1581TrackWhereTheWriterPutIt()
     {

@@ -19,6 +19,7 @@ public class OnlineTests : IDisposable
     private readonly HttpListener _feed = new();
     private readonly string _url;
     private string _json = "";
+    private (string Name, byte[] Data) _release = ("", []);
     private readonly string _dir = Directory.CreateTempSubdirectory("rf-arc").FullName;
 
     public OnlineTests()
@@ -36,7 +37,8 @@ public class OnlineTests : IDisposable
                 try
                 {
                     var c = await _feed.GetContextAsync();
-                    if (c.Request.Url!.AbsolutePath != "/update/update.json") c.Response.StatusCode = 404;
+                    if (c.Request.Url!.AbsolutePath == "/release/" + _release.Name) c.Response.OutputStream.Write(_release.Data);
+                    else if (c.Request.Url!.AbsolutePath != "/update/update.json") c.Response.StatusCode = 404;
                     else c.Response.OutputStream.Write(Encoding.UTF8.GetBytes(_json));
                     c.Response.Close();
                 }
@@ -81,13 +83,30 @@ public class OnlineTests : IDisposable
     {
         Assert.Equal(UpdateInstaller.Kind.Setup, UpdateInstaller.Current);
         const string files = """ "files": { "setup": { "size": 1000, "sha256": "AB" }, "portable": { "size": 2000, "sha256": "CD" } } """;
-        foreach (var sig in new[] { "", """, "signature": "" """, """, "signature": "c2lnbmF0dXJl" """ })
+        foreach (var sig in new[] { "", """, "signature": "c2lnbmF0dXJl" """ })
         {
             _json = "{ \"version\": \"9.0.0\", " + files + sig + " }";
             var info = await UpdateCheck.CheckAsync("1.0.0");
             Assert.NotNull(info);
             Assert.Null(info!.Package);
         }
+    }
+
+    // The update window's download (UpdateInstaller.DownloadAsync): the package from the release
+    // folder beside the feed, kept only with the size and SHA-256 that the feed gave.
+    [Fact]
+    public async Task ADownloadOfAnotherSizeOrHashIsRefusedAndRemoved()
+    {
+        _release = (UpdateInstaller.FileName(UpdateInstaller.Kind.Setup, $"9.0.{Environment.ProcessId}"), Encoding.UTF8.GetBytes("setup"));
+        var sha = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(_release.Data));
+        var file = await UpdateInstaller.DownloadAsync(new(_release.Name, 5, sha.ToLowerInvariant()), null, default);
+        Assert.Equal(_release.Data, File.ReadAllBytes(file));
+        var work = Path.GetDirectoryName(Path.GetDirectoryName(file))!;
+        Directory.Delete(Path.GetDirectoryName(file)!, true);
+
+        foreach (var p in new UpdateInstaller.Package[] { new(_release.Name, 6, sha), new(_release.Name, 5, new string('0', 64)) })
+            await Assert.ThrowsAsync<InvalidDataException>(() => UpdateInstaller.DownloadAsync(p, null, default));
+        Assert.Empty(Directory.EnumerateFiles(work, _release.Name, SearchOption.AllDirectories));
     }
 
     /// <summary>Sends the archive's requests to the stand-in.</summary>

@@ -33,6 +33,28 @@ public class RecordsTests : IDisposable
         Assert.False(advice.Raw);
     }
 
+    // The copy wizard (CopyWizardWindow.Analyze after MainWindow.WizAnalyzeAsync): a C64 disk read
+    // on the stand-in, its report and the advice for its title; a copy recorded as not running
+    // (CopyAdvisor.Record) turns the next advice for that title.
+    [Fact]
+    public void CopyWizardAdvisesANormalCopyOfAStandardDiskAndRemembersWhatDidNotRun()
+    {
+        using var standIn = new DeviceStandIn();
+        C64Disk.Write(standIn.Port, "A", false, G64.Parse(D64Gcr.ToG64(BlankImage.D64("WIZARD", "W1")))!, null,
+            CopyProtections.None, false, _ => { }, () => false);
+        var res = C64Disk.Read(standIn.Port, "A", false, CopyProtections.Auto, _ => { }, () => false);
+        var g = G64.Parse(res.G64)!;
+        var report = ProtectionCheck.FromC64(g, res);
+        var title = ImageInspector.DiskName(g.ToD64(out _))!;
+
+        var advice = CopyAdvisor.Advise("c64", report, title);
+        Assert.Equal((false, "Normale Kopie (D64)", false), (advice.Raw, advice.Method, advice.FromDb));
+
+        CopyAdvisor.Record(new WizardOutcome { SystemId = "c64", Title = title, Method = advice.Method, Copied = true, Result = "läuft nicht" }, report, "1.0");
+        advice = CopyAdvisor.Advise("c64", report, title);
+        Assert.Equal((true, true), (advice.Raw, advice.FromDb));
+    }
+
     [Fact]
     public void SettingsExportAndImportAndAForeignFileIsRefused()
     {

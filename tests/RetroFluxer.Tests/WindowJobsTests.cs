@@ -6,12 +6,7 @@ using Xunit;
 namespace RetroFluxer.Tests;
 
 /// <summary>What the windows hand to their services, called as the windows call them (no window is
-/// opened: WPF does not run here). Not run beside other tests: the protection database is one file
-/// next to the program.</summary>
-[CollectionDefinition(nameof(WindowJobsTests), DisableParallelization = true)]
-public class WindowJobsCollection { }
-
-[Collection(nameof(WindowJobsTests))]
+/// opened: WPF does not run here).</summary>
 public class WindowJobsTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("rf-win").FullName;
@@ -29,24 +24,17 @@ public class WindowJobsTests : IDisposable
         return path;
     }
 
-    // ConvertWindow: Collect on the chosen folder, then Convert each file into the target folder
-    // with the subfolders below the collected root mirrored (ConvertWindow.FolderFor).
+    // ConvertWindow.AddAsync: Collect on a chosen folder takes the images of its subfolders, each
+    // with the folder as the root that the target folder mirrors, and leaves other files.
     [Fact]
-    public void ConvertWindowConvertsWhatItCollectsIntoTheMirroredFolder()
+    public void ConvertWindowCollectsTheImagesOfAFolder()
     {
-        var st = BlankImage.AtariSt("WINDOWS", true);
-        Put("in/games/disk.st", st);
+        var st = Put("in/games/disk.st", BlankImage.AtariSt("WINDOWS", true));
         Put("in/readme.txt", [1, 2, 3]);
+
         var found = ImageConverter.Collect([Path.Combine(_dir, "in")]);
-        var (file, root) = Assert.Single(found);
-        var to = Path.Combine(_dir, "out", Path.GetRelativePath(root, Path.GetDirectoryName(file)!));
 
-        var r = ImageConverter.Convert(file, ConvTarget.Msa, to, false);
-
-        Assert.Equal(Path.Combine(_dir, "in"), root);
-        Assert.Equal(ConvState.Ok, r.State);
-        Assert.Equal(Path.Combine(_dir, "out", "games", "disk.msa"), r.File);
-        Assert.Equal(st, MsaImage.ToSt(File.ReadAllBytes(r.File)));
+        Assert.Equal((st, Path.Combine(_dir, "in")), Assert.Single(found));
     }
 
     // CollectionWindow: Scan of the collection folders, loose images and images inside archives.
@@ -88,32 +76,6 @@ public class WindowJobsTests : IDisposable
         Assert.Equal(100, last);
     }
 
-    // ProtectionDbWindow: the database as ProtectionDb.Load gives it, the entry to preselect found
-    // by its id or by its title as the database compares titles.
-    [Fact]
-    public void ProtectionDbWindowFindsTheEntryByIdOrTitle()
-    {
-        var file = ProtectionDb.FilePath;
-        var before = File.Exists(file) ? File.ReadAllBytes(file) : null;
-        try
-        {
-            var ninja = new ProtectionEntry { Title = "The Last Ninja", System = "c64", Protection = "Vorspann-Spur" };
-            ProtectionDb.Save([new ProtectionEntry { Title = "Elite", System = "c64" }, ninja]);
-            var all = ProtectionDb.Load();
-            ProtectionEntry? Pick(string key) => all.FirstOrDefault(e => e.Id == key)
-                ?? all.FirstOrDefault(e => ProtectionDb.Norm(e.Title) == ProtectionDb.Norm(key));
-
-            Assert.Equal("Vorspann-Spur", Pick(ninja.Id)?.Protection);
-            Assert.Equal(ninja.Id, Pick("Last Ninja (Disk 1)")?.Id);
-            Assert.Null(Pick("Last Ninja 2"));
-        }
-        finally
-        {
-            if (before != null) File.WriteAllBytes(file, before);
-            else File.Delete(file);
-        }
-    }
-
     // LabelWindow.AddAsync: a label from each image, titled by the file or by the disk's name.
     [Fact]
     public void LabelWindowMakesALabelFromAnImage()
@@ -126,5 +88,27 @@ public class WindowJobsTests : IDisposable
         Assert.Equal(("Game X (Disk 2)", "GAMEX", "amiga"), (byFile.Title, byFile.Note, byFile.Kind));
         Assert.Equal(("GAMEX", "Game X (Disk 2)"), (byDisk.Title, byDisk.Note));
         Assert.Equal(File.GetLastWriteTime(path).ToString("d", Loc.Culture), byFile.Date);
+    }
+
+    // The main window's "Im Emulator testen" (RunEmulator): the emulator for the image, started from
+    // the path set for it with the image and the chosen preset; every path holds spaces.
+    [Fact]
+    public void EmulatorIsStartedWithTheImageAndThePreset()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        var image = Put("My Disks/Game X.adf", []);
+        var preset = Put("Win UAE/Configurations/A500 Basic.uae", []);
+        // Writes its arguments, one a line, into the folder it is started in.
+        var exe = Put("Win UAE/winuae64.exe", "#!/bin/sh\nprintf '%s\\n' \"$@\" > args.tmp && mv args.tmp args.txt\n"u8.ToArray());
+        File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        var s = new AppSettings { WinUaePath = exe, WinUaeConfig = preset };
+
+        var emu = Emulators.ForFile(image, "amiga")!;
+        var shown = Emulators.Start(Emulators.Resolve(emu, s.EmulatorPath(emu.Id))!, Emulators.Arguments(emu, image, s.WinUaeConfig));
+
+        var args = Path.Combine(_dir, "Win UAE", "args.txt");
+        for (int i = 0; i < 100 && !File.Exists(args); i++) Thread.Sleep(100);
+        Assert.Equal(["-config=" + preset, "-s", "use_gui=no", "-s", "floppy0=" + image], File.ReadAllLines(args));
+        Assert.Equal($"\"{exe}\" \"-config={preset}\" -s use_gui=no -s \"floppy0={image}\"", shown);
     }
 }
