@@ -375,12 +375,20 @@ public partial class MainWindow : ISeriesWriteHost, IDriveHost
         return reps;
     }
     /// <summary>
-    /// Reads the inserted disk and compares it with the reference analysis. Returns null if that
-    /// read was cancelled or failed.
+    /// Reads the inserted disk, or analyses the SCP file <paramref name="scp"/> of the virtual
+    /// test drive, and compares it with the reference analysis. Returns null if that read was
+    /// cancelled or failed.
     /// </summary>
-    private async Task<(bool ok, string summary)?> VerifyAgainstAsync(List<TrackReport> reference, string sys, string refName)
+    private async Task<(bool ok, string summary)?> VerifyAgainstAsync(List<TrackReport> reference, string sys, string refName, string? scp = null)
     {
-        var compare = await ReadAnalysisAsync(sys, Loc.Tr("Kopie prüfen"));
+        List<TrackReport>? compare = null;
+        if (scp == null) compare = await ReadAnalysisAsync(sys, Loc.Tr("Kopie prüfen"));
+        else
+        {
+            // The copy on the test drive is analysed as "SCP-Datei analysieren" does.
+            try { compare = await Task.Run(() => TrackAnalysis.AnalyzeScp(scp, sys, null)); }
+            catch (Exception ex) { Log(StatusLine.Text = Loc.Tr("Analyse fehlgeschlagen: ") + ex.Message); }
+        }
         if (compare == null) return null;
         var rows = TrackAnalysis.Compare(reference, compare);
         // Half-track rows are left off the map but stay in the verdict and the compare window.
@@ -393,7 +401,8 @@ public partial class MainWindow : ISeriesWriteHost, IDriveHost
         Log(Loc.Tr("Kopie prüfen: ") + summary);
         // The map now shows comparison results, not the stored analysis.
         _mapIsAnalysis = false;
-        new CompareWindow(Loc.Tr("Kopie prüfen"), Loc.TrF($"Original: {refName} · Kopie: eingelegte Diskette in Laufwerk {CurrentDrive} · {SystemName(sys)}"),
+        new CompareWindow(Loc.Tr("Kopie prüfen"), scp != null ? Loc.TrF($"Original: {refName} · Kopie: virtuelles Testlaufwerk ({Path.GetFileName(scp)}) · {SystemName(sys)}")
+            : Loc.TrF($"Original: {refName} · Kopie: eingelegte Diskette in Laufwerk {CurrentDrive} · {SystemName(sys)}"),
             rows) { Owner = this }.Show();
         return (ok, summary);
     }
