@@ -1073,7 +1073,13 @@ namespace RetroFluxer
             _copy = await _m.WizCopyAsync(RawChoice.IsChecked == true, _a);
             // The C64 protection question answered with RAW: the wizard goes on with the RAW copy;
             // the files of the dropped normal copy are still deleted on close.
-            if (_copy.SwitchToRaw) { _oldFiles.AddRange(_copy.Files); RawChoice.IsChecked = true; _copy = await _m.WizCopyAsync(true, _a); }
+            if (_copy.SwitchToRaw)
+            {
+                _oldFiles.AddRange(_copy.Files); RawChoice.IsChecked = true; _copy = await _m.WizCopyAsync(true, _a);
+                // The outcome names the RAW copy, as the advice step stores the RAW choice.
+                _o.Raw = true;
+                _o.Method = RawChoiceText.Text.Replace(Loc.Tr("  – empfohlen (Datenbank)"), "").Replace(Loc.Tr("  – empfohlen"), "");
+            }
             Capture(SCopy, mark);
             // Nothing is checked for null here: WizCopyAsync must return a copy; a failed write
             // shows up as Copies == 0.
