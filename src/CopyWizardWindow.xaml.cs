@@ -496,6 +496,18 @@ namespace RetroFluxer
 
         // -------------------------------------------------------------- Aktionen
 
+        /// <summary>Stores the chosen copy in the outcome, at the advice step and when the wizard
+        /// switches to RAW.</summary>
+        private void StoreChoice()
+        {
+            _o.Raw = RawChoice.IsChecked == true;
+            // The chosen method is stored as the radio button text with the recommendation
+            // badge removed. Both badges are removed, the longer first, because the
+            // shorter one is its prefix.
+            _o.Method = (_o.Raw ? RawChoiceText.Text : NormalChoiceText.Text)
+                .Replace(Loc.Tr("  – empfohlen (Datenbank)"), "").Replace(Loc.Tr("  – empfohlen"), "");
+        }
+
         private async void Primary_Click(object sender, RoutedEventArgs e)
         {
             // Clicks during a run are ignored; the buttons are also disabled then, this catches
@@ -511,12 +523,7 @@ namespace RetroFluxer
                     break;
 
                 case SAdvice:
-                    _o.Raw = RawChoice.IsChecked == true;
-                    // The chosen method is stored as the radio button text with the recommendation
-                    // badge removed. Both badges are removed, the longer first, because the
-                    // shorter one is its prefix.
-                    _o.Method = (_o.Raw ? RawChoiceText.Text : NormalChoiceText.Text)
-                        .Replace(Loc.Tr("  – empfohlen (Datenbank)"), "").Replace(Loc.Tr("  – empfohlen"), "");
+                    StoreChoice();
                     _o.Title = TitleBox.Text.Trim();
                     _st[SAdvice] = St.Done;
                     Show(STest);
@@ -1077,8 +1084,7 @@ namespace RetroFluxer
             {
                 _oldFiles.AddRange(_copy.Files); RawChoice.IsChecked = true; _copy = await _m.WizCopyAsync(true, _a);
                 // The outcome names the RAW copy, as the advice step stores the RAW choice.
-                _o.Raw = true;
-                _o.Method = RawChoiceText.Text.Replace(Loc.Tr("  – empfohlen (Datenbank)"), "").Replace(Loc.Tr("  – empfohlen"), "");
+                StoreChoice();
             }
             Capture(SCopy, mark);
             // Nothing is checked for null here: WizCopyAsync must return a copy; a failed write

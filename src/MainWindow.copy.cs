@@ -86,8 +86,7 @@ public partial class MainWindow
         // The virtual drive cannot run the read-then-write path below.
         if (CopyVirtual)
         {
-            MessageBox.Show(this, Loc.Tr("Das virtuelle Testlaufwerk unterstützt nur die Kopie Spur für Spur: Normale Kopie bei MFM-Formaten (Amiga, Atari ST, PC, C64 1581) und RAW Kopie (außer C64 1541)."),
-                kind, MessageBoxButton.OK, MessageBoxImage.Information);
+            ShowVirtualTrackOnly(kind);
             _copyFormat = null; UpdateAll(); return;
         }
         string tmp = Path.Combine(Path.GetTempPath(), "RetroFluxer");
@@ -284,4 +283,9 @@ public partial class MainWindow
         }
         catch (Exception ex) { return (1, ex.Message); }
     }
+
+    /// <summary>Tells that the virtual drive takes only track-by-track copies (copy tab and wizard).</summary>
+    private void ShowVirtualTrackOnly(string kind) =>
+        MessageBox.Show(this, Loc.Tr("Das virtuelle Testlaufwerk unterstützt nur die Kopie Spur für Spur: Normale Kopie bei MFM-Formaten (Amiga, Atari ST, PC, C64 1581) und RAW Kopie (außer C64 1541)."),
+            kind, MessageBoxButton.OK, MessageBoxImage.Information);
 }
