@@ -168,7 +168,7 @@ public partial class ConvertWindow : Window
         var ct = (_collect = new CancellationTokenSource()).Token;
         var found = await Task.Run(() => ImageConverter.Collect(paths, ct), ct);
         // A cancelled collect, for example on close, adds nothing.
-        if (ct.IsCancellationRequested) return;
+        if (ct.IsCancellationRequested || _run != null) return;
         // known.Add returns false for a path already present. This drops duplicates from earlier
         // adds and also within this batch.
         var known = _all.Select(x => x.File).ToHashSet();
@@ -223,7 +223,7 @@ public partial class ConvertWindow : Window
         var list = src.Count < FillNow
             ? src.Where(x => ImageConverter.Fits(x.File, t)).ToList()
             : await Task.Run(() => src.Where(x => ImageConverter.Fits(x.File, t)).ToList());
-        if (no != _fill) return;      // ein neueres Fill kam dazwischen
+        if (no != _fill || _run != null) return;      // ein neueres Fill kam dazwischen, oder ein Lauf ist aktiv
         // _closing is set before the runs are cancelled, so a scan still pending stops before it
         // touches a closing window.
         if (_closing) return;   // Fenster wird geschlossen: nichts mehr ändern
