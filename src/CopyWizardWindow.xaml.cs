@@ -668,6 +668,7 @@ namespace RetroFluxer
                     if (_copy != null) _oldFiles.AddRange(_copy.Files);
                     _copy = null;
                     _verify = null;
+                    _o.Verified = null;
                     _st[SVerify] = St.Pending;
                     _sub[SVerify] = "";
                     await Run(Copy);
