@@ -225,8 +225,8 @@ namespace RetroFluxer
             string what = apple ? "DOS 3.3 / ProDOS" : atari8 ? "Atari DOS" : _system switch { "amiga" => "AmigaDOS", "c64" => "CBM-DOS", _ => "TOS (FAT12)" };
             string tmp = Path.Combine(Path.GetTempPath(), "RetroFluxer");
             Directory.CreateDirectory(tmp);
-            // The same fixed temporary file name is reused by every directory read.
-            string img = Path.Combine(tmp, "directory" + ext);
+            // Each directory read gets its own temporary file name.
+            string img = Path.Combine(tmp, "directory-" + Guid.NewGuid().ToString("N") + ext);
             // Each spec names just the cylinders and heads that hold the directory for that
             // format, rather than the whole disk. An empty spec (see the ProDOS pass) reads
             // everything.
