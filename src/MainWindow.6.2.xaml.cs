@@ -232,8 +232,8 @@ namespace RetroFluxer
             }
             else msg = Loc.TrF($"IPF konnte nicht erzeugt werden (disk-analyse, Exitcode {best.Code}).");
             bool keep = KeepScpCheck.IsChecked == true;
-            // The SCP is deleted unless the user chose to keep it; a failed delete is ignored.
-            if (!keep) { try { File.Delete(scp); } catch { } }
+            // The SCP is deleted only when an IPF was produced and the user did not choose to keep it; a failed delete is ignored.
+            if (!keep && ok) { try { File.Delete(scp); } catch { } }
             else msg += Loc.Tr(" · SCP behalten");
             Prog.IsIndeterminate = false; Prog.Value = 100;
             SetBusy(false);
