@@ -297,7 +297,7 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
         else result = Loc.TrF($"IPF konnte nicht erzeugt werden (disk-analyse, Exitcode {an.Code}).");
         bool keep = KeepScpCheck.IsChecked == true;
         // Failure to delete the SCP is ignored.
-        if (!keep) { try { File.Delete(scp); } catch { } }
+        if (!keep && ok) { try { File.Delete(scp); } catch { } }
         else result += Loc.Tr(" · SCP behalten");
         Prog.IsIndeterminate = false; Prog.Value = 100;
         SetBusy(false);
