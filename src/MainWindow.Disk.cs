@@ -108,8 +108,8 @@ public partial class MainWindow : Window, IDriveHost
                 // key. Anything else writes the plain sector data.
                 File.WriteAllBytes(target,
                     f != null && ext == ".msa" ? MsaImage.FromSt(data, f.Secs, f.Heads) :
-                    masters != null ? HfeDisk.Build(masters) :
-                    raws != null ? WozImage.Build(raws.ToDictionary(r => r.Key.Item1, r => r.Value), true, "RetroFluxer " + AppVersion) :
+                    masters is { Count: > 0 } ? HfeDisk.Build(masters) :
+                    raws is { Count: > 0 } ? WozImage.Build(raws.ToDictionary(r => r.Key.Item1, r => r.Value), true, "RetroFluxer " + AppVersion) :
                     ext == ".atr" ? AtrImage.Wrap(data, 128) :
                     def != null && ContainerImage.CanSave(ext) ? ContainerImage.Save(ext, ContainerTracks(def, data, results).Concat(scanned).OrderBy(t => t.Item1).ThenBy(t => t.Item2).ToList()) : data);
                 Prog.Value = 100;
