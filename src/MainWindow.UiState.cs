@@ -55,7 +55,13 @@ public partial class MainWindow
 		// fail before the port or drive is touched, so the map stays reset but nothing is written.
 		foreach (string s in new[] { ".msa", ".d64", ".d71", ".nib", ".nbz", ".g64", ".nsf", ".atr", ".a2r", ".atx", ".hfe", ".woz", ".dmk", ".edsk", ".ctr" })
 			if (kryofluxRaw || ext == s)
+			{
+				_timer.Stop();
+				SetBusy(false);
+				ArmWrite();
+				SetDriveLed(DriveLed.Off);
 				throw new InvalidOperationException(Loc.TrF($"{Loc.TrText(Profiles.TextOf(f.Id))} ist kein {s}-Bild. Rohe Flux-Bilder werden nicht beschrieben."));
+			}
 
 		MfmWriter.Options options = NativeWriteOptions(f);
 		string port = FluxPort;
