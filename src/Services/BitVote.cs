@@ -39,7 +39,7 @@ namespace RetroFluxer.Services
             {
                 // The references are spread evenly over the ring, starting at the oldest copy.
                 // With 60 copies and _next = 0 they are copies 0, 12, 24, 36 and 48.
-                var recovered = check(Merge(_copies[(_copies.Count * r / Refs + _next) % _copies.Count]));
+                var recovered = check(Merge(_copies[(_copies.Count * r / Math.Min(Refs, _copies.Count) + _next) % _copies.Count]));
                 if (recovered != null) return recovered;
             }
             return null;
