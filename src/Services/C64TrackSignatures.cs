@@ -181,7 +181,7 @@ public static class C64TrackSignatures
         syncEnds = new List<int>();
         var run = 0;
         // The stream is scanned twice around so that a sync crossing the end of the track is still
-        // seen. Only ends within the first pass plus one bit are recorded.
+        // seen. Ends on both passes are recorded, and duplicates are removed below.
         for (var p = 0; p < nbits * 2; p++)
         {
             if (Bit(p))
@@ -191,7 +191,7 @@ public static class C64TrackSignatures
             }
             // A sync is at least 10 one-bits. The recorded position is the first 0 bit, where GCR
             // data starts.
-            if (run >= 10 && p < nbits + 1)
+            if (run >= 10)
             {
                 syncEnds.Add(p % nbits);                        // erstes 0-Bit nach einem mind. 10-Bit-Syncblock
             }
