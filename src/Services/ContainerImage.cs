@@ -301,11 +301,11 @@ public static class ContainerImage {
                 p += len;
             }
             if (fm is null) continue;
-            // Medienart 0 (2D) dreht mit 300 U/min und halber Datenrate, alle anderen mit 360 U/min.
-            int rate = kind == 0
+            // Medienart 0x20 (2HD) dreht mit 360 U/min, alle anderen mit 300 U/min und halber Datenrate.
+            int rate = kind != 0x20
                 ? (fm.Value ? 125 : 250)
                 : (fm.Value ? 250 : 500);
-            int rpm = kind == 0 ? 300 : 360;
+            int rpm = kind != 0x20 ? 300 : 360;
             IbmLayout Layout(List<(int c, int h, int r, int n, byte[] data, bool deleted)> secs) =>
                 IbmLayout.ForContainer(fm.Value, rate, rpm,
                     secs.Select(s => (s.c, s.h, s.r, s.n, s.deleted ? 0xF8 : 0xFB)).ToList(), cyl, head)!;
