@@ -345,6 +345,7 @@ public static class DriveCheck
         // Unschärfe wird je Anfahrtsrichtung aufsummiert.
         int n = 0, ok = 0;
         double fromIn = 0, fromOut = 0;
+        int nIn = 0, nOut = 0;
         // The probe track is approached from track 0, the inner track and two steps on either
         // side. The clamp keeps targets in the range 0 to inner track + 4.
         int[] seq = { 0, cyls[2], probe.Cyl - 2 * seek, probe.Cyl + 2 * seek, 0, cyls[2] };
@@ -357,11 +358,11 @@ public static class DriveCheck
             n++;
             if (m.Usable && m.X.HeaderCyl == probe.Cyl / seek + off) ok++;
             if (m.Usable)
-                if (c > probe.Cyl) fromIn += m.Jitter; else fromOut += m.Jitter;
+                if (c > probe.Cyl) { fromIn += m.Jitter; nIn++; } else { fromOut += m.Jitter; nOut++; }
         }
         bool tracked = Math.Max(matchTrack, matchHalf) == rows.Count;
-        // This is the jitter difference per approach, with three approaches from each side.
-        double diff = Math.Abs(fromIn - fromOut) / (seq.Length / 2);
+        // This is the difference between the mean jitter of the approaches from each side.
+        double diff = nIn == 0 || nOut == 0 ? 0 : Math.Abs(fromIn / nIn - fromOut / nOut);
         r.Lines.Add(new CheckLine("seek", Loc.Tr("Kopfpositionierung"), Loc.TrF($"{ok} von {n} Anfahrten getroffen"),
             !tracked || ok < n - 1 ? CheckLevel.Bad : ok < n || diff > 8 ? CheckLevel.Fair : CheckLevel.Good,
             !tracked ? Loc.Tr("Die Spurnummern auf der Diskette passen nicht zur Kopfposition: Laufwerkstyp im Hauptfenster prüfen, sonst ist Spur 0 verstellt.")
