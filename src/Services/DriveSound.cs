@@ -152,6 +152,7 @@ public sealed class DriveSound : IDisposable
     void Pump()
     {
         nint hwo = 0;
+        bool clean = false;
         var hdr = new nint[NumBufs];
         var data = new nint[NumBufs];
         var stage = new short[BufSamples];
@@ -202,6 +203,7 @@ public sealed class DriveSound : IDisposable
                 if (DateTime.Now - quietSince > TimeSpan.FromSeconds(1.5)) break;
                 if (!any) Thread.Sleep(4);                                  // Puffer noch voll
             }
+            clean = true;
         }
         catch { /* Ton ist flankierende Sache, §6.3 */ }
         finally
@@ -222,7 +224,7 @@ public sealed class DriveSound : IDisposable
             // or Step that arrived after the idle check still restarts the thread, and is never
             // lost between the break and the exit.
             lock (_lk) { _run = false; more = _motor != null || _shots.Count > 0; }
-            if (more && !_disposed) EnsureRunning();
+            if (more && clean && !_disposed) EnsureRunning();
         }
     }
 
