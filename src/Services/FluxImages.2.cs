@@ -399,7 +399,7 @@ public static class FluxImages
                 if (dat[i] != 0xff) { flux.Add(run); run = 0; }
             }
             if (run != 0) flux.Add(run);
-            index.Insert(0, 0);
+            if (index.Count == 0) index.Add(0);
             return new FluxTrack
             { Flux = flux, Index = index, SampleFreq = 1e12 / psPerTick };
         }
