@@ -125,14 +125,14 @@ public sealed class G64
         var marks = new List<int>();
         int run = 0;
         // Scanning two revolutions lets a run of ones that crosses the end of the data still be
-        // counted; only runs ending by bit nbits are kept, and the filter below keeps one
-        // revolution.
+        // counted; mark positions are folded back into one revolution, and the filter below keeps
+        // one revolution.
         for (int p = 0; p < nbits * 2; p++)
         {
             if (Bit(p)) { run++; continue; }
             // A mark is the first zero bit after at least ten ones, so it points at the first GCR
             // bit behind the sync.
-            if (run >= 10 && p < nbits + 1) marks.Add(p);
+            if (run >= 10) marks.Add(p % nbits);
             run = 0;
         }
         // Marken auf eine Umdrehung beschränken, doppelte entfernen
