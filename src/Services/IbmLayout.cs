@@ -70,7 +70,7 @@ public sealed class IbmLayout
             var kv = s.Trim().Split('*');
             int bps = int.Parse(kv[0]), cnt = kv.Length > 1 ? int.Parse(kv[1]) : 1;
             int n = 0;
-            while (bps != (128 << n)) n++;
+            while (bps != (128 << n)) if (++n > 23) throw new FormatException($"bps {bps} is not 128 << n");
             for (int i = 0; i < cnt; i++) list.Add(n);
         }
         return list;
@@ -174,7 +174,7 @@ public sealed class IbmLayout
             // 収まらなければ gap4a を半分に
             int keep = gap4a / 2;
             num -= gap4a - keep;
-            total -= gap4a - keep;
+            total -= 16L * (gap4a - keep);
             gap4a = keep;
         }
         // Over 5% too long is flagged, but the track is still lengthened to fit everything rather
@@ -367,7 +367,7 @@ public sealed class IbmLayout
         foreach (var s in ByR)
         {
             // Copy is clipped at the image end, but p must still be inside the image.
-            if (found.TryGetValue(s.R, out var dat)) Array.Copy(dat, 0, img, p, Math.Min(dat.Length, img.Length - p));
+            if (found.TryGetValue(s.R, out var dat)) Array.Copy(dat, 0, img, p, Math.Min(Math.Min(dat.Length, ImgBps ?? dat.Length), img.Length - p));
             else missed.Add(s.R);
             p += ImgBps ?? s.Size;
         }
