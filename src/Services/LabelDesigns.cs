@@ -319,15 +319,24 @@ public sealed class LabelDesign
 public static class LabelDesigns
 {
     private static List<LabelDesign>? _all;
+    private static bool _loadFailed;
 
     /// <summary>Datei neben ImageCollection.DefaultPath.</summary>
     public static string DefaultPath => Path.Combine(
         Path.GetDirectoryName(ImageCollection.DefaultPath)!, "RetroFluxer.etiketten.json");
 
     /// <summary>
-    /// The list is loaded once; Store replaces it afterwards.
+    /// The list is loaded once it could be read; Store replaces it afterwards.
     /// </summary>
-    public static IReadOnlyList<LabelDesign> All => _all ??= Load(DefaultPath);
+    public static IReadOnlyList<LabelDesign> All => _all ?? LoadAll();
+
+    private static List<LabelDesign> LoadAll()
+    {
+        _loadFailed = false;
+        var l = Load(DefaultPath);
+        if (!_loadFailed) _all = l;
+        return l;
+    }
 
     public static LabelDesign? Find(string? id) =>
         string.IsNullOrEmpty(id) ? null : All.FirstOrDefault(d => d.Id == id);
@@ -348,6 +357,8 @@ public static class LabelDesigns
 
     private static void Store(List<LabelDesign> l)
     {
+        if (_all == null)
+            throw new IOException(Loc.Tr("Die Vorlagen-Datei konnte nicht gelesen werden."));
         l = l.OrderBy(d => d.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
         string file = DefaultPath, tmp = file + ".neu";
         // The file is written to a temporary file and then moved over the old one, so a failed
@@ -385,6 +396,6 @@ public static class LabelDesigns
             try { File.Copy(path, path + ".defekt", true); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
             return [];
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return []; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { _loadFailed = true; return []; }
     }
 }
