@@ -174,8 +174,8 @@ public static class Lzhuf
     {
         if (a.getlen > 8) return;
         int t;
-        // Past the end, zero bytes are supplied and eof is set, so the decode loop stops after the
-        // current symbol.
+        // Past the end, zero bytes are supplied and eof is set; the decode loop then runs only
+        // while bits from the real input are still pending.
         if (a.pos < a.input.Length) t = a.input[a.pos]; else { a.eof = true; t = 0; }
         a.pos++;
         // getbuf holds up to 16 bits, left-aligned; a new byte goes just below the bits still
@@ -213,7 +213,7 @@ public static class Lzhuf
         Array.Fill(buffer, (byte)' ', 0, N - F);
         int r = N - F;
         var output = new List<byte>(a.input.Length * 3);
-        while (!a.eof)
+        while (!a.eof || a.getlen > 8 * (a.pos - a.input.Length))
         {
             // Walks from the root, one bit per level, until a leaf index (at least T) is reached.
             int c = tree.Son[R];
