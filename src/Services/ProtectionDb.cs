@@ -105,18 +105,23 @@ public static class ProtectionDb
     /// </summary>
     static List<ProtectionEntry>? _cache;
     static DateTime _cacheTime;
+    /// <summary>
+    /// Set when the last Load could not read an existing file; Save then keeps a copy of it first.
+    /// </summary>
+    static bool _loadFailed;
 
     public static List<ProtectionEntry> Load()
     {
         try
         {
             string path = FilePath;
-            // A missing or unreadable file yields an empty list. The next Save then writes over a
-            // damaged file.
+            // A missing or unreadable file yields an empty list. The next Save then keeps a copy of
+            // an unreadable file before writing over it.
+            _loadFailed = false;
             if (!System.IO.File.Exists(path)) return new();
             return JsonSerializer.Deserialize<List<ProtectionEntry>>(System.IO.File.ReadAllText(path)) ?? new();
         }
-        catch { return new(); }
+        catch { _loadFailed = true; return new(); }
     }
 
     public static void Save(List<ProtectionEntry> list)
@@ -126,6 +131,11 @@ public static class ProtectionDb
         // one.
         _cache = null;
         var json = JsonSerializer.Serialize(list.OrderBy(e => e.Title, StringComparer.CurrentCultureIgnoreCase).ToList(), Opt);
+        if (_loadFailed && System.IO.File.Exists(path))
+        {
+            System.IO.File.Copy(path, path + "." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".bak", false);
+            _loadFailed = false;
+        }
         var tmp = path + ".tmp";
         // Writes to a temporary file first and then replaces the original, so an interrupted write
         // leaves the old file intact. If the move is denied, the file is written in place.
