@@ -71,16 +71,24 @@ public sealed class Greaseweazle : IFluxDevice, IDisposable, IDiskSensor, IFakeI
     {
         _sp = new SerialPort(port, 9600) { ReadTimeout = 5000, WriteTimeout = 5000, ReadBufferSize = 1 << 20, WriteBufferSize = 1 << 20 };
         _sp.Open();
-        ResetComms();
-        Send([GetInfo, 3, 0]); // firmware info
-        var r = ReadExact(32);
-        FwMajor = r[0]; FwMinor = r[1];
-        SampleFreq = BitConverter.ToUInt32(r, 4);
-        Model = r[8] switch { 1 => "F1", 4 => "V4", 7 => "F7", 8 => "Adafruit", _ => $"Modell {r[8]}" }
-            + (r[8] == 4 && r[9] > 0 ? $".{r[9]}" : "");
-        // Byte 2 is zero when the device runs its bootloader, which cannot take the commands
-        // below.
-        if (r[2] == 0) throw new GreaseweazleException("Der Greaseweazle ist im Update-Modus.");
+        try
+        {
+            ResetComms();
+            Send([GetInfo, 3, 0]); // firmware info
+            var r = ReadExact(32);
+            FwMajor = r[0]; FwMinor = r[1];
+            SampleFreq = BitConverter.ToUInt32(r, 4);
+            Model = r[8] switch { 1 => "F1", 4 => "V4", 7 => "F7", 8 => "Adafruit", _ => $"Modell {r[8]}" }
+                + (r[8] == 4 && r[9] > 0 ? $".{r[9]}" : "");
+            // Byte 2 is zero when the device runs its bootloader, which cannot take the commands
+            // below.
+            if (r[2] == 0) throw new GreaseweazleException("Der Greaseweazle ist im Update-Modus.");
+        }
+        catch
+        {
+            _sp.Dispose();
+            throw;
+        }
     }
 
     private void ResetComms()
