@@ -356,5 +356,7 @@ public static partial class UpdateInstaller
   /// </summary>
   private static bool IsUserFile(string rel)
     => rel.StartsWith("RetroFluxer.", StringComparison.OrdinalIgnoreCase)
+    && !rel.EndsWith(".runtimeconfig.json", StringComparison.OrdinalIgnoreCase)
+    && !rel.EndsWith(".deps.json", StringComparison.OrdinalIgnoreCase)
     && Path.GetExtension(rel).ToLowerInvariant() is ".json" or ".dat";
 }
