@@ -52,6 +52,7 @@ namespace RetroFluxer
         public void ShowImage(string path)
         {
             _path = path;
+            _content = null;
             FactsPanel.Children.Clear();
             // Every panel that a previous image may have shown is hidden first, so only what this
             // image fills in becomes visible again.
