@@ -222,18 +222,18 @@ public partial class ViewerWindow
         }
 
         int n = 0, skipped = 0;
-        Change(() =>
+        bool ok = Change(() =>
         {
             var taken = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (string p in paths) Place(p, folder, taken);
         }, "");
 
         // Change was given an empty status, which is replaced here by the counts.
-        if (_undo.Count > 0 && n > 0)
+        if (ok && _undo.Count > 0 && n > 0)
             StatusText.Text = (n == 1 ? Loc.Tr("1 Datei hinzugefügt.")
                                       : Loc.TrF($"{n} Dateien hinzugefügt."))
                               + (skipped > 0 ? " " + Loc.TrF($"{skipped} ausgelassen, weil es sie schon gibt.") : "");
-        else if (skipped > 0)
+        else if (ok && skipped > 0)
             StatusText.Text = Loc.TrF($"{skipped} ausgelassen, weil es sie schon gibt.");
 
         void Place(string p, int dir, HashSet<string> taken)
@@ -580,7 +580,7 @@ public partial class ViewerWindow
             Mouse.OverrideCursor = Cursors.Wait;
             // Innerhalb eines markierten Ordners kommt der Inhalt mit.
             foreach (var r in rows.Where(r => r.E is not null
-                && !rows.Any(o => o != r && o.E!.IsDir && r.Path.StartsWith(o.Path + "/"))).ToList())
+                && !rows.Any(o => o != r && o.E is { IsDir: true } && r.Path.StartsWith(o.Path + "/"))).ToList())
             {
                 // Only top-level results go into done: for a folder its path, not its files. That
                 // list becomes the drag payload.
