@@ -76,6 +76,17 @@ public class C64FluxTests
     }
 
     [Fact]
+    public void ASyncOverTheEndOfTheTrackStillLeadsToItsSector()
+    {
+        // The track is turned so that the first sync runs over the end and its last byte starts
+        // the track.
+        var t = Track(1);
+        int end = Array.FindIndex(t, b => b != 0xFF);
+        var turned = t[(end - 1)..].Concat(t[..(end - 1)]).ToArray();
+        Assert.Equal(G64.StandardSectors(1), G64.AnalyzeTrack(0, turned, 3).headers.Count);
+    }
+
+    [Fact]
     public void TheIndexPositionOfAReadIsWrittenBackWithItsOffset()
     {
         // Written with bit 1000 of the track at the index, and two filler bits to fill the

@@ -63,6 +63,12 @@ public class ImageJobsTests : IDisposable
                     Assert.Equal(bytes, t.Data.Single(kv => kv.Key.R == r).Value);
             }
         }
+        // A D88 of 2DD media (media byte 0x10) turns at 300 rpm at the lower rate, like 2D.
+        var d88 = Path.Combine(_dir, "disk.d88");
+        var dd = File.ReadAllBytes(d88);
+        dd[0x1B] = 0x10;
+        File.WriteAllBytes(d88, dd);
+        Assert.All(ContainerImage.Load(d88), t => Assert.Equal((0.2, 2e-6), (Math.Round(t.Layout.TimePerRev, 3), Math.Round(t.Layout.CellSeconds, 8))));
         Assert.Throws<NotSupportedException>(() => ContainerImage.Save(".xyz", tracks));
     }
 

@@ -109,6 +109,23 @@ public class OnlineTests : IDisposable
         Assert.Empty(Directory.EnumerateFiles(work, _release.Name, SearchOption.AllDirectories));
     }
 
+    // The portable update (UpdateInstaller.Replace): the new copy's program files, its runtime
+    // description among them, take the old ones' place, and the user's own files stay.
+    [Fact]
+    public void APortableUpdateReplacesTheProgramFilesAndKeepsTheUserFiles()
+    {
+        string neu = Directory.CreateDirectory(Path.Combine(_dir, "neu")).FullName, app = Directory.CreateDirectory(Path.Combine(_dir, "app")).FullName;
+        foreach (var name in new[] { "RetroFluxer.exe", "RetroFluxer.runtimeconfig.json", "RetroFluxer.settings.json" })
+        {
+            File.WriteAllText(Path.Combine(neu, name), "new");
+            File.WriteAllText(Path.Combine(app, name == "RetroFluxer.exe" ? "RF.exe" : name), "old");
+        }
+        UpdateInstaller.Replace(neu, app, "RF.exe");
+        Assert.Equal("new", File.ReadAllText(Path.Combine(app, "RF.exe")));
+        Assert.Equal("new", File.ReadAllText(Path.Combine(app, "RetroFluxer.runtimeconfig.json")));
+        Assert.Equal("old", File.ReadAllText(Path.Combine(app, "RetroFluxer.settings.json")));
+    }
+
     /// <summary>Sends the archive's requests to the stand-in.</summary>
     private sealed class ToStandIn(Uri standIn) : DelegatingHandler(new HttpClientHandler())
     {
