@@ -76,16 +76,16 @@ public static class HfeDisk
         return o;
     }
 
-    // HFE aus {(Zyl,Kopf)→(Bits,RPM,gedoppelt)}
-    public static byte[] Build(IReadOnlyDictionary<(int,int),(byte[] Bits,double Rpm,bool Doub)> tracks)
+    // HFE aus {(Zyl,Kopf)→(Bits,Umdrehungszeit,gedoppelt)}
+    public static byte[] Build(IReadOnlyDictionary<(int,int),(byte[] Bits,double RevSeconds,bool Doub)> tracks)
     {
         int rate=250;
         if(tracks.Count>0)
         {
             var any=tracks.OrderBy(t=>t.Key.Item1).ThenBy(t=>t.Key.Item2).First().Value;
-            // Bits per revolution times rpm over 120000 gives kbps; here the division by 2000 with
-            // Rpm in the divisor yields that only for the values actually passed in.
-            rate=(int)Math.Round(any.Bits.Length/any.Rpm/2000d,MidpointRounding.ToEven);
+            // Cells per revolution over the revolution time give cells per second; two cells per
+            // data bit and 1000 bits per kbit make the division by 2000 give kbps.
+            rate=(int)Math.Round(any.Bits.Length/any.RevSeconds/2000d,MidpointRounding.ToEven);
             if(any.Doub)rate*=2;
         }
         int cyls=tracks.Count==0?1:tracks.Keys.Max(k=>k.Item1)+1;

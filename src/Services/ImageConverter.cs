@@ -480,12 +480,12 @@ public static class ImageConverter
             // format are skipped. Kept cylinders are divided by the step.
             if (t.Empty || t.Bits is not { Length: > 1000 } b || t.Cyl % step != 0 || t.Head >= heads) continue;
             // 100000 bits over 0.2 s give 100000 / 0.2 / 2000 = 250.
-            double rpm = b.Length / t.RevSeconds / 2000;
+            double kbps = b.Length / t.RevSeconds / 2000;
             // 0.2 and 1/6 are one revolution in seconds at 300 and 360 rpm.
-            double txMs = t.RevSeconds < 0.18 && rpm > 270 && rpm < 330 ? 0.2  // 300-U/min-Laufwerk
+            double revSeconds = t.RevSeconds < 0.18 && kbps > 270 && kbps < 330 ? 0.2  // 300-U/min-Laufwerk
                         : t.RevSeconds < 0.18 ? 1.0 / 6 : 0.2;              // 360-U/min-Laufwerk
-            // The flag is set when the computed value is below 180.
-            tracks[(t.Cyl / step, t.Head)] = (b, txMs, rpm < 180);
+            // The doubled flag is set below 180 kbps.
+            tracks[(t.Cyl / step, t.Head)] = (b, revSeconds, kbps < 180);
         }
         if (tracks.Count == 0) throw NoFormat();
         return new(".hfe", HfeDisk.Build(tracks), src.Format is { } f ? SeriesBackup.FormatName(f) : "");

@@ -22,11 +22,11 @@ public static class MsaImage
     {
         if (!IsMsa(msa)) throw new InvalidDataException("Kein MSA-Abbild (Kennung 0E 0F fehlt).");
         int spt = (msa[2] << 8) | msa[3];
-        // The header stores the last track number, so 1 is added to get a count.
-        int end = ((msa[4] << 8) | msa[5]) + 1;
-        int sides = (msa[6] << 8) | msa[7];
-        int start = (msa[8] << 8) | msa[9];
-        return ImageInspector.UnpackMsa(msa, spt, end, sides, start) ?? throw new InvalidDataException("MSA-Abbild beschädigt.");
+        // The header stores the number of sides less one, so 1 is added to get a count.
+        int sides = ((msa[4] << 8) | msa[5]) + 1;
+        int start = (msa[6] << 8) | msa[7];
+        int end = (msa[8] << 8) | msa[9];
+        return ImageInspector.UnpackMsa(msa, spt, sides, start, end) ?? throw new InvalidDataException("MSA-Abbild beschädigt.");
     }
 
     /// <summary>Packt ein ST-Abbild in MSA: je Spur Länge, dann 0xE5-RLE-Daten.</summary>
