@@ -20,7 +20,7 @@ public sealed class DriveSound : IDisposable
     Profile? Get(string machine)
     {
         // "atari" shares the amiga sound set, and the cache is keyed by the mapped name.
-        string m = machine == "atari" ? "amiga" : machine;          // §9.9
+        string m = machine == "atari" ? "amiga" : machine;
         if (_profiles.TryGetValue(m, out var p)) return p;
         p = null;
         try
@@ -55,7 +55,7 @@ public sealed class DriveSound : IDisposable
             // does not restart. A spin-down in progress is cut short and begins a new start.
             if (_motor == p.Loop || _motor == p.Start) return;
             _motor = p.Start; _motorPos = 0;
-            if (p.Bump != null) _shots.Add((p.Bump, 0, 0.9f));      // §9.8: Spur-0-Stoß
+            if (p.Bump != null) _shots.Add((p.Bump, 0, 0.9f));      // Spur-0-Stoß
         }
         EnsureRunning();
     }
@@ -79,7 +79,7 @@ public sealed class DriveSound : IDisposable
     {
         var p = Enabled ? Get(Machine) : null;
         if (p == null) return;
-        var d = p.Step2 != null && track >= 18 ? p.Step2 : p.Step;  // §9.8: Gruppenwechsel spürbar anders
+        var d = p.Step2 != null && track >= 18 ? p.Step2 : p.Step;  // Gruppenwechsel spürbar anders
         // The clamp maps track 0 to gain 1.0 and track 50 and above to 0.5; for example, track 20
         // gives 0.8. Only profiles with a Bump sound get this taper.
         float g = p.Bump != null ? System.Math.Clamp((100 - track) / 100f, 0.5f, 1f) : 1f; // Spur 0 am lautesten
@@ -205,7 +205,7 @@ public sealed class DriveSound : IDisposable
             }
             clean = true;
         }
-        catch { /* Ton ist flankierende Sache, §6.3 */ }
+        catch { /* Ton ist flankierende Sache */ }
         finally
         {
             if (hwo != 0)
@@ -230,7 +230,7 @@ public sealed class DriveSound : IDisposable
 
     public void Dispose() { _disposed = true; Silence(); _run = false; }
 
-    /// <summary>WAV als einkanalige 16-Bit-PCM, gelesen aus den Soundprofilen (§9.9).</summary>
+    /// <summary>WAV als einkanalige 16-Bit-PCM, gelesen aus den Soundprofilen.</summary>
     static short[] LoadWav(string path)
     {
         var b = File.ReadAllBytes(path);

@@ -161,7 +161,7 @@ public static class Lzhuf
         }
     }
 
-    struct xr
+    struct BitReader
     {
         public byte[] input;
         public int pos;
@@ -170,7 +170,7 @@ public static class Lzhuf
         public bool eof;
     }
 
-    static void fillbuf(ref xr a)
+    static void fillbuf(ref BitReader a)
     {
         if (a.getlen > 8) return;
         int t;
@@ -184,7 +184,7 @@ public static class Lzhuf
         a.getlen += 8;
     }
 
-    static int gbit(ref xr a)
+    static int gbit(ref BitReader a)
     {
         fillbuf(ref a);
         int i = a.getbuf;
@@ -193,7 +193,7 @@ public static class Lzhuf
         return (i >> 15) & 1;
     }
 
-    static int gbyte(ref xr a)
+    static int gbyte(ref BitReader a)
     {
         fillbuf(ref a);
         int i = a.getbuf;
@@ -205,7 +205,7 @@ public static class Lzhuf
     /// <summary>Decompress LZHUF data (adaptive Huffman coding over a 4 KB sliding window).</summary>
     public static byte[] Decode(ReadOnlySpan<byte> src)
     {
-        var a = new xr { input = src.ToArray() };
+        var a = new BitReader { input = src.ToArray() };
         var tree = new Tree();
         var buffer = new byte[N];
         // The window starts filled with spaces, so early matches may copy spaces that were never
