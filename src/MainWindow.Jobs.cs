@@ -5,11 +5,11 @@ using RetroFluxer.Services;
 namespace RetroFluxer;
 
 // The workers of the program's own read, write and erase paths: the calls from 19 and 20 go
-// through the work classes (kj/kk/kl, gw, ma, lk, hw, MfmReadJob), which carry their steps.
+// through the work classes (NativeWriteCall/NativeWriteProgress/NativeWritePhase, gw, ma, lk, hw, MfmReadJob), which carry their steps.
 public partial class MainWindow
 {
     /// <summary>Der laufende Schreibauftrag, den Fortschritt und Phasen auf die Karte bringen.</summary>
-    private ki? _nativeWrite;
+    private NativeWriteJob? _nativeWrite;
     /// <summary>Der Löschplan des laufenden Schreibauftrags (null: ohne Löschen vorab).</summary>
     private List<ScpDisk.TrackSel>? _nativeErasePlan;
     /// <summary>Der laufende Leseauftrag.</summary>
@@ -20,25 +20,25 @@ public partial class MainWindow
         List<ContainerTrack>? ctracks, List<ImageTrack>? imageTracks, MfmWriter.Options o, DefDisk.Options? defOpt, bool hardSec,
         Action<MfmWriteResult, int, int, double, string> progress, Action<int, int, MfmWriter.Phase> phase)
     {
-        var job = _nativeWrite = new ki
+        var job = _nativeWrite = new NativeWriteJob
         {
-            ddb = this, mapCyls = Map.FormatCylinders, f = f, def = def, ctracks = ctracks, imageTracks = imageTracks,
+            owner = this, mapCyls = Map.FormatCylinders, f = f, def = def, ctracks = ctracks, imageTracks = imageTracks,
             o = o with { HardSectors = o.HardSectors || hardSec }, defOpt = defOpt, erasePlan = _nativeErasePlan,
             port = port, drive = drive, img = img,
         };
-        return new kj { ddn = job, progress = progress, phase = phase }.ddo();
+        return new NativeWriteCall { job = job, progress = progress, phase = phase }.Run();
     }
 
     private void OnNativeWriteProgress(MfmWriteResult r, int c, int h, double pct, string line)
     {
         if (_nativeWrite is { } job)
-            Dispatcher.BeginInvoke(new kk { res = r, c = c, h = h, pct = pct, line = line, ddp = job }.ddq);
+            Dispatcher.BeginInvoke(new NativeWriteProgress { res = r, c = c, h = h, pct = pct, line = line, job = job }.ShowProgress);
     }
 
     private void OnNativeWritePhase(int c, int h, MfmWriter.Phase ph)
     {
         if (_nativeWrite is { } job)
-            Dispatcher.BeginInvoke(new kl { c = c, h = h, ph = ph, ddr = job }.dds);
+            Dispatcher.BeginInvoke(new NativeWritePhase { c = c, h = h, ph = ph, job = job }.ShowPhase);
     }
 
     /// <summary>Löscht vor dem Schreiben die ganze Diskette nach Plan.</summary>
