@@ -5,7 +5,7 @@ using RetroFluxer.Services;
 namespace RetroFluxer;
 
 // The workers of the program's own read, write and erase paths: the calls from 19 and 20 go
-// through the work classes (NativeWriteCall/NativeWriteProgress/NativeWritePhase, gw, ma, lk, hw, MfmReadJob), which carry their steps.
+// through the work classes (NativeWriteCall/NativeWriteProgress/NativeWritePhase, NativeEraseJob, ma, lk, hw, MfmReadJob), which carry their steps.
 public partial class MainWindow
 {
     /// <summary>Der laufende Schreibauftrag, den Fortschritt und Phasen auf die Karte bringen.</summary>
@@ -49,7 +49,7 @@ public partial class MainWindow
     }
 
     private void RunNativeErase(string port, string drive, List<ScpDisk.TrackSel> plan, bool[] passes, int revs, int cycles, int total, bool hardSec)
-        => new gw { bzp = this, port = port, drive = drive, plan = plan, passes = passes, revs = revs, cycles = cycles, total = total, hardSec = hardSec }.Run();
+        => new NativeEraseJob { owner = this, port = port, drive = drive, plan = plan, passes = passes, revs = revs, cycles = cycles, total = total, hardSec = hardSec }.Run();
 
     private (byte[], List<MfmTrackResult>) RunNativeRead(string port, string drive, MfmFormat? f, DiskDef? def, MfmDisk.Options o,
         DefDisk.Options? defOpt, ISet<(int, int)>? only, int fCyls, List<(int, int, IbmLayout, Dictionary<int, byte[]>)> scanned,
@@ -167,9 +167,9 @@ public partial class MainWindow
         if (_s.PlaySound) (ok ? System.Media.SystemSounds.Asterisk : System.Media.SystemSounds.Hand).Play();
     }
 
-    private sealed partial class gw
+    private sealed partial class NativeEraseJob
     {
-        public MainWindow bzp = null!;
+        public MainWindow owner = null!;
         public string port = "", drive = "";
         public bool hardSec;
         public int cycles, revs, n, total;

@@ -6,7 +6,7 @@ namespace RetroFluxer;
 
 public partial class MainWindow
 {
-    private sealed partial class gw
+    private sealed partial class NativeEraseJob
     {
         /// <summary>
         /// Erases every track in plan once per pass, for each cycle, and returns early on cancel;
@@ -31,7 +31,7 @@ public partial class MainWindow
                         {
                             // Cancel is checked between tracks only, so a track already being
                             // erased is finished first.
-                            if (bzp._cancelRequested) return;
+                            if (owner._cancelRequested) return;
                             dev.SeekTo(tt.PhysCyl, tt.PhysHead);
                             // A normal erase runs revs turns plus 5 %, with revs clamped to at
                             // least 1, e.g. 0.2 s × 2 × 1.05 = 0.42 s, so the erased stretch
@@ -41,15 +41,15 @@ public partial class MainWindow
                             // The count is copied into a local so the queued UI update shows this
                             // track's value, not n at the time it runs.
                             int done = ++n;
-                            bzp.Dispatcher.BeginInvoke(new Action(() =>
+                            owner.Dispatcher.BeginInvoke(new Action(() =>
                             {
-                                bzp.Map.Apply(new TrackEvent(tt.Cyl, tt.Head, TrackState.Erased,
+                                owner.Map.Apply(new TrackEvent(tt.Cyl, tt.Head, TrackState.Erased,
                                     highFreq ? Loc.Tr("gelöscht (Hochfrequenz)") : Loc.Tr("gelöscht")));
                                 // The track sound plays once per cylinder, on side 0 only.
-                                if (tt.Head == 0) bzp.SoundTrack(tt.Cyl);
+                                if (tt.Head == 0) owner.SoundTrack(tt.Cyl);
                                 // Percent is done/total, e.g. 40 of 160 tracks gives 25.
-                                bzp.Prog.Value = done * 100.0 / total;
-                                bzp.StatusLine.Text = Loc.TrF($"Diskette löschen – Zylinder {tt.Cyl}, Seite {tt.Head} …");
+                                owner.Prog.Value = done * 100.0 / total;
+                                owner.StatusLine.Text = Loc.TrF($"Diskette löschen – Zylinder {tt.Cyl}, Seite {tt.Head} …");
                             }));
                         }
             }

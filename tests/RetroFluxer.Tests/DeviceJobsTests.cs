@@ -113,7 +113,7 @@ public class DeviceJobsTests
         Assert.Contains("passt nicht", e.Message);
     }
 
-    // The main window's erase job (MainWindow.gw.Run) through the Greaseweazle calls it makes: the
+    // The main window's erase job (MainWindow.NativeEraseJob.Run) through the Greaseweazle calls it makes: the
     // revolution timed at track 0, then the high-frequency erase (expert mode) or the normal one.
     [Fact]
     public void ErasedTracksHaveNoSectorsLeft()
