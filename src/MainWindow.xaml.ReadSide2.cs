@@ -106,7 +106,7 @@ public partial class MainWindow
 
     private sealed class C64WriteCall
     {
-        public CopyProtection ewp;
+        public CopyProtection protection;
         public bool eraseFirst;
         public bool hfreq;
         public C64CopyJob job;
@@ -115,7 +115,7 @@ public partial class MainWindow
         {
             // The target drive is written with the index offsets captured while reading the
             // source, so track positions match the original.
-            return C64Disk.Write(job.tport, job.tdrive, job.tforty, job.g, job.res.IndexOffsets, ewp, true,
+            return C64Disk.Write(job.tport, job.tdrive, job.tforty, job.g, job.res.IndexOffsets, protection, true,
                 pr => job.owner.Dispatcher.BeginInvoke(new Action(() => job.owner.OnFluxProgress(pr))),
                 () => job.owner._cancelRequested, job.density, eraseFirst, hfreq, 0);
         }
