@@ -187,11 +187,11 @@ namespace RetroFluxer
                 // Parsing happens inside the try, so a bad G64 ends the already started job with
                 // an error message.
                 var gs = g64s.Select(x => G64.Parse(x)).ToArray();
-                // ld carries the write settings and the progress; le writes both sides of a D71.
-                var job = new ld { port = port, drive = drive, forty = forty, verify = verify, dgi = this, density = density, eraseFirst = eraseFirst, hfreq = hfreq };
+                // C64ImageWriteJob carries the write settings and the progress; C64BothSidesWriteCall writes both sides of a D71.
+                var job = new C64ImageWriteJob { port = port, drive = drive, forty = forty, verify = verify, owner = this, density = density, eraseFirst = eraseFirst, hfreq = hfreq };
                 var (ok, fa) = await Task.Run(() => gs.Length == 2
-                    ? new le { g0 = gs[0], g1 = gs[1], dgn = job }.dgo()
-                    : C64Disk.Write(port, drive, forty, gs[0], null, CopyProtections.None, verify, job.dgl, job.dgm, density, eraseFirst, hfreq));
+                    ? new C64BothSidesWriteCall { g0 = gs[0], g1 = gs[1], job = job }.Run()
+                    : C64Disk.Write(port, drive, forty, gs[0], null, CopyProtections.None, verify, job.OnProgress, job.IsCancelled, density, eraseFirst, hfreq));
                 // turnover: el último SetFlux vuelve con la caída del motor; el
                 // corte del stream llega en su Dispose. Dejarlo salir
                 // ya antes del marcador de fin.
