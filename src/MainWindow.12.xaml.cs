@@ -70,7 +70,7 @@ namespace RetroFluxer
             // Abgleich mit dem KnownImages-Katalog.
             if (path != null && titleOverride == null && snapshot == null && KnownImages.Any)
                 CheckAgainstCatalog();
-            void CheckAgainstCatalog() => _ = new lk { dhg = this, path = path!, c = c }.dhi();
+            void CheckAgainstCatalog() => _ = new CatalogCheck { owner = this, path = path!, c = c }.CheckAsync();
 
             if (c.Note != null) { ContentNote.Text = Loc.TrText(c.Note); ContentNote.Visibility = Visibility.Visible; }
             if (path != null) ShowDbMatch(path, c);

@@ -5,7 +5,7 @@ using RetroFluxer.Services;
 namespace RetroFluxer;
 
 // The workers of the program's own read, write and erase paths: the calls from 19 and 20 go
-// through the work classes (NativeWriteCall/NativeWriteProgress/NativeWritePhase, NativeEraseJob, ma, lk, hw, MfmReadJob), which carry their steps.
+// through the work classes (NativeWriteCall/NativeWriteProgress/NativeWritePhase, NativeEraseJob, ma, CatalogCheck, hw, MfmReadJob), which carry their steps.
 public partial class MainWindow
 {
     /// <summary>Der laufende Schreibauftrag, den Fortschritt und Phasen auf die Karte bringen.</summary>
