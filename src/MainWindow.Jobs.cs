@@ -5,7 +5,7 @@ using RetroFluxer.Services;
 namespace RetroFluxer;
 
 // The workers of the program's own read, write and erase paths: the calls from 19 and 20 go
-// through the work classes (NativeWriteCall/NativeWriteProgress/NativeWritePhase, NativeEraseJob, ma, CatalogCheck, hw, MfmReadJob), which carry their steps.
+// through the work classes (NativeWriteCall/NativeWriteProgress/NativeWritePhase, NativeEraseJob, StxReadJob, CatalogCheck, hw, MfmReadJob), which carry their steps.
 public partial class MainWindow
 {
     /// <summary>Der laufende Schreibauftrag, den Fortschritt und Phasen auf die Karte bringen.</summary>
@@ -77,7 +77,7 @@ public partial class MainWindow
     private Task<bool> RunStxAsync(string path, string? source) => ReadStxAsync(source, path);
 
     private void ReadStxTracks(string? source, string path, List<(int Cyl, int Head)> todo, int heads, MfmDisk.Options o, string port, string drive)
-        => new ma { heads = heads, dja = this, source = source, port = port, o = o, drive = drive, todo = todo, path = path }.djg();
+        => new StxReadJob { heads = heads, owner = this, source = source, port = port, o = o, drive = drive, todo = todo, path = path }.CreateStx();
 
     /// <summary>Schreibt Seite 1 und/oder Seite 2 (Flippy-Mod) einer C64-Diskette.</summary>
     private async Task<(bool Ok, List<string> Failed, string? Error)> RunC64SidesAsync(G64? side1, G64? side2,
