@@ -5,7 +5,7 @@ using RetroFluxer.Services;
 namespace RetroFluxer;
 
 // The workers of the program's own read, write and erase paths: the calls from 19 and 20 go
-// through the work classes (NativeWriteCall/NativeWriteProgress/NativeWritePhase, NativeEraseJob, StxReadJob, CatalogCheck, hw, MfmReadJob), which carry their steps.
+// through the work classes (NativeWriteCall/NativeWriteProgress/NativeWritePhase, NativeEraseJob, StxReadJob, CatalogCheck, C64FlippyReadJob, MfmReadJob), which carry their steps.
 public partial class MainWindow
 {
     /// <summary>Der laufende Schreibauftrag, den Fortschritt und Phasen auf die Karte bringen.</summary>
@@ -177,12 +177,12 @@ public partial class MainWindow
         public List<ScpDisk.TrackSel> plan = new();
     }
 
-    private sealed partial class hw
+    private sealed partial class C64FlippyReadJob
     {
         /// <summary>Fortschritt der Rückseite: mit beiden Seiten als Kopf 1 in der zweiten Hälfte.</summary>
-        private void ccu(C64Progress pr) => owner.Dispatcher.BeginInvoke(new Action(() =>
+        private void OnSide2Progress(C64Progress pr) => owner.Dispatcher.BeginInvoke(new Action(() =>
             owner.OnFluxProgress(pr with { Head = both ? 1 : 0, Percent = both ? 50 + pr.Percent / 2 : pr.Percent })));
 
-        private bool ccv() => owner._cancelRequested;
+        private bool IsCancelled() => owner._cancelRequested;
     }
 }

@@ -121,7 +121,7 @@ public partial class MainWindow
         }
     }
 
-    private sealed partial class hw
+    private sealed partial class C64FlippyReadJob
     {
         public bool both;
         public C64ReadResult r1;
@@ -150,7 +150,7 @@ public partial class MainWindow
             // A null r1 (single-side mode) does not stop the run; only a cancel request or a
             // cancelled side-one read does.
             if (owner._cancelRequested || (r1?.Cancelled ?? false)) return;
-            r2 = C64Disk.ReadFlippySide(port, drive, forty, p, ccu, ccv, density, flOff);
+            r2 = C64Disk.ReadFlippySide(port, drive, forty, p, OnSide2Progress, IsCancelled, density, flOff);
         }
     }
 }
