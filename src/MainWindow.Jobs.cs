@@ -5,11 +5,11 @@ using RetroFluxer.Services;
 namespace RetroFluxer;
 
 // The workers of the program's own read, write and erase paths: the calls from 19 and 20 go
-// through the work classes (kj/kk/kl, gw, ma, lk, hw, MfmReadJob), which carry their steps.
+// through the work classes (NativeWriteCall/NativeWriteProgress/NativeWritePhase, NativeEraseJob, StxReadJob, CatalogCheck, C64FlippyReadJob, MfmReadJob), which carry their steps.
 public partial class MainWindow
 {
     /// <summary>Der laufende Schreibauftrag, den Fortschritt und Phasen auf die Karte bringen.</summary>
-    private ki? _nativeWrite;
+    private NativeWriteJob? _nativeWrite;
     /// <summary>Der Löschplan des laufenden Schreibauftrags (null: ohne Löschen vorab).</summary>
     private List<ScpDisk.TrackSel>? _nativeErasePlan;
     /// <summary>Der laufende Leseauftrag.</summary>
@@ -20,25 +20,25 @@ public partial class MainWindow
         List<ContainerTrack>? ctracks, List<ImageTrack>? imageTracks, MfmWriter.Options o, DefDisk.Options? defOpt, bool hardSec,
         Action<MfmWriteResult, int, int, double, string> progress, Action<int, int, MfmWriter.Phase> phase)
     {
-        var job = _nativeWrite = new ki
+        var job = _nativeWrite = new NativeWriteJob
         {
-            ddb = this, mapCyls = Map.FormatCylinders, f = f, def = def, ctracks = ctracks, imageTracks = imageTracks,
+            owner = this, mapCyls = Map.FormatCylinders, f = f, def = def, ctracks = ctracks, imageTracks = imageTracks,
             o = o with { HardSectors = o.HardSectors || hardSec }, defOpt = defOpt, erasePlan = _nativeErasePlan,
             port = port, drive = drive, img = img,
         };
-        return new kj { ddn = job, progress = progress, phase = phase }.ddo();
+        return new NativeWriteCall { job = job, progress = progress, phase = phase }.Run();
     }
 
     private void OnNativeWriteProgress(MfmWriteResult r, int c, int h, double pct, string line)
     {
         if (_nativeWrite is { } job)
-            Dispatcher.BeginInvoke(new kk { res = r, c = c, h = h, pct = pct, line = line, ddp = job }.ddq);
+            Dispatcher.BeginInvoke(new NativeWriteProgress { res = r, c = c, h = h, pct = pct, line = line, job = job }.ShowProgress);
     }
 
     private void OnNativeWritePhase(int c, int h, MfmWriter.Phase ph)
     {
         if (_nativeWrite is { } job)
-            Dispatcher.BeginInvoke(new kl { c = c, h = h, ph = ph, ddr = job }.dds);
+            Dispatcher.BeginInvoke(new NativeWritePhase { c = c, h = h, ph = ph, job = job }.ShowPhase);
     }
 
     /// <summary>Löscht vor dem Schreiben die ganze Diskette nach Plan.</summary>
@@ -49,7 +49,7 @@ public partial class MainWindow
     }
 
     private void RunNativeErase(string port, string drive, List<ScpDisk.TrackSel> plan, bool[] passes, int revs, int cycles, int total, bool hardSec)
-        => new gw { bzp = this, port = port, drive = drive, plan = plan, passes = passes, revs = revs, cycles = cycles, total = total, hardSec = hardSec }.Run();
+        => new NativeEraseJob { owner = this, port = port, drive = drive, plan = plan, passes = passes, revs = revs, cycles = cycles, total = total, hardSec = hardSec }.Run();
 
     private (byte[], List<MfmTrackResult>) RunNativeRead(string port, string drive, MfmFormat? f, DiskDef? def, MfmDisk.Options o,
         DefDisk.Options? defOpt, ISet<(int, int)>? only, int fCyls, List<(int, int, IbmLayout, Dictionary<int, byte[]>)> scanned,
@@ -77,7 +77,7 @@ public partial class MainWindow
     private Task<bool> RunStxAsync(string path, string? source) => ReadStxAsync(source, path);
 
     private void ReadStxTracks(string? source, string path, List<(int Cyl, int Head)> todo, int heads, MfmDisk.Options o, string port, string drive)
-        => new ma { heads = heads, dja = this, source = source, port = port, o = o, drive = drive, todo = todo, path = path }.djg();
+        => new StxReadJob { heads = heads, owner = this, source = source, port = port, o = o, drive = drive, todo = todo, path = path }.CreateStx();
 
     /// <summary>Schreibt Seite 1 und/oder Seite 2 (Flippy-Mod) einer C64-Diskette.</summary>
     private async Task<(bool Ok, List<string> Failed, string? Error)> RunC64SidesAsync(G64? side1, G64? side2,
@@ -167,9 +167,9 @@ public partial class MainWindow
         if (_s.PlaySound) (ok ? System.Media.SystemSounds.Asterisk : System.Media.SystemSounds.Hand).Play();
     }
 
-    private sealed partial class gw
+    private sealed partial class NativeEraseJob
     {
-        public MainWindow bzp = null!;
+        public MainWindow owner = null!;
         public string port = "", drive = "";
         public bool hardSec;
         public int cycles, revs, n, total;
@@ -177,12 +177,12 @@ public partial class MainWindow
         public List<ScpDisk.TrackSel> plan = new();
     }
 
-    private sealed partial class hw
+    private sealed partial class C64FlippyReadJob
     {
         /// <summary>Fortschritt der Rückseite: mit beiden Seiten als Kopf 1 in der zweiten Hälfte.</summary>
-        private void ccu(C64Progress pr) => owner.Dispatcher.BeginInvoke(new Action(() =>
+        private void OnSide2Progress(C64Progress pr) => owner.Dispatcher.BeginInvoke(new Action(() =>
             owner.OnFluxProgress(pr with { Head = both ? 1 : 0, Percent = both ? 50 + pr.Percent / 2 : pr.Percent })));
 
-        private bool ccv() => owner._cancelRequested;
+        private bool IsCancelled() => owner._cancelRequested;
     }
 }

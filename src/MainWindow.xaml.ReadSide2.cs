@@ -106,7 +106,7 @@ public partial class MainWindow
 
     private sealed class C64WriteCall
     {
-        public CopyProtection ewp;
+        public CopyProtection protection;
         public bool eraseFirst;
         public bool hfreq;
         public C64CopyJob job;
@@ -115,13 +115,13 @@ public partial class MainWindow
         {
             // The target drive is written with the index offsets captured while reading the
             // source, so track positions match the original.
-            return C64Disk.Write(job.tport, job.tdrive, job.tforty, job.g, job.res.IndexOffsets, ewp, true,
+            return C64Disk.Write(job.tport, job.tdrive, job.tforty, job.g, job.res.IndexOffsets, protection, true,
                 pr => job.owner.Dispatcher.BeginInvoke(new Action(() => job.owner.OnFluxProgress(pr))),
                 () => job.owner._cancelRequested, job.density, eraseFirst, hfreq, 0);
         }
     }
 
-    private sealed partial class hw
+    private sealed partial class C64FlippyReadJob
     {
         public bool both;
         public C64ReadResult r1;
@@ -150,7 +150,7 @@ public partial class MainWindow
             // A null r1 (single-side mode) does not stop the run; only a cancel request or a
             // cancelled side-one read does.
             if (owner._cancelRequested || (r1?.Cancelled ?? false)) return;
-            r2 = C64Disk.ReadFlippySide(port, drive, forty, p, ccu, ccv, density, flOff);
+            r2 = C64Disk.ReadFlippySide(port, drive, forty, p, OnSide2Progress, IsCancelled, density, flOff);
         }
     }
 }
