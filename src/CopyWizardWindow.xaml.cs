@@ -413,7 +413,7 @@ namespace RetroFluxer
                     Title = Loc.Tr(n),
                     Sub = Loc.TrText(_sub[i]),
                     Weight = i == _step ? FontWeights.Bold : FontWeights.Normal,
-                    Brush = (Brush)b,
+                    Brush = b,
                     Icon = icon
                 };
             }).ToList();

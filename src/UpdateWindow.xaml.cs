@@ -53,7 +53,7 @@ namespace RetroFluxer
       }
       this.InstallCheck.IsChecked = settings.InstallUpdates;
       // Während des Ladens bricht das Schließen nur den Download ab und das Fenster bleibt offen.
-      this.Closing += (CancelEventHandler) ((_, e) =>
+      this.Closing += (_, e) =>
       {
         var cts = this._cts;
         if (cts != null)
@@ -61,7 +61,7 @@ namespace RetroFluxer
           e.Cancel = true;
           cts.Cancel();
         }
-      });
+      };
       this.ShowHow();
     }
 

@@ -11,7 +11,7 @@ public static class HfeDisk
     {
         // Bit cells per revolution are two per data bit at the nominal rate; for example 250 kbps
         // at 300 rpm gives 2*250000*60/300 = 100000 cells.
-        int cells=(int)Math.Round((double)2d * f.RateKbps * 1000d * 60d / f.Rpm);
+        int cells=(int)Math.Round(2d * f.RateKbps * 1000d * 60d / f.Rpm);
         var data=new byte[f.Cyls,f.Heads][];
         using var gw=new Greaseweazle(port) { ReverseRead=o.Reverse, HardSectored=o.HardSectors };
         try

@@ -270,7 +270,7 @@ public sealed class LabelDesign
         // The EXIF orientations 6, 3 and 8 are undone by turning 90, 180 or 270 degrees. Mirrored
         // orientations and unreadable metadata leave the picture as it is.
         BitmapSource src = o is not (3 or 6 or 8) ? f : new TransformedBitmap(f, new RotateTransform(o == 6 ? 90 : o == 3 ? 180 : 270));
-        ((System.Windows.Freezable)src).Freeze();
+        src.Freeze();
         return src;
     }
 
