@@ -37,9 +37,8 @@ namespace RetroFluxer
       this._s = settings;
       this.InitializeComponent();
       HelpViewer.Register(this, "ref-update");
-      Version version = info.Version;
       // Needs at least three version components, or ToString(3) throws.
-      string text = version.ToString(3);
+      string text = info.Version.ToString(3);
       this.HeadLine.Text = Loc.TrF($"RetroFluxer {text} ist verfügbar");
       this.VersionLine.Text = info.Date.Length > 0 ? Loc.TrF($"Installiert: {currentVersion} · neu: {text} vom {info.Date}") : Loc.TrF($"Installiert: {currentVersion} · neu: {text}");
       if (info.Notes.Length > 0)
@@ -103,11 +102,9 @@ namespace RetroFluxer
         return;
       }
       this._cts = new System.Threading.CancellationTokenSource();
-      System.Windows.Controls.Button goBtn = this.GoBtn;
-      bool flag;
-      this.SkipBtn.IsEnabled = flag = false;
-      this.InstallCheck.IsEnabled = flag = flag;
-      goBtn.IsEnabled = flag;
+      this.SkipBtn.IsEnabled = false;
+      this.InstallCheck.IsEnabled = false;
+      this.GoBtn.IsEnabled = false;
       // Later is IsCancel, so while loading, this button closes the window, and the Closing
       // handler turns that into cancelling the download.
       this.LaterBtn.Content = Loc.Tr("Abbrechen");
@@ -152,12 +149,10 @@ namespace RetroFluxer
       else
       {
         // Fehlgeschlagen oder abgebrochen: wieder bedienbar, damit ein zweiter Versuch möglich ist.
-        System.Windows.Controls.Button goBtn2 = this.GoBtn;
-        bool flag2;
-        this.SkipBtn.IsEnabled = flag2 = true;
-        this.InstallCheck.IsEnabled = flag2 = flag2;
-        this.LaterBtn.IsEnabled = flag2;
-        goBtn2.IsEnabled = flag2;
+        this.SkipBtn.IsEnabled = true;
+        this.InstallCheck.IsEnabled = true;
+        this.LaterBtn.IsEnabled = true;
+        this.GoBtn.IsEnabled = true;
         this.LaterBtn.Content = Loc.Tr("Später");
         this.Prog.Visibility = Visibility.Collapsed;
         this.ShowHow();

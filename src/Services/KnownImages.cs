@@ -379,8 +379,7 @@ namespace RetroFluxer.Services {
       // Name fallback: the same system and file name without extension, case-insensitive through
       // the comparer of _byName.
       if (_byName!.TryGetValue(sys + bare, out var same)) return new(KnownState.Different, _entries[same[0]].Name, _lists[_entries[same[0]].List].Name, Loc.Tr("gleicher Name, anderer Inhalt"));
-      var bare2 = Path.GetFileNameWithoutExtension(name);
-      var title = TitleOf(bare2);
+      var title = TitleOf(bare);
       if (title != null && title.Length >= 4 && _byTitle!.TryGetValue(sys + title, out var byTitle)) return new(KnownState.Different, _entries[byTitle[0]].Name, _lists[_entries[byTitle[0]].List].Name, byTitle.Count == 1 ? Loc.Tr("gleicher Titel, anderer Inhalt") : Loc.TrF($"gleicher Titel, anderer Inhalt als alle {byTitle.Count} Einträge"));
       return new(KnownState.Unknown, "", "", "");
     }

@@ -371,8 +371,7 @@ public static class Nib
         raw[15] = (byte)'F';
         for (int i = 0; i < items.Count; i++)
         {
-            (int key, (byte[] data, int zone)) = items[i];
-            int disk = key;
+            (int disk, (byte[] data, int zone)) = items[i];
             raw[16 + (i * 2)] = (byte)(disk + 2);
             raw[17 + (i * 2)] = (byte)((zone & 3) | (G64.IsSynclessData(data) ? 0x40 : 0));
             int off = 256 + (i * TrackSize);

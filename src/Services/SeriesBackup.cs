@@ -47,8 +47,7 @@ public sealed class SeriesBackup
 				return;
 			// A disk that produced no file (blank or unformatted) leaves the number unchanged, so
 			// the next disk takes the same number and the numbering has no gaps.
-			int next = res.Files.Count > 0 ? n + 1 : n; // Leerlauf: dieselbe Nummer erneut vergeben
-			n = next;
+			n = res.Files.Count > 0 ? n + 1 : n; // Leerlauf: dieselbe Nummer erneut vergeben
 		}
 	}
 
