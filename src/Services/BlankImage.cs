@@ -454,7 +454,7 @@ namespace RetroFluxer.Services
         /// directory and a clean ID.</summary>
         public static byte[] D64(string diskName, string id)
         {
-            var d = new byte[174848];
+            var d = new byte[D64Gcr.D64Bytes];
             int bamOff = 0;
             // The BAM is at track 18 sector 0: the sectors of tracks 1-17 (357) x 256 bytes.
             for (int t = 1; t < 18; t++) bamOff += D64Spt(t);
@@ -506,14 +506,14 @@ namespace RetroFluxer.Services
         {
             var d = new byte[349696];
             // 174848 bytes are 683 sectors of 256 bytes, all of side 0.
-            Array.Copy(D64(diskName, id), d, 174848);    // side 0
+            Array.Copy(D64(diskName, id), d, D64Gcr.D64Bytes);    // side 0
 
             // the second side: free counts in the main BAM, bitmaps on track 53
             int bamOff = SideOffset(18);
             d[bamOff + 0x03] = 0x80;                     // double-sided flag
             // The second BAM sits at track 53, which lies at the same offset on side 1 as track 18
             // does on side 0.
-            int s2 = 174848 + SideOffset(18);
+            int s2 = D64Gcr.D64Bytes + SideOffset(18);
             for (int t = 36; t <= 70; t++)
             {
                 int spt = D64Spt(t - 35);

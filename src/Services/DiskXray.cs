@@ -143,7 +143,7 @@ public static class DiskXray
 	/// <summary>Eine Umdrehung aus einer: wiederholen, gleiche Summe beibehalten.</summary>
 	static FluxTrack Repeat(List<int> one, double rev)
 	{
-		long total = (long)Math.Round(rev * 40e6);
+		long total = (long)Math.Round(rev * Freq);
 		long s = 0;
 		var seg = new List<int>(one.Count);
 		foreach (int f in one) { if (s + f > total) break; s += f; seg.Add(f); }
@@ -152,7 +152,7 @@ public static class DiskXray
 		for (int r = 0; r < 4; r++)
 			for (int i = 0; i < seg.Count; i++)
 				flux.Add(seg[i] + (i == 0 && r > 0 ? rest : 0));
-		return new() { Flux = flux, Index = [0, total, total, total], SampleFreq = 40e6 };
+		return new() { Flux = flux, Index = [0, total, total, total], SampleFreq = Freq };
 	}
 
 	// ---------- eine Spur ----------

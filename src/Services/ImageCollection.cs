@@ -390,7 +390,7 @@ public sealed class ImageCollection
                 (d[6] << 8) | d[7], (d[8] << 8) | d[9]) ?? d;
         // a D64 can be saved with or without its 683 error bytes; the checksum
         // leaves them out
-        else if (Ext(name) == ".d64" && d.Length == 175531) track = d[..174848];
+        else if (Ext(name) == ".d64" && d.Length == 175531) track = d[..D64Gcr.D64Bytes];
         one.Hash = Short(SHA256.HashData(track));
         if (sums) one.Sums = KnownImages.Sums(name, d);
         var content = ImageInspector.Inspect(name, d, false);

@@ -518,7 +518,7 @@ public static class ImageInspector
     }
 
     /// <summary>D71: wie D64; Seite 2 (ab Spur 36) folgt hinter den 35 Spuren der ersten Seite mit gleicher Zoneneinteilung.</summary>
-    internal static int D71Offset(int t, int s) => t > 35 ? 174848 + D64Offset(t - 35, s) : D64Offset(t, s);
+    internal static int D71Offset(int t, int s) => t > 35 ? D64Gcr.D64Bytes + D64Offset(t - 35, s) : D64Offset(t, s);
 
     /// <summary>
     /// Example: track 40, sector 0 → 39*40*256 = 399360.

@@ -330,7 +330,7 @@ namespace RetroFluxer.Services {
             break;
           case ".d64":
             // A D64 of exactly 175531 bytes is also checked without its last 683 bytes.
-            if (d.Length == 175531) sums.Add(Sum(d[..174848], "D64"));
+            if (d.Length == 175531) sums.Add(Sum(d[..D64Gcr.D64Bytes], "D64"));
             break;
           case ".g64":
           case ".nib":
