@@ -103,7 +103,7 @@ public static class C64Disk
 
     /// <summary>Checks index signal and rotation before a read. If the disk spins but no index
     /// is seen, an artificial index is started and its measured value is returned; otherwise 0.</summary>
-    public static (bool indexSeen, bool spinning, double rpm) ProbeIndex(string port, string drive, bool fortyTrack)
+    public static (bool indexSeen, bool spinning, double revSeconds) ProbeIndex(string port, string drive, bool fortyTrack)
     {
         using var g = new Greaseweazle(port);
         try
@@ -114,8 +114,8 @@ public static class C64Disk
             var (index, spinning) = g.ProbeIndex();
             // Only a spinning disk without index tries the artificial one; 0 means an index was
             // seen or nothing could be measured.
-            var rpm = !index && spinning ? StartFakeIndex(g, g, fortyTrack) ?? 0.0 : 0.0;
-            return (index, spinning, rpm);
+            var revSeconds = !index && spinning ? StartFakeIndex(g, g, fortyTrack) ?? 0.0 : 0.0;
+            return (index, spinning, revSeconds);
         }
         finally
         {
@@ -134,7 +134,7 @@ public static class C64Disk
         {
             dev.SeekTo(Cylinder((t - 1) * 2, fortyTrack), 0);
             var r = fake.StartFakeIndex();
-            if (r is { } rpm) return rpm;
+            if (r is { } revSeconds) return revSeconds;
         }
         return null;
     }
@@ -217,11 +217,11 @@ public static class C64Disk
                     dev.SeekTo(Cylinder(34, fortyTrack), 0);
                     if (!fake.HasIndexSignal())
                     {
-                        var rpm = StartFakeIndex(dev, fake, fortyTrack)
+                        var revSeconds = StartFakeIndex(dev, fake, fortyTrack)
                             ?? throw new GreaseweazleException("Ohne Indexsignal ist keine Umdrehung erkennbar – leere Diskette, oder das Laufwerk liefert so keine Daten.");
                         foreach (var r in results) r.NoIndex = true;
                         progress(new C64Progress(34, TrackState.Unknown,
-                            $"Kein Indexsignal – künstlicher Index, gemessen {60.0 / rpm:0.0} U/min", 0, heads[0]));
+                            $"Kein Indexsignal – künstlicher Index, gemessen {60.0 / revSeconds:0.0} U/min", 0, heads[0]));
                     }
                 }
                 progress(new C64Progress(34, TrackState.Busy, "Dichte-Leitung wird geprüft …", 0, heads[0]));

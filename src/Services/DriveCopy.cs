@@ -166,8 +166,8 @@ public static class DriveCopy
         // reallocation is needed.
         var img = new byte[(f.Cyls + f.MaxExtraCyls) * f.Heads * f.TrackBytes];
         using var d = new Devices(src, dst, ro.Reverse, ro.HardSectors);
-        var (srpm, drpm) = d.Prepare(60.0 / f.Rpm);
-        log($"Quelle {DevText(src)}: {Rpm(srpm)} · Ziel {DevText(dst)}: {Rpm(drpm)}"
+        var (srcRev, dstRev) = d.Prepare(60.0 / f.Rpm);
+        log($"Quelle {DevText(src)}: {Rpm(srcRev)} · Ziel {DevText(dst)}: {Rpm(dstRev)}"
             + (d.Shared ? "" : " · zwei Geräte: lesen und schreiben gleichzeitig"));
         var list = new List<(int C, int H)>();
         for (var c = 0; c < f.Cyls; c++)
@@ -221,7 +221,7 @@ public static class DriveCopy
                 var (c, h) = At(i);
                 var pct = Pct();
                 var ws = OnSide(dst, false,
-                    () => MfmWriter.WriteTrack(d.UseDst(), f, img, wo, c, h, drpm,
+                    () => MfmWriter.WriteTrack(d.UseDst(), f, img, wo, c, h, dstRev,
                         p => progress(new Progress(c, h, pct, Of(p)))));
                 // Only the write callback adds to writes, and it always runs on one thread, so no
                 // lock is needed.
@@ -259,9 +259,9 @@ public static class DriveCopy
         var writes = new List<MfmWriteResult>();
         using var d = new Devices(src, dst, reverse, hard);
         // The nominal 0.2 s per revolution equals 300 rpm; Rpm(0.2) prints "300.0 U/min".
-        var (rpm, drpm) = d.Prepare(0.2);
-        log($"Quelle {DevText(src)}: {Rpm(rpm)} · Ziel {DevText(dst)}: {Rpm(drpm)}"
-            + (Math.Abs(rpm / drpm - 1) > 0.03 ? " · Flux wird auf die Drehzahl des Ziels umgerechnet" : "")
+        var (srcRev, dstRev) = d.Prepare(0.2);
+        log($"Quelle {DevText(src)}: {Rpm(srcRev)} · Ziel {DevText(dst)}: {Rpm(dstRev)}"
+            + (Math.Abs(srcRev / dstRev - 1) > 0.03 ? " · Flux wird auf die Drehzahl des Ziels umgerechnet" : "")
             + (d.Shared ? "" : " · zwei Geräte: lesen und schreiben gleichzeitig"));
         var todo = (wo.Only == null ? plan : plan.Where(t => wo.Only.Contains((t.Cyl, t.Head)))).ToList();
         object gate = new();
@@ -280,7 +280,7 @@ public static class DriveCopy
                 var t = todo[i];
                 var pct = Pct();
                 var (w, how) = OnSide(dst, false,
-                    () => TrackImageWriter.WriteTrack(d.UseDst(), it, wo, drpm,
+                    () => TrackImageWriter.WriteTrack(d.UseDst(), it, wo, dstRev,
                         p => progress(new Progress(t.Cyl, t.Head, pct, Of(p)))));
                 writes.Add(w);
                 lock (gate) { done++; }
