@@ -159,18 +159,18 @@ public static class ContainerImage {
         var d = file[0] == (byte)'t'
             ? file.Take(12).Concat(Lzhuf.Decode(file.AsSpan(12))).ToArray()
             : file;
-        int stepping = d[5], drateIdx = d[7];
+        int dataRate = d[5], stepping = d[7];
         // The top bit of byte 5 is masked off before its low bits select the rate from the table,
         // so 0x81 still maps to 300.
-        bool sideCorrect = (stepping >> 7) == 1;
-        stepping &= 0x7F;
-        if (stepping > 2) throw new InvalidDataException($"TD0: unbekannte Datenrate {stepping}.");
-        int rate = new[] { 250, 300, 500 }[stepping];
+        bool allFm = (dataRate >> 7) == 1;
+        dataRate &= 0x7F;
+        if (dataRate > 2) throw new InvalidDataException($"TD0: unbekannte Datenrate {dataRate}.");
+        int rate = new[] { 250, 300, 500 }[dataRate];
         int pos = 12;
-        // Bit 7 of the data-rate byte marks an optional comment block: a 2-byte checksum, then 8
+        // Bit 7 of the stepping byte marks an optional comment block: a 2-byte checksum, then 8
         // bytes starting with its length, then the text. The checksum covers everything after
         // itself.
-        if ((drateIdx & 128) != 0)
+        if ((stepping & 128) != 0)
         {
             int len = Le16(d, pos + 2);
             if (TdCrc(d.AsSpan(pos + 2, 8 + len)) != Le16(d, pos))
@@ -186,7 +186,7 @@ public static class ContainerImage {
             if ((TdCrc(d.AsSpan(pos, 3)) & 0xFF) != d[pos + 3])
                 throw new InvalidDataException("TD0: Prüfsumme eines Spurkopfs falsch.");
             pos += 4;
-            bool ssc = (hd & 0x80) != 0 || sideCorrect;
+            bool fm = (hd & 0x80) != 0 || allFm;
             hd &= 0x7F;
             var sectors = new List<(int c, int h, int r, int n, int flags, byte[] data)>();
             for (int i = 0; i < n; i++)
@@ -252,9 +252,9 @@ public static class ContainerImage {
             }
             // Single-density tracks are treated as FM at half the nominal rate, for example 250
             // becomes 125.
-            int chnCyl = ssc ? rate / 2 : rate;
+            int trackRate = fm ? rate / 2 : rate;
             // Flag bit 0x04 is mapped to the deleted-data mark 0xF8.
-            var lay = IbmLayout.ForContainer(ssc, chnCyl, 300, sectors.Select(s => (s.c, s.h, s.r, s.n, (s.flags & 0x04) != 0 ? 0xF8 : 0xFB)).ToList(), cyl, hd)!;
+            var lay = IbmLayout.ForContainer(fm, trackRate, 300, sectors.Select(s => (s.c, s.h, s.r, s.n, (s.flags & 0x04) != 0 ? 0xF8 : 0xFB)).ToList(), cyl, hd)!;
             var sd = new Dictionary<IbmSector, byte[]>();
             for (int i = 0; i < lay.Sectors.Count && i < sectors.Count; i++) sd[lay.Sectors[i]] = sectors[i].data;
             tracks.Add(new ContainerTrack(cyl, hd, lay, sd));
@@ -339,7 +339,7 @@ public static class ContainerImage {
         var ordered = tracks.OrderBy(t => t.cyl).ThenBy(t => t.head).ToList();
         // A cell shorter than 3 µs (FM) or 1.5 µs (MFM) marks a high-rate track, which sets media
         // byte 0x20 for the whole file.
-        bool odd = ordered.Any(t => t.lay.CellSeconds < (t.lay.Fm ? 3.0e-6 : 1.5e-6));
+        bool highRate = ordered.Any(t => t.lay.CellSeconds < (t.lay.Fm ? 3.0e-6 : 1.5e-6));
         var data = new List<byte>();
         var track = new int[164];
         foreach (var (cyl, head, lay, sec) in ordered)
@@ -368,7 +368,7 @@ public static class ContainerImage {
         }
         var header = new byte[HeaderSize];
         System.Text.Encoding.ASCII.GetBytes("RetroFluxer").CopyTo(header, 0);
-        header[0x1B] = odd ? (byte)0x20 : (byte)0;
+        header[0x1B] = highRate ? (byte)0x20 : (byte)0;
         BitConverter.GetBytes(HeaderSize + data.Count).CopyTo(header, 0x1C);
         for (int i = 0; i < 164; i++) BitConverter.GetBytes(track[i]).CopyTo(header, 0x20 + i * 4);
         return header.Concat(data).ToArray();
@@ -494,7 +494,7 @@ public static class ContainerImage {
             if (sizeBits > 6) throw new InvalidDataException($"IMD: Sektorgröße {sizeBits:X}.");
             // Bit 0x80 of the head byte announces a cylinder table and 0x40 a head table. They are
             // read in that order.
-            bool hasMap = (head & 0x80) != 0, hasCyl = (head & 0x40) != 0;
+            bool hasCylMap = (head & 0x80) != 0, hasHeadMap = (head & 0x40) != 0;
             head &= 0x3F;
             int rpm = 300;
             bool fm; int rate;
@@ -509,8 +509,8 @@ public static class ContainerImage {
             }
             var ids = d[p..(p += n)];
             byte[]? cylMap = null, headMap = null;
-            if (hasMap) { cylMap = d[p..(p += n)]; }
-            if (hasCyl) { headMap = d[p..(p += n)]; }
+            if (hasCylMap) { cylMap = d[p..(p += n)]; }
+            if (hasHeadMap) { headMap = d[p..(p += n)]; }
             int size = 128 << sizeBits;
             var infos = new List<(int c, int h, int r, int n, int mark)>();
             var blobs = new List<byte[]?>();
