@@ -129,13 +129,13 @@ public static class DefDisk
     public static Dictionary<int, byte[]> DecodeTrack(FluxTrack t, IbmLayout l, int cyl, Options? o = null)
     {
         o ??= new Options();
-        double cells = l.CellSeconds * t.SampleFreq;
+        double cellTicks = l.CellSeconds * t.SampleFreq;
         double tpr = t.RevolutionSeconds;
         // The cell length is scaled only when the measured revolution is plausible, 0.1 to 0.4 s.
         // For example, 0.21 s measured against 0.2 s nominal stretches each cell by 5 %.
-        if (tpr is > 0.1 and < 0.4) cells *= tpr / l.TimePerRev;
-        var cs = MfmDisk.Pll(MfmDisk.Filtered(t, o.PllLowpassUs), cells, o.PllPeriod, o.PllPhase);
-        return l.Decode(cs, cyl);
+        if (tpr is > 0.1 and < 0.4) cellTicks *= tpr / l.TimePerRev;
+        var cells = MfmDisk.Pll(MfmDisk.Filtered(t, o.PllLowpassUs), cellTicks, o.PllPeriod, o.PllPhase);
+        return l.Decode(cells, cyl);
     }
 
     public static (byte[] Image, List<MfmTrackResult> Tracks) Read(string port, string drive, DiskDef def,
@@ -208,41 +208,41 @@ public static class DefDisk
                         // Ein ibm.scan-Codec pro Scan-Typ einmal anlegen.
                         if (!scanners.TryGetValue(pc.Def!, out var sc))
                             scanners[pc.Def!] = sc = new IbmScan(pc.Def!);
-                        IbmScan.Result? eins = null;
-                        for (int aa = 0; aa <= o.Retries; aa++)
+                        IbmScan.Result? merged = null;
+                        for (int attempt = 0; attempt <= o.Retries; attempt++)
                         {
                             attempts++;
                             // Only the first SeekRetries retries recalibrate to track 0 before
                             // seeking. Later retries seek directly.
-                            if (aa > 0 && aa <= o.SeekRetries) gw.SeekTo(0, 0);
+                            if (attempt > 0 && attempt <= o.SeekRetries) gw.SeekTo(0, 0);
                             gw.SeekTo(trk, side);
                             // The first attempt reads o.Revs revolutions and every retry reads one
                             // more, giving later attempts more data to merge.
-                            var ft = gw.ReadTrack(aa == 0 ? o.Revs : o.Revs + 1);
-                            if (eins is null) eins = sc.Decode(ft, o.PllPeriod, o.PllPhase, o.PllLowpassUs);
-                            else sc.Add(eins, ft, o.PllPeriod, o.PllPhase, o.PllLowpassUs);
+                            var ft = gw.ReadTrack(attempt == 0 ? o.Revs : o.Revs + 1);
+                            if (merged is null) merged = sc.Decode(ft, o.PllPeriod, o.PllPhase, o.PllLowpassUs);
+                            else sc.Add(merged, ft, o.PllPeriod, o.PllPhase, o.PllLowpassUs);
                             // A null result means the first read found no format, so more retries
                             // are not tried. The loop also stops once nothing is missing.
-                            if (eins is null || eins.Missing == 0) break;
+                            if (merged is null || merged.Missing == 0) break;
                         }
-                        var mnf = eins is null ? [] : eins.Sectors.Where(s => !s.Ok).Select(s => s.R).ToList();
-                        var scanTr = new MfmTrackResult(cyl, head, eins?.Good ?? 0, eins?.Sectors.Count ?? 0,
-                            attempts, mnf);
-                        if (eins is not null)
+                        var scanMissing = merged is null ? [] : merged.Sectors.Where(s => !s.Ok).Select(s => s.R).ToList();
+                        var scanTr = new MfmTrackResult(cyl, head, merged?.Good ?? 0, merged?.Sectors.Count ?? 0,
+                            attempts, scanMissing);
+                        if (merged is not null)
                         {
-                            scans[(cyl, head)] = eins.Image();
+                            scans[(cyl, head)] = merged.Image();
                             if (scanned is not null)
                             {
-                                var (scanLayout, scanData) = eins.Container(cyl, head);
+                                var (scanLayout, scanData) = merged.Container(cyl, head);
                                 scanned.Add((cyl, head, scanLayout, scanData));
                             }
                         }
                         results.Add(scanTr); done++;
                         progress(scanTr, cyl, head, done * 100.0 / todo.Count,
-                            eins is not null
-                            ? $"T{cyl}.{head}: {eins.Name} {eins.Rate} kbit/s {eins.Rpm} U/min · {scanTr.Found}/{scanTr.Expected} Sektoren"
+                            merged is not null
+                            ? $"T{cyl}.{head}: {merged.Name} {merged.Rate} kbit/s {merged.Rpm} U/min · {scanTr.Found}/{scanTr.Expected} Sektoren"
                               + (attempts > 1 ? $" nach {attempts} Versuchen" : "")
-                              + (mnf.Count > 0 ? " · fehlerhaft: " + string.Join(", ", mnf) : "")
+                              + (scanMissing.Count > 0 ? " · fehlerhaft: " + string.Join(", ", scanMissing) : "")
                             : $"T{cyl}.{head}: keine Sektoren gefunden");
                         continue;
                     }
@@ -255,13 +255,13 @@ public static class DefDisk
                         byte[]? bestCells = null; int bestGood = -1, bestTotal = -1;
                         var variants = new List<byte[]>();
                         string verTxt = "";
-                        for (int aa = 0; aa <= o.Retries; aa++)
+                        for (int attempt = 0; attempt <= o.Retries; attempt++)
                         {
                             attempts++;
-                            if (aa > 0 && aa <= o.SeekRetries) gw.SeekTo(0, 0);
+                            if (attempt > 0 && attempt <= o.SeekRetries) gw.SeekTo(0, 0);
                             gw.SeekTo(trk, side);
                             FluxTrack ft = gw.ReadTrack(raw is not null
-                                ? Math.Max(4, o.Revs + 1) : aa == 0 ? o.Revs : o.Revs + 1);
+                                ? Math.Max(4, o.Revs + 1) : attempt == 0 ? o.Revs : o.Revs + 1);
                             codec.DecodeFlux(ft, o.PllPeriod, o.PllPhase, o.PllLowpassUs);
                             if (raw is not null)
                             {
@@ -285,7 +285,7 @@ public static class DefDisk
                             // all sectors. It also gives up after two attempts when the codec
                             // finds no good sector at all, which covers unformatted tracks.
                             if (codec.Missing == 0 && (raw is null || bestGood >= bestTotal)
-                                || raw is not null && codec.Sectors - codec.Missing == 0 && aa >= 1)
+                                || raw is not null && codec.Sectors - codec.Missing == 0 && attempt >= 1)
                                 break;
                         }
                         // Weak Bits: Stellen, an denen sich die übrigen Umdrehungen von der besten
