@@ -118,12 +118,12 @@ public sealed class IbmLayout
         int gap2 = g2 ?? gap2d, gap3 = g3 ?? 0, gap4a = g4a ?? gap4ad;
 
         int syn = L.Synclen, pre = L.Presync;
-        int num = gap4a;
-        if (gap1.HasValue) num += pre + syn + gap1.Value;
+        int indexSize = gap4a;
+        if (gap1.HasValue) indexSize += pre + syn + gap1.Value;
         int idSize = pre + syn + 4 + 2 + gap2;
         int dataHdr = pre + syn;
-        int sector = 2 + gap3;
-        long total = num + (long)(idSize + dataHdr + sector) * nsec;
+        int dataTail = 2 + gap3;
+        long total = indexSize + (long)(idSize + dataHdr + dataTail) * nsec;
         for (int i = 0; i < nsec; i++) total += 128 << SecN(i);
         total *= 16;
 
@@ -161,7 +161,7 @@ public sealed class IbmLayout
             // Gap3 is spread from the spare cells across all sectors but never exceeds the table
             // value for the first sector's size.
             gap3 = (int)Math.Min(Math.Max(0, tRevBits - total) / (16 * nsec), tab3[SecN(0)]);
-            sector += gap3;
+            dataTail += gap3;
             total += 16L * nsec * gap3;
         }
         // About 1% of the track is held back as slack, less one gap3 so the last sector's gap is
@@ -173,7 +173,7 @@ public sealed class IbmLayout
         {
             // 収まらなければ gap4a を半分に
             int keep = gap4a / 2;
-            num -= gap4a - keep;
+            indexSize -= gap4a - keep;
             total -= 16L * (gap4a - keep);
             gap4a = keep;
         }
@@ -204,11 +204,11 @@ public sealed class IbmLayout
             // after them.
             pos += pre;
             int idam = pos;
-            int sheader = SecN(k);
+            int n = SecN(k);
             pos += syn + 4 + 2 + gap2 + pre;
             // R is taken from the interleave map slot k plus the base id, while placement follows
             // map order.
-            var s = new IbmSector(idam, pos, cyl, H, id + k, sheader, 0xfb);
+            var s = new IbmSector(idam, pos, cyl, H, id + k, n, 0xfb);
             L.Sectors.Add(s);
             pos += syn + s.Size + 2 + gap3;
         }
