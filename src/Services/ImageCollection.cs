@@ -381,17 +381,17 @@ public sealed class ImageCollection
     {
         var one = Plain(name, d.Length);
         // an MSA is packed: the checksum is taken of its unpacked tracks
-        var track = d;
+        var hashed = d;
         // Header fields are read as big-endian 16-bit values from bytes 2 to 9; the fourth value
         // read gets 1 added before it is passed on. If unpacking returns null, the packed bytes
         // are hashed instead.
         if (Ext(name) == ".msa" && d.Length > 10 && d[0] == 0x0E && d[1] == 0x0F)
-            track = ImageInspector.UnpackMsa(d, (d[2] << 8) | d[3], ((d[4] << 8) | d[5]) + 1,
+            hashed = ImageInspector.UnpackMsa(d, (d[2] << 8) | d[3], ((d[4] << 8) | d[5]) + 1,
                 (d[6] << 8) | d[7], (d[8] << 8) | d[9]) ?? d;
         // a D64 can be saved with or without its 683 error bytes; the checksum
         // leaves them out
-        else if (Ext(name) == ".d64" && d.Length == 175531) track = d[..D64Gcr.D64Bytes];
-        one.Hash = Short(SHA256.HashData(track));
+        else if (Ext(name) == ".d64" && d.Length == 175531) hashed = d[..D64Gcr.D64Bytes];
+        one.Hash = Short(SHA256.HashData(hashed));
         if (sums) one.Sums = KnownImages.Sums(name, d);
         var content = ImageInspector.Inspect(name, d, false);
         if (content is null or { Kind: "" or "none" }) return one;

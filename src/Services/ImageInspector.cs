@@ -70,12 +70,12 @@ public static class ImageInspector
         var a = AtxImage.Parse(data);
         var c = RetroDirs.Atari(AtxImage.SectorImage(a));
         int spt = a.SectorsPerTrack;
-        int standard = a.Tracks.Values.Count(t => !AtxImage.Describe(t, spt).clean);
+        int special = a.Tracks.Values.Count(t => !AtxImage.Describe(t, spt).clean);
         c.Facts.RemoveAll(f => f.Key == "Abbild");
         c.Facts.Insert(0, ("Abbild", $"ATX · {a.Tracks.Count} Spuren · {(a.Density == 1 ? "Enhanced Density" : "Single Density")}"));
-        if (standard > 0)
+        if (special > 0)
         {
-            c.Facts.Add(("Kopierschutz", standard + " Spur(en) mit Besonderheiten"));
+            c.Facts.Add(("Kopierschutz", special + " Spur(en) mit Besonderheiten"));
             string text = "Das ATX enthält Spuren mit doppelten Sektoren, CRC-Fehlern, fehlenden Daten oder Weak Bits – typisch für Kopierschutz. Beim Schreiben überträgt RetroFluxer sie mit ihrer Lage auf der Spur.";
             c.Note = c.Note == null ? text : text + "\n" + c.Note;
         }
@@ -291,9 +291,9 @@ public static class ImageInspector
         c.Facts.Clear();
         // Even indices are whole tracks and odd ones are half tracks. A half track only counts
         // when it contains syncs.
-        int tracks35 = g.Tracks.Count(t => t.Index % 2 == 0), weak = g.Tracks.Count(t => t.Index % 2 == 1 && t.Syncs > 0);
+        int wholeTracks = g.Tracks.Count(t => t.Index % 2 == 0), halfTracks = g.Tracks.Count(t => t.Index % 2 == 1 && t.Syncs > 0);
         string src = System.IO.Path.GetExtension(path).ToLowerInvariant() switch { ".nbz" => "NBZ (nibtools, gepackt)", ".nib" => "NIB (nibtools)", _ => $"G64 v{g.Version}" };
-        c.Facts.Add(("Abbild", $"{src} · {tracks35} Spuren" + (weak > 0 ? $" · {weak} Halbspur(en) mit Daten" : "")));
+        c.Facts.Add(("Abbild", $"{src} · {wholeTracks} Spuren" + (halfTracks > 0 ? $" · {halfTracks} Halbspur(en) mit Daten" : "")));
         int okAll = g.Tracks.Where(t => t.Index % 2 == 0 && t.Number <= 35).Sum(t => Math.Min(t.SectorsOk, t.Expected));
         // 683 is the sector total of tracks 1–35 (17*21 + 7*19 + 6*18 + 5*17). Each track counts
         // at most its expected number, so extra sectors cannot push the total above 683.
@@ -312,18 +312,18 @@ public static class ImageInspector
             var scan = C64ProtectionScan.Scan(d64);
             if (scan != null) { c.ProtectionId = scan.Protection.Id; c.ProtectionSource = "Lader-Analyse"; c.Facts.Add(("Kopierschutz", scan.Protection.Name)); }
         }
-        string? warp = null;
+        string? alignNote = null;
         // The warning text depends on whether index offsets were saved. It is put in front of the
         // findings note further down.
         if (CopyProtections.NeedsFluxCopy(c.ProtectionId))
-            warp = info?.IndexOffsets is { Count: > 0 } ? "Spurlage-Prüfung: Die Index-Lage jeder Spur ist gespeichert (.rfinfo.json) – eine Kopie überträgt den Schutz."
+            alignNote = info?.IndexOffsets is { Count: > 0 } ? "Spurlage-Prüfung: Die Index-Lage jeder Spur ist gespeichert (.rfinfo.json) – eine Kopie überträgt den Schutz."
                 : "⚠ Spurlage-Prüfung, aber keine gespeicherte Index-Lage (.rfinfo.json fehlt): Beim Schreiben beginnt jede Spur am Abbildanfang – ob die Kopie läuft, hängt davon ab, wie das G64 erzeugt wurde. Im Zweifel das Original mit „Automatisch erkennen“ neu lesen.";
         var f = g.Findings();
         if (f.Count > 0)
             c.Note = "Auffälligkeiten: " + string.Join(" · ", f) + (c.ProtectionId == null ? "\nDas deutet auf einen Kopierschutz oder Schnelllader hin." : "");
         else if (c.ProtectionId == null)
             c.Note = "Alle Spuren im Standard-DOS-Format – kein Kopierschutz erkennbar.";
-        if (warp != null) c.Note = c.Note == null ? warp : warp + "\n" + c.Note;
+        if (alignNote != null) c.Note = c.Note == null ? alignNote : alignNote + "\n" + c.Note;
         c.TrackStates = new List<(int, TrackState, string, int)>();
         static string SpeedZone(int z) => "Zone " + z;
         var damaged = info?.DamagedTracks;

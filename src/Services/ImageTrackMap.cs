@@ -101,12 +101,12 @@ public static class ImageTrackMap
         // Nur Nullbytes statt Sektoren: diese Spur wird als leere Spur
         // formatiert (grau). Das gilt für jedes Sektorabbild: IMG/ADF/ST,
         // nach Definition (FromDefImage → Sectors()), D64 und D71.
-        bool data0 = false;
-        // data0 becomes true at the first non-zero byte, and an empty span counts as all zero, so
+        bool hasData = false;
+        // hasData becomes true at the first non-zero byte, and an empty span counts as all zero, so
         // it is Skipped.
         foreach (var b in data)
-            if (b != 0) { data0 = true; break; }
-        if (!data0)
+            if (b != 0) { hasData = true; break; }
+        if (!hasData)
             return new TrackEvent(cyl, head, TrackState.Skipped,
                 "im Abbild leer (nur Nullbytes) – wird als leere Spur formatiert");
         return new TrackEvent(cyl, head, TrackState.Good, $"im Abbild: {secs} Sektoren mit Daten");
@@ -205,10 +205,10 @@ public static class ImageTrackMap
         var list = new List<TrackEvent>();
         foreach (var track in disk.Tracks.Values)
         {
-            var (ard, detail) = AtxImage.Describe(track, disk.SectorsPerTrack);
+            var (clean, detail) = AtxImage.Describe(track, disk.SectorsPerTrack);
             // A track with no sectors is Empty, whatever Describe reports.
             list.Add(new TrackEvent(track.Number, 0,
-                track.Sectors.Count == 0 ? TrackState.Empty : ard ? TrackState.Good : TrackState.Protected,
+                track.Sectors.Count == 0 ? TrackState.Empty : clean ? TrackState.Good : TrackState.Protected,
                 track.Sectors.Count == 0 ? "keine Sektoren" : detail));
         }
         return new ImageMap(40, 1, false, "Inhalt des Abbilds (ATX, mit Sektorlage)", list);
@@ -222,9 +222,9 @@ public static class ImageTrackMap
         // Tracks with a head number past the disk's head count are dropped.
         foreach (var track in disk.Tracks.Where(t => t.Head < disk.Heads))
         {
-            var (ard, detail) = StxImage.Describe(track);
+            var (standard, detail) = StxImage.Describe(track);
             list.Add(new TrackEvent(track.Cyl, track.Head,
-                track.Sectors.Count == 0 ? TrackState.Empty : ard ? TrackState.Good : TrackState.Protected,
+                track.Sectors.Count == 0 ? TrackState.Empty : standard ? TrackState.Good : TrackState.Protected,
                 track.Sectors.Count == 0 ? "keine Sektoren" : detail));
         }
         return new ImageMap(Math.Max(80, disk.Cyls), disk.Heads, false, "Inhalt des Abbilds (STX, mit Sektorlage)", list);
@@ -312,9 +312,9 @@ public static class ImageTrackMap
             list.Add(new TrackEvent(t.Cyl, t.Head, state, detail));
         }
         // An empty list falls back to 80 cylinders and 2 heads.
-        var ftmLastCyl = list.Count == 0 ? 80 : Math.Max(80, list.Max(e => e.Cyl) + 1);
+        var cyls = list.Count == 0 ? 80 : Math.Max(80, list.Max(e => e.Cyl) + 1);
         var heads = list.Count == 0 ? 2 : list.Max(e => e.Head) + 1;
-        return new ImageMap(ftmLastCyl, heads, false, "Inhalt des Abbilds (Spuranalyse)", list);
+        return new ImageMap(cyls, heads, false, "Inhalt des Abbilds (Spuranalyse)", list);
     }
 
     /// <summary>SCP spurweise geprüft – dasselbe Ergebnis, das eine Flux-Prüfung
