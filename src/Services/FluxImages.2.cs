@@ -114,7 +114,7 @@ public static class FluxImages
         // OOB blocks; the second decodes the flux cells and splits them at those positions
         public static FluxTrack? Decode(byte[] dat)
         {
-            var ovls = new List<long>();
+            var indexPos = new List<long>();
             double sck = DefSck;
             for (int i = 0; i < dat.Length;)
             {
@@ -128,7 +128,7 @@ public static class FluxImages
                     int len = dat[i + 2] | (dat[i + 3] << 8);
                     i += 4;
                     if (type == OobIndex)
-                    { if (i + 4 <= dat.Length) ovls.Add(BitConverter.ToUInt32(dat, i)); }
+                    { if (i + 4 <= dat.Length) indexPos.Add(BitConverter.ToUInt32(dat, i)); }
                     else if (type == OobEof) break;
                     else if (type == OobKfInfo)
                     {
@@ -149,13 +149,13 @@ public static class FluxImages
             var index = new List<long>();
             var flux = new List<long>();
             var cur = new List<long>();
-            long t = 0, ticks = 0;
+            long t = 0, streamPos = 0;
             int idx = 0;
             for (int i = 0; i < dat.Length;)
             {
                 // Index positions are stream byte offsets, so the cells seen so far close an index
                 // interval once the byte counter reaches the next stored position.
-                if (idx < ovls.Count && ticks >= ovls[idx])
+                if (idx < indexPos.Count && streamPos >= indexPos[idx])
                 { index.Add(cur.Sum()); flux.AddRange(cur); cur.Clear(); idx++; }
                 int op = dat[i];
                 if (op <= 7)
@@ -164,15 +164,15 @@ public static class FluxImages
                     // Opcodes 0..7 carry the high bits of a two-byte cell, e.g. 0x01 0x20 is 288
                     // samples plus any pending overflow.
                     t += (op << 8) + dat[i + 1];
-                    cur.Add(t); t = 0; ticks += 2; i += 2;
+                    cur.Add(t); t = 0; streamPos += 2; i += 2;
                 }
-                else if (op <= 10) { var n = op - 7; ticks += n; i += n; }
-                else if (op == OpOvl16) { t += 65536; ticks++; i++; }
+                else if (op <= 10) { var n = op - 7; streamPos += n; i += n; }
+                else if (op == OpOvl16) { t += 65536; streamPos++; i++; }
                 else if (op == OpFlux3)
                 {
                     if (i + 2 >= dat.Length) break;
                     t += (dat[i + 1] << 8) + dat[i + 2];
-                    cur.Add(t); t = 0; ticks += 3; i += 3;
+                    cur.Add(t); t = 0; streamPos += 3; i += 3;
                 }
                 else if (op == OpOob)
                 {
@@ -183,12 +183,12 @@ public static class FluxImages
                     // Stream info and stream end blocks carry the writer's byte position; a
                     // mismatch means the two counts diverged and the data cannot be trusted.
                     if (type is OobStreamInfo or OobStreamEnd && i + 4 <= dat.Length &&
-                        BitConverter.ToUInt32(dat, i) != ticks)
+                        BitConverter.ToUInt32(dat, i) != streamPos)
                         throw new InvalidDataException("KryoFlux-Stream nicht synchron.");
                     if (type == OobEof) break;
                     i += len;
                 }
-                else { t += op; cur.Add(t); t = 0; ticks++; i++; }
+                else { t += op; cur.Add(t); t = 0; streamPos++; i++; }
             }
             flux.AddRange(cur);
             // With one index or none, the flux is kept from the start of the stream and no cut is

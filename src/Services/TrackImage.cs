@@ -67,11 +67,11 @@ public static class TrackImage
     private static List<ImageTrack> LoadScp(string path, int maxCyl)
     {
         var list = new List<ImageTrack>();
-        foreach (var (revIdx, ft) in FluxImages.Read(path))
+        foreach (var (physIdx, ft) in FluxImages.Read(path))
         {
             // Spur 0,2,4,... - Kopf 0; 1,3,... - Kopf 1
-            int cyl = revIdx / 2;
-            int head = revIdx % 2;
+            int cyl = physIdx / 2;
+            int head = physIdx % 2;
             // At least two index values are needed, because FromRevolution reads the start and the
             // length from them.
             if (cyl > maxCyl || ft.Index.Count < 2) continue;
@@ -91,52 +91,52 @@ public static class TrackImage
         long t = 0;
         while (i < raw.Count && t + raw[i] <= start) t += raw[i++];
         long prev = start;
-        var heEl = new List<int>();
+        var ticks = new List<int>();
         // Intervals stay in sample units here, because the PLL below takes its cell length in
         // samples too.
         while (i < raw.Count && t + raw[i] <= start + len)
         {
             t += raw[i++];
-            heEl.Add((int)(t - prev));
+            ticks.Add((int)(t - prev));
             prev = t;
         }
-        var he = heEl.Select(x => x / ft.SampleFreq).ToList();
+        var seconds = ticks.Select(x => x / ft.SampleFreq).ToList();
         r.RevSeconds = len / ft.SampleFreq;
-        r.Flux = he.ToArray();
+        r.Flux = seconds.ToArray();
         // The time from the last transition to the end of the revolution, kept for joining this
         // revolution to the next.
         r.TailSeconds = Math.Max(0, start + len - prev) / ft.SampleFreq;
         // Was nach der Umlaufzeit kommt, ist der Kopf des naechsten Umlaufs.
         long wrapEnd = start + len;
         long wp = wrapEnd;
-        var wrep = new List<double>();
+        var wrapFlux = new List<double>();
         // Collect up to one more revolution of intervals, measured from the nominal end of this
         // one.
         while (i < raw.Count && t + raw[i] <= wrapEnd + len)
         {
             t += raw[i++];
-            wrep.Add((t - wp) / ft.SampleFreq);
+            wrapFlux.Add((t - wp) / ft.SampleFreq);
             wp = t;
         }
         // Nur anhaengen, wenn da wirklich nochmal Fluss ist.
         if (wp - wrapEnd > len / 4)
-            r.WrapFlux = wrep.ToArray();
+            r.WrapFlux = wrapFlux.ToArray();
         if (r.Empty) return r; // leerer Umlauf - keine Spur
 
         // Ohne klare Pikes im Spektrum ist der Umlauf Rauschen.
-        if (PeakShare(he) < 0.75)
+        if (PeakShare(seconds) < 0.75)
         {
             r.Flux = Array.Empty<double>();
             r.WrapFlux = null;
             return r;
         }
         // Halbe Zelle aus dem Zelldiagramm.
-        double half = HalfCell(he);
+        double half = HalfCell(seconds);
         r.CellSeconds = half;
         // Turn the half cell from seconds back into samples for the PLL, which works on the
-        // integer intervals in heEl.
+        // integer intervals in ticks.
         double cell = half * ft.SampleFreq;
-        r.Bits = MfmDisk.Pll(heEl, cell, 0.05, 0.60);
+        r.Bits = MfmDisk.Pll(ticks, cell, 0.05, 0.60);
         r.SpliceBit = AmigaGapSplice(r.Bits);
         return r;
     }
