@@ -327,7 +327,7 @@ public sealed class AmigaFs : DiskFs
     protected override void DoAdd(int folder, string name, byte[] data, string type)
     {
         int head = NewHeader(name, -3);
-        int ext = head, count = 0;
+        int ext = head, prevData = 0;
         int need = (data.Length + PerBlock - 1) / PerBlock;
         P(head, 324, (uint)data.Length);
         for (int i = 0; i < need; i++)
@@ -354,8 +354,8 @@ public sealed class AmigaFs : DiskFs
                 // the byte count. Offset 16 chains each block to the next one.
                 P(dat, 0, 8); P(dat, 4, (uint)head); P(dat, 8, (uint)(i + 1)); P(dat, 12, (uint)n);
                 Seal(dat, 20);
-                if (count != 0) { P(count, 16, (uint)dat); Seal(count, 20); }
-                count = dat;
+                if (prevData != 0) { P(prevData, 16, (uint)dat); Seal(prevData, 20); }
+                prevData = dat;
             }
         }
         Seal(ext, 20);

@@ -209,14 +209,14 @@ namespace RetroFluxer.Services
             int B16(int o) => (st[o] << 8) | st[o + 1];
             if (!IsAtariRetroFluxer(st)) return;   // not our doing; nothing to free
             int spc = st[13], res = R16(14), nfats = st[16];
-            int spf = R16(22), bps = R16(24), slots = R16(26);
-            int files = res + nfats * spf + (R16(17) * 32 + 511) / 512;
+            int spf = R16(22), spt = R16(24), heads = R16(26);
+            int filesStart = res + nfats * spf + (R16(17) * 32 + 511) / 512;
             // Turns the stored sector, track and side back into a linear sector, the reverse of
             // the patch in InstallAtariRetroFluxerBoot.
-            int sector = ((B16(32) * slots + B16(34)) * bps + B16(30)) - 1;
+            int sector = ((B16(32) * heads + B16(34)) * spt + B16(30)) - 1;
             // A position outside the file area leaves the FAT untouched.
-            if (sector < files || sector + 2 > R16(19)) return;
-            int n = (sector - files) / spc + 2;
+            if (sector < filesStart || sector + 2 > R16(19)) return;
+            int n = (sector - filesStart) / spc + 2;
             int take = (2 + spc - 1) / spc;
             for (int f = 0; f < nfats; f++)
                 for (int c = n; c < n + take; c++)

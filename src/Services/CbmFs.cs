@@ -293,12 +293,12 @@ public sealed class CbmFs : DiskFs
     {
         int o = Off(t, s);
         // An image of 257 bytes per sector holds 256 data bytes per sector plus an error byte
-        // table after all the data, so trs is the sector count. Example: 683 × 257 = 175531.
-        int trs = D.Length / 257;
+        // table after all the data, so sectors is the sector count. Example: 683 × 257 = 175531.
+        int sectors = D.Length / 257;
         Array.Clear(D, o, 256);
         // Abbilder mit angehängten Fehlerbytes: den Eintrag des Sektors auf "kein Fehler" setzen
         if (D.Length % 257 == 0 && D.Length % 256 != 0)
-            D[trs * 256 + o / 256] = 1;
+            D[sectors * 256 + o / 256] = 1;
     }
 
     private HashSet<(int, int)> UsedBy(int except = -1)

@@ -186,7 +186,7 @@ public static class DeletedFiles
         // 2. the orphans: file headers nothing in the tree points at any more, and the data
         //    blocks they still list
         var hits = new List<Hit>();
-        int g = ffs ? 512 : 488;
+        int perBlock = ffs ? 512 : 488;
         for (uint b = 2; b < blocks; b++)
         {
             if (live.Contains(b) || !IsHeader(b, -3)) continue;
@@ -196,7 +196,7 @@ public static class DeletedFiles
                 || size == 0 || size > d.Length) continue;
             // OFS data blocks carry a 24 byte header and hold 488 bytes, FFS blocks hold a full
             // 512; a 1000 byte file needs 3 OFS blocks or 2 FFS blocks.
-            int expect = (int)((size + g - 1) / g);
+            int expect = (int)((size + perBlock - 1) / perBlock);
             var h2 = new Hit { Name = name, FileName = Safe(name), Folder = FolderOf(b), Size = size,
                                Blocks = expect, Data = new byte[size] };
             uint data = b;
@@ -216,14 +216,14 @@ public static class DeletedFiles
                 // last table slot, 71, then 70 and so on.
                 uint blk = At(data, 24 + (71 - i % 72) * 4);
                 if (!InRange(blk) || live.Contains(blk)) continue;
-                int n = (int)Math.Min(g, size - (long)i * g);
+                int n = (int)Math.Min(perBlock, size - (long)i * perBlock);
                 if (ffs)
                 {
                     h2.Claims.Add((int)blk);
                     if (allocated.Contains(blk)) h2.Doubt = true;
                 }
                 else if (At(blk, 0) != 8 || At(blk, 4) != b || At(blk, 8) != i + 1 || !SumOk(d, (int)blk)) continue;
-                System.Array.Copy(d, (int)(blk * 512 + (ffs ? 0 : 24)), h2.Data, (long)i * g, n);
+                System.Array.Copy(d, (int)(blk * 512 + (ffs ? 0 : 24)), h2.Data, (long)i * perBlock, n);
                 h2.Found++;
             }
             hits.Add(h2);
@@ -335,7 +335,7 @@ public static class DeletedFiles
     static bool Text(byte[] b) => b.Length > 0 && b.All(x => x is (>= 32 and < 128) or 10 or 13 or >= 160);
 
     // ---- FAT -------------------------------------------------------------------------------
-    struct Fid
+    struct FatScan
     {
         public byte[] d;
         public bool pc;
@@ -345,7 +345,7 @@ public static class DeletedFiles
     }
 
     static bool Walk(int start, int len, string folder, bool inDeleted, int depth,
-                     List<(int c, string folder, bool inDeleted)> subs, ref Fid s)
+                     List<(int c, string folder, bool inDeleted)> subs, ref FatScan s)
     {
         var parts = new List<int>();
         for (int e = start; e < start + len && e + 32 <= s.d.Length; e += 32)
@@ -360,11 +360,11 @@ public static class DeletedFiles
             long sz = BitConverter.ToUInt32(s.d, e + 28);
             // Long name parts collect only until the next short entry; each short entry takes the
             // ones before it and starts a fresh list.
-            var long2 = parts; parts = new List<int>();
+            var longParts = parts; parts = new List<int>();
             if (s.d[e] == 0x2E || (attr & 0x08) != 0) continue; // . .. volume label
             // The cluster must be between 2 and Clusters + 1, the valid data cluster numbers.
             if (!Plausible(s.d, e, s.pc) || cl < 2 || cl > s.f.Clusters + 1) continue; // garbage, not an entry
-            var name = del && s.d[e] == 0xE5 ? LongName(s.d, e, long2) : null;
+            var name = del && s.d[e] == 0xE5 ? LongName(s.d, e, longParts) : null;
             if ((attr & 0x10) != 0)
             {
                 if (depth < 8) subs.Add((cl, Join(folder, name ?? ShortName(s.d, e, s.pc)), del));
@@ -379,10 +379,10 @@ public static class DeletedFiles
     {
         var f = FatLayout.Read(d, pc);
         if (f == null) return new List<DeletedFile>();
-        int c1 = f.ClusterSize;
+        int clusterSize = f.ClusterSize;
 
         var hits = new List<Hit>();
-        var scan = new Fid { d = d, pc = pc, f = f,
+        var scan = new FatScan { d = d, pc = pc, f = f,
                              alive = new HashSet<(int c, long s)>(),
                              found = new List<(int e, string folder, string? longName)>() };
         var entriesFound = new HashSet<int>();
@@ -399,12 +399,12 @@ public static class DeletedFiles
                 // Each cluster is walked once, so a looped or shared chain cannot revisit a
                 // directory.
                 for (int c = start; c >= 2 && c <= f.Clusters + 1 && entriesFound.Add(c)
-                     && Walk(f.Offset(c), c1, folder, false, depth, subs, ref scan); c = f.Next(c)) { }
+                     && Walk(f.Offset(c), clusterSize, folder, false, depth, subs, ref scan); c = f.Next(c)) { }
             }
             else if (f.Offset(start) + 64 <= d.Length
                      && f.Next(start) == 0 && d[f.Offset(start)] == 0x2E && d[f.Offset(start) + 32] == 0x2E
                      && (d[f.Offset(start) + 26] | d[f.Offset(start) + 27] << 8) == start && entriesFound.Add(start))
-                Walk(f.Offset(start), c1, folder, true, depth, subs, ref scan); // a deleted folder keeps its contents: ". " names itself
+                Walk(f.Offset(start), clusterSize, folder, true, depth, subs, ref scan); // a deleted folder keeps its contents: ". " names itself
             foreach (var (c, fd, del) in subs) queue.Enqueue((c, fd, del, depth + 1));
         }
         // an entry with the cluster and size of a live file, or a second copy of an entry
@@ -418,7 +418,7 @@ public static class DeletedFiles
             // its live copy for example; only the first is kept.
             if (scan.alive.Contains((cl, sz)) || !seen.Add((cl, sz))) continue;
             string name = longName ?? ShortName(d, e, pc);
-            int blocks = (int)((sz + c1 - 1) / c1);
+            int blocks = (int)((sz + clusterSize - 1) / clusterSize);
             var h = new Hit { Name = name, Folder = folder, Size = sz, Blocks = blocks,
                               Data = new byte[sz], FileName = Safe(name) };
             // A file whose first cluster is in use again in the FAT gets no data and ends up Lost.
@@ -432,9 +432,9 @@ public static class DeletedFiles
                     int o = f.Offset(k);
                     // The last cluster copies only the rest of the file; with 1024 byte clusters
                     // and a 2500 byte file the third copies 452 bytes.
-                    int n = (int)Math.Min(c1, sz - (long)h.Found * c1);
+                    int n = (int)Math.Min(clusterSize, sz - (long)h.Found * clusterSize);
                     if (o + n > d.Length) break;
-                    System.Array.Copy(d, o, h.Data, (long)h.Found * c1, n);
+                    System.Array.Copy(d, o, h.Data, (long)h.Found * clusterSize, n);
                     h.Claims.Add(k); h.Found++;
                 }
             }
