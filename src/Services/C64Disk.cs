@@ -255,11 +255,11 @@ public static class C64Disk
                         progress(new C64Progress(h, StateOf(tr), Describe(tr), done * 100.0 / total, head, Partial(tr)));
                         // The header names the track below: the head sits half a step off,
                         // so the half track in between is read as well.
-                        var head2 = (head == 1 && !flippy) ? 35 : 0; // side 1 of a double-sided disk counts on from 35
+                        var trackOffset = (head == 1 && !flippy) ? 35 : 0; // side 1 of a double-sided disk counts on from 35
                         // Track h is number h/2 + 1, so a header equal to h/2 names the track
                         // below; for example, at h = 20 (track 11) the header says 10.
-                        var wrap = h >= 2 && tr.HasData && tr.Info.HeaderTrack == h / 2 + head2
-                            && tr.Info.HeaderTrack != h / 2 + 1 + head2;
+                        var wrap = h >= 2 && tr.HasData && tr.Info.HeaderTrack == h / 2 + trackOffset
+                            && tr.Info.HeaderTrack != h / 2 + 1 + trackOffset;
                         // A 40-track drive cannot stop between tracks, and the first track has no
                         // half track inside the range.
                         if (!fortyTrack && (p.HalfTracks || wrap)
@@ -390,15 +390,15 @@ public static class C64Disk
         // and the track is skipped.
         if (!r.HasData) return r.HalfIndex / 2 + 1 <= 35 ? TrackState.Bad : TrackState.Skipped;
         var t = r.Info;
-        var el = r.HalfIndex / 2 + 1;                          // where the head is
+        var track = r.HalfIndex / 2 + 1;                       // where the head is
         // Headers on side 1 of a double-sided disk count on from 35, so track 1 there is expected
         // to say 36.
-        var actual = el + (r.Side == 1 ? 35 : 0);
+        var actual = track + (r.Side == 1 ? 35 : 0);
         // Protected: half track, beyond track 35, no DOS sectors, a foreign header,
         // weak bytes or a non-standard speed zone.
-        if (r.HalfIndex % 2 == 1 || el > 35 || t.SectorsOk == 0
+        if (r.HalfIndex % 2 == 1 || track > 35 || t.SectorsOk == 0
             || (t.HeaderTrack != 0 && t.HeaderTrack != actual) || r.WeakBytes > 0
-            || r.Zone != G64.StandardSpeed(Math.Min(el, 40)))
+            || r.Zone != G64.StandardSpeed(Math.Min(track, 40)))
             return TrackState.Protected;
         // Missing sectors that are the same in every revolution belong to the disk and count as
         // protection, not as a read error.

@@ -103,11 +103,11 @@ public static class DiskTest {
             int[] sides = (c64Sides is { Length: > 0 } cs) ? cs : new[] { 0 };
             if (c64) {
                 for (int s = 0; s < sides.Length; s++) for (int trk = 1; trk <= 35; trk++) {
-                    int track = sides[s];
+                    int head = sides[s];
                     // Steps one cylinder per track on 40-track drives and two otherwise. Only head
                     // 1 is shifted by cylOffset.
-                    int phys = (fortyTrack ? trk - 1 : (trk - 1) * 2) + (track == 1 ? cylOffset : 0);
-                    tracks.Add((phys, track, trk, sides.Length > 1 || track == 1 ? $"Seite {track + 1}, Spur {trk}" : $"Spur {trk}", s));
+                    int phys = (fortyTrack ? trk - 1 : (trk - 1) * 2) + (head == 1 ? cylOffset : 0);
+                    tracks.Add((phys, head, trk, sides.Length > 1 || head == 1 ? $"Seite {head + 1}, Spur {trk}" : $"Spur {trk}", s));
                 }
             } else {
                 for (int c = 0; c < 80; c++) for (int h = 0; h < 2; h++) tracks.Add((c, h, 0, $"Spur {c}.{h}", h));

@@ -415,7 +415,7 @@ public static class DiskXray
 
 	private static void Paint(XrayTrack t)
 	{
-		bool unreg = t.Report.Notes.Any(n => n.StartsWith("lange Spur"));
+		bool longTrack = t.Report.Notes.Any(n => n.StartsWith("lange Spur"));
 		void Mark(double a, double b, XrayKind k)
 		{
 			int p = (int)(a * Bins), q = (int)(b * Bins);
@@ -426,7 +426,7 @@ public static class DiskXray
 		}
 		// Later layers paint over earlier ones: data first, then density zones, then headers,
 		// syncs and errors, and weak areas last.
-		Array.Fill(t.Kinds, unreg ? XrayKind.Long : t.SectorsTotal > 0 ? XrayKind.Gap : XrayKind.Raw);
+		Array.Fill(t.Kinds, longTrack ? XrayKind.Long : t.SectorsTotal > 0 ? XrayKind.Gap : XrayKind.Raw);
 		foreach (var s in t.Segments.Where(s => s.IsData)) Mark(s.Start, s.End, s.Kind);
 		foreach (var (a, b, _) in t.Report.Zones) Mark(a / 100.0, b / 100.0, XrayKind.Density);
 		foreach (var s in t.Segments.Where(s => !s.IsData)) Mark(s.Start, s.End, s.Kind);
@@ -454,18 +454,18 @@ public static class DiskXray
 	private static BitStream Pll(List<int> flux, double cell)
 	{
 		double total = 0; foreach (int f in flux) total += f;
-		// The output buffer has 15 % headroom plus 64 bits, since the tracked phase can shrink to
+		// The output buffer has 15 % headroom plus 64 bits, since the tracked period can shrink to
 		// 0.88 of a cell; once it is full, decoding stops.
 		int n = (int)(total / cell * 1.15) + 64;
 		var bits = new byte[n]; var times = new double[n]; int o = 0;
-		double phase = cell;           // nachgeführte Zellenbreite
+		double period = cell;          // nachgeführte Zellenbreite
 		double acc = 0, now = 0, prev = 0;
 		foreach (int f in flux)
 		{
 			acc += f; now += f;
-			if (acc < phase / 2) continue;
+			if (acc < period / 2) continue;
 			int cells = 0;
-			do { acc -= phase; cells++; } while (acc >= phase / 2);
+			do { acc -= period; cells++; } while (acc >= period / 2);
 			if (o + cells > n) break;
 			for (int i = 1; i <= cells; i++)
 			{
@@ -473,10 +473,10 @@ public static class DiskXray
 				bits[o++] = (byte)(i == cells ? 1 : 0);
 			}
 			prev = now;
-			// For short runs the phase follows the leftover error; after more than four empty
-			// cells it drifts back toward the nominal cell. The phase is held within ±12 %.
-			phase += cells <= 4 ? acc * 0.05 : (cell - phase) * 0.05;
-			phase = Math.Clamp(phase, cell * 0.88, cell * 1.12);
+			// For short runs the period follows the leftover error; after more than four empty
+			// cells it drifts back toward the nominal cell. The period is held within ±12 %.
+			period += cells <= 4 ? acc * 0.05 : (cell - period) * 0.05;
+			period = Math.Clamp(period, cell * 0.88, cell * 1.12);
 			// Only 40 % of the leftover phase error carries into the next interval; this damps
 			// jitter.
 			acc *= 0.4;

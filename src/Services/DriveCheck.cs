@@ -162,7 +162,7 @@ public static class DriveCheck
     /// der halben Bitzelle; 0 bei weniger als 1000 Messwerten.</summary>
     static double Jitter(FluxTrack t, XrayTrack x)
     {
-        double cell = x.CellUs * 1e-6 * t.SampleFreq, pll = 0;
+        double cell = x.CellUs * 1e-6 * t.SampleFreq, sumSq = 0;
         double clock = cell;
         long n = 0;
         foreach (int f in t.Flux)
@@ -173,7 +173,7 @@ public static class DriveCheck
             int steps = (int)Math.Round(f / clock);
             if (steps is < 1 or > 5) continue;
             double err = f - steps * clock;
-            pll += err * err;
+            sumSq += err * err;
             n++;
             // The clock moves by 1 % of the per-cell error. With clock = 100 samples and a 3-cell
             // interval of 306, err = 6 and the clock becomes 100.02.
@@ -182,7 +182,7 @@ public static class DriveCheck
         }
         // The result is the RMS error as a percentage of half a cell. For cell = 100 and an RMS of
         // 10 samples it gives 20. Below 1000 accepted intervals it is 0.
-        return n < 1000 ? 0 : 100 * Math.Sqrt(pll / n) / (cell / 2);
+        return n < 1000 ? 0 : 100 * Math.Sqrt(sumSq / n) / (cell / 2);
     }
 
     /// <summary>Je Umdrehung das Verhältnis der gemessenen zur nominellen Bitzelle
@@ -394,9 +394,9 @@ public static class DriveCheck
         sides.RemoveAll(id => runs2.Any(x => x.Line(id)?.Level == CheckLevel.Good));
         string note = sides.Count == 1
             ? Loc.TrF($" Kopf {sides[0][4..]} ließ sich mit dieser Diskette nicht prüfen.") : "";
-        bool allReadable = last.Lines.Where(l => l.Id.StartsWith("head")).All(l => l.Level == CheckLevel.None);
+        bool headsUnchecked = last.Lines.Where(l => l.Id.StartsWith("head")).All(l => l.Level == CheckLevel.None);
         if (lines.Count == 0)
-            return allReadable
+            return headsUnchecked
                 ? (CheckLevel.None, Loc.Tr("Drehzahl in Ordnung"), Loc.Tr("Für die Lesequalität wird eine beschriebene Diskette gebraucht. Bitte eine andere einlegen und noch einmal messen."))
                 : !runs2.Any(x => x.Level >= CheckLevel.Fair)
                 ? (CheckLevel.Good, Loc.Tr("Laufwerk in Ordnung"), Loc.Tr("Alle Messwerte sind gut.") + note)

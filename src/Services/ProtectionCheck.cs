@@ -49,13 +49,13 @@ public static class ProtectionCheck
                 string name = odd ? $"Halbspur {1 + halftrack / 2.0:0.0}" : $"Spur {halftrack / 2 + 1}";
                 // The first matching cause wins. Weak bits and the note are appended afterwards,
                 // so they appear alongside any cause.
-                string det2 = t.RawFormat ? "eigene Kodierung"
+                string detail = t.RawFormat ? "eigene Kodierung"
                             : t.NoSync ? "ohne Syncs"
                             : t.Info != null && t.Info.Expected > 0 ? $"{t.Info.SectorsOk}/{t.Info.Expected} DOS-Sektoren"
                             : "Sonderformat";
-                if (t.WeakBytes > 0) det2 += $" · {t.WeakBytes} Byte Weak Bits";
-                if (t.Note.Length > 0) det2 += " · " + t.Note;
-                a.Tracks.Add((name, det2));
+                if (t.WeakBytes > 0) detail += $" · {t.WeakBytes} Byte Weak Bits";
+                if (t.Note.Length > 0) detail += " · " + t.Note;
+                a.Tracks.Add((name, detail));
             }
         }
         else foreach (var t in g.Tracks.Where(t => t.Index % 2 == 0 && (t.Syncs > 0 || t.RawSyncs > 0)))

@@ -366,17 +366,17 @@ public sealed class SeriesBackup
 		r.Total = 683;
 		r.Found = 683 - gone;
 		// Kopierschutz: zuerst aus dem G64, sonst aus dem D64
-		CopyProtection? flux = CopyProtections.DetectG64(g)?.Protection ?? C64ProtectionScan.Scan(d64)?.Protection;
+		CopyProtection? protection = CopyProtections.DetectG64(g)?.Protection ?? C64ProtectionScan.Scan(d64)?.Protection;
 		var rawTracks = g.Tracks.Where(t => t.Index % 2 == 0 && t.Number <= 35 && (t.Syncs > 0 || t.RawSyncs >= 2) && t.SectorsOk == 0).Select(t => (int)t.Number).ToList();
 		var defectTracks = g.Tracks.Where(t => t.Index % 2 == 0 && t.Number <= 35 && t.SectorsOk > 0 && t.SectorsOk < t.Expected).Select(t => (int)t.Number).ToList();
 		// G64 track numbers start at 1 while the result keys are half-track indices starting at 0,
 		// hence t*2-2. A defect the reader marked as fixed counts as structure, not as a read
 		// error.
 		var badSectors = defectTracks.Where(t => !res[0].Tracks.TryGetValue(t * 2 - 2, out var m) || !m.FixedDefect).ToList();
-		if (flux != null)
+		if (protection != null)
 		{
 			r.Verdict = SeriesVerdict.Protected;
-			r.Detail = Loc.TrText(flux.Name);
+			r.Detail = Loc.TrText(protection.Name);
 		}
 		else if (badSectors.Count > 0)
 		{
@@ -407,7 +407,7 @@ public sealed class SeriesBackup
 		{
 			SaveImage(r, ".g64", res[0].G64, false, ImageInspector.DiskName(d64));
 			// Analyse-Merkmale zum Bild ablegen
-			new ImageInfo { Protection = flux?.Id ?? "auto", Source = flux != null ? "Analyse" : "",
+			new ImageInfo { Protection = protection?.Id ?? "auto", Source = protection != null ? "Analyse" : "",
 				Detections = g.Findings(), IndexOffsets = res[0].IndexOffsets, DamagedTracks = res[0].DamagedTracks }.Save(r.Files[0]);
 		}
 		SaveScp(r, scp);

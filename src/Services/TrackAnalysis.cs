@@ -148,16 +148,16 @@ public static class TrackAnalysis
     }
 
     /// <summary>Bericht einer C64-Spur (halfIndex 0 = Spur 1); null für eine Halbspur ohne eigene Daten.</summary>
-    private static TrackReport? C64(List<FluxTrack> reads, int h)
+    private static TrackReport? C64(List<FluxTrack> reads, int halfIndex)
     {
-        var r = C64Flux.Analyze(reads, h);
-        bool half = h % 2 == 1;
-        if (half && (!r.HasData || IsCrosstalk(h, r.Info))) return null;
-        int track = h / 2 + 1;
-        var rep = new TrackReport { Cyl = h / 2, Name = half ? $"Halbspur {1 + h / 2.0:0.0}" : $"Spur {track}", Revs = r.Revs, Rpm = r.Rpm };
+        var r = C64Flux.Analyze(reads, halfIndex);
+        bool half = halfIndex % 2 == 1;
+        if (half && (!r.HasData || IsCrosstalk(halfIndex, r.Info))) return null;
+        int track = halfIndex / 2 + 1;
+        var rep = new TrackReport { Cyl = halfIndex / 2, Name = half ? $"Halbspur {1 + halfIndex / 2.0:0.0}" : $"Spur {track}", Revs = r.Revs, Rpm = r.Rpm };
         if (!r.HasData) { rep.Unformatted = true; rep.Format = "unformatiert"; return rep; }
         // The same errors in every revolution belong to the disk (up to track 35 only).
-        if (h < 70) r.FixedDefect = C64Flux.IsFixedDefect(reads, r);
+        if (halfIndex < 70) r.FixedDefect = C64Flux.IsFixedDefect(reads, r);
         var i = r.Info;
         int std = G64.StandardSpeed(Math.Min(track, 40));
         rep.Format = r.NoSync ? (r.Note.Length > 0 ? r.Note : "ohne Syncs")
