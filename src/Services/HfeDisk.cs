@@ -77,7 +77,7 @@ public static class HfeDisk
     }
 
     // HFE aus {(Zyl,Kopf)→(Bits,Umdrehungszeit,gedoppelt)}
-    public static byte[] Build(IReadOnlyDictionary<(int,int),(byte[] Bits,double RevSeconds,bool Doub)> tracks)
+    public static byte[] Build(IReadOnlyDictionary<(int,int),(byte[] Bits,double RevSeconds,bool Doubled)> tracks)
     {
         int rate=250;
         if(tracks.Count>0)
@@ -86,7 +86,7 @@ public static class HfeDisk
             // Cells per revolution over the revolution time give cells per second; two cells per
             // data bit and 1000 bits per kbit make the division by 2000 give kbps.
             rate=(int)Math.Round(any.Bits.Length/any.RevSeconds/2000d,MidpointRounding.ToEven);
-            if(any.Doub)rate*=2;
+            if(any.Doubled)rate*=2;
         }
         int cyls=tracks.Count==0?1:tracks.Keys.Max(k=>k.Item1)+1;
         // Doubled tracks get a zero cell before every bit; each group of eight cells packs LSB
@@ -94,7 +94,7 @@ public static class HfeDisk
         byte[] HfeBytes(byte[] bits,bool dbl)=>(dbl?bits.SelectMany(x=>new byte[]{0,x}).ToArray():bits)
             .Chunk(8).Select(g=>(byte)g.Select((b,i)=>(b!=0?1<<i:0)).Sum()).ToArray();
 
-        int num=1;
+        int sides=1;
         var offs=new List<byte>(); var blocks=new List<byte>();
         for(int c=0;c<cyls;c++)
         {
@@ -109,9 +109,9 @@ public static class HfeDisk
                 blocks.AddRange(Enumerable.Repeat((byte)0x88,(ln+511)&~511));
                 continue;
             }
-            if(has1)num=2;
-            var s2=new[]{has0?HfeBytes(a.Bits,a.Doub):Array.Empty<byte>(),
-                         has1?HfeBytes(b.Bits,b.Doub):Array.Empty<byte>()};
+            if(has1)sides=2;
+            var s2=new[]{has0?HfeBytes(a.Bits,a.Doubled):Array.Empty<byte>(),
+                         has1?HfeBytes(b.Bits,b.Doubled):Array.Empty<byte>()};
             int hl=s2.Max(x=>x.Length);
             // Each 512-byte block holds 256 bytes of side 0 followed by 256 bytes of side 1, so
             // both sides are cut into matching 256-byte slices.
@@ -131,7 +131,7 @@ public static class HfeDisk
 
         var h=new List<byte>();
         h.AddRange("HXCPICFE"u8.ToArray());
-        h.Add(0); h.Add((byte)cyls); h.Add((byte)num);
+        h.Add(0); h.Add((byte)cyls); h.Add((byte)sides);
         h.Add(0xFF); h.AddRange(BitConverter.GetBytes((ushort)rate)); h.AddRange(BitConverter.GetBytes((ushort)0));
         h.Add(0xFF); h.Add(0x01); h.AddRange(BitConverter.GetBytes((ushort)1)); h.Add(0xFF); h.Add(0xFF);
         while(h.Count<512)h.Add(0xFF);

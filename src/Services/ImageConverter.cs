@@ -303,7 +303,7 @@ public static class ImageConverter
             ?? throw new InvalidDataException("Das Abbild ist beschädigt oder kein gültiges C64-Spurabbild.");
         if (target == ConvTarget.Sector)
         {
-            var img = g.ToD64(out int voll);
+            var img = g.ToD64(out int missingSectors);
             // D64 sind 17-21 Sektoren je Spur fest – Kopierschutzspuren passen nicht hinein
             var fehlend = Enumerable.Range(1, 35).Where(t =>
                 !g.Sectors.TryGetValue(t, out var m) || m.Count < G64.StandardSectors(t)).ToList();
@@ -312,7 +312,7 @@ public static class ImageConverter
             if (fehlend.Count > 0)
                 hinweis = Loc.TrF($"Spur {G64.Ranges(fehlend)}") + (hinweis.Length > 0 ? " · " + hinweis : "");
             // Any note, whether missing tracks or lost protection, marks the result as a warning.
-            return new(".d64", img, "C64", voll, hinweis, hinweis.Length > 0);
+            return new(".d64", img, "C64", missingSectors, hinweis, hinweis.Length > 0);
         }
         return C64Out(g, gcr!, target, null, "");
     }
@@ -331,10 +331,10 @@ public static class ImageConverter
         if (src.Format?.Id == "commodore.1571")
             throw new ConvException(Loc.Tr("beidseitige 1571-Diskette – als Sektorabbild (D71) umwandeln"));
         // Schrittweite aus dem erkannten Format, sonst aus der Spuranzahl der Aufnahme
-        bool halbe = src.Format is { } sf ? sf.Step == 1 : src.Forty;
+        bool fortyTrack = src.Format is { } sf ? sf.Step == 1 : src.Forty;
         using var flux = new FluxFile(src.Tracks);
         // Aus einer Aufnahme ohne Wiederholungen lesen
-        var res = C64Disk.Read(flux, "", "A", halbe, CopyProtections.Auto with { ReadRetries = 0 },
+        var res = C64Disk.Read(flux, "", "A", fortyTrack, CopyProtections.Auto with { ReadRetries = 0 },
             p => progress(20 + p.Percent * 0.8), () => ct.IsCancellationRequested, "low", false)[0];
         ct.ThrowIfCancellationRequested();
         var g = G64.Parse(res.G64);

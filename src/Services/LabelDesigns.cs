@@ -288,17 +288,17 @@ public sealed class LabelDesign
         // Only shrinks. For example, 3600 x 2400 pixels gives f = 0.5 and a 1800 x 1200 result.
         double f = Math.Min(1, 1800.0 / Math.Max(b.PixelWidth, b.PixelHeight));
         if (f < 1) b = new TransformedBitmap(b, new System.Windows.Media.ScaleTransform(f, f));
-        static byte[] one(BitmapEncoder e, ref BitmapSource b)
+        static byte[] Encode(BitmapEncoder e, ref BitmapSource b)
         {
             e.Frames.Add(BitmapFrame.Create(b));
             using var ms = new MemoryStream();
             e.Save(ms);
             return ms.ToArray();
         }
-        var png = one(new PngBitmapEncoder(), ref b);
+        var png = Encode(new PngBitmapEncoder(), ref b);
         // Small PNGs and any image with transparency stay PNG, because JPEG has no alpha channel.
         if (png.Length < 600_000 || HasAlpha(b)) return png;
-        var jpg = one(new JpegBitmapEncoder { QualityLevel = 92 }, ref b);
+        var jpg = Encode(new JpegBitmapEncoder { QualityLevel = 92 }, ref b);
         return jpg.Length < png.Length ? jpg : png;
     }
 

@@ -282,7 +282,7 @@ public static class LabelSheet
         // gives 5.6 mm.
         double band = Math.Clamp((H - split) * 0.14, 5, 7.5);
         // The date at the right of the stripe, the system name at the left
-        string num = s.Date ? l.Date.Trim() : "";
+        string date = s.Date ? l.Date.Trim() : "";
         Brush io = s.Color ? Brushes.White : black;
         if (s.Color)
             dc.DrawRectangle(new SolidColorBrush(c), null, new Rect(0, y, W, band));
@@ -290,9 +290,9 @@ public static class LabelSheet
             dc.DrawLine(new Pen(black, 0.3), new Point(pad, y + band), new Point(W - pad, y + band));
         // The date is measured first and gets at most half the width; the system name gets the
         // rest less a 2 mm gap.
-        FormattedText num_ = Text(num, 8, io, inner * 0.5, 1);
-        dc.DrawText(num_, new Point(W - pad - num_.Width, y + (band - num_.Height) / 2));
-        FormattedText kind = Text(system, 8, io, inner - num_.Width - 2, 1, FontWeights.SemiBold);
+        FormattedText dateText = Text(date, 8, io, inner * 0.5, 1);
+        dc.DrawText(dateText, new Point(W - pad - dateText.Width, y + (band - dateText.Height) / 2));
+        FormattedText kind = Text(system, 8, io, inner - dateText.Width - 2, 1, FontWeights.SemiBold);
         dc.DrawText(kind, new Point(pad, y + (band - kind.Height) / 2));
         y += band + Math.Min(1.5, H * 0.03);
 
@@ -415,9 +415,9 @@ public static class LabelSheet
             dc.DrawRectangle(new SolidColorBrush(c), null, new Rect(0, 0, Side, 9));
         else
             dc.DrawLine(new Pen(black, 0.3), new Point(5, 9), new Point(Side - 5, 9));
-        FormattedText num = Text(s.Date ? l.Date.Trim() : "", 11, io, 64, 1);
-        dc.DrawText(num, new Point(Side - 5 - num.Width, (9 - num.Height) / 2));
-        FormattedText kind = Text(system, 11, io, Side - 10 - num.Width - 2, 1, FontWeights.SemiBold);
+        FormattedText dateText = Text(s.Date ? l.Date.Trim() : "", 11, io, 64, 1);
+        dc.DrawText(dateText, new Point(Side - 5 - dateText.Width, (9 - dateText.Height) / 2));
+        FormattedText kind = Text(system, 11, io, Side - 10 - dateText.Width - 2, 1, FontWeights.SemiBold);
         dc.DrawText(kind, new Point(5, (9 - kind.Height) / 2));
 
         double y = 11;

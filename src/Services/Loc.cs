@@ -119,14 +119,14 @@ public static class Loc
         if (string.IsNullOrWhiteSpace(p)) return p;
         var tbl = Table();
         // translate the content, keep leading/trailing whitespace
-        string lead = p[..p.IndexOf(p.Trim()[0])], core, de = p[(lead.Length + (core = p.Trim()).Length)..];
-        if (tbl.TryGetValue(core, out var e)) return lead + e + de;
+        string lead = p[..p.IndexOf(p.Trim()[0])], core, trail = p[(lead.Length + (core = p.Trim()).Length)..];
+        if (tbl.TryGetValue(core, out var e)) return lead + e + trail;
         // trailing " …" (progress labels): translate the text before it
         if (core.EndsWith(" …") && core.Length > 2)
-            return lead + TrPiece(core[..^2]) + " …" + de;
+            return lead + TrPiece(core[..^2]) + " …" + trail;
         // combinations joined by " + "
         if (core.Contains(" + "))
-            return lead + string.Join(" + ", core.Split(" + ").Select(TrPiece)) + de;
+            return lead + string.Join(" + ", core.Split(" + ").Select(TrPiece)) + trail;
         // placeholder templates from the dictionary: "failed: {0}" → any text with that prefix
         foreach (var (rx, en) in Templates())
         {
@@ -137,11 +137,11 @@ public static class Loc
             object[] args = [.. m.Groups.Cast<Group>().Skip(1).Select(g => (object)TrText(g.Value))];
             // If a template's English text does not accept the arguments, the next template is
             // tried.
-            try { return lead + string.Format(Culture, StripFormats(en), args) + de; } catch (FormatException) { }
+            try { return lead + string.Format(Culture, StripFormats(en), args) + trail; } catch (FormatException) { }
         }
         // Enumerations separated by ", " get translated element by element.
         if (core.Contains(", "))
-            return lead + string.Join(", ", core.Split(", ").Select(TrPiece)) + de;
+            return lead + string.Join(", ", core.Split(", ").Select(TrPiece)) + trail;
         // Only the trimmed core is recorded as missing, so whitespace variants of the same text
         // collapse into one entry.
         lock (_missing) _missing.Add(core);   // remembered as missing

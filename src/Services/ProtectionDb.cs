@@ -271,12 +271,12 @@ public static class ProtectionDb
         keys = keys.Where(k => k.Length >= 3).Distinct().ToList();
         foreach (var k in keys)
         {
-            var all_ = all.Where(e => e.System == system && Norm(e.Title) == k).ToList();
-            if (all_.Count == 0) continue;
+            var sameTitle = all.Where(e => e.System == system && Norm(e.Title) == k).ToList();
+            if (sameTitle.Count == 0) continue;
             // Checked entries come first, then entries with an image. Other counts the remaining
             // entries with the same title.
-            var pick = all_.OrderBy(e => e.Status == "ungeprüft" ? 1 : 0).ThenBy(e => e.ImagePath.Length > 0 ? 0 : 1).First();
-            return (pick, all_.Count - 1);
+            var pick = sameTitle.OrderBy(e => e.Status == "ungeprüft" ? 1 : 0).ThenBy(e => e.ImagePath.Length > 0 ? 0 : 1).First();
+            return (pick, sameTitle.Count - 1);
         }
         return null;
     }
