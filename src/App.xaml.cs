@@ -110,8 +110,8 @@ public partial class App : Application
                 using var reader = new StreamReader(server);
                 var zeile = await reader.ReadLineAsync();
                 // A sender that disconnects without writing is treated as "show".
-                var raten = (zeile ?? "show").Split('\t');
-                var cmd = raten[0] == "show" ? null : new StartCommand(raten[0], raten.Length > 1 ? raten[1] : null);
+                var teile = (zeile ?? "show").Split('\t');
+                var cmd = teile[0] == "show" ? null : new StartCommand(teile[0], teile.Length > 1 ? teile[1] : null);
                 // No ConfigureAwait(false) is used, so this resumes on the UI thread and may touch
                 // the window directly.
                 if (MainWindow is MainWindow mw) mw.HandleCommand(cmd);

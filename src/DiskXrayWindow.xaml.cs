@@ -677,8 +677,8 @@ public sealed partial class DiskXrayWindow : Window
     UpdateRescue();
     var di = Host.DriveInfo();
     var forty = di.Type == "525_40";
-    var b5 = di.Type != "35"; // 5,25-Zoll-Laufwerk
-    var line = b5 && !forty;
+    var drive525 = di.Type != "35"; // 5,25-Zoll-Laufwerk
+    var densityLine = drive525 && !forty;
     var before = _rescue?.Rescued ?? 0;
     string? error = null;
     try
@@ -689,7 +689,7 @@ public sealed partial class DiskXrayWindow : Window
         try
         {
           dev.SelectDrive(di.Drive);
-          bool? skip = di.Density is "low" or "high" ? di.Density == "high" : line ? false : default(bool?);
+          bool? skip = di.Density is "low" or "high" ? di.Density == "high" : densityLine ? false : default(bool?);
           if (skip.HasValue)
             dev.SetPin(2, skip.Value);
           dev.SeekTo(0, 0);
@@ -699,7 +699,7 @@ public sealed partial class DiskXrayWindow : Window
             Dictionary<(int, int), List<PackedFlux>> flux;
             lock (_flux)
               flux = _flux.ToDictionary(x => x.Key, x => x.Value.ToList());
-            r = DiskRescue.From(flux, disk, forty, b5, (c, h) =>
+            r = DiskRescue.From(flux, disk, forty, drive525, (c, h) =>
             {
               if (RescueCancelled())
                 return null;
@@ -721,7 +721,7 @@ public sealed partial class DiskXrayWindow : Window
           if (!r.SameDisk(dev))
           {
             var same = false;
-            if (line && di.Density is not ("low" or "high"))
+            if (densityLine && di.Density is not ("low" or "high"))
             {
               skip = true;
               dev.SetPin(2, true);
@@ -730,7 +730,7 @@ public sealed partial class DiskXrayWindow : Window
             if (!same)
               throw new InvalidOperationException(Loc.Tr("Im Laufwerk liegt nicht mehr dieselbe Diskette. Bitte die Diskette noch einmal röntgen."));
           }
-          r.Run(dev, forty, line, skip, only,
+          r.Run(dev, forty, densityLine, skip, only,
             s => Dispatcher.BeginInvoke(() => OnStep(disk, r, s, before)),
             RescueCancelled);
         }

@@ -118,15 +118,15 @@ public partial class ReportWindow : Window
 
         // Parts that are empty or whitespace-only, such as unchecked settings or log, are left out
         // of the preview.
-        string text2 = string.Join("\n", Parts()
+        string preview = string.Join("\n", Parts()
             .Where(p => p.Item2.Trim().Length > 0)
             .Select(p => $"───── {p.Item1} ─────\n{p.Item2.TrimEnd()}\n"));
         if (withFlux)
-            text2 += Loc.TrF($"\n───── flux.scp ─────\nSpuren {TracksBox.Text}\n");
+            preview += Loc.TrF($"\n───── flux.scp ─────\nSpuren {TracksBox.Text}\n");
 
         // The text is only assigned when it differs, so the preview keeps its scroll position
         // across refreshes.
-        if (Preview.Text != text2) Preview.Text = text2;
+        if (Preview.Text != preview) Preview.Text = preview;
     }
 
     // ─── Speichern ─────────────────────────────────────────────────────────

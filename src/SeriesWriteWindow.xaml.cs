@@ -320,18 +320,18 @@ public partial class SeriesWriteWindow
     {
         static Visibility Visible(bool on) => on ? Visibility.Visible : Visibility.Collapsed;
 
-        var w = _at >= 0;
+        var running = _at >= 0;
         var planned = ShowsPlan;
         var n = Copies;
         OrderPanel.Visibility = Visible(n > 1);
         Options.IsEnabled = !planned;
         EditBar.Visibility = Visible(!planned);
         // DoneBar shows only when a plan is shown and no series is running.
-        DoneBar.Visibility = Visible(planned && !w);
+        DoneBar.Visibility = Visible(planned && !running);
         EmptyPanel.Visibility = Visible(!planned && _images.Count == 0);
 
-        StartBtn.Visibility = Visible(!w);
-        EndBtn.Visibility = Visible(w);
+        StartBtn.Visibility = Visible(!running);
+        EndBtn.Visibility = Visible(running);
         StartBtn.IsEnabled = !planned && _images.Count > 0 && n > 0 && !_loading;
         EndBtn.IsEnabled = !_end;
 
@@ -349,11 +349,11 @@ public partial class SeriesWriteWindow
         RestBtn.IsEnabled = _plan.Any(i => i.State != SeriesWriteState.Good);
 
         // Die Kopienspalte nur, wenn der Plan Kopien enthält.
-        var plan = planned && _plan.Any(i => i.Copy.Length > 0);
-        CopyColumn.Width = plan ? 60 : 0;
+        var withCopies = planned && _plan.Any(i => i.Copy.Length > 0);
+        CopyColumn.Width = withCopies ? 60 : 0;
         StateColumn.Width = planned ? 116 : 0;
         // The note column takes the copy column's 60 when that column is hidden: 180 + 60 = 240.
-        NoteColumn.Width = planned ? plan ? 180 : 240 : 0;
+        NoteColumn.Width = planned ? withCopies ? 180 : 240 : 0;
 
         SumText.Text = planned ? Summary()
             : _images.Count == 0 ? Loc.Tr("Noch keine Abbilder gewählt")

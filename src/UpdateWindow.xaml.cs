@@ -38,9 +38,9 @@ namespace RetroFluxer
       this.InitializeComponent();
       HelpViewer.Register(this, "ref-update");
       // Needs at least three version components, or ToString(3) throws.
-      string text = info.Version.ToString(3);
-      this.HeadLine.Text = Loc.TrF($"RetroFluxer {text} ist verfügbar");
-      this.VersionLine.Text = info.Date.Length > 0 ? Loc.TrF($"Installiert: {currentVersion} · neu: {text} vom {info.Date}") : Loc.TrF($"Installiert: {currentVersion} · neu: {text}");
+      string newVersion = info.Version.ToString(3);
+      this.HeadLine.Text = Loc.TrF($"RetroFluxer {newVersion} ist verfügbar");
+      this.VersionLine.Text = info.Date.Length > 0 ? Loc.TrF($"Installiert: {currentVersion} · neu: {newVersion} vom {info.Date}") : Loc.TrF($"Installiert: {currentVersion} · neu: {newVersion}");
       if (info.Notes.Length > 0)
       {
         this.NotesText.Text = info.Notes;
@@ -75,8 +75,8 @@ namespace RetroFluxer
       this.GoBtn.Content = this.Direct ? Loc.Tr("Jetzt installieren") : Loc.Tr("Zur Downloadseite");
       // Size in whole MiB, rounded down and at least 1: 5,500,000 bytes gives 5, and 300 KB gives
       // 0, shown as 1.
-      long num = Math.Max(1L, (this._info.Package?.Size ?? 0L) >> 20);
-      this.HowText.Text = this.Direct ? Loc.TrF($"RetroFluxer lädt {num} MB, prüft sie, beendet sich und startet nach der Installation wieder. Deine Einstellungen und die Kopierschutz-Datenbank bleiben erhalten.") : (this.InstallCheck.IsChecked.GetValueOrDefault() ? Loc.Tr("Dieses Update lässt sich nicht direkt installieren. Du lädst es auf der Downloadseite von www.update-portal.example.") : Loc.Tr("Das Update lädst du auf der Downloadseite von www.update-portal.example. Deine Einstellungen und die Kopierschutz-Datenbank bleiben erhalten."));
+      long mib = Math.Max(1L, (this._info.Package?.Size ?? 0L) >> 20);
+      this.HowText.Text = this.Direct ? Loc.TrF($"RetroFluxer lädt {mib} MB, prüft sie, beendet sich und startet nach der Installation wieder. Deine Einstellungen und die Kopierschutz-Datenbank bleiben erhalten.") : (this.InstallCheck.IsChecked.GetValueOrDefault() ? Loc.Tr("Dieses Update lässt sich nicht direkt installieren. Du lädst es auf der Downloadseite von www.update-portal.example.") : Loc.Tr("Das Update lädst du auf der Downloadseite von www.update-portal.example. Deine Einstellungen und die Kopierschutz-Datenbank bleiben erhalten."));
     }
 
     private void Install_Changed(object sender, RoutedEventArgs e)
