@@ -145,10 +145,8 @@ public static class C64ProtectionScan
                 }
                 yield return (name, content.ToArray());
             }
-            var nd = d[o];
-            var ndSec = d[o + 1];
-            track = nd;
-            sector = ndSec;
+            track = d[o];
+            sector = d[o + 1];
             if (track == 0)
             {
                 break;
