@@ -37,11 +37,10 @@ namespace RetroFluxer
       this._s = settings;
       this.InitializeComponent();
       HelpViewer.Register(this, "ref-update");
-      Version version = info.Version;
       // Needs at least three version components, or ToString(3) throws.
-      string text = version.ToString(3);
-      this.HeadLine.Text = Loc.TrF($"RetroFluxer {text} ist verfügbar");
-      this.VersionLine.Text = info.Date.Length > 0 ? Loc.TrF($"Installiert: {currentVersion} · neu: {text} vom {info.Date}") : Loc.TrF($"Installiert: {currentVersion} · neu: {text}");
+      string newVersion = info.Version.ToString(3);
+      this.HeadLine.Text = Loc.TrF($"RetroFluxer {newVersion} ist verfügbar");
+      this.VersionLine.Text = info.Date.Length > 0 ? Loc.TrF($"Installiert: {currentVersion} · neu: {newVersion} vom {info.Date}") : Loc.TrF($"Installiert: {currentVersion} · neu: {newVersion}");
       if (info.Notes.Length > 0)
       {
         this.NotesText.Text = info.Notes;
@@ -53,7 +52,7 @@ namespace RetroFluxer
       }
       this.InstallCheck.IsChecked = settings.InstallUpdates;
       // Während des Ladens bricht das Schließen nur den Download ab und das Fenster bleibt offen.
-      this.Closing += (CancelEventHandler) ((_, e) =>
+      this.Closing += (_, e) =>
       {
         var cts = this._cts;
         if (cts != null)
@@ -61,7 +60,7 @@ namespace RetroFluxer
           e.Cancel = true;
           cts.Cancel();
         }
-      });
+      };
       this.ShowHow();
     }
 
@@ -76,8 +75,8 @@ namespace RetroFluxer
       this.GoBtn.Content = this.Direct ? Loc.Tr("Jetzt installieren") : Loc.Tr("Zur Downloadseite");
       // Size in whole MiB, rounded down and at least 1: 5,500,000 bytes gives 5, and 300 KB gives
       // 0, shown as 1.
-      long num = Math.Max(1L, (this._info.Package?.Size ?? 0L) >> 20);
-      this.HowText.Text = this.Direct ? Loc.TrF($"RetroFluxer lädt {num} MB, prüft sie, beendet sich und startet nach der Installation wieder. Deine Einstellungen und die Kopierschutz-Datenbank bleiben erhalten.") : (this.InstallCheck.IsChecked.GetValueOrDefault() ? Loc.Tr("Dieses Update lässt sich nicht direkt installieren. Du lädst es auf der Downloadseite von www.update-portal.example.") : Loc.Tr("Das Update lädst du auf der Downloadseite von www.update-portal.example. Deine Einstellungen und die Kopierschutz-Datenbank bleiben erhalten."));
+      long mib = Math.Max(1L, (this._info.Package?.Size ?? 0L) >> 20);
+      this.HowText.Text = this.Direct ? Loc.TrF($"RetroFluxer lädt {mib} MB, prüft sie, beendet sich und startet nach der Installation wieder. Deine Einstellungen und die Kopierschutz-Datenbank bleiben erhalten.") : (this.InstallCheck.IsChecked.GetValueOrDefault() ? Loc.Tr("Dieses Update lässt sich nicht direkt installieren. Du lädst es auf der Downloadseite von www.update-portal.example.") : Loc.Tr("Das Update lädst du auf der Downloadseite von www.update-portal.example. Deine Einstellungen und die Kopierschutz-Datenbank bleiben erhalten."));
     }
 
     private void Install_Changed(object sender, RoutedEventArgs e)
@@ -103,11 +102,9 @@ namespace RetroFluxer
         return;
       }
       this._cts = new System.Threading.CancellationTokenSource();
-      System.Windows.Controls.Button goBtn = this.GoBtn;
-      bool flag;
-      this.SkipBtn.IsEnabled = flag = false;
-      this.InstallCheck.IsEnabled = flag = flag;
-      goBtn.IsEnabled = flag;
+      this.SkipBtn.IsEnabled = false;
+      this.InstallCheck.IsEnabled = false;
+      this.GoBtn.IsEnabled = false;
       // Later is IsCancel, so while loading, this button closes the window, and the Closing
       // handler turns that into cancelling the download.
       this.LaterBtn.Content = Loc.Tr("Abbrechen");
@@ -152,12 +149,10 @@ namespace RetroFluxer
       else
       {
         // Fehlgeschlagen oder abgebrochen: wieder bedienbar, damit ein zweiter Versuch möglich ist.
-        System.Windows.Controls.Button goBtn2 = this.GoBtn;
-        bool flag2;
-        this.SkipBtn.IsEnabled = flag2 = true;
-        this.InstallCheck.IsEnabled = flag2 = flag2;
-        this.LaterBtn.IsEnabled = flag2;
-        goBtn2.IsEnabled = flag2;
+        this.SkipBtn.IsEnabled = true;
+        this.InstallCheck.IsEnabled = true;
+        this.LaterBtn.IsEnabled = true;
+        this.GoBtn.IsEnabled = true;
         this.LaterBtn.Content = Loc.Tr("Später");
         this.Prog.Visibility = Visibility.Collapsed;
         this.ShowHow();

@@ -143,7 +143,7 @@ public static class DiskXray
 	/// <summary>Eine Umdrehung aus einer: wiederholen, gleiche Summe beibehalten.</summary>
 	static FluxTrack Repeat(List<int> one, double rev)
 	{
-		long total = (long)Math.Round(rev * 40e6);
+		long total = (long)Math.Round(rev * Freq);
 		long s = 0;
 		var seg = new List<int>(one.Count);
 		foreach (int f in one) { if (s + f > total) break; s += f; seg.Add(f); }
@@ -152,7 +152,7 @@ public static class DiskXray
 		for (int r = 0; r < 4; r++)
 			for (int i = 0; i < seg.Count; i++)
 				flux.Add(seg[i] + (i == 0 && r > 0 ? rest : 0));
-		return new() { Flux = flux, Index = [0, total, total, total], SampleFreq = 40e6 };
+		return new() { Flux = flux, Index = [0, total, total, total], SampleFreq = Freq };
 	}
 
 	// ---------- eine Spur ----------
@@ -415,7 +415,7 @@ public static class DiskXray
 
 	private static void Paint(XrayTrack t)
 	{
-		bool unreg = t.Report.Notes.Any(n => n.StartsWith("lange Spur"));
+		bool longTrack = t.Report.Notes.Any(n => n.StartsWith("lange Spur"));
 		void Mark(double a, double b, XrayKind k)
 		{
 			int p = (int)(a * Bins), q = (int)(b * Bins);
@@ -426,7 +426,7 @@ public static class DiskXray
 		}
 		// Later layers paint over earlier ones: data first, then density zones, then headers,
 		// syncs and errors, and weak areas last.
-		Array.Fill(t.Kinds, unreg ? XrayKind.Long : t.SectorsTotal > 0 ? XrayKind.Gap : XrayKind.Raw);
+		Array.Fill(t.Kinds, longTrack ? XrayKind.Long : t.SectorsTotal > 0 ? XrayKind.Gap : XrayKind.Raw);
 		foreach (var s in t.Segments.Where(s => s.IsData)) Mark(s.Start, s.End, s.Kind);
 		foreach (var (a, b, _) in t.Report.Zones) Mark(a / 100.0, b / 100.0, XrayKind.Density);
 		foreach (var s in t.Segments.Where(s => !s.IsData)) Mark(s.Start, s.End, s.Kind);
@@ -454,18 +454,18 @@ public static class DiskXray
 	private static BitStream Pll(List<int> flux, double cell)
 	{
 		double total = 0; foreach (int f in flux) total += f;
-		// The output buffer has 15 % headroom plus 64 bits, since the tracked phase can shrink to
+		// The output buffer has 15 % headroom plus 64 bits, since the tracked period can shrink to
 		// 0.88 of a cell; once it is full, decoding stops.
 		int n = (int)(total / cell * 1.15) + 64;
 		var bits = new byte[n]; var times = new double[n]; int o = 0;
-		double phase = cell;           // nachgeführte Zellenbreite
+		double period = cell;          // nachgeführte Zellenbreite
 		double acc = 0, now = 0, prev = 0;
 		foreach (int f in flux)
 		{
 			acc += f; now += f;
-			if (acc < phase / 2) continue;
+			if (acc < period / 2) continue;
 			int cells = 0;
-			do { acc -= phase; cells++; } while (acc >= phase / 2);
+			do { acc -= period; cells++; } while (acc >= period / 2);
 			if (o + cells > n) break;
 			for (int i = 1; i <= cells; i++)
 			{
@@ -473,10 +473,10 @@ public static class DiskXray
 				bits[o++] = (byte)(i == cells ? 1 : 0);
 			}
 			prev = now;
-			// For short runs the phase follows the leftover error; after more than four empty
-			// cells it drifts back toward the nominal cell. The phase is held within ±12 %.
-			phase += cells <= 4 ? acc * 0.05 : (cell - phase) * 0.05;
-			phase = Math.Clamp(phase, cell * 0.88, cell * 1.12);
+			// For short runs the period follows the leftover error; after more than four empty
+			// cells it drifts back toward the nominal cell. The period is held within ±12 %.
+			period += cells <= 4 ? acc * 0.05 : (cell - period) * 0.05;
+			period = Math.Clamp(period, cell * 0.88, cell * 1.12);
 			// Only 40 % of the leftover phase error carries into the next interval; this damps
 			// jitter.
 			acc *= 0.4;
