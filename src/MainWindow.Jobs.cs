@@ -4,8 +4,10 @@ using RetroFluxer.Services;
 
 namespace RetroFluxer;
 
-// The workers of the program's own read, write and erase paths: the calls from 19 and 20 go
-// through the work classes (NativeWriteCall/NativeWriteProgress/NativeWritePhase, NativeEraseJob, StxReadJob, CatalogCheck, C64FlippyReadJob, MfmReadJob), which carry their steps.
+// The workers of the program's own read, write and erase paths: the calls from NativeEraseRead
+// and NativeWrite go through the work classes (NativeWriteCall/NativeWriteProgress/
+// NativeWritePhase, NativeEraseJob, StxReadJob, CatalogCheck, C64FlippyReadJob, MfmReadJob), which
+// carry their steps.
 public partial class MainWindow
 {
     /// <summary>Der laufende Schreibauftrag, den Fortschritt und Phasen auf die Karte bringen.</summary>

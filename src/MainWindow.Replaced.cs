@@ -1,4 +1,4 @@
-// Kept out of the build (Compile Remove in RetroFluxer.csproj): the first-commit lines of MainWindow.10.xaml.cs, MainWindow.xaml.cs and MainWindow.9.2.xaml.cs that the built files replaced, word for word.
+// Kept out of the build (Compile Remove in RetroFluxer.csproj): the first-commit lines of MainWindow.10.xaml.cs, MainWindow.xaml.cs and MainWindow.9.2.xaml.cs (now MainWindow.NativeOptions.cs, MainWindow.xaml.cs and MainWindow.DiskJobs.cs) that the built files replaced, word for word.
 using System.Collections.Concurrent;
 using System.IO;
 using System.Windows;
@@ -16,7 +16,7 @@ namespace RetroFluxer;
 
 public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
 {
-    // ---------------------------------------------------------------- MainWindow.10.xaml.cs: the build forwards to NativeEraseAsync/NativeReadAsync (MainWindow.19.xaml.cs)
+    // ---------------------------------------------------------------- MainWindow.10.xaml.cs: the build forwards to NativeEraseAsync/NativeReadAsync (MainWindow.NativeEraseRead.cs)
     /// <summary>Löscht die Disk mit dem eigenen Treiber, wahlweise Spur für Spur.</summary>
     private async Task<bool> RunNativeEraseAsync(bool forFormat)
     {
@@ -284,7 +284,7 @@ public partial class MainWindow : Window, ISeriesWriteHost, IDriveHost
     // IDriveHost.EndTool
         Log(status, timestamp: true, error: !ok);
 
-    // ---------------------------------------------------------------- MainWindow.9.2.xaml.cs: the build uses these members of MainWindow.10.xaml.cs
+    // ---------------------------------------------------------------- MainWindow.9.2.xaml.cs: the build uses these members of MainWindow.NativeOptions.cs
     /// <summary>Löschen bzw. Formatieren mit dem eigenen Treiber möglich? Im Expert-Modus muß sich die
     /// Spurauswahl planen lassen.</summary>
     private bool UseNativeErase
