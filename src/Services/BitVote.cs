@@ -35,11 +35,12 @@ namespace RetroFluxer.Services
         {
             // With fewer than three copies a majority vote cannot outvote a single bad read.
             if (_copies.Count < 3) return null;
-            for (int r = 0; r < Math.Min(Refs, _copies.Count); r++)
+            int refs = Math.Min(Refs, _copies.Count);
+            for (int r = 0; r < refs; r++)
             {
                 // The references are spread evenly over the ring, starting at the oldest copy.
                 // With 60 copies and _next = 0 they are copies 0, 12, 24, 36 and 48.
-                var recovered = check(Merge(_copies[(_copies.Count * r / Math.Min(Refs, _copies.Count) + _next) % _copies.Count]));
+                var recovered = check(Merge(_copies[(_copies.Count * r / refs + _next) % _copies.Count]));
                 if (recovered != null) return recovered;
             }
             return null;
